@@ -1,0 +1,9 @@
+using UnityEngine;
+
+public class AdminMenu : Menu
+{
+    public void TimescaleMenu()
+    {
+        manager.clManager.ShowTimescaleMenu();
+    }
+}

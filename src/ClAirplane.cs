@@ -1,0 +1,6 @@
+/// <summary>
+/// Client side of the airplane.
+/// </summary>
+public class ClAirplane : ClAircraft
+{
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Client side of the boat.
+/// </summary>
+public class ClBoat : ClTransport
+{
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Client-side part of drug materials.
+/// </summary>
+public class ClDrugMaterial : ClPlaceable
+{
+}

@@ -1,0 +1,7 @@
+/// <summary>
+/// Client side of the helicopter.
+/// </summary>
+public class ClHelo : ClAircraft
+{
+
+}

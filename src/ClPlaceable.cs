@@ -1,0 +1,6 @@
+/// <summary>
+/// Client-side base for placeable items.
+/// </summary>
+public class ClPlaceable : ClUsable
+{
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Client-side part of the retainer.
+/// </summary>
+public class ClRetainer : ClHitscan
+{
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Client-side part of seeds.
+/// </summary>
+public class ClSeed : ClPlaceable
+{
+}

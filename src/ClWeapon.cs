@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Client-side part of weapons.
+/// </summary>
+public class ClWeapon : ClHitscan
+{
+}

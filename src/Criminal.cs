@@ -1,0 +1,18 @@
+using UnityEngine;
+
+public class Criminal : Job
+{
+
+    public Criminal()
+    {
+    }
+
+    public override void ServerCoroutine()
+    {
+        // About a 1% chance per call, and only when serverside, out of transport and in state 6.
+        if (player.svPlayer.IsServerside() && Random.value < 0.01f && !player.curTransport
+            && player.svPlayer.currentState != null && player.svPlayer.currentState.index == 6)
+            player.svPlayer.TryFindVictim();
+    }
+
+}

@@ -1,0 +1,15 @@
+using UnityEngine;
+using UnityEngine.UI;
+
+public class ServerInfoMenu : Menu {
+    // Interface
+    [SerializeField] Text infoText;
+
+    public override void Initialize (ShManager manager, params object[] args) {
+        base.Initialize (manager, args);
+
+        // args[0] must be a string. It is shown unchanged.
+        var info = (string) args[0];
+        infoText.text = info;
+    }
+}

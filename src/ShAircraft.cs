@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Base for flying transports.
+/// </summary>
+public abstract class ShAircraft : ShTransport
+{
+}

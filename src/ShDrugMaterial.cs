@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Placeable material used by processors.
+/// </summary>
+public class ShDrugMaterial : ShPlaceable
+{
+}

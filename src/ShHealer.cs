@@ -1,0 +1,69 @@
+using UnityEngine;
+
+/// <summary>
+/// Hitscan healer; with canRevive set it also revives incapacitated players.
+/// </summary>
+public class ShHealer : ShHitscan
+{
+	#region Variables
+
+	public bool canRevive = false;
+    public float healAmount;
+    #endregion
+    #region Methods
+
+    /// <summary>
+    /// Only colliders on layer 9 count as hits.
+    /// </summary>
+    public override bool HitCheck(out RaycastHit hit)
+    {
+        if (base.HitCheck(out hit))
+            return hit.collider.gameObject.layer == 9;
+        return false;
+    }
+
+    /// <summary>
+    /// A reviver brings an incapacitated target back; otherwise it deals 1 damage, then heals if
+    /// health is below max.
+    /// </summary>
+    public override void HitEffect(ShEntity hitTarget, ShPlayer source, Collider collider)
+    {
+		if (player.IsDead()) return;
+
+        ShPlayer targetPlayer = hitTarget as ShPlayer;
+        if (targetPlayer)
+        {
+            if (canRevive)
+            {
+                if (targetPlayer.GetStance() == (int)Stance.Incapacitation)
+                {
+                    targetPlayer.StartCoroutine(targetPlayer.svPlayer.Recover());
+
+					// Job index 4 earns 250 per revive.
+					if (player.job.jobIndex == 4)
+						player.TransferMoney(1, 250);
+                }
+                else
+                {
+                    targetPlayer.svPlayer.Damage(damageIndex, 1, player, collider);
+                }
+            }
+
+            if (targetPlayer.health < targetPlayer.maxStat)
+            {
+                targetPlayer.svPlayer.Heal(healAmount);
+
+				// Only non-reviving healers use up one ammo item per heal and pay job 4 a reward
+				// of 120.
+				if (!canRevive)
+				{
+					player.TransferItem(2, ammoItem.index, 1);
+
+					if (player.job.jobIndex == 4)
+						player.TransferMoney(1, 120);
+				}
+            }
+        }
+    }
+    #endregion
+}

@@ -1,0 +1,6 @@
+/// <summary>
+/// Server side of the airplane.
+/// </summary>
+public class SvAirplane : SvAircraft
+{
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Server-side part of consumables.
+/// </summary>
+public class SvConsumable : SvPlaceable
+{
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Server-side part of drug materials.
+/// </summary>
+public class SvDrugMaterial : SvPlaceable
+{
+}

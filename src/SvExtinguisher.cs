@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Server-side part of the extinguisher.
+/// </summary>
+public class SvExtinguisher : SvHitscan
+{
+}

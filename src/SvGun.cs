@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Server-side part of guns.
+/// </summary>
+public class SvGun : SvWeapon
+{
+}

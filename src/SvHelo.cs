@@ -1,0 +1,7 @@
+/// <summary>
+/// Server side of the helicopter.
+/// </summary>
+public class SvHelo : SvAircraft
+{
+
+}

@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Server-side base for hitscan items.
+/// </summary>
+public abstract class SvHitscan : SvUsable
+{
+
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Server-side part of the light item.
+/// </summary>
+public class SvLight : SvEquipable
+{
+}

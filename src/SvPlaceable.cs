@@ -1,0 +1,9 @@
+using UnityEngine;
+
+/// <summary>
+/// Server-side base for placeables.
+/// </summary>
+public class SvPlaceable : SvUsable
+{
+
+}

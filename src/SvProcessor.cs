@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Server-side part of processors.
+/// </summary>
+public class SvProcessor : SvPlaceable
+{
+}

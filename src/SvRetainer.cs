@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Server-side part of the retainer.
+/// </summary>
+public class SvRetainer : SvHitscan
+{
+}

@@ -1,0 +1,8 @@
+using UnityEngine;
+
+/// <summary>
+/// Server-side part of weapons.
+/// </summary>
+public class SvWeapon : SvHitscan
+{
+}
