@@ -11,7 +11,7 @@ public class ClATM : ClEntity {
         // The request is sent only at wanted level zero. Otherwise the refusal is shown locally
         // and nothing is sent.
         if (clManager.myPlayer.wantedLevel == 0) {
-            clManager.SendToServer(Channel.Reliable, (short)NetBehavior.AccessATM, new object[] { entity.ID });
+            clManager.SendToServer(Channel.Reliable, (byte)Packets.AccessATM, new object[] { entity.ID });
         } else {
             clManager.ShowGameMessage("Criminal Activity: Account Locked");
         }

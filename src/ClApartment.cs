@@ -35,6 +35,6 @@ public class ClApartment : ClEntrance
 
     protected void SellApartmentAction()
     {
-        clManager.SendToServer(Channel.Reliable, (int)ClientCalls.SellApartment, new object[] { });
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.SellApartment, new object[] { });
     }
 }

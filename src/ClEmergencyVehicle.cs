@@ -90,7 +90,7 @@ public class ClEmergencyVehicle : ClVehicle
 
     protected void SirenOnAction()
     {
-        clManager.SendToServer(Channel.Reliable, (byte)ClientCalls.SirenSetting, new object[] { true });
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.SetSiren, new object[] { true });
     }
 
     protected bool SirenOffTest()
@@ -100,6 +100,6 @@ public class ClEmergencyVehicle : ClVehicle
 
     protected void SirenOffAction()
     {
-        clManager.SendToServer(Channel.Reliable, (byte)ClientCalls.SirenSetting, new object[] { false });
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.SetSiren, new object[] { false });
     }
 }

@@ -119,19 +119,19 @@ public class ClEntity : ClActionable {
     }
     
     protected void ViewAction() {
-        clManager.SendToServer(Channel.Reliable, (short)NetBehavior.OpenInventory, new object[] { entity.ID });
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.View, new object[] { entity.ID });
     }
     
     protected void GetEntityValueAction() {
-        clManager.SendToServer(Channel.Reliable, (short)NetBehavior.EntityGetValue, new object[] { entity.ID });
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.GetEntityValue, new object[] { entity.ID });
     }
     
     protected void BuyEntityAction() {
-        clManager.SendToServer(Channel.Reliable, (short)NetBehavior.EntityBuy, new object[] { entity.ID });
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.BuyEntity, new object[] { entity.ID });
     }
     
     protected void CollectAction() {
-        clManager.SendToServer(Channel.Reliable, (short)NetBehavior.Collect, new object[] { entity.ID });
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.Collect, new object[] { entity.ID });
     }
     
     public virtual void ClEntityData(NetworkReader reader) {

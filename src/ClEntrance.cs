@@ -18,6 +18,6 @@ public class ClEntrance : ClDoor
 
     protected void EnterPlaceAction()
     {
-        clManager.SendToServer(Channel.Reliable, (byte)ClientCalls.EnterPlace, new object[] { entity.ID });
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.EnterPlace, new object[] { entity.ID });
     }
 }

@@ -18,6 +18,6 @@ public class ClExit : ClDoor
 
     protected void ExitPlaceAction()
     {
-        clManager.SendToServer(Channel.Reliable, (byte)ClientCalls.ExitPlace, new object[] { entity.ID });
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.ExitPlace, new object[] { entity.ID });
     }
 }

@@ -34,12 +34,12 @@ public class ClFurniture : ClPlaceable
 
 	protected void RepositionAction()
 	{
-		clManager.SendToServer(Channel.Reliable, NetworkProtocol.SvRepositionFurniture, entity.ID);
+		clManager.SendToServer(Channel.Reliable, (byte)Packets.RepositionEntity, entity.ID);
 	}
 
 	protected void RemoveAction()
 	{
-		clManager.SendToServer(Channel.Reliable, NetworkProtocol.SvRemoveFurniture, entity.ID);
+		clManager.SendToServer(Channel.Reliable, (byte)Packets.RemoveEntity, entity.ID);
 	}
 
 	/// <summary>
@@ -47,7 +47,7 @@ public class ClFurniture : ClPlaceable
 	/// </summary>
 	protected void BuyFurnitureAction()
 	{
-		buttonInfo.manager.clManager.SendToServer(Channel.Reliable, NetworkProtocol.SvGiveFurniture, entity.index);
+		buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.BuyFurniture, entity.index);
 		buttonInfo.manager.clManager.CloseCurrentMenu();
 	}
 

@@ -78,7 +78,7 @@ public abstract class ClItem : ClEntity
     protected bool RemoveTest()
     {
         // Trading is disallowed while the player's trade is locked.
-        return ButtonTest() && buttonInfo.type == ButtonType.Own && !buttonInfo.myPlayer.lockedTrade;
+        return ButtonTest() && buttonInfo.type == ButtonType.Mine && !buttonInfo.myPlayer.lockedTrade;
     }
 
     protected bool TakeTest()
@@ -148,6 +148,6 @@ public abstract class ClItem : ClEntity
 
     protected void GetItemValueAction()
     {
-        buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (byte)ClientCalls.GetNPCItemPrice, new object[] { entity.index });
+        buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.GetItemValue, new object[] { entity.index });
     }
 }

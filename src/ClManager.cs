@@ -121,83 +121,83 @@ public class ClManager : MonoBehaviour
     /// </summary>
     protected void UpdateHandlers()
     {
-        // Voice data arrives under Packet.None, so that id is not free for anything else.
-        handler.Add(Packet.None, VoiceChat);
-        handler.Add(Packet.UpdateTime, UpdateTime);
-        handler.Add(Packet.AddEntity, AddEntity);
-        handler.Add(Packet.DestroyEntity, DestroyEntity);
-        handler.Add(Packet.DeactivateEntity, DeactivateEntity);
-        handler.Add(Packet.ActivateEntity, ActivateEntity);
-        handler.Add(Packet.UpdateHard, UpdateHard);
-        handler.Add(Packet.UpdateSmooth, UpdateSmooth);
-        handler.Add(Packet.SetJob, SetJob);
-        handler.Add(Packet.Murder, Murder);
-        handler.Add(Packet.GameMessage, GameMessage);
-        handler.Add(Packet.TransferItem, TransferItem);
-        handler.Add(Packet.View, View);
-        handler.Add(Packet.Searching, Searching);
-        handler.Add(Packet.Shopping, Shopping);
-        handler.Add(Packet.ShowTradeInventory, ShowTradeInventory);
-        handler.Add(Packet.ShowSearchedInventory, ShowSearchedInventory);
-        handler.Add(Packet.SetEquipable, SetEquipable);
-        handler.Add(Packet.SetWearable, SetWearable);
-        handler.Add(Packet.OtherConfirmed, OtherConfirmed);
-        handler.Add(Packet.SelfFinalized, SelfFinalized);
-        handler.Add(Packet.OtherFinalized, OtherFinalized);
-        handler.Add(Packet.FinishTrade, FinishTrade);
-        handler.Add(Packet.UpdateShopValue, UpdateShopValue);
-        handler.Add(Packet.Fire, Fire);
-        handler.Add(Packet.EnterTransport, EnterTransport);
-        handler.Add(Packet.ExitTransport, ExitTransport);
-        handler.Add(Packet.TransportState, TransportState);
-        handler.Add(Packet.TransportOwner, TransportOwner);
-        handler.Add(Packet.UpdateHealth, UpdateHealth);
-        handler.Add(Packet.HandsUp, HandsUp);
-        handler.Add(Packet.ShowCrimes, ShowCrimes);
-        handler.Add(Packet.DestroyMenu, DestroyMenu);
-        handler.Add(Packet.ClearCrimes, ClearCrimes);
-        handler.Add(Packet.AddCrime, AddCrime);
-        handler.Add(Packet.SetAdmin, SetAdmin);
-        handler.Add(Packet.Spawn, Spawn);
-        handler.Add(Packet.Effect, Effect);
-        handler.Add(Packet.Stat, Stat);
-        handler.Add(Packet.Jail, Jail);
-        handler.Add(Packet.ShowATMMenu, ShowATMMenu);
-        handler.Add(Packet.UpdateBalance, UpdateBalance);
-        handler.Add(Packet.GlobalChatMessage, GlobalChatMessage);
-        handler.Add(Packet.LocalChatMessage, LocalChatMessage);
-        handler.Add(Packet.Reload, Reload);
-        handler.Add(Packet.Timer, Timer);
-        handler.Add(Packet.StopTimer, StopTimer);
-        handler.Add(Packet.Repair, Repair);
-        handler.Add(Packet.SetSiren, SetSiren);
-        handler.Add(Packet.FailPassword, FailPassword);
-        handler.Add(Packet.ServerInfo, ServerInfo);
-        handler.Add(Packet.JailScores, JailScores);
-        handler.Add(Packet.Jump, Jump);
-        handler.Add(Packet.Stance, Stance);
-        handler.Add(Packet.SetParent, SetParent);
-        handler.Add(Packet.Explode, Explode);
-        handler.Add(Packet.SerializedItems, SerializedItems);
-        handler.Add(Packet.SerializedWearables, SerializedWearables);
-        handler.Add(Packet.SerializedOffenses, SerializedOffenses);
-        handler.Add(Packet.Timescale, Timescale);
-        handler.Add(Packet.StartVote, StartVote);
-        handler.Add(Packet.VoteUpdate, VoteUpdate);
-        handler.Add(Packet.CounterUpdate, CounterUpdate);
-        handler.Add(Packet.Reset, Reset);
-        handler.Add(Packet.SetVault, SetVault);
-        handler.Add(Packet.SetTerritory, SetTerritory);
-        handler.Add(Packet.TerritoryStats, TerritoryStats);
-        handler.Add(Packet.CloneInterior, CloneInterior);
-        handler.Add(Packet.ApartmentOwner, ApartmentOwner);
-        handler.Add(Packet.DestroyApartment, DestroyApartment);
-        handler.Add(Packet.ProgressMenu, ProgressMenu);
-        handler.Add(Packet.RequestAdd, RequestAdd);
-        handler.Add(Packet.RequestRemove, RequestRemove);
-        handler.Add(Packet.ShowFunctionMenu, ShowFunctionMenu);
-        handler.Add(Packet.CloseFunctionMenu, CloseFunctionMenu);
-        handler.Add(Packet.Force, Force);
+        // Voice data arrives under ClPacket.VoiceChat.
+        handler.Add(ClPacket.VoiceChat, VoiceChat);
+        handler.Add(ClPacket.UpdateTime, UpdateTime);
+        handler.Add(ClPacket.AddEntity, AddEntity);
+        handler.Add(ClPacket.DestroyEntity, DestroyEntity);
+        handler.Add(ClPacket.DeactivateEntity, DeactivateEntity);
+        handler.Add(ClPacket.ActivateEntity, ActivateEntity);
+        handler.Add(ClPacket.UpdateHard, UpdateHard);
+        handler.Add(ClPacket.UpdateSmooth, UpdateSmooth);
+        handler.Add(ClPacket.SetJob, SetJob);
+        handler.Add(ClPacket.Murder, Murder);
+        handler.Add(ClPacket.GameMessage, GameMessage);
+        handler.Add(ClPacket.TransferItem, TransferItem);
+        handler.Add(ClPacket.View, View);
+        handler.Add(ClPacket.Searching, Searching);
+        handler.Add(ClPacket.Shopping, Shopping);
+        handler.Add(ClPacket.ShowTradeInventory, ShowTradeInventory);
+        handler.Add(ClPacket.ShowSearchedInventory, ShowSearchedInventory);
+        handler.Add(ClPacket.SetEquipable, SetEquipable);
+        handler.Add(ClPacket.SetWearable, SetWearable);
+        handler.Add(ClPacket.OtherConfirmed, OtherConfirmed);
+        handler.Add(ClPacket.SelfFinalized, SelfFinalized);
+        handler.Add(ClPacket.OtherFinalized, OtherFinalized);
+        handler.Add(ClPacket.FinishTrade, FinishTrade);
+        handler.Add(ClPacket.UpdateShopValue, UpdateShopValue);
+        handler.Add(ClPacket.Fire, Fire);
+        handler.Add(ClPacket.EnterTransport, EnterTransport);
+        handler.Add(ClPacket.ExitTransport, ExitTransport);
+        handler.Add(ClPacket.TransportState, TransportState);
+        handler.Add(ClPacket.TransportOwner, TransportOwner);
+        handler.Add(ClPacket.UpdateHealth, UpdateHealth);
+        handler.Add(ClPacket.HandsUp, HandsUp);
+        handler.Add(ClPacket.ShowCrimes, ShowCrimes);
+        handler.Add(ClPacket.DestroyMenu, DestroyMenu);
+        handler.Add(ClPacket.ClearCrimes, ClearCrimes);
+        handler.Add(ClPacket.AddCrime, AddCrime);
+        handler.Add(ClPacket.SetAdmin, SetAdmin);
+        handler.Add(ClPacket.Spawn, Spawn);
+        handler.Add(ClPacket.Effect, Effect);
+        handler.Add(ClPacket.Stat, Stat);
+        handler.Add(ClPacket.Jail, Jail);
+        handler.Add(ClPacket.ShowATMMenu, ShowATMMenu);
+        handler.Add(ClPacket.UpdateBalance, UpdateBalance);
+        handler.Add(ClPacket.GlobalChatMessage, GlobalChatMessage);
+        handler.Add(ClPacket.LocalChatMessage, LocalChatMessage);
+        handler.Add(ClPacket.Reload, Reload);
+        handler.Add(ClPacket.Timer, Timer);
+        handler.Add(ClPacket.StopTimer, StopTimer);
+        handler.Add(ClPacket.Repair, Repair);
+        handler.Add(ClPacket.SetSiren, SetSiren);
+        handler.Add(ClPacket.FailPassword, FailPassword);
+        handler.Add(ClPacket.ServerInfo, ServerInfo);
+        handler.Add(ClPacket.JailScores, JailScores);
+        handler.Add(ClPacket.Jump, Jump);
+        handler.Add(ClPacket.Stance, Stance);
+        handler.Add(ClPacket.SetParent, SetParent);
+        handler.Add(ClPacket.Explode, Explode);
+        handler.Add(ClPacket.SerializedItems, SerializedItems);
+        handler.Add(ClPacket.SerializedWearables, SerializedWearables);
+        handler.Add(ClPacket.SerializedOffenses, SerializedOffenses);
+        handler.Add(ClPacket.Timescale, Timescale);
+        handler.Add(ClPacket.StartVote, StartVote);
+        handler.Add(ClPacket.VoteUpdate, VoteUpdate);
+        handler.Add(ClPacket.CounterUpdate, CounterUpdate);
+        handler.Add(ClPacket.Reset, Reset);
+        handler.Add(ClPacket.SetVault, SetVault);
+        handler.Add(ClPacket.SetTerritory, SetTerritory);
+        handler.Add(ClPacket.TerritoryStats, TerritoryStats);
+        handler.Add(ClPacket.CloneInterior, CloneInterior);
+        handler.Add(ClPacket.ApartmentOwner, ApartmentOwner);
+        handler.Add(ClPacket.DestroyApartment, DestroyApartment);
+        handler.Add(ClPacket.ProgressMenu, ProgressMenu);
+        handler.Add(ClPacket.RequestAdd, RequestAdd);
+        handler.Add(ClPacket.RequestRemove, RequestRemove);
+        handler.Add(ClPacket.ShowFunctionMenu, ShowFunctionMenu);
+        handler.Add(ClPacket.CloseFunctionMenu, CloseFunctionMenu);
+        handler.Add(ClPacket.Force, Force);
     }
 
     void UpdateHard(NetworkReader reader)
@@ -242,6 +242,16 @@ public class ClManager : MonoBehaviour
         ShEntity entity = instance.GetComponent<ShEntity>();
         entity.PreInitialize(reader.ReadInt32(), manager, this);
         entity.clEntity.ClEntityData(reader);
+
+        // A player's data ends with the isPlayer flag, set only in the copy sent to its own client.
+        ShPlayer player = entity as ShPlayer;
+        if (player && reader.ReadBoolean())
+        {
+            myPlayer = player;
+            player.clPlayer.isMain = true;
+            loaded = true;
+        }
+
         entity.Initialize();
     }
 
@@ -1056,7 +1066,7 @@ public class ClManager : MonoBehaviour
 
     public void ShowProgressMenu(int limit)
     {
-        ShowMenu(progressMenu);
+        ShowMenu(this.progressMenu);
         ProgressMenu progressMenu = currentMenu as ProgressMenu;
 
         if (progressMenu)
@@ -1293,7 +1303,7 @@ public class ClManager : MonoBehaviour
             {
                 if (Input.GetKeyDown(keyCode))
                 {
-                    manager.clManager.SendToServer(Channel.Reliable, Packet.ClientInput, (byte)(keyCode - KeyCode.F1 + 1));
+                    manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.FunctionKey, (byte)(keyCode - KeyCode.F1 + 1));
                 }
             }
 

@@ -30,7 +30,7 @@ public abstract class ClMovable : ClPhysical {
         // Sending only on a change keeps the unreliable channel quiet while keys are held steady.
         // A lost packet is not resent until the input or mode changes again.
         if (movable.input != movable.lastInput || movable.mode != movable.lastMode) {
-            clManager.SendToServer(Channel.Unreliable, MsgType.MoveInputs, movable.input, movable.mode);
+            clManager.SendToServer(Channel.Unreliable, (byte)Packets.UpdateInput, movable.input, movable.mode);
             movable.lastInput = movable.input;
             movable.lastMode = movable.mode;
         }

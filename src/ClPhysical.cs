@@ -40,7 +40,7 @@ public class ClPhysical : ClDestroyable {
     protected void PositionVelocity() {
         // Sets a velocity that closes the gap in one send interval. A 0.5 m gap at sendRate 10
         // with lagFactor 1 gives 5 m/s.
-        physical.positionRB.velocity = (latestState.position - physical.GetPosition()) * Network.sendRate * lagFactor;
+        physical.positionRB.velocity = (latestState.position - physical.GetPosition()) * ShPhysical.sendRate * lagFactor;
     }
 
     
@@ -52,7 +52,7 @@ public class ClPhysical : ClDestroyable {
             delta.ToAngleAxis(out angle, out axis);
             // Maps the 0–360 angle to −180–180 so the shorter turn is taken; 350° becomes −10°.
             angle = Mathf.DeltaAngle(0f, angle);
-            physical.positionRB.angularVelocity = axis * angle * Mathf.Deg2Rad * Network.sendRate * lagFactor;
+            physical.positionRB.angularVelocity = axis * angle * Mathf.Deg2Rad * ShPhysical.sendRate * lagFactor;
         }
     }
     
@@ -67,7 +67,7 @@ public class ClPhysical : ClDestroyable {
         lastState.Set(latestState);
         latestState.Set(Time.time, position, rotation, physical.GetStance());
         // The gap measured in send intervals. A 0.2 s gap at sendRate 10 gives 2.
-        lagFactor = (latestState.timestamp - lastState.timestamp) * Network.sendRate;
+        lagFactor = (latestState.timestamp - lastState.timestamp) * ShPhysical.sendRate;
         if (lagFactor > 1.5f) {//Healthly playback is 1 sendTime, so assume packet loss which skewes sync and transmutes occasional large discreptencies to small jumps since lagFactor >= 2
             // For example, 2.2 becomes 1.2, 3.4 becomes 1.4 and 2.6 becomes 0.6. Values up to 1.5
             // are left unchanged.
@@ -86,7 +86,7 @@ public class ClPhysical : ClDestroyable {
             yield return delay;
             // Every 5 s, an entity the local player does not control snaps to the last state if no
             // update has come for two send intervals (0.2 s at sendRate 10).
-            if (physical.ActiveController() != clManager.myPlayer && Time.time - latestState.timestamp > 2f / Network.sendRate) {//Set Position if not receiving updates
+            if (physical.ActiveController() != clManager.myPlayer && Time.time - latestState.timestamp > 2f / ShPhysical.sendRate) {//Set Position if not receiving updates
                 physical.SetTransform(latestState.position, latestState.rotation);
             }
         }

@@ -48,29 +48,29 @@ public class ClPlayerButton : ClButton {
     
     protected void VoteKickAction() {
         // The vote payload is the vote kind as a byte, followed by the target player's ID.
-        buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (short)NetBehavior.Vote, new object[] { (byte)NetVote.Kick, playerInfo.player.ID });
+        buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.StartVote, new object[] { (byte)VoteIndex.Kick, playerInfo.player.ID });
     }
     
     /// <summary>
     /// Each admin request sends only the target player's ID on the reliable channel.
     /// </summary>
     protected void KickAction() {
-        buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (short)NetBehavior.KickPlayer, new object[] { playerInfo.player.ID });
+        buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.Kick, new object[] { playerInfo.player.ID });
     }
     
     protected void BanAction() {
-        buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (short)NetBehavior.BanPlayer, new object[] { playerInfo.player.ID });
+        buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.Ban, new object[] { playerInfo.player.ID });
     }
     
     protected void ArrestAction() {
-        buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (short)NetBehavior.ArrestPlayer, new object[] { playerInfo.player.ID });
+        buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.Arrest, new object[] { playerInfo.player.ID });
     }
     
     protected void TeleportAction() {
-        buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (short)NetBehavior.TeleportPlayer, new object[] { playerInfo.player.ID });
+        buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.Teleport, new object[] { playerInfo.player.ID });
     }
     
     protected void RemoveJobAction() {
-        buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (short)NetBehavior.RemovePlayerJob, new object[] { playerInfo.player.ID });
+        buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.RemoveJob, new object[] { playerInfo.player.ID });
     }
 }

@@ -23,7 +23,7 @@ public class ClProcessor : ClPlaceable
 
 	protected void ProcessAction()
 	{
-		clManager.SendToServer(Channel.Reliable, NetworkProtocol.SvRemoveItemFromWorld, entity.ID);
+		clManager.SendToServer(Channel.Reliable, (byte)Packets.Process, entity.ID);
 	}
 
 	#endregion

@@ -9,6 +9,6 @@ public class ClSafe : ClEntity
 
     protected void RobAction()
     {
-        clManager.SendToServer(Channel.Reliable, ClPacket.RequestSafeOpen, entity.ID);
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.Rob, entity.ID);
     }
 }

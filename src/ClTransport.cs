@@ -74,7 +74,7 @@ public abstract class ClTransport : ClMovable
 
     protected void DriveAction()
     {
-        clManager.SendToServer(Channel.Reliable, (int)NetworkMessage.Drive, transport.ID);
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.Drive, transport.ID);
     }
 
     protected bool StealTest()
@@ -86,7 +86,7 @@ public abstract class ClTransport : ClMovable
 
     protected void StealAction()
     {
-        clManager.SendToServer(Channel.Reliable, (int)ItemMessage.Use, entity.ID);
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.StealTransport, entity.ID);
     }
 
     protected bool PassengerTest()
@@ -108,7 +108,7 @@ public abstract class ClTransport : ClMovable
 
     protected void PassengerAction()
     {
-        clManager.SendToServer(Channel.Reliable, (int)NetworkMessage.EnterTransport, entity.ID);
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.Passenger, entity.ID);
     }
 
     protected bool GetOutTest()
@@ -118,7 +118,7 @@ public abstract class ClTransport : ClMovable
 
     protected void GetOutAction()
     {
-        clManager.SendToServer(Channel.Reliable, (int)NetworkMessage.ExitTransport);
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.ExitTransport);
     }
 
     protected bool LockTest()
@@ -133,12 +133,12 @@ public abstract class ClTransport : ClMovable
 
     protected void LockAction()
     {
-        clManager.SendToServer(Channel.Reliable, (int)NetworkMessage.ChangeTransportState, entity.ID, (byte)1);
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.SetTransport, entity.ID, (byte)1);
     }
 
     protected void UnlockAction()
     {
-        clManager.SendToServer(Channel.Reliable, (int)NetworkMessage.ChangeTransportState, entity.ID, (byte)0);
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.SetTransport, entity.ID, (byte)0);
     }
 
     protected override bool BuyEntityTest()
@@ -154,7 +154,7 @@ public abstract class ClTransport : ClMovable
 
     protected void RepairAction()
     {
-        clManager.SendToServer(Channel.Reliable, (int)ItemMessage.Repair, entity.ID);
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.Repair, entity.ID);
     }
 
     public bool PlayerControlled()

@@ -13,7 +13,7 @@ public class PauseMenu : Menu {
     /// Sends only the Kill tag, with no payload, over the reliable channel.
     /// </summary>
     public void Suicide () {
-        manager.clManager.SendToServer (Channel.Reliable, (ushort) NetworkTags.Kill);
+        manager.clManager.SendToServer (Channel.Reliable, (byte) Packets.Suicide);
     }
 
     public void Controls () {

@@ -15,7 +15,7 @@ public class SearchingMenu : InventoryMenu {
 
     public override void TakeAmount (int index, int amount) {
         // Asks the server to move the amount from the trade partner by item index.
-        manager.clManager.SendToServer (Channel.Reliable, (ushort) NetworkTags.Trade, (byte) PlayerTrade.TakeFromTradePartner, index, amount);
+        manager.clManager.SendToServer (Channel.Reliable, (byte) Packets.TransferSearch, DeltaInv.StealFromOther, index, amount);
     }
 
 }

@@ -109,7 +109,7 @@ public class ShGun : ShWeapon
 	{
         base.Use();
 		if (player.IsPhysical())
-            RemoveAmmo();
+            RemoveAmmo(false);
 		recoilFactor += recoil;
 		float angle = Mathf.Min(10 * recoil, Vector3.Angle(player.GetRotationT().forward, player.GetPositionT().up) - 1);
 		player.GetRotationT().Rotate(Vector3.right, -angle, Space.Self);

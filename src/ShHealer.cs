@@ -35,7 +35,7 @@ public class ShHealer : ShHitscan
         {
             if (canRevive)
             {
-                if (targetPlayer.GetStance() == (int)Stance.Incapacitation)
+                if (targetPlayer.GetStance() == StanceIndex.KnockedOut)
                 {
                     targetPlayer.StartCoroutine(targetPlayer.svPlayer.Recover());
 

@@ -38,7 +38,7 @@ public abstract class ShHitscan : ShUsable
         if (manager.isClient)
         {
             if (player.clPlayer.isMain)
-                manager.clManager.SendToServer(Channel.Reliable, NetworkProtocol.SvShoot,
+                manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.CheckHit,
                     player.originT.rotation, hitTarget.ID, currentBurst, UnityEngine.Networking.NetworkTransport.GetNetworkTimestamp());
         }
         else if(player.svPlayer.IsServerside())

@@ -43,7 +43,7 @@ public abstract class ShItem : ShEntity
         }
         else
         {
-            if (player.clPlayer.isMain && manager.mainCamera.cameraMode == CameraMode.First)
+            if (player.clPlayer.isMain && manager.mainCamera.cameraMode == CameraMode.FirstPerson)
             {
                 clItem.SetLayer(2);
             }

@@ -10,6 +10,8 @@ public class ShPhysical : ShDestroyable
     [NonSerialized] public float originalDrag;
     [NonSerialized] public float originalAngularDrag;
     public Rigidbody positionRB;
+    // Physical state updates sent per second
+    public const float sendRate = 10f;
 
     public ShPhysical() { }
 

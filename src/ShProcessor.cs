@@ -24,7 +24,7 @@ public class ShProcessor : ShPlaceable
 		{
 			if (player.MyItemCount(inventoryItem.item.index) < inventoryItem.count)
 			{
-				svEntity.SendToPlayer(player, Channel.Unsequenced, NetworkProtocol.ClShowGameMessage, "Don't have enough " + inventoryItem.item.itemName);
+				svEntity.SendToPlayer(player, Channel.Unsequenced, ClPacket.GameMessage, "Don't have enough " + inventoryItem.item.itemName);
 				return;
 			}
 		}

@@ -36,7 +36,7 @@ public class ShProjectile : ShUsable
 
         if(player.IsPhysical())
         {
-            RemoveAmmo();
+            RemoveAmmo(false);
             StartCoroutine(ResetWeapon());
         }
     }

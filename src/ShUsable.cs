@@ -48,7 +48,7 @@ public abstract class ShUsable : ShEquipable
 
     public virtual bool CanUse()
     {
-        if (UnityEngine.Time.time > nextUsableTime && !player.switching && player.mode != BehaviourMode.Sprint && player.stance.functional)
+        if (UnityEngine.Time.time > nextUsableTime && !player.switching && player.mode != MoveMode.Fast && player.stance.functional)
         {
             // Only the main client needs a fresh Fire press for non-automatic items. The server
             // and other clients accept any use.
@@ -73,7 +73,7 @@ public abstract class ShUsable : ShEquipable
     {
         if (ammoItem)
         {
-            player.TransferItem(Destination.Inventory, ammoItem.index, 1, dispatch);
+            player.TransferItem(DeltaInv.RemoveFromMe, ammoItem.index, 1, dispatch);
         }
     }
 

@@ -29,7 +29,7 @@ public class ShWearable : ShItem
                 player.clPlayer.AssignToActor(skinnedMesh);
                 if (player.clPlayer.isMain)
                 {
-                    if (manager.mainCamera.cameraMode == CameraMode.First)
+                    if (manager.mainCamera.cameraMode == CameraMode.FirstPerson)
                     {
                         if (type == WearableType.Face || type == WearableType.Head)
                         {

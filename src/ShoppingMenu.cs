@@ -18,11 +18,11 @@ public class ShoppingMenu : InventoryMenu {
     /// Buying and selling both go to the server as item index and amount.
     /// </summary>
     public override void GiveAmount (int index, int amount) {
-        manager.clManager.SendToServer (Channel.Reliable, (ushort) NetworkTags.Store, (byte) StoreInteraction.Buy, index, amount);
+        manager.clManager.SendToServer (Channel.Reliable, (byte) Packets.TransferShop, DeltaInv.MeToOther, index, amount);
     }
 
     public override void TakeAmount (int index, int amount) {
-        manager.clManager.SendToServer (Channel.Reliable, (ushort) NetworkTags.Store, (byte) StoreInteraction.Sell, index, amount);
+        manager.clManager.SendToServer (Channel.Reliable, (byte) Packets.TransferShop, DeltaInv.OtherToMe, index, amount);
     }
 
 }

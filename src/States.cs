@@ -112,7 +112,7 @@ public abstract class MovingState : State
                     }
                     else
                     {
-                        player.svPlayer.SetState(PlayerNPC.unstuckIndex);
+                        player.svPlayer.SetState(StateIndex.Unstuck);
                         return false;
                     }
                 }
@@ -149,12 +149,12 @@ public abstract class CloseDistanceState : MovingState
         return base.EnterTest() && player.svPlayer.IsTargetValid();
     }
 
-    // Go into straight movement mode
+    // Go into fast movement mode
     public override void EnterState()
     {
         base.EnterState();
         // Undone in ExitState.
-        player.svPlayer.SetAIMoveMode((int)MoveMode.straight);
+        player.svPlayer.SetAIMoveMode((int)MoveMode.Fast);
     }
 
     // Close distance to target
@@ -199,11 +199,11 @@ public abstract class CloseDistanceState : MovingState
         return false;
     }
 
-    // Go out of straight movement mode
+    // Go out of fast movement mode
     public override void ExitState()
     {
         base.ExitState();
-        player.svPlayer.SetAIMoveMode((int)MoveMode.normal);
+        player.svPlayer.SetAIMoveMode((int)MoveMode.Normal);
     }
 }
 
@@ -356,7 +356,7 @@ public class UnstuckState : TimedState
     {
         // WaypointState.ExitState clears onWaypoints unless preFrame is set. It is set back here
         // when returning to waypoint driving.
-        if (previousState == player.svPlayer.states[(int)AIStates.WaypointDrive])
+        if (previousState == player.svPlayer.states[(int)StateIndex.Drive])
         {
             player.svPlayer.onWaypoints = true;
         }
@@ -460,10 +460,10 @@ public class FleeState : WaypointState
     public override void EnterState()
     {
         base.EnterState();
-        // Fleeing lasts 10 s on waypoints in flee move mode. ExitState sets the mode back to
+        // Fleeing lasts 10 s on waypoints in fast move mode. ExitState sets the mode back to
         // normal.
         stopFleeTime = Time.time + 10.0f;
-        player.svPlayer.SetAIMoveMode((int) MoveMode.flee);
+        player.svPlayer.SetAIMoveMode((int) MoveMode.Fast);
     }
 
     public override bool UpdateState()
@@ -487,7 +487,7 @@ public class FleeState : WaypointState
     public override void ExitState()
     {
         base.ExitState();
-        player.svPlayer.SetAIMoveMode((int) MoveMode.normal);
+        player.svPlayer.SetAIMoveMode((int) MoveMode.Normal);
     }
 }
 
@@ -595,7 +595,7 @@ public class AttackState : CloseDistanceState
         // with a gun and a working stance, switches to stance 1 half the time.
         if (!player.svPlayer.TargetInRange())
         {
-            player.svPlayer.SetState(PlayerNPC.closeDistanceIndex);
+            player.svPlayer.SetState(StateIndex.ChaseAttack);
         }
         else
         {
@@ -616,7 +616,7 @@ public class AttackState : CloseDistanceState
             // Check if target becomes invalid
             if (!player.svPlayer.TargetInRange())
             {
-                player.svPlayer.SetState(PlayerNPC.closeDistanceIndex);
+                player.svPlayer.SetState(StateIndex.ChaseAttack);
                 return false;
             }
 
@@ -696,7 +696,7 @@ public abstract class ChaseState : NavmeshState
         // The path goes to where the target stood on entry. It is refreshed only when the target
         // has moved more than pathfindRange from there and is in sight.
         player.svPlayer.GetPath(initialPosition);
-        player.svPlayer.SetAIMoveMode((int) MoveMode.straight);
+        player.svPlayer.SetAIMoveMode((int) MoveMode.Fast);
 
         if (player.curTransport)
         {
@@ -738,7 +738,7 @@ public abstract class ChaseState : NavmeshState
     public override void ExitState()
     {
         base.ExitState();
-        player.svPlayer.SetAIMoveMode((int)MoveMode.normal);
+        player.svPlayer.SetAIMoveMode((int)MoveMode.Normal);
 
         if (player.IsDriving())
         {
@@ -751,7 +751,7 @@ public abstract class ChaseState : NavmeshState
     {
         // Reaching the end of the path leads to waiting, which attacks once the target is in
         // sight.
-        player.svPlayer.SetState(PlayerNPC.waitIndex);
+        player.svPlayer.SetState(StateIndex.Wait);
     }
 }
 
@@ -765,7 +765,7 @@ public class ChaseAttack : ChaseState
         {
             if (player.svPlayer.TargetInRange())
             {
-                player.svPlayer.SetState(PlayerNPC.attackIndex);
+                player.svPlayer.SetState(StateIndex.Attack);
                 return false;
             }
 
@@ -791,7 +791,7 @@ public class RobState : CloseDistanceState
 
         if (!player.svPlayer.TargetInRange())
         {
-            player.svPlayer.SetState(PlayerNPC.chaseRobIndex);
+            player.svPlayer.SetState(StateIndex.ChaseRob);
         }
         else
         {
@@ -809,7 +809,7 @@ public class RobState : CloseDistanceState
             // Check if target becomes invalid
             if (!player.svPlayer.TargetInRange())
             {
-                player.svPlayer.SetState(PlayerNPC.closeDistanceIndex);
+                player.svPlayer.SetState(StateIndex.ChaseRob);
                 return false;
             }
 
@@ -830,9 +830,9 @@ public class RobState : CloseDistanceState
                         // Int Random.Range excludes the max: a stack of 5 loses 1 to 4, and a
                         // stack of 1 loses 1 since min equals max.
                         int amount = Random.Range(1, invItem.count);
-                        victim.TransferItem((int)TransferIndex.player1, invItem.item.index, amount, true);
-                        player.TransferItem((int)TransferIndex.player0, invItem.item.index, amount, true);
-                        player.svPlayer.SvAddCrime(OffenseIndex.kidnapping);
+                        victim.TransferItem((int)DeltaInv.RemoveFromMe, invItem.item.index, amount, true);
+                        player.TransferItem((int)DeltaInv.AddToMe, invItem.item.index, amount, true);
+                        player.svPlayer.SvAddCrime(CrimeIndex.Robbery);
                     }
                 }
 
@@ -842,7 +842,7 @@ public class RobState : CloseDistanceState
             }
             else if (Time.time > stopTime)
             {
-                player.svPlayer.SetState(PlayerNPC.attackIndex);
+                player.svPlayer.SetState(StateIndex.Attack);
                 return false;
             }
 
@@ -863,7 +863,7 @@ public class ChaseRob : ChaseState
         {
             if (player.svPlayer.TargetInRange())
             {
-                player.svPlayer.SetState(PlayerNPC.robIndex);
+                player.svPlayer.SetState(StateIndex.Rob);
                 return false;
             }
 
@@ -887,7 +887,7 @@ public class ReviveState : CloseDistanceState
 
         if (!player.svPlayer.TargetInRange())
         {
-            player.svPlayer.SetState(PlayerNPC.chaseReviveIndex);
+            player.svPlayer.SetState(StateIndex.ChaseRevive);
         }
         else
         {
@@ -905,12 +905,12 @@ public class ReviveState : CloseDistanceState
             {
                 ShPlayer targetPlayer = player.svPlayer.targetEntity as ShPlayer;
 
-                if (targetPlayer && targetPlayer.GetStance() == (int) Stances.Dead)
+                if (targetPlayer && targetPlayer.GetStance() == StanceIndex.KnockedOut)
                 {
                     // Check if target becomes invalid
                     if (!player.svPlayer.TargetInRange())
                     {
-                        player.svPlayer.SetState(PlayerNPC.chaseReviveIndex);
+                        player.svPlayer.SetState(StateIndex.ChaseRevive);
                         return false;
                     }
 
@@ -938,7 +938,7 @@ public class ChaseRevive : ChaseState
         {
             if (player.svPlayer.TargetInRange())
             {
-                player.svPlayer.SetState(PlayerNPC.reviveIndex);
+                player.svPlayer.SetState(StateIndex.Revive);
                 return false;
             }
 
@@ -960,7 +960,7 @@ public class ExtinguishState : CloseDistanceState
 
         if (!player.svPlayer.TargetInRange())
         {
-            player.svPlayer.SetState(PlayerNPC.chaseExtinguishIndex);
+            player.svPlayer.SetState(StateIndex.ChaseExtinguish);
         }
         else
         {
@@ -979,7 +979,7 @@ public class ExtinguishState : CloseDistanceState
                 // Check if target becomes invalid
                 if (!player.svPlayer.TargetInRange())
                 {
-                    player.svPlayer.SetState(PlayerNPC.chaseExtinguishIndex);
+                    player.svPlayer.SetState(StateIndex.ChaseExtinguish);
                     return false;
                 }
 
@@ -1006,7 +1006,7 @@ public class ChaseExtinguish : ChaseState
         {
             if (player.svPlayer.TargetInRange())
             {
-                player.svPlayer.SetState(PlayerNPC.extinguishIndex);
+                player.svPlayer.SetState(StateIndex.Extinguish);
                 return false;
             }
 
@@ -1043,7 +1043,7 @@ public class WaitState : State
             // timeout.
             if (player.CanSeeEntity(player.svPlayer.targetEntity))
             {
-                player.svPlayer.SetState(PlayerNPC.attackIndex);
+                player.svPlayer.SetState(StateIndex.Attack);
                 return false;
             }
 

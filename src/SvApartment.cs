@@ -30,7 +30,7 @@ public class SvApartment : SvEntrance
             }
             else
             {
-                SendToPlayer(buyer, Channel.Unsequenced, (byte)ClientCalls.Speak, new object[] { "Please sell your old apartment first" });
+                SendToPlayer(buyer, Channel.Unsequenced, ClPacket.GameMessage, new object[] { "Please sell your old apartment first" });
             }
         }
 
@@ -58,8 +58,8 @@ public class SvApartment : SvEntrance
         clones[assignedOffset].transform = buyer.ownedPlace.transform;
 
         // Every client is told about the clone; only the buyer is told to load it.
-        SendToAll(Channel.Reliable, (byte)ClientCalls.UpdateApartmentClone, new object[] { buyer.ownedPlace.GetIndex(), place.GetIndex(), assignedOffset });
+        SendToAll(Channel.Reliable, ClPacket.CloneInterior, new object[] { buyer.ownedPlace.GetIndex(), place.GetIndex(), assignedOffset });
 
-        SendToPlayer(buyer, Channel.Reliable, (byte)ClientCalls.LoadApartment, new object[] { apartment.ID, buyer.ownedPlace.GetIndex() });
+        SendToPlayer(buyer, Channel.Reliable, ClPacket.ApartmentOwner, new object[] { apartment.ID, buyer.ownedPlace.GetIndex() });
     }
 }

@@ -10,7 +10,7 @@ public class SvContact : SvExplosion
         // Guards against more collisions after the object has been destroyed or disabled.
         if (isActiveAndEnabled)
         {
-            SendToLocalPlayers(Channel.Reliable, (byte)ClientCalls.ExplodeGenericProjectile, new object[] { physical.ID, physical.GetPosition(), physical.GetRotation() });
+            SendToLocalPlayers(Channel.Reliable, ClPacket.UpdateHard, new object[] { physical.ID, physical.GetPosition(), physical.GetRotation() });
             physical.Destroy();
         }
     }

@@ -19,7 +19,7 @@ public class SvDamage : SvDestroyable {
         while (true) {
             yield return delay;
             foreach (ShPlayer player in GetLocalInRange<ShPlayer>(radius)) {
-                player.svMovable.Damage(DamageIndex.Null, 15f);
+                player.svMovable.Damage(DamageIndex.Null, 15f, null, null);
             }
         }
     }

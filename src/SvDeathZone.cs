@@ -21,7 +21,7 @@ public class SvDeathZone : SvEntity {
             yield return delay;
             foreach (ShPlayer player in subscribedPlayers) {
                 if (entity.Distance(player) > deathZone.radius) {
-                    player.svPlayer.Damage(DamageIndex.Null, 10f);
+                    player.svPlayer.Damage(DamageIndex.Null, 10f, null, null);
                 }
             }
         }

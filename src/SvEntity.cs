@@ -53,7 +53,7 @@ public class SvEntity : MonoBehaviour
     public void SvRelocate(Transform t)
     {
         entity.SetTransform(t.position, t.rotation);
-        SendToLocalAndSelf(Channel.Reliable, TcpSend.Relocate, entity.ID, t.position, t.rotation);
+        SendToLocalAndSelf(Channel.Reliable, ClPacket.UpdateHard, entity.ID, t.position, t.rotation);
     }
     protected virtual void ActivateParameters()
     {
@@ -83,14 +83,14 @@ public class SvEntity : MonoBehaviour
 			}
 
             ActivateParameters();
-            SendToPlayer(other, Channel.Reliable, TcpSend.Activate, activateArgs);
+            SendToPlayer(other, Channel.Reliable, ClPacket.ActivateEntity, activateArgs);
         }
     }
     public void SendDeactivateToOther(ShPlayer other)
     {
         if (other != entity)
         {
-            SendToPlayer(other, Channel.Reliable, TcpSend.Deactivate, entity.ID);
+            SendToPlayer(other, Channel.Reliable, ClPacket.DeactivateEntity, entity.ID);
         }
     }
     public virtual void AddEntityPacket()
@@ -98,7 +98,7 @@ public class SvEntity : MonoBehaviour
         object[] initializeArgs = null;
         InitializeParameters(ref initializeArgs, false);
 
-        SendToAllOthers(Channel.Reliable, TcpSend.Entity, initializeArgs);
+        SendToAllOthers(Channel.Reliable, ClPacket.AddEntity, initializeArgs);
     }
     public virtual void Initialize()
     {
@@ -150,7 +150,7 @@ public class SvEntity : MonoBehaviour
 
         object[] initializeArgs = null;
         InitializeParameters(ref initializeArgs, false);
-        SendToPlayer(player, Channel.Reliable, TcpSend.Entity, initializeArgs);
+        SendToPlayer(player, Channel.Reliable, ClPacket.AddEntity, initializeArgs);
 
         SendActivateToOther(player);
 
@@ -158,7 +158,7 @@ public class SvEntity : MonoBehaviour
     }
     public void RemoveSubscribedPlayer(ShPlayer player)
     {
-        SendToPlayer(player, Channel.Reliable, TcpSend.Destroy, entity.ID);
+        SendToPlayer(player, Channel.Reliable, ClPacket.DestroyEntity, entity.ID);
         subscribedPlayers.Remove(player);
         player.svPlayer.subscribedEntities.Remove(entity);
     }
@@ -304,7 +304,7 @@ public class SvEntity : MonoBehaviour
             // every other player.
             RemoveSectors(false);
 
-            SendToAllOthers(Channel.Reliable, TcpSend.Destroy, entity.ID);
+            SendToAllOthers(Channel.Reliable, ClPacket.DestroyEntity, entity.ID);
 
             if (subscribedPlayers != null)
             {
@@ -430,7 +430,7 @@ public class SvEntity : MonoBehaviour
 
     public void SvReset(Vector3 position, Quaternion rotation, byte placeIndex)
     {
-        SendToLocalAndSelf(Channel.Reliable, TcpSend.EntityReset, entity.ID, position, rotation, placeIndex);
+        SendToLocalAndSelf(Channel.Reliable, ClPacket.Reset, entity.ID, position, rotation, placeIndex);
         entity.Reset(position, rotation, entity.manager.places[placeIndex].transform);
     }
     
@@ -542,7 +542,7 @@ public class SvEntity : MonoBehaviour
             buyer.TransferMoney(2, entity.value, true);
             return true;
         }
-        buyer.svPlayer.SendToSelf(Channel.Unsequenced, TcpSend.Message, "Not enough funds");
+        buyer.svPlayer.SendToSelf(Channel.Unsequenced, ClPacket.GameMessage, "Not enough funds");
 
         return false;
     }

@@ -79,7 +79,7 @@ public class SvJail : SvEntity
             jail.blackScore = 0;
         }
         // Sent after the reset too, so clients see 0–0 after a win.
-        SendToLocalPlayers(Channel.Reliable, SvPacket.UpdateJail, jail.ID, jail.whiteScore, jail.blackScore);
+        SendToLocalPlayers(Channel.Reliable, ClPacket.JailScores, jail.ID, jail.whiteScore, jail.blackScore);
         ResetBall();
     }
 
@@ -98,9 +98,9 @@ public class SvJail : SvEntity
                 // Only living prisoners that are not serverside are punished when they leave.
                 if (player && !player.svPlayer.IsServerside() && player.IsPrisoner() && !player.IsDead())
                 {
-                    player.svPlayer.SvAddCrime(Crime.Mutiny);
+                    player.svPlayer.SvAddCrime(CrimeIndex.PrisonBreak);
                     player.svPlayer.SvResetJob(false);
-                    player.svPlayer.SendToSelf(Channel.Reliable, SvPacket.Spectate);
+                    player.svPlayer.SendToSelf(Channel.Reliable, ClPacket.StopTimer);
                 }
             }
         }

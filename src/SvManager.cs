@@ -1127,7 +1127,7 @@ public class SvManager : MonoBehaviour
 
 	private void FailPassword(int connection)
 	{
-		SendToConnection(connection, Channel.Reliable, (byte)Packets.FailPassword);
+		SendToConnection(connection, Channel.Reliable, ClPacket.FailPassword);
 	}
 
 	private bool CheckVersion()
@@ -1253,7 +1253,7 @@ public class SvManager : MonoBehaviour
 			if (connections.Count != playerCount)
 			{
 				playerCount = connections.Count;
-				SendToMaster((byte)MasterPackets.UpdatePlayerCount, (byte)playerCount);
+				SendToMaster(MasterPacket.PlayerCount, (byte)playerCount);
 			}
 		}
 	}
@@ -1278,7 +1278,7 @@ public class SvManager : MonoBehaviour
 			switch (manager.rData)
 			{
 				case NetworkEventType.ConnectEvent:
-					SendToMaster((byte)MasterPackets.RegisterServer, manager.version, serverName, maxPlayers, whitelist);
+					SendToMaster(MasterPacket.Info, manager.version, serverName, maxPlayers, whitelist);
 					break;
 				case NetworkEventType.DisconnectEvent:
 					yield return new WaitForSecondsRealtime(30f);

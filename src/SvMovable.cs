@@ -53,13 +53,13 @@ public abstract class SvMovable : SvPhysical
         base.Damage(type, amount, attacker, collider);
         // Every health change is sent to nearby clients and self, so the smoke and fire effects
         // follow health.
-        SendToLocalAndSelf(Channel.Reliable, (int)PlayerMessage.UpdateHealth, movable.ID, movable.health);
+        SendToLocalAndSelf(Channel.Reliable, ClPacket.UpdateHealth, movable.ID, movable.health);
     }
 
     public override void Heal(float amount)
     {
         base.Heal(amount);
-        SendToLocalAndSelf(Channel.Reliable, (int)PlayerMessage.UpdateHealth, movable.ID, movable.health);
+        SendToLocalAndSelf(Channel.Reliable, ClPacket.UpdateHealth, movable.ID, movable.health);
     }
 
     /// <summary>
@@ -101,7 +101,7 @@ public abstract class SvMovable : SvPhysical
         }
         else if (movable.IsDead())
         {
-            SendToLocalAndSelf(Channel.Reliable, (int)ItemMessage.Create, movable.ID, originalPosition, originalRotation, GetOriginalParentIndex());
+            SendToLocalAndSelf(Channel.Reliable, ClPacket.Spawn, movable.ID, originalPosition, originalRotation, GetOriginalParentIndex());
             movable.Spawn(originalPosition, originalRotation, originalParent);
         }
         else

@@ -104,14 +104,14 @@ public class SvPhysical : SvDestroyable
         ShPlayer player = physical.ActiveController();
         if (player && player.IsRealPlayer())
         {
-            SendToPlayer(player, Channel.Reliable, (byte)ClientCalls.AddForce, new object[] { force });
+            SendToPlayer(player, Channel.Reliable, ClPacket.Force, new object[] { force });
         }
     }
 
     protected virtual IEnumerator SendUpdatesToPlayers()
     {
         // Sends at the network send rate.
-        WaitForSeconds delay = new WaitForSeconds(1f / Network.sendRate);
+        WaitForSeconds delay = new WaitForSeconds(1f / ShPhysical.sendRate);
 
         while (true)
         {
@@ -120,7 +120,7 @@ public class SvPhysical : SvDestroyable
             // A resting body sends nothing and records no history.
             if (!physical.positionRB.IsSleeping())
             {
-                SendToLocalNonControlled(Channel.Unreliable, (byte)ClientCalls.ReceiveUpdate, new object[] { physical.ID, physical.GetPosition(), physical.GetRotation() });
+                SendToLocalNonControlled(Channel.Unreliable, ClPacket.UpdateSmooth, new object[] { physical.ID, physical.GetPosition(), physical.GetRotation() });
                 PushStateUpdate(false);
             }
         }

@@ -47,7 +47,7 @@ public class SvTerritory : SvEntity
         territory.ownerIndex = owner;
         territory.attackerIndex = attacker;
 
-        SendToLocalPlayers(Channel.Reliable, TcpSend.SetTerritory, entity.ID, owner, attacker);
+        SendToLocalPlayers(Channel.Reliable, ClPacket.SetTerritory, entity.ID, owner, attacker);
     }
     
     public void StartGangWar(sbyte attacker)
@@ -85,7 +85,7 @@ public class SvTerritory : SvEntity
     }
     public void SendTerritoryStats()
     {
-        SendToAll(Channel.Reliable, TcpSend.TerritoryStats, defenderLimit - defendersKilled, attackerLimit - attackersKilled, (int)(endTime - Time.time));
+        SendToAll(Channel.Reliable, ClPacket.TerritoryStats, defenderLimit - defendersKilled, attackerLimit - attackersKilled, (int)(endTime - Time.time));
     }
     public void EndGangWar(sbyte owner)
     {

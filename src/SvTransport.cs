@@ -60,7 +60,7 @@ public abstract class SvTransport : SvMovable
 
 	public override void PreRespawn()
 	{
-		SendToLocalPlayers(Channel.Reliable, (int)NetworkMessage.TransportExplosion, transport.ID);
+		SendToLocalPlayers(Channel.Reliable, ClPacket.Explode, transport.ID);
 		ExplosionDamage(20, 1500, true, recentDriver);
 
 		// A 10 m downward ray from 1 m above the vehicle on layer mask 1 places a fire on the
@@ -150,12 +150,12 @@ public abstract class SvTransport : SvMovable
 		if (buyer && !buyer.ownedTransports.Contains(transport))
 		{
 			buyer.ownedTransports.Add(transport);
-			SendToPlayer(buyer, Channel.Reliable, (int)NetworkMessage.PurchasedTransport, transport.ID);
+			SendToPlayer(buyer, Channel.Reliable, ClPacket.TransportOwner, transport.ID);
 		}
 
 		// With a buyer the vehicle becomes locked. With none it goes back to the state it had at
 		// load.
 		transport.state = buyer ? (byte)1 : initialState;
-		SendToLocalPlayers(Channel.Reliable, (int)NetworkMessage.ChangeTransportState, transport.ID, transport.state);
+		SendToLocalPlayers(Channel.Reliable, ClPacket.TransportState, transport.ID, transport.state);
 	}
 }

@@ -31,7 +31,7 @@ public class SvVault : SvEntity
             ExplosionDamage(12, 400, true, null);
         }
 
-        SendToLocalPlayers(Channel.Reliable, TcpSend.SetVault, vault.ID, setting);
+        SendToLocalPlayers(Channel.Reliable, ClPacket.SetVault, vault.ID, setting);
     }
 
     /// <summary>

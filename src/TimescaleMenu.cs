@@ -8,7 +8,7 @@ public class TimescaleMenu : Menu {
         float timescale;
         // The menu stays open when the text does not parse as a float.
         if (float.TryParse (inputField.text, out timescale)) {
-            manager.clManager.SendToServer (Channel.Reliable, (ushort) NetworkTags.Timescale, timescale);
+            manager.clManager.SendToServer (Channel.Reliable, (byte) Packets.Timescale, timescale);
             CloseMenu ();
         }
     }

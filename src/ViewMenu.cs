@@ -14,14 +14,14 @@ public class ViewMenu : InventoryMenu {
     }
 
     /// <summary>
-    /// Give and take map to the server's Grab and Drop inspection actions.
+    /// Give and take map to the server's MeToOther and OtherToMe moves.
     /// </summary>
     public override void GiveAmount (int index, int amount) {
-        manager.clManager.SendToServer (Channel.Reliable, (ushort) NetworkTags.Inspection, (byte) InspectionPlayerAction.Grab, index, amount);
+        manager.clManager.SendToServer (Channel.Reliable, (byte) Packets.TransferView, DeltaInv.MeToOther, index, amount);
     }
 
     public override void TakeAmount (int index, int amount) {
-        manager.clManager.SendToServer (Channel.Reliable, (ushort) NetworkTags.Inspection, (byte) InspectionPlayerAction.Drop, index, amount);
+        manager.clManager.SendToServer (Channel.Reliable, (byte) Packets.TransferView, DeltaInv.OtherToMe, index, amount);
     }
 
 }

@@ -27,7 +27,7 @@ public class VotePanel : MonoBehaviour {
             // Waits one frame before the first key check.
             yield return null;
             if (Input.GetKeyDown (KeyCode.PageUp)) {
-                manager.clManager.SendToServer (Channel.Reliable, (ushort) NetworkTags.Vote);
+                manager.clManager.SendToServer (Channel.Reliable, (byte) Packets.VoteYes);
                 voteText.color = Color.green;
                 break;
             }

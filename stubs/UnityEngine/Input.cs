@@ -1,0 +1,148 @@
+// A stand-in for the Unity engine: the keyboard and mouse are the console (EngineLoop.Command):
+// "key K" presses a key for one frame, "hold K" and "release K" hold and let go of it.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    // Unity's names and numbers, so remaps stored in PlayerPrefs read back the same.
+    public enum KeyCode
+    {
+        None = 0, Backspace = 8, Tab = 9, Clear = 12, Return = 13, Pause = 19,
+        Escape = 27, Space = 32, Exclaim = 33, DoubleQuote = 34, Hash = 35, Dollar = 36,
+        Percent = 37, Ampersand = 38, Quote = 39, LeftParen = 40, RightParen = 41, Asterisk = 42,
+        Plus = 43, Comma = 44, Minus = 45, Period = 46, Slash = 47, Alpha0 = 48,
+        Alpha1 = 49, Alpha2 = 50, Alpha3 = 51, Alpha4 = 52, Alpha5 = 53, Alpha6 = 54,
+        Alpha7 = 55, Alpha8 = 56, Alpha9 = 57, Colon = 58, Semicolon = 59, Less = 60,
+        Equals = 61, Greater = 62, Question = 63, At = 64, LeftBracket = 91, Backslash = 92,
+        RightBracket = 93, Caret = 94, Underscore = 95, BackQuote = 96, A = 97, B = 98,
+        C = 99, D = 100, E = 101, F = 102, G = 103, H = 104,
+        I = 105, J = 106, K = 107, L = 108, M = 109, N = 110,
+        O = 111, P = 112, Q = 113, R = 114, S = 115, T = 116,
+        U = 117, V = 118, W = 119, X = 120, Y = 121, Z = 122,
+        LeftCurlyBracket = 123, Pipe = 124, RightCurlyBracket = 125, Tilde = 126, Delete = 127, Keypad0 = 256,
+        Keypad1 = 257, Keypad2 = 258, Keypad3 = 259, Keypad4 = 260, Keypad5 = 261, Keypad6 = 262,
+        Keypad7 = 263, Keypad8 = 264, Keypad9 = 265, KeypadPeriod = 266, KeypadDivide = 267, KeypadMultiply = 268,
+        KeypadMinus = 269, KeypadPlus = 270, KeypadEnter = 271, KeypadEquals = 272, UpArrow = 273, DownArrow = 274,
+        RightArrow = 275, LeftArrow = 276, Insert = 277, Home = 278, End = 279, PageUp = 280,
+        PageDown = 281, F1 = 282, F2 = 283, F3 = 284, F4 = 285, F5 = 286,
+        F6 = 287, F7 = 288, F8 = 289, F9 = 290, F10 = 291, F11 = 292,
+        F12 = 293, F13 = 294, F14 = 295, F15 = 296, Numlock = 300, CapsLock = 301,
+        ScrollLock = 302, RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307,
+        LeftAlt = 308, RightCommand = 309, LeftCommand = 310, LeftWindows = 311, RightWindows = 312, AltGr = 313,
+        Help = 315, Print = 316, SysReq = 317, Break = 318, Menu = 319, Mouse0 = 323,
+        Mouse1 = 324, Mouse2 = 325, Mouse3 = 326, Mouse4 = 327, Mouse5 = 328, Mouse6 = 329,
+        JoystickButton0 = 330, JoystickButton1 = 331, JoystickButton2 = 332, JoystickButton3 = 333, JoystickButton4 = 334, JoystickButton5 = 335,
+        JoystickButton6 = 336, JoystickButton7 = 337, JoystickButton8 = 338, JoystickButton9 = 339, JoystickButton10 = 340, JoystickButton11 = 341,
+        JoystickButton12 = 342, JoystickButton13 = 343, JoystickButton14 = 344, JoystickButton15 = 345, JoystickButton16 = 346, JoystickButton17 = 347,
+        JoystickButton18 = 348, JoystickButton19 = 349
+    }
+
+    public static class Input
+    {
+        static readonly HashSet<KeyCode> held = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
+        static readonly HashSet<KeyCode> releaseAfterFrame = new HashSet<KeyCode>();
+
+        public static Vector3 mousePosition => Vector3.zero;
+
+        public static bool GetKey(KeyCode key) => held.Contains(key);
+
+        public static bool GetKeyDown(KeyCode key) => down.Contains(key);
+
+        public static bool GetKeyUp(KeyCode key) => up.Contains(key);
+
+        public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
+
+        public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
+
+        // The default input manager's buttons.
+        public static bool GetButtonDown(string buttonName)
+        {
+            switch (buttonName)
+            {
+                case "Cancel":
+                    return down.Contains(KeyCode.Escape);
+                case "Submit":
+                    return down.Contains(KeyCode.Return) || down.Contains(KeyCode.KeypadEnter) || down.Contains(KeyCode.Space);
+                case "Jump":
+                    return down.Contains(KeyCode.Space);
+                case "Fire1":
+                    return down.Contains(KeyCode.Mouse0) || down.Contains(KeyCode.LeftControl);
+                default:
+                    throw new ArgumentException("Input Button " + buttonName + " is not setup.");
+            }
+        }
+
+        // Keyboard axes move by the keys at once; the console has no mouse movement.
+        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
+
+        public static float GetAxisRaw(string axisName)
+        {
+            switch (axisName)
+            {
+                case "Horizontal":
+                    return (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1 : 0) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1 : 0);
+                case "Vertical":
+                    return (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1 : 0) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1 : 0);
+                case "Mouse X":
+                case "Mouse Y":
+                case "Mouse ScrollWheel":
+                    return 0;
+                default:
+                    throw new ArgumentException("Input Axis " + axisName + " is not setup.");
+            }
+        }
+
+        internal static bool ParseKey(string text, out KeyCode key)
+        {
+            if (text.Length == 1 && char.IsDigit(text[0]))
+            {
+                key = KeyCode.Alpha0 + (text[0] - '0');
+                return true;
+            }
+            return Enum.TryParse(text, true, out key) && Enum.IsDefined(typeof(KeyCode), key);
+        }
+
+        internal static void Apply(string command, KeyCode key)
+        {
+            switch (command)
+            {
+                case "key":
+                    held.Add(key);
+                    down.Add(key);
+                    releaseAfterFrame.Add(key);
+                    break;
+                case "hold":
+                    if (held.Add(key))
+                        down.Add(key);
+                    releaseAfterFrame.Remove(key);
+                    break;
+                case "release":
+                    if (held.Remove(key))
+                        up.Add(key);
+                    break;
+            }
+        }
+
+        // Down and up last one frame; a pressed key is let go after its frame, seen as up the next.
+        internal static void EndFrame()
+        {
+            down.Clear();
+            up.Clear();
+            foreach (KeyCode key in releaseAfterFrame)
+                if (held.Remove(key))
+                    up.Add(key);
+            releaseAfterFrame.Clear();
+        }
+
+        internal static void Clear()
+        {
+            held.Clear();
+            down.Clear();
+            up.Clear();
+            releaseAfterFrame.Clear();
+        }
+    }
+}

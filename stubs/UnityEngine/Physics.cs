@@ -1,0 +1,309 @@
+// A stand-in for the Unity engine: physics queries test the colliders' world bounds; a Rigidbody
+// holds its velocity and moves its transform each fixed step. There is no solver and no contact.
+using System;
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public enum ForceMode
+    {
+        Force = 0,
+        Acceleration = 5,
+        Impulse = 1,
+        VelocityChange = 2
+    }
+
+    public enum QueryTriggerInteraction
+    {
+        UseGlobal = 0,
+        Ignore = 1,
+        Collide = 2
+    }
+
+    public struct RaycastHit
+    {
+        public Vector3 point;
+        public Vector3 normal;
+        public float distance;
+        public Collider collider;
+
+        public Transform transform => collider != null ? collider.transform : null;
+        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
+    }
+
+    public struct ContactPoint
+    {
+        public Vector3 point;
+        public Vector3 normal;
+        public Collider thisCollider;
+        public Collider otherCollider;
+    }
+
+    public class Collision
+    {
+        public Vector3 relativeVelocity;
+        public Collider collider;
+        public ContactPoint[] contacts = new ContactPoint[0];
+
+        public GameObject gameObject => collider != null ? collider.gameObject : null;
+        public Transform transform => collider != null ? collider.transform : null;
+        public Rigidbody rigidbody => collider != null ? collider.attachedRigidbody : null;
+    }
+
+    public static class Physics
+    {
+        public const int DefaultRaycastLayers = ~4;
+
+        public static Vector3 gravity = new Vector3(0, -9.81f, 0);
+        public static bool queriesHitTriggers = true;
+
+        static bool Hits(Collider c, int layerMask, QueryTriggerInteraction query) =>
+            (layerMask & (1 << c.m_GameObject.layer)) != 0
+            && (!c.isTrigger || (query == QueryTriggerInteraction.UseGlobal ? queriesHitTriggers : query == QueryTriggerInteraction.Collide));
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            hitInfo = default;
+            bool found = false;
+            var ray = new Ray(origin, direction);
+            foreach (Collider c in Collider.Active())
+            {
+                if (!Hits(c, layerMask, queryTriggerInteraction))
+                    continue;
+                Bounds b = c.bounds;
+                // A ray that starts inside a collider does not hit it.
+                if (b.Contains(origin) || !b.IntersectRay(ray, out float d) || d > maxDistance || (found && d >= hitInfo.distance))
+                    continue;
+                found = true;
+                Vector3 point = ray.GetPoint(d);
+                hitInfo = new RaycastHit { point = point, normal = FaceNormal(b, point), distance = d, collider = c };
+            }
+            return found;
+        }
+
+        public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
+            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
+
+        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) =>
+            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
+
+        public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
+            Raycast(start, end - start, out hitInfo, (end - start).magnitude, layerMask, queryTriggerInteraction);
+
+        // The box's world AABB against the colliders' bounds.
+        public static bool CheckBox(Vector3 center, Vector3 halfExtents, Quaternion orientation = default, int layerMask = DefaultRaycastLayers,
+            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
+        {
+            var box = new Bounds(center, Vector3.zero);
+            if (orientation.w == 0 && orientation.x == 0 && orientation.y == 0 && orientation.z == 0)
+                orientation = Quaternion.identity;
+            for (int i = 0; i < 8; i++)
+                box.Encapsulate(center + orientation * new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x,
+                    (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z));
+            foreach (Collider c in Collider.Active())
+                if (Hits(c, layerMask, queryTriggerInteraction) && c.bounds.Intersects(box))
+                    return true;
+            return false;
+        }
+
+        static Vector3 FaceNormal(Bounds b, Vector3 p)
+        {
+            Vector3 local = p - b.center, e = b.extents;
+            int axis = 0;
+            float best = float.MaxValue;
+            for (int i = 0; i < 3; i++)
+            {
+                float gap = Math.Abs(e[i] - Math.Abs(local[i]));
+                if (gap < best)
+                {
+                    best = gap;
+                    axis = i;
+                }
+            }
+            Vector3 n = Vector3.zero;
+            n[axis] = local[axis] >= 0 ? 1 : -1;
+            return n;
+        }
+    }
+
+    public class Collider : Component
+    {
+        static readonly List<Collider> all = new List<Collider>();
+
+        [SerializeField] bool m_Enabled = true;
+
+        public bool isTrigger;
+
+        public Collider()
+        {
+            all.Add(this);
+        }
+
+        public bool enabled
+        {
+            get => m_Enabled;
+            set => m_Enabled = value;
+        }
+
+        public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
+
+        // World axis-aligned bounds; a plain collider is a point at its transform.
+        public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
+
+        internal static IEnumerable<Collider> Active()
+        {
+            all.RemoveAll(c => c.m_Destroyed || (c.m_GameObject != null && c.m_GameObject.m_Asset));
+            foreach (Collider c in all.ToArray())
+                if (c.m_Enabled && !c.m_Destroyed && c.m_GameObject != null && c.m_GameObject.m_Live && c.m_GameObject.activeInHierarchy)
+                    yield return c;
+        }
+    }
+
+    public class BoxCollider : Collider
+    {
+        public Vector3 center;
+        public Vector3 size = Vector3.one;
+
+        public override Bounds bounds
+        {
+            get
+            {
+                Transform t = transform;
+                var b = new Bounds(t.TransformPoint(center), Vector3.zero);
+                Vector3 h = size * 0.5f;
+                for (int i = 0; i < 8; i++)
+                    b.Encapsulate(t.TransformPoint(center + new Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z)));
+                return b;
+            }
+        }
+    }
+
+    public struct WheelHit
+    {
+        public Vector3 point;
+        public Vector3 normal;
+        public float force;
+        public float forwardSlip;
+        public float sidewaysSlip;
+        public Collider collider;
+    }
+
+    public class WheelCollider : Collider
+    {
+        public float radius = 0.5f;
+        public float suspensionDistance = 0.3f;
+        public float motorTorque;
+        public float brakeTorque;
+        public float steerAngle;
+
+        // No ground is simulated.
+        public bool GetGroundHit(out WheelHit hit)
+        {
+            hit = default;
+            return false;
+        }
+
+        public void GetWorldPose(out Vector3 pos, out Quaternion quat)
+        {
+            pos = transform.position;
+            quat = transform.rotation * Quaternion.Euler(0, steerAngle, 0);
+        }
+    }
+
+    public class Rigidbody : Component
+    {
+        static readonly List<Rigidbody> all = new List<Rigidbody>();
+
+        public Vector3 velocity;
+        public Vector3 angularVelocity;
+        public float mass = 1;
+        public float drag;
+        public float angularDrag = 0.05f;
+        public bool isKinematic;
+        public bool useGravity = true;
+
+        public Rigidbody()
+        {
+            all.Add(this);
+        }
+
+        public Vector3 position
+        {
+            get => transform.position;
+            set => transform.position = value;
+        }
+
+        public Quaternion rotation
+        {
+            get => transform.rotation;
+            set => transform.rotation = value;
+        }
+
+        public void MovePosition(Vector3 position) => transform.position = position;
+
+        public void MoveRotation(Quaternion rot) => transform.rotation = rot;
+
+        // No contacts, so a body never comes to rest.
+        public bool IsSleeping() => false;
+
+        static Vector3 Change(Vector3 force, ForceMode mode, float mass)
+        {
+            switch (mode)
+            {
+                case ForceMode.Force:
+                    return force * (Time.fixedDeltaTime / mass);
+                case ForceMode.Acceleration:
+                    return force * Time.fixedDeltaTime;
+                case ForceMode.Impulse:
+                    return force / mass;
+                default:
+                    return force;
+            }
+        }
+
+        public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
+        {
+            if (!isKinematic)
+                velocity += Change(force, mode, mass);
+        }
+
+        public void AddRelativeForce(Vector3 force, ForceMode mode = ForceMode.Force) => AddForce(transform.TransformDirection(force), mode);
+
+        public void AddTorque(Vector3 torque, ForceMode mode = ForceMode.Force)
+        {
+            if (!isKinematic)
+                angularVelocity += Change(torque, mode, mass);
+        }
+
+        public void AddRelativeTorque(Vector3 torque, ForceMode mode = ForceMode.Force) => AddTorque(transform.TransformDirection(torque), mode);
+
+        public void AddForceAtPosition(Vector3 force, Vector3 position, ForceMode mode = ForceMode.Force)
+        {
+            AddForce(force, mode);
+            AddTorque(Vector3.Cross(position - transform.position, force), mode);
+        }
+
+        // Each fixed step: drag, then the transform moves by the velocities (gravity is left out, as
+        // nothing would hold a body up).
+        internal static void Simulate(float dt)
+        {
+            all.RemoveAll(r => r.m_Destroyed || (r.m_GameObject != null && r.m_GameObject.m_Asset));
+            foreach (Rigidbody r in all.ToArray())
+            {
+                if (r.isKinematic || r.m_Destroyed || r.m_GameObject == null || !r.m_GameObject.m_Live || !r.m_GameObject.activeInHierarchy)
+                    continue;
+                r.velocity *= Math.Max(0, 1 - r.drag * dt);
+                r.angularVelocity *= Math.Max(0, 1 - r.angularDrag * dt);
+                Transform t = r.transform;
+                if (r.velocity.sqrMagnitude > 0)
+                    t.position += r.velocity * dt;
+                float speed = r.angularVelocity.magnitude;
+                if (speed > 0)
+                    t.rotation = Quaternion.AngleAxis(speed * dt * Mathf.Rad2Deg, r.angularVelocity) * t.rotation;
+            }
+        }
+    }
+}
