@@ -1,8 +1,7 @@
-using System;
 using UnityEngine;
 
 /// <summary>
-/// Does what the engine's player does: builds the scene and runs the frame loop. The command line
+/// Does what the engine's player does: loads the scene and runs the frame loop. The command line
 /// (-batchmode, -singleplayer, -nographics) is read by the game's own code.
 /// </summary>
 static class Program
@@ -10,7 +9,7 @@ static class Program
     static void Main()
     {
         EngineLoop.BuildScene = Scene.Build;
-        Scene.Build();
+        EngineLoop.BuildScene();
         EngineLoop.Run();
     }
 }

@@ -242,16 +242,6 @@ public class ClManager : MonoBehaviour
         ShEntity entity = instance.GetComponent<ShEntity>();
         entity.PreInitialize(reader.ReadInt32(), manager, this);
         entity.clEntity.ClEntityData(reader);
-
-        // A player's data ends with the isPlayer flag, set only in the copy sent to its own client.
-        ShPlayer player = entity as ShPlayer;
-        if (player && reader.ReadBoolean())
-        {
-            myPlayer = player;
-            player.clPlayer.isMain = true;
-            loaded = true;
-        }
-
         entity.Initialize();
     }
 

@@ -29,7 +29,6 @@ public class ClPlayer : ClMovable
 
     // Reach of the Use key from the eyes.
     private const float useRange = 5f;
-    private const float jumpSpeed = 5f;
     // Distance walked between two footsteps.
     private const float stepLength = 1.6f;
 
@@ -80,9 +79,11 @@ public class ClPlayer : ClMovable
             equipable[i] = player.manager.hands;
         }
 
+        // The own player comes last in the load. It is spawned whole, as on the server, and
+        // simulated here.
         if (isMain)
         {
-            // The own body is simulated here and sent to the server.
+            player.RestoreStats();
             RealPhysicsActive(true);
             MainCamera mainCamera = player.manager.mainCamera;
             mainCamera.SetToPlayer(player);
@@ -95,21 +96,40 @@ public class ClPlayer : ClMovable
                 clManager.DestroyCurrentMenu();
             }
 
+            clManager.StartCoroutine(clManager.CheckEventKeys());
             StartCoroutine(SendUpdates());
         }
     }
 
-    public override void Destroy()
+    /// <summary>
+    /// After the entity data: whether this is the own player, then the username.
+    /// </summary>
+    public override void ClEntityData(NetworkReader reader)
     {
-        if (highlightEntity)
+        base.ClEntityData(reader);
+        isMain = reader.ReadBoolean();
+        player.username = reader.ReadString();
+
+        if (isMain)
         {
-            highlightEntity.clEntity.HighlightEntity(false);
+            clManager.myPlayer = player;
+            clManager.myID = player.ID;
         }
-        if (micClip)
+    }
+
+    /// <summary>
+    /// After the movable's data: the stance and the item in hand.
+    /// </summary>
+    public override void ClActivateEntity(NetworkReader reader)
+    {
+        base.ClActivateEntity(reader);
+        ClSetStance(reader.ReadByte());
+
+        int index = reader.ReadInt32();
+        if (player.curEquipable.index != index)
         {
-            Microphone.End(null);
+            ClSetEquipable(index);
         }
-        base.Destroy();
     }
 
     #region Main player
@@ -142,10 +162,10 @@ public class ClPlayer : ClMovable
         }
 
         UpdateVoice(inPlay && player.manager.GetKeyDown(Key.VoiceChat));
+        mainCamera.HandleCamera();
 
         if (inPlay)
         {
-            mainCamera.HandleCamera();
             UpdateKeys();
         }
     }
@@ -186,12 +206,9 @@ public class ClPlayer : ClMovable
     {
         ShManager manager = player.manager;
 
-        // Only from the ground: a body at rest vertically.
-        if (manager.GetKeyDown(Key.Jump) && player.IsCapable() && !player.curTransport && Mathf.Abs(player.positionRB.velocity.y) < 0.1f)
+        // The server answers with the jump's force.
+        if (manager.GetKeyDown(Key.Jump) && player.IsCapable() && !player.curTransport)
         {
-            Vector3 velocity = player.positionRB.velocity;
-            player.positionRB.velocity = new Vector3(velocity.x, jumpSpeed, velocity.z);
-            ClJump();
             clManager.SendToServer(Channel.Reliable, (byte)Packets.Jump);
         }
 
@@ -271,7 +288,7 @@ public class ClPlayer : ClMovable
 
     private void TrySetEquipable(ShEquipable item)
     {
-        if (item && !player.switching && item.index != player.curEquipable.index)
+        if (item.index != player.curEquipable.index)
         {
             clManager.SendToServer(Channel.Reliable, (byte)Packets.TrySetEquipable, item.index);
         }
@@ -430,7 +447,7 @@ public class ClPlayer : ClMovable
     /// </summary>
     public IEnumerator UpdateInjured()
     {
-        yield return MarkEntities(JobIndex.Paramedic, Color.white, IsInjured);
+        return MarkEntities(JobIndex.Paramedic, Color.white, IsInjured);
     }
 
     /// <summary>
@@ -438,7 +455,7 @@ public class ClPlayer : ClMovable
     /// </summary>
     public IEnumerator UpdateFires()
     {
-        yield return MarkEntities(JobIndex.Firefighter, Color.red, IsFire);
+        return MarkEntities(JobIndex.Firefighter, Color.red, IsFire);
     }
 
     private bool IsInjured(ShEntity entity)
@@ -547,20 +564,18 @@ public class ClPlayer : ClMovable
     public void ClExitTransport()
     {
         ShTransport transport = player.curTransport;
-        for (int i = 0; i < transport.riders.Length; ++i)
-        {
-            if (transport.riders[i] == player)
-            {
-                transport.riders[i] = null;
-            }
-        }
+        int seat = System.Array.IndexOf(transport.riders, player);
+        transport.riders[seat] = null;
         player.curTransport = null;
         ClSetStance(StanceIndex.Stand);
 
         if (isMain)
         {
-            transport.ResetInputs();
-            transport.clTransport.RealPhysicsActive(false);
+            if (seat == Seat.Driver)
+            {
+                transport.ResetInputs();
+                transport.clTransport.RealPhysicsActive(false);
+            }
             player.manager.mainCamera.SetCamera(player.manager.mainCamera.cameraMode);
         }
     }
@@ -638,7 +653,6 @@ public class ClPlayer : ClMovable
         if (isMain)
         {
             player.manager.mainCamera.CancelZoom();
-            SetLayer(player.manager.mainCamera.cameraMode == CameraMode.FirstPerson);
         }
     }
 
@@ -654,19 +668,11 @@ public class ClPlayer : ClMovable
     }
 
     /// <summary>
-    /// The value the shop gives for an item.
+    /// What the open shop would pay for one of the item.
     /// </summary>
     public void ClUpdateShopValue(int index, int value)
     {
-        ShItem item = player.manager.GetEntity<ShItem>(index);
-        ShInventoryItem invItem;
-
-        if (player.myItems.TryGetValue(index, out invItem))
-        {
-            invItem.currentValue = value;
-        }
-
-        clManager.ShowGameMessage(item.itemName + ": $" + value);
+        clManager.ShowGameMessage(player.manager.GetEntity<ShItem>(index).itemName + " sells for $" + value);
     }
 
     public void ClSendToJail(float time)
@@ -713,7 +719,7 @@ public class ClPlayer : ClMovable
     // The own player is free to act on another.
     private bool FreeOtherTest()
     {
-        return OtherTest() && MyPlayer().IsCapable() && !MyPlayer().IsRestrained();
+        return OtherTest() && MyPlayer().IsCapable() && !MyPlayer().IsHandcuffed();
     }
 
     private void SendTargetID(Packets packet)
@@ -723,7 +729,7 @@ public class ClPlayer : ClMovable
 
     private bool FurnitureTest()
     {
-        return SelfTest() && player.InApartment() && player.ownedPlace == player.GetPlace();
+        return SelfTest() && player.InApartment();
     }
 
     private void FurnitureAction()
@@ -768,7 +774,7 @@ public class ClPlayer : ClMovable
 
     private bool TradeTest()
     {
-        return FreeOtherTest() && player.IsCapable() && !player.IsRestrained();
+        return FreeOtherTest() && player.IsCapable() && !player.IsHandcuffed();
     }
 
     private void TradeAction()
@@ -778,7 +784,7 @@ public class ClPlayer : ClMovable
 
     private bool HandsUpTest()
     {
-        return FreeOtherTest() && player.IsCapable() && !player.IsRestrained() && MyPlayer().curEquipable is ShGun;
+        return FreeOtherTest() && MyPlayer().curEquipable is ShGun;
     }
 
     private void HandsUpAction()
@@ -798,7 +804,7 @@ public class ClPlayer : ClMovable
 
     private bool ShopTest()
     {
-        return FreeOtherTest() && player.playerType == PlayerType.Merchant;
+        return FreeOtherTest() && player.playerType == PlayerType.Merchant && player.IsCapable();
     }
 
     private void ShopAction()
@@ -808,7 +814,7 @@ public class ClPlayer : ClMovable
 
     private bool GetJobTest()
     {
-        return FreeOtherTest() && player.playerType == PlayerType.Boss && MyPlayer().job.jobIndex != player.job.jobIndex;
+        return FreeOtherTest() && player.playerType == PlayerType.Boss && MyPlayer().job.jobIndex != player.job.jobIndex && !MyPlayer().IsPrisoner();
     }
 
     private void GetJobAction()
@@ -828,7 +834,7 @@ public class ClPlayer : ClMovable
 
     private bool UnrestrainTest()
     {
-        return FreeOtherTest() && player.curEquipable.index == player.manager.restrained.index;
+        return FreeOtherTest() && player.IsRestrained();
     }
 
     private void UnrestrainAction()
@@ -848,7 +854,7 @@ public class ClPlayer : ClMovable
 
     private bool PoliceHandcuffedTest()
     {
-        return FreeOtherTest() && MyPlayer().IsPolice() && player.IsHandcuffed();
+        return OtherTest() && MyPlayer().IsPolice() && player.IsHandcuffed();
     }
 
     private void PlaceInJailAction()

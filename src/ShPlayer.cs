@@ -127,6 +127,8 @@ public class ShPlayer : ShMovable
 
     /// <summary>
     /// A player holds hands until told otherwise, so the entity data can name the item in hand.
+    /// The own client's player is never activated by the server's sectors, so it spawns where it
+    /// stands.
     /// </summary>
     public override void Initialize()
     {
@@ -135,6 +137,11 @@ public class ShPlayer : ShMovable
             SetEquipable(manager.hands.index);
         }
         base.Initialize();
+
+        if (IsClientMain())
+        {
+            Spawn(GetPosition(), GetRotation(), GetParent());
+        }
     }
 
     public override byte GetStance()

@@ -66,10 +66,6 @@ namespace UnityEngine
         public void Play() => m_StartTime = Time.time;
 
         public void Stop() => m_StartTime = -1;
-
-        public void PlayOneShot(AudioClip clip, float volumeScale = 1)
-        {
-        }
     }
 
     public static class AudioListener
@@ -81,8 +77,6 @@ namespace UnityEngine
     {
         static AudioClip clip;
         static float startTime;
-
-        public static string[] devices => new[] { "Tone" };
 
         /// <summary>A looping clip filled with a 440 Hz tone; its position follows real time.</summary>
         public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
@@ -97,8 +91,6 @@ namespace UnityEngine
         }
 
         public static void End(string deviceName) => clip = null;
-
-        public static bool IsRecording(string deviceName) => clip != null;
 
         public static int GetPosition(string deviceName) =>
             clip == null ? 0 : (int)((long)((Time.realtimeSinceStartup - startTime) * clip.frequency) % clip.samples);

@@ -13,7 +13,6 @@ namespace UnityEngine
     {
         internal MonoBehaviour m_Owner;
         internal IEnumerator m_Routine;
-        internal string m_MethodName;
         internal bool m_Done;
         internal object m_Wait;
         internal float m_WaitUntil;
@@ -80,23 +79,22 @@ namespace UnityEngine
             internal MonoBehaviour owner;
             internal string method;
             internal float time;
-            internal float repeat;
         }
 
         static readonly List<Coroutine> running = new List<Coroutine>();
         static readonly List<Invocation> invocations = new List<Invocation>();
         static int tick;
 
-        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine, string methodName)
+        internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
         {
             if (routine == null)
                 return null;
             if (!owner.m_GameObject.m_Live || !owner.m_GameObject.activeInHierarchy)
             {
-                Debug.LogError("Coroutine couldn't be started because the the game object '" + owner.name + "' is inactive!");
+                Debug.LogError("Coroutine couldn't be started because the game object '" + owner.name + "' is inactive!");
                 return null;
             }
-            var c = new Coroutine { m_Owner = owner, m_Routine = routine, m_MethodName = methodName };
+            var c = new Coroutine { m_Owner = owner, m_Routine = routine };
             running.Add(c);
             Advance(c);
             return c;
@@ -125,13 +123,13 @@ namespace UnityEngine
                 }
                 object y = c.m_Routine.Current;
                 c.m_Wait = y;
-                c.m_SetFrame = Time.frameCount;
+                c.m_SetFrame = Time.m_FrameCount;
                 c.m_SetTick = tick;
                 if (y is WaitForSeconds seconds)
                     c.m_WaitUntil = Time.time + seconds.m_Seconds;
                 Coroutine child = y as Coroutine;
                 if (child == null && y is IEnumerator nested && !(y is CustomYieldInstruction))
-                    child = Start(c.m_Owner, nested, null);
+                    child = Start(c.m_Owner, nested);
                 if (child != null)
                 {
                     if (child.m_Done)
@@ -177,7 +175,7 @@ namespace UnityEngine
                     ready = phase == Phase.Fixed;
                 else if (y is WaitForEndOfFrame)
                     ready = phase == Phase.EndOfFrame;
-                else if (phase != Phase.Update || c.m_SetFrame >= Time.frameCount)
+                else if (phase != Phase.Update || c.m_SetFrame >= Time.m_FrameCount)
                     ready = false;
                 else if (y is WaitForSeconds)
                     ready = Time.time >= c.m_WaitUntil;
@@ -192,13 +190,6 @@ namespace UnityEngine
                 running.RemoveAll(c => c.m_Done);
         }
 
-        internal static void Stop(MonoBehaviour owner, Predicate<Coroutine> match)
-        {
-            foreach (Coroutine c in running)
-                if (ReferenceEquals(c.m_Owner, owner) && !c.m_Done && match(c))
-                    c.m_Done = true;
-        }
-
         internal static void StopAll(MonoBehaviour owner)
         {
             foreach (Coroutine c in running)
@@ -206,14 +197,8 @@ namespace UnityEngine
                     c.m_Done = true;
         }
 
-        internal static void Invoke(MonoBehaviour owner, string method, float time, float repeat) =>
-            invocations.Add(new Invocation { owner = owner, method = method, time = Time.time + time, repeat = repeat });
-
-        internal static void CancelInvoke(MonoBehaviour owner, string method) =>
-            invocations.RemoveAll(i => ReferenceEquals(i.owner, owner) && (method == null || i.method == method));
-
-        internal static bool IsInvoking(MonoBehaviour owner, string method) =>
-            invocations.Exists(i => ReferenceEquals(i.owner, owner) && i.method == method);
+        internal static void Invoke(MonoBehaviour owner, string method, float time) =>
+            invocations.Add(new Invocation { owner = owner, method = method, time = Time.time + time });
 
         internal static void RunInvokes()
         {
@@ -223,10 +208,7 @@ namespace UnityEngine
                     invocations.Remove(i);
                 else if (i.time <= Time.time)
                 {
-                    if (i.repeat > 0)
-                        i.time += i.repeat;
-                    else
-                        invocations.Remove(i);
+                    invocations.Remove(i);
                     Messages.Call(i.owner, i.method, null);
                 }
             }

@@ -67,6 +67,7 @@ namespace UnityEngine
                 last = now;
                 Frame(dt);
             }
+            HandleQuit();
         }
 
         /// <summary>Exactly one frame of 1/60 s.</summary>
@@ -123,11 +124,13 @@ namespace UnityEngine
             }
         }
 
+        // An active object by name, else by name with "(Clone)".
         static GameObject FindByName(string name)
         {
-            foreach (GameObject go in Scene.Live())
-                if ((go.m_Name == name || go.m_Name == name + "(Clone)") && go.activeInHierarchy)
-                    return go;
+            foreach (string n in new[] { name, name + "(Clone)" })
+                foreach (GameObject go in Scene.Live())
+                    if (go.m_Name == n && go.activeInHierarchy)
+                        return go;
             return null;
         }
 
@@ -140,6 +143,7 @@ namespace UnityEngine
             Application.m_QuitRequested = false;
             Application.m_QuitHandled = false;
             Time.Reset();
+            PlayerPrefs.Unload();
             while (consoleLines.TryDequeue(out _))
             {
             }
@@ -153,7 +157,7 @@ namespace UnityEngine
             Time.BeginFrame(dt);
 
             Scene.RunStarts();
-            while (Time.m_FixedTime + Time.fixedDeltaTime <= Time.m_Time + 1e-5f)
+            while (Time.m_FixedTime + Time.fixedDeltaTime <= Time.m_Time + 1e-6)
             {
                 Time.m_FixedTime += Time.fixedDeltaTime;
                 Time.m_InFixedStep = true;
@@ -181,52 +185,51 @@ namespace UnityEngine
                 BuildScene?.Invoke();
             }
 
-            if (Application.m_QuitRequested && !Application.m_QuitHandled)
-            {
-                Application.m_QuitHandled = true;
-                Scene.Dispatch(m => m.OnApplicationQuit, true);
-                Scene.DestroyAll();
-                PlayerPrefs.SaveIfLoaded();
-            }
+            HandleQuit();
+        }
+
+        // Once, after the frame that called Application.Quit: OnApplicationQuit on every behaviour,
+        // then every object is destroyed and PlayerPrefs are saved.
+        static void HandleQuit()
+        {
+            if (!Application.m_QuitRequested || Application.m_QuitHandled)
+                return;
+            Application.m_QuitHandled = true;
+            Scene.Dispatch(m => m.OnApplicationQuit, true);
+            Scene.DestroyAll();
+            PlayerPrefs.SaveIfLoaded();
         }
     }
 
     public static class Time
     {
-        internal static float m_Time;
-        internal static float m_FixedTime;
+        internal const double maximumDeltaTime = 1.0 / 3;
+        internal static double m_Time;
+        internal static double m_FixedTime;
         internal static float m_DeltaTime;
-        internal static float m_UnscaledDeltaTime;
-        internal static float m_UnscaledTime;
         internal static bool m_InFixedStep;
+        internal static int m_FrameCount;
         static readonly Stopwatch realtime = Stopwatch.StartNew();
 
         public static float timeScale = 1;
         public static float fixedDeltaTime = 0.02f;
-        public static float maximumDeltaTime = 0.3333333f;
-        public static int frameCount { get; private set; }
 
-        public static float time => m_InFixedStep ? m_FixedTime : m_Time;
-        public static float fixedTime => m_FixedTime;
+        public static float time => (float)(m_InFixedStep ? m_FixedTime : m_Time);
         public static float deltaTime => m_InFixedStep ? fixedDeltaTime : m_DeltaTime;
-        public static float unscaledDeltaTime => m_UnscaledDeltaTime;
-        public static float unscaledTime => m_UnscaledTime;
         public static float realtimeSinceStartup => (float)realtime.Elapsed.TotalSeconds;
-        public static float timeSinceLevelLoad => m_Time;
 
         internal static void BeginFrame(float dt)
         {
-            m_UnscaledDeltaTime = dt;
-            m_UnscaledTime += dt;
             m_DeltaTime = dt * timeScale;
             m_Time += m_DeltaTime;
-            frameCount++;
+            m_FrameCount++;
         }
 
         internal static void Reset()
         {
-            m_Time = m_FixedTime = m_DeltaTime = m_UnscaledDeltaTime = m_UnscaledTime = 0;
-            frameCount = 0;
+            m_Time = m_FixedTime = 0;
+            m_DeltaTime = 0;
+            m_FrameCount = 0;
             timeScale = 1;
         }
     }
@@ -639,13 +642,13 @@ namespace UnityEngine
             }
         }
 
-        internal static void Send(GameObject go, string name, object value, SendMessageOptions options)
+        internal static void Send(GameObject go, string name, object value)
         {
             bool received = false;
             foreach (Component c in go.m_Components.ToArray())
                 if (c is MonoBehaviour b && !b.m_Destroyed && Call(b, name, value) != Missing.Value)
                     received = true;
-            if (!received && options == SendMessageOptions.RequireReceiver)
+            if (!received)
                 Debug.LogError("SendMessage " + name + " has no receiver!");
         }
     }

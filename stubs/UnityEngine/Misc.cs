@@ -12,8 +12,6 @@ namespace UnityEngine
     {
         public static void Log(object message) => Console.WriteLine(message);
 
-        public static void LogWarning(object message) => Console.WriteLine("Warning: " + message);
-
         public static void LogError(object message) => Console.Error.WriteLine("Error: " + message);
 
         public static void LogException(Exception exception) => Console.Error.WriteLine(exception);
@@ -25,7 +23,6 @@ namespace UnityEngine
         internal static bool m_QuitHandled;
 
         public static int targetFrameRate = -1;
-        public static bool runInBackground;
 
         public static bool isEditor => false;
 
@@ -109,10 +106,6 @@ namespace UnityEngine
 
         public static bool HasKey(string key) => Values.ContainsKey(key);
 
-        public static void DeleteKey(string key) => Values.Remove(key);
-
-        public static void DeleteAll() => Values.Clear();
-
         public static int GetInt(string key, int defaultValue = 0) => Values.TryGetValue(key, out object v) && v is int i ? i : defaultValue;
 
         public static float GetFloat(string key, float defaultValue = 0) => Values.TryGetValue(key, out object v) && v is float f ? f : defaultValue;
@@ -134,7 +127,7 @@ namespace UnityEngine
                 string value = pair.Value is float f ? f.ToString("R", CultureInfo.InvariantCulture) : Convert.ToString(pair.Value, CultureInfo.InvariantCulture);
                 sb.Append(type).Append('\t').Append(Escape(pair.Key)).Append('\t').Append(Escape(value)).Append('\n');
             }
-            File.WriteAllText(FilePath, sb.ToString());
+            File.WriteAllText(loadedFrom, sb.ToString());
         }
 
         internal static void SaveIfLoaded()
@@ -142,6 +135,9 @@ namespace UnityEngine
             if (values != null)
                 Save();
         }
+
+        // Forgets unsaved values; the next use reads the file again.
+        internal static void Unload() => values = null;
     }
 
     public struct Resolution
@@ -199,8 +195,7 @@ namespace UnityEngine
 
     public static class RenderSettings
     {
-        public static bool fog;
-        public static Color fogColor = Color.gray;
+        public static Color fogColor = new Color(0.5f, 0.5f, 0.5f);
         public static float fogStartDistance;
         public static float fogEndDistance = 300;
     }

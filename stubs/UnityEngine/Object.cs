@@ -27,8 +27,6 @@ namespace UnityEngine
             }
         }
 
-        public int GetInstanceID() => m_InstanceID;
-
         public override string ToString() => name + " (" + GetType().FullName + ")";
 
         // Instantiate of an asset that is not a GameObject or Component.
@@ -56,12 +54,6 @@ namespace UnityEngine
         {
             if (obj)
                 Scene.QueueDestroy(obj, t);
-        }
-
-        public static void DestroyImmediate(Object obj)
-        {
-            if (obj)
-                Scene.DestroyNow(obj);
         }
 
         public static Object Instantiate(Object original) => Cloner.Clone(original, null, false, null, null);
@@ -100,7 +92,7 @@ namespace UnityEngine
                 if (go is T t)
                     found.Add(t);
                 foreach (Component c in go.m_Components)
-                    if (c is T ct && (!(c is Behaviour b) || b.enabled))
+                    if (c is T ct && !c.m_Destroyed)
                         found.Add(ct);
             }
             return found.ToArray();
@@ -125,18 +117,8 @@ namespace UnityEngine
         public int layer;
         public bool isStatic;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name) : this(name, true)
         {
-        }
-
-        public GameObject(string name, params Type[] components) : this(name, true)
-        {
-            foreach (Type type in components)
-                AddComponent(type);
         }
 
         internal GameObject(string name, bool live, bool rect = false)
@@ -190,8 +172,6 @@ namespace UnityEngine
                 Scene.Deactivate(this);
         }
 
-        public bool CompareTag(string tag) => this.tag == tag;
-
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
         public Component AddComponent(Type type)
@@ -226,12 +206,6 @@ namespace UnityEngine
                 if (c is T t && !c.m_Destroyed)
                     return t;
             return default;
-        }
-
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
         }
 
         public T[] GetComponents<T>()
@@ -294,67 +268,15 @@ namespace UnityEngine
             return default;
         }
 
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var list = new List<T>();
-            for (Transform t = m_Transform; t != null; t = t.m_Parent)
-                list.AddRange(t.m_GameObject.GetComponents<T>());
-            return list.ToArray();
-        }
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) =>
-            Messages.Send(this, methodName, value, options);
-
-        public void SendMessage(string methodName, SendMessageOptions options) => Messages.Send(this, methodName, null, options);
+        public void SendMessage(string methodName, object value = null) => Messages.Send(this, methodName, value);
 
         public static GameObject Find(string name)
         {
-            if (name.Contains("/"))
-            {
-                string trimmed = name.TrimStart('/');
-                int slash = trimmed.IndexOf('/');
-                string rootName = slash < 0 ? trimmed : trimmed.Substring(0, slash);
-                foreach (GameObject go in Scene.Live())
-                    if (go.m_Transform.m_Parent == null && go.m_Name == rootName && go.activeInHierarchy)
-                    {
-                        if (slash < 0)
-                            return go;
-                        Transform t = go.m_Transform.Find(trimmed.Substring(slash + 1));
-                        if (t != null && t.gameObject.activeInHierarchy)
-                            return t.gameObject;
-                    }
-                return null;
-            }
             foreach (GameObject go in Scene.Live())
                 if (go.m_Name == name && go.activeInHierarchy)
                     return go;
             return null;
         }
-
-        public static GameObject FindWithTag(string tag) => FindGameObjectWithTag(tag);
-
-        public static GameObject FindGameObjectWithTag(string tag)
-        {
-            foreach (GameObject go in Scene.Live())
-                if (go.tag == tag && go.activeInHierarchy)
-                    return go;
-            return null;
-        }
-
-        public static GameObject[] FindGameObjectsWithTag(string tag)
-        {
-            var list = new List<GameObject>();
-            foreach (GameObject go in Scene.Live())
-                if (go.tag == tag && go.activeInHierarchy)
-                    list.Add(go);
-            return list.ToArray();
-        }
-    }
-
-    public enum SendMessageOptions
-    {
-        RequireReceiver = 0,
-        DontRequireReceiver = 1
     }
 
     public class Component : Object
@@ -365,25 +287,13 @@ namespace UnityEngine
 
         public Transform transform => m_GameObject.m_Transform;
 
-        public string tag
-        {
-            get => m_GameObject.tag;
-            set => m_GameObject.tag = value;
-        }
-
         public bool CompareTag(string tag) => m_GameObject.tag == tag;
 
-        public Component GetComponent(Type type) => m_GameObject.GetComponent(type);
         public T GetComponent<T>() => m_GameObject.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => m_GameObject.TryGetComponent(out component);
         public T[] GetComponents<T>() => m_GameObject.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => m_GameObject.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>() => m_GameObject.GetComponentInParent<T>();
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => m_GameObject.GetComponentsInParent<T>(includeInactive);
-
-        public void SendMessage(string methodName, object value = null, SendMessageOptions options = SendMessageOptions.RequireReceiver) =>
-            m_GameObject.SendMessage(methodName, value, options);
     }
 
     public class Behaviour : Component
@@ -418,34 +328,10 @@ namespace UnityEngine
         [NonSerialized] internal bool m_OnEnableCalled;
         [NonSerialized] internal Magic m_Magic;
 
-        public bool useGUILayout = true;
+        public Coroutine StartCoroutine(IEnumerator routine) => Coroutines.Start(this, routine);
 
-        public Coroutine StartCoroutine(IEnumerator routine) => Coroutines.Start(this, routine, null);
+        public void StopAllCoroutines() => Coroutines.StopAll(this);
 
-        public Coroutine StartCoroutine(string methodName, object value = null)
-        {
-            object routine = Messages.Call(this, methodName, value);
-            return routine is IEnumerator e ? Coroutines.Start(this, e, methodName) : null;
-        }
-
-        public void StopCoroutine(Coroutine routine) => Coroutines.Stop(this, c => c == routine);
-
-        public void StopCoroutine(IEnumerator routine) => Coroutines.Stop(this, c => c.m_Routine == routine);
-
-        public void StopCoroutine(string methodName) => Coroutines.Stop(this, c => c.m_MethodName == methodName);
-
-        public void StopAllCoroutines() => Coroutines.Stop(this, c => true);
-
-        public void Invoke(string methodName, float time) => Coroutines.Invoke(this, methodName, time, -1);
-
-        public void InvokeRepeating(string methodName, float time, float repeatRate) => Coroutines.Invoke(this, methodName, time, repeatRate);
-
-        public void CancelInvoke() => Coroutines.CancelInvoke(this, null);
-
-        public void CancelInvoke(string methodName) => Coroutines.CancelInvoke(this, methodName);
-
-        public bool IsInvoking(string methodName) => Coroutines.IsInvoking(this, methodName);
-
-        public static void print(object message) => Debug.Log(message);
+        public void Invoke(string methodName, float time) => Coroutines.Invoke(this, methodName, time);
     }
 }

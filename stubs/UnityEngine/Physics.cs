@@ -36,7 +36,6 @@ namespace UnityEngine
         public Vector3 point;
         public Vector3 normal;
         public Collider thisCollider;
-        public Collider otherCollider;
     }
 
     public class Collision
@@ -55,11 +54,10 @@ namespace UnityEngine
         public const int DefaultRaycastLayers = ~4;
 
         public static Vector3 gravity = new Vector3(0, -9.81f, 0);
-        public static bool queriesHitTriggers = true;
 
         static bool Hits(Collider c, int layerMask, QueryTriggerInteraction query) =>
             (layerMask & (1 << c.m_GameObject.layer)) != 0
-            && (!c.isTrigger || (query == QueryTriggerInteraction.UseGlobal ? queriesHitTriggers : query == QueryTriggerInteraction.Collide));
+            && (!c.isTrigger || query != QueryTriggerInteraction.Ignore);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -85,9 +83,6 @@ namespace UnityEngine
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
             int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity, int layerMask = DefaultRaycastLayers) =>
-            Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask);
 
         public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -193,8 +188,6 @@ namespace UnityEngine
 
     public class WheelCollider : Collider
     {
-        public float radius = 0.5f;
-        public float suspensionDistance = 0.3f;
         public float motorTorque;
         public float brakeTorque;
         public float steerAngle;
@@ -223,7 +216,6 @@ namespace UnityEngine
         public float drag;
         public float angularDrag = 0.05f;
         public bool isKinematic;
-        public bool useGravity = true;
 
         public Rigidbody()
         {

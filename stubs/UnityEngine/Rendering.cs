@@ -32,12 +32,6 @@ namespace UnityEngine
             set => m_Enabled = value;
         }
 
-        public Material sharedMaterial
-        {
-            get => m_Materials.Length > 0 ? m_Materials[0] : null;
-            set => m_Materials = new[] { value };
-        }
-
         public Material[] sharedMaterials
         {
             get => (Material[])m_Materials.Clone();
@@ -62,17 +56,6 @@ namespace UnityEngine
                 }
                 return (Material[])m_Materials.Clone();
             }
-            set => sharedMaterials = value;
-        }
-
-        public Material material
-        {
-            get
-            {
-                Material[] all = materials;
-                return all.Length > 0 ? all[0] : null;
-            }
-            set => sharedMaterial = value;
         }
 
         // The mesh's bounds (from a MeshFilter beside it) moved to the world, else a point.
@@ -80,7 +63,7 @@ namespace UnityEngine
         {
             get
             {
-                Mesh mesh = GetComponent<MeshFilter>()?.sharedMesh;
+                Mesh mesh = GetComponent<MeshFilter>()?.m_Mesh;
                 Transform t = transform;
                 if (mesh == null)
                     return new Bounds(t.position, Vector3.zero);
@@ -101,7 +84,6 @@ namespace UnityEngine
     {
         public Transform[] bones = new Transform[0];
         public Transform rootBone;
-        public Mesh sharedMesh;
         public bool updateWhenOffscreen;
     }
 
@@ -120,33 +102,15 @@ namespace UnityEngine
         public Color startColor = Color.white;
         public Color endColor = Color.white;
 
-        public int positionCount
-        {
-            get => m_Positions.Length;
-            set => Array.Resize(ref m_Positions, value);
-        }
-
         public void SetPosition(int index, Vector3 position) => m_Positions[index] = position;
-
-        public Vector3 GetPosition(int index) => m_Positions[index];
     }
 
     public class MeshFilter : Component
     {
-        [SerializeField] Mesh m_Mesh;
+        [SerializeField] internal Mesh m_Mesh;
         [NonSerialized] bool m_Owned;
 
-        public Mesh sharedMesh
-        {
-            get => m_Mesh;
-            set
-            {
-                m_Mesh = value;
-                m_Owned = false;
-            }
-        }
-
-        // As in Unity, the first use gives this filter its own copy of the mesh.
+        // As in Unity, the first read gives this filter its own copy of the mesh.
         public Mesh mesh
         {
             get
@@ -156,7 +120,11 @@ namespace UnityEngine
                 m_Owned = true;
                 return m_Mesh;
             }
-            set => sharedMesh = value;
+            set
+            {
+                m_Mesh = value;
+                m_Owned = false;
+            }
         }
     }
 
@@ -176,8 +144,6 @@ namespace UnityEngine
                 RecalculateBounds();
             }
         }
-
-        public int vertexCount => m_Vertices.Length;
 
         public void RecalculateBounds()
         {
@@ -208,7 +174,6 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Dictionary<string, Color> colors = new Dictionary<string, Color>();
-        readonly Dictionary<string, float> floats = new Dictionary<string, float>();
 
         public Shader shader;
         public Texture mainTexture;
@@ -225,24 +190,11 @@ namespace UnityEngine
             shader = source.shader;
             mainTexture = source.mainTexture;
             colors = new Dictionary<string, Color>(source.colors);
-            floats = new Dictionary<string, float>(source.floats);
         }
 
         internal override Object CloneAsset() => new Material(this);
 
-        public Color color
-        {
-            get => GetColor("_Color");
-            set => SetColor("_Color", value);
-        }
-
         public void SetColor(string name, Color value) => colors[name] = value;
-
-        public Color GetColor(string name) => colors.TryGetValue(name, out Color c) ? c : Color.white;
-
-        public void SetFloat(string name, float value) => floats[name] = value;
-
-        public float GetFloat(string name) => floats.TryGetValue(name, out float f) ? f : 0;
     }
 
     public class Texture : Object
@@ -281,15 +233,11 @@ namespace UnityEngine
             if (x >= 0 && x < m_Width && y >= 0 && y < m_Height)
                 pixels[y * m_Width + x] = color;
         }
-
-        public void Apply()
-        {
-        }
     }
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture;
+        public Texture2D texture { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new Sprite { texture = texture, m_Name = string.Empty };
     }
@@ -305,95 +253,31 @@ namespace UnityEngine
 
     public class Camera : Behaviour
     {
-        static Camera current;
-
         public float fieldOfView = 60;
-        public float nearClipPlane = 0.3f;
-        public float farClipPlane = 1000;
         public bool allowMSAA = true;
         public RenderingPath renderingPath = RenderingPath.UsePlayerSettings;
         public Color backgroundColor = new Color(0.19f, 0.3f, 0.47f, 0);
-
-        /// <summary>The first enabled camera tagged MainCamera.</summary>
-        public static Camera main
-        {
-            get
-            {
-                if (current && current.enabled && current.CompareTag("MainCamera") && current.gameObject.activeInHierarchy)
-                    return current;
-                foreach (GameObject go in Scene.Live())
-                    if (go.tag == "MainCamera" && go.activeInHierarchy && go.GetComponent<Camera>() is Camera c && c.enabled)
-                        return current = c;
-                return null;
-            }
-        }
-
-        // A pinhole projection onto Screen.width x Screen.height; z is the distance in front.
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 local = transform.InverseTransformDirection(position - transform.position);
-            float f = Screen.height * 0.5f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            float z = local.z == 0 ? 1e-5f : local.z;
-            return new Vector3(Screen.width * 0.5f + local.x * f / z, Screen.height * 0.5f + local.y * f / z, local.z);
-        }
-
-        public Ray ScreenPointToRay(Vector3 position)
-        {
-            float f = Screen.height * 0.5f / Mathf.Tan(fieldOfView * 0.5f * Mathf.Deg2Rad);
-            var local = new Vector3(position.x - Screen.width * 0.5f, position.y - Screen.height * 0.5f, f);
-            return new Ray(transform.position, transform.TransformDirection(local));
-        }
-    }
-
-    public enum LightType
-    {
-        Spot = 0,
-        Directional = 1,
-        Point = 2
-    }
-
-    public enum LightShadows
-    {
-        None = 0,
-        Hard = 1,
-        Soft = 2
     }
 
     public class Light : Behaviour
     {
-        public LightType type = LightType.Point;
         public Color color = Color.white;
         public float intensity = 1;
-        public float range = 10;
-        public LightShadows shadows;
     }
 
     public class LensFlare : Behaviour
     {
         public Color color = Color.white;
-        public float brightness = 1;
     }
 
     public class Animator : Behaviour
     {
-        readonly Dictionary<int, float> floats = new Dictionary<int, float>();
-        readonly Dictionary<int, int> ints = new Dictionary<int, int>();
-        readonly Dictionary<int, bool> bools = new Dictionary<int, bool>();
+        // Parameter values by name hash; nothing reads them, as nothing is animated.
+        readonly Dictionary<int, object> parameters = new Dictionary<int, object>();
 
-        public float speed = 1;
-
-        public void SetFloat(string name, float value) => floats[StringToHash(name)] = value;
-        public void SetFloat(int id, float value) => floats[id] = value;
-        public float GetFloat(string name) => floats.TryGetValue(StringToHash(name), out float v) ? v : 0;
-        public void SetInteger(string name, int value) => ints[StringToHash(name)] = value;
-        public void SetInteger(int id, int value) => ints[id] = value;
-        public int GetInteger(string name) => ints.TryGetValue(StringToHash(name), out int v) ? v : 0;
-        public void SetBool(string name, bool value) => bools[StringToHash(name)] = value;
-        public void SetBool(int id, bool value) => bools[id] = value;
-        public bool GetBool(string name) => bools.TryGetValue(StringToHash(name), out bool v) && v;
-        public void SetTrigger(string name) => bools[StringToHash(name)] = true;
-        public void SetTrigger(int id) => bools[id] = true;
-        public void ResetTrigger(string name) => bools[StringToHash(name)] = false;
+        public void SetFloat(string name, float value) => parameters[StringToHash(name)] = value;
+        public void SetInteger(string name, int value) => parameters[StringToHash(name)] = value;
+        public void SetTrigger(string name) => parameters[StringToHash(name)] = true;
 
         static readonly uint[] crcTable = CrcTable();
 
@@ -424,7 +308,6 @@ namespace UnityEngine
     {
         public Vector3 intersection;
         public Vector3 normal;
-        public Vector3 velocity;
     }
 
     public static class ParticlePhysicsExtensions
@@ -440,12 +323,9 @@ namespace UnityEngine
     public class ParticleSystem : Component
     {
         [SerializeField] float m_Duration = 5;
-        [SerializeField] float m_StartSpeed = 5;
-        [SerializeField] bool m_Emission = true;
         [SerializeField] float m_RateOverTime = 10;
         [NonSerialized] float m_PlayStart = -1;
         [NonSerialized] float m_StoppedTime;
-        [NonSerialized] int m_Emitted;
 
         public struct MinMaxCurve
         {
@@ -469,12 +349,6 @@ namespace UnityEngine
             }
 
             public float duration => ps.m_Duration;
-
-            public MinMaxCurve startSpeed
-            {
-                get => ps.m_StartSpeed;
-                set => ps.m_StartSpeed = value.constant;
-            }
         }
 
         public struct EmissionModule
@@ -484,12 +358,6 @@ namespace UnityEngine
             internal EmissionModule(ParticleSystem ps)
             {
                 this.ps = ps;
-            }
-
-            public bool enabled
-            {
-                get => ps.m_Emission;
-                set => ps.m_Emission = value;
             }
 
             public MinMaxCurve rateOverTime
@@ -502,10 +370,6 @@ namespace UnityEngine
         public MainModule main => new MainModule(this);
 
         public EmissionModule emission => new EmissionModule(this);
-
-        public bool isPlaying => m_PlayStart >= 0;
-
-        public int particleCount => m_Emitted;
 
         // Playback time since Play, kept when stopped.
         public float time => m_PlayStart >= 0 ? Mathf.Min(Time.time - m_PlayStart, m_Duration) : m_StoppedTime;
@@ -525,7 +389,5 @@ namespace UnityEngine
         {
             m_PlayStart = Time.time - t;
         }
-
-        public void Emit(int count) => m_Emitted += count;
     }
 }

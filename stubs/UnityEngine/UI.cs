@@ -9,17 +9,11 @@ namespace UnityEngine.Events
 {
     public delegate void UnityAction();
 
-    public delegate void UnityAction<T0>(T0 arg0);
-
     public class UnityEvent
     {
         readonly List<UnityAction> listeners = new List<UnityAction>();
 
         public void AddListener(UnityAction call) => listeners.Add(call);
-
-        public void RemoveListener(UnityAction call) => listeners.Remove(call);
-
-        public void RemoveAllListeners() => listeners.Clear();
 
         public void Invoke()
         {
@@ -27,50 +21,20 @@ namespace UnityEngine.Events
                 call();
         }
     }
-
-    public class UnityEvent<T0>
-    {
-        readonly List<UnityAction<T0>> listeners = new List<UnityAction<T0>>();
-
-        public void AddListener(UnityAction<T0> call) => listeners.Add(call);
-
-        public void RemoveListener(UnityAction<T0> call) => listeners.Remove(call);
-
-        public void RemoveAllListeners() => listeners.Clear();
-
-        public void Invoke(T0 arg0)
-        {
-            foreach (UnityAction<T0> call in listeners.ToArray())
-                call(arg0);
-        }
-    }
 }
 
 namespace UnityEngine.EventSystems
 {
-    public interface IEventSystemHandler
-    {
-    }
-
-    public interface ISelectHandler : IEventSystemHandler
+    public interface ISelectHandler
     {
         void OnSelect(BaseEventData eventData);
-    }
-
-    public interface IDeselectHandler : IEventSystemHandler
-    {
-        void OnDeselect(BaseEventData eventData);
     }
 
     public class BaseEventData
     {
         public BaseEventData(EventSystem eventSystem)
         {
-            currentInputModule = eventSystem;
         }
-
-        internal EventSystem currentInputModule;
-        public GameObject selectedObject => currentInputModule != null ? currentInputModule.currentSelectedGameObject : null;
     }
 
     public class PointerEventData : BaseEventData
@@ -78,8 +42,6 @@ namespace UnityEngine.EventSystems
         public PointerEventData(EventSystem eventSystem) : base(eventSystem)
         {
         }
-
-        public Vector2 position;
     }
 
     public class UIBehaviour : MonoBehaviour
@@ -105,15 +67,12 @@ namespace UnityEngine.EventSystems
                 current = null;
         }
 
-        // Deselects the old object and selects the new one, telling their handlers.
+        // Selects the object and tells its select handlers.
         public void SetSelectedGameObject(GameObject selected)
         {
             if (selected == this.selected)
                 return;
             var data = new BaseEventData(this);
-            if (this.selected)
-                foreach (IDeselectHandler handler in this.selected.GetComponents<IDeselectHandler>())
-                    handler.OnDeselect(data);
             this.selected = selected;
             if (selected)
                 foreach (ISelectHandler handler in selected.GetComponents<ISelectHandler>())
@@ -127,7 +86,6 @@ namespace UnityEngine.UI
     public class Graphic : UIBehaviour
     {
         public Color color = Color.white;
-        public bool raycastTarget = true;
     }
 
     public class MaskableGraphic : Graphic
@@ -138,7 +96,6 @@ namespace UnityEngine.UI
     {
         [SerializeField] string m_Text = string.Empty;
 
-        public int fontSize = 14;
         public bool supportRichText = true;
 
         public virtual string text
@@ -151,7 +108,6 @@ namespace UnityEngine.UI
     public class Image : MaskableGraphic
     {
         public Sprite sprite;
-        public float fillAmount = 1;
     }
 
     public class RawImage : MaskableGraphic
@@ -159,7 +115,7 @@ namespace UnityEngine.UI
         public Texture texture;
     }
 
-    public class Selectable : UIBehaviour, ISelectHandler, IDeselectHandler
+    public class Selectable : UIBehaviour, ISelectHandler
     {
         [SerializeField] bool m_Interactable = true;
 
@@ -181,21 +137,13 @@ namespace UnityEngine.UI
         {
         }
 
-        public virtual void OnDeselect(BaseEventData eventData)
-        {
-        }
-
         public Selectable FindSelectableOnUp() => FindSelectable(transform.rotation * Vector3.up);
 
         public Selectable FindSelectableOnDown() => FindSelectable(transform.rotation * Vector3.down);
 
-        public Selectable FindSelectableOnLeft() => FindSelectable(transform.rotation * Vector3.left);
-
-        public Selectable FindSelectableOnRight() => FindSelectable(transform.rotation * Vector3.right);
-
         // Unity's automatic navigation: the active interactable selectable that lies most nearly in
         // the direction, nearer ones scoring higher.
-        public Selectable FindSelectable(Vector3 dir)
+        Selectable FindSelectable(Vector3 dir)
         {
             dir = dir.normalized;
             Vector3 from = transform.position;
@@ -228,124 +176,54 @@ namespace UnityEngine.UI
 
         public ButtonClickedEvent onClick = new ButtonClickedEvent();
 
-        void Press()
+        // A click presses the button; from the console: send OBJECT OnPointerClick.
+        public virtual void OnPointerClick(PointerEventData eventData)
         {
-            if (IsActive() && IsInteractable())
+            if (IsInteractable())
                 onClick.Invoke();
         }
-
-        bool IsActive() => isActiveAndEnabled;
-
-        // A click or submit presses the button ("send OBJECT OnSubmit" from the console).
-        public virtual void OnPointerClick(PointerEventData eventData) => Press();
-
-        public virtual void OnSubmit(BaseEventData eventData) => Press();
     }
 
     public class Toggle : Selectable
     {
-        public class ToggleEvent : UnityEvent<bool>
-        {
-        }
-
-        [SerializeField] bool m_IsOn = true;
-
-        public ToggleEvent onValueChanged = new ToggleEvent();
-
-        public bool isOn
-        {
-            get => m_IsOn;
-            set
-            {
-                if (m_IsOn == value)
-                    return;
-                m_IsOn = value;
-                onValueChanged.Invoke(value);
-            }
-        }
-
-        public virtual void OnPointerClick(PointerEventData eventData) => isOn = !isOn;
-
-        public virtual void OnSubmit(BaseEventData eventData) => isOn = !isOn;
+        public bool isOn = true;
     }
 
     public class InputField : Selectable
     {
-        public class OnChangeEvent : UnityEvent<string>
-        {
-        }
-
-        public class SubmitEvent : UnityEvent<string>
-        {
-        }
-
         [SerializeField] string m_Text = string.Empty;
-        [NonSerialized] bool m_Focused;
-
-        public int characterLimit;
-        public OnChangeEvent onValueChanged = new OnChangeEvent();
-        public SubmitEvent onEndEdit = new SubmitEvent();
 
         public string text
         {
             get => m_Text;
-            set
-            {
-                value = value ?? string.Empty;
-                if (characterLimit > 0 && value.Length > characterLimit)
-                    value = value.Substring(0, characterLimit);
-                if (m_Text == value)
-                    return;
-                m_Text = value;
-                onValueChanged.Invoke(value);
-            }
+            set => m_Text = value ?? string.Empty;
         }
 
-        public bool isFocused => m_Focused;
-
-        public void ActivateInputField() => m_Focused = true;
-
-        public void DeactivateInputField() => m_Focused = false;
-
-        public virtual void OnPointerClick(PointerEventData eventData) => ActivateInputField();
-
-        public override void OnDeselect(BaseEventData eventData) => DeactivateInputField();
+        // A click selects the field for typing.
+        public virtual void OnPointerClick(PointerEventData eventData) => Select();
     }
 }
 
 namespace UnityEngine.AI
 {
-    public enum NavMeshPathStatus
-    {
-        PathComplete = 0,
-        PathPartial = 1,
-        PathInvalid = 2
-    }
-
     public sealed class NavMeshPath
     {
         internal Vector3[] m_Corners = new Vector3[0];
 
-        public Vector3[] corners => (Vector3[])m_Corners.Clone();
-
-        public NavMeshPathStatus status { get; internal set; } = NavMeshPathStatus.PathInvalid;
-
-        public void ClearCorners()
+        public int GetCornersNonAlloc(Vector3[] results)
         {
-            m_Corners = new Vector3[0];
-            status = NavMeshPathStatus.PathInvalid;
+            int count = Math.Min(results.Length, m_Corners.Length);
+            Array.Copy(m_Corners, results, count);
+            return count;
         }
     }
 
     public static class NavMesh
     {
-        public const int AllAreas = -1;
-
         // There is no baked mesh: every path is the straight line between the points.
         public static bool CalculatePath(Vector3 sourcePosition, Vector3 targetPosition, int areaMask, NavMeshPath path)
         {
             path.m_Corners = new[] { sourcePosition, targetPosition };
-            path.status = NavMeshPathStatus.PathComplete;
             return true;
         }
     }
