@@ -114,7 +114,7 @@ namespace UnityEngine
             if (value is Object o)
                 return map.TryGetValue(o, out Object mapped) ? mapped : o;
             Type type = value.GetType();
-            if (type.IsPrimitive || type.IsEnum || value is string || type.Assembly == typeof(Object).Assembly)
+            if (type.IsPrimitive || type.IsEnum || value is string || (type.Assembly == typeof(Object).Assembly && !type.IsArray))
                 return value;
             if (value is Array array)
             {

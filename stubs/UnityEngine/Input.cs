@@ -53,10 +53,6 @@ namespace UnityEngine
 
         public static bool GetKeyUp(KeyCode key) => up.Contains(key);
 
-        public static bool GetMouseButton(int button) => held.Contains(KeyCode.Mouse0 + button);
-
-        public static bool GetMouseButtonDown(int button) => down.Contains(KeyCode.Mouse0 + button);
-
         // The default input manager's buttons.
         public static bool GetButtonDown(string buttonName)
         {
@@ -66,29 +62,18 @@ namespace UnityEngine
                     return down.Contains(KeyCode.Escape);
                 case "Submit":
                     return down.Contains(KeyCode.Return) || down.Contains(KeyCode.KeypadEnter) || down.Contains(KeyCode.Space);
-                case "Jump":
-                    return down.Contains(KeyCode.Space);
-                case "Fire1":
-                    return down.Contains(KeyCode.Mouse0) || down.Contains(KeyCode.LeftControl);
                 default:
                     throw new ArgumentException("Input Button " + buttonName + " is not setup.");
             }
         }
 
-        // Keyboard axes move by the keys at once; the console has no mouse movement.
-        public static float GetAxis(string axisName) => GetAxisRaw(axisName);
-
-        public static float GetAxisRaw(string axisName)
+        // The console has no mouse, so the mouse axes stay still.
+        public static float GetAxis(string axisName)
         {
             switch (axisName)
             {
-                case "Horizontal":
-                    return (GetKey(KeyCode.D) || GetKey(KeyCode.RightArrow) ? 1 : 0) - (GetKey(KeyCode.A) || GetKey(KeyCode.LeftArrow) ? 1 : 0);
-                case "Vertical":
-                    return (GetKey(KeyCode.W) || GetKey(KeyCode.UpArrow) ? 1 : 0) - (GetKey(KeyCode.S) || GetKey(KeyCode.DownArrow) ? 1 : 0);
                 case "Mouse X":
                 case "Mouse Y":
-                case "Mouse ScrollWheel":
                     return 0;
                 default:
                     throw new ArgumentException("Input Axis " + axisName + " is not setup.");

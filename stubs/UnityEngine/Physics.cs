@@ -69,7 +69,7 @@ namespace UnityEngine
             {
                 if (!Hits(c, layerMask, queryTriggerInteraction))
                     continue;
-                Bounds b = c.bounds;
+                Bounds b = c.WorldBounds();
                 // A ray that starts inside a collider does not hit it.
                 if (b.Contains(origin) || !b.IntersectRay(ray, out float d) || d > maxDistance || (found && d >= hitInfo.distance))
                     continue;
@@ -99,7 +99,7 @@ namespace UnityEngine
                 box.Encapsulate(center + orientation * new Vector3((i & 1) == 0 ? -halfExtents.x : halfExtents.x,
                     (i & 2) == 0 ? -halfExtents.y : halfExtents.y, (i & 4) == 0 ? -halfExtents.z : halfExtents.z));
             foreach (Collider c in Collider.Active())
-                if (Hits(c, layerMask, queryTriggerInteraction) && c.bounds.Intersects(box))
+                if (Hits(c, layerMask, queryTriggerInteraction) && c.WorldBounds().Intersects(box))
                     return true;
             return false;
         }
@@ -129,6 +129,8 @@ namespace UnityEngine
         static readonly List<Collider> all = new List<Collider>();
 
         [SerializeField] bool m_Enabled = true;
+        [NonSerialized] Bounds m_Bounds;
+        [NonSerialized] internal int m_BoundsVersion = -1;
 
         public bool isTrigger;
 
@@ -145,33 +147,75 @@ namespace UnityEngine
 
         public Rigidbody attachedRigidbody => GetComponentInParent<Rigidbody>();
 
+        // bounds, kept until a transform moves or the box changes.
+        internal Bounds WorldBounds()
+        {
+            if (m_BoundsVersion != Transform.s_Version)
+            {
+                m_Bounds = bounds;
+                m_BoundsVersion = Transform.s_Version;
+            }
+            return m_Bounds;
+        }
+
         // World axis-aligned bounds; a plain collider is a point at its transform.
         public virtual Bounds bounds => new Bounds(transform.position, Vector3.zero);
 
+        // Enabled colliders on active scene objects; destroyed ones and those of prefab assets are dropped.
         internal static IEnumerable<Collider> Active()
         {
-            all.RemoveAll(c => c.m_Destroyed || (c.m_GameObject != null && c.m_GameObject.m_Asset));
-            foreach (Collider c in all.ToArray())
-                if (c.m_Enabled && !c.m_Destroyed && c.m_GameObject != null && c.m_GameObject.m_Live && c.m_GameObject.activeInHierarchy)
+            bool stale = false;
+            for (int i = 0; i < all.Count; i++)
+            {
+                Collider c = all[i];
+                GameObject go = c.m_GameObject;
+                if (c.m_Destroyed || (go != null && go.m_Asset))
+                    stale = true;
+                else if (c.m_Enabled && go != null && go.m_Live && go.activeInHierarchy)
                     yield return c;
+            }
+            if (stale)
+                all.RemoveAll(c => c.m_Destroyed || (c.m_GameObject != null && c.m_GameObject.m_Asset));
         }
     }
 
     public class BoxCollider : Collider
     {
-        public Vector3 center;
-        public Vector3 size = Vector3.one;
+        [SerializeField] Vector3 m_Center;
+        [SerializeField] Vector3 m_Size = Vector3.one;
 
+        public Vector3 center
+        {
+            get => m_Center;
+            set
+            {
+                m_Center = value;
+                m_BoundsVersion = -1;
+            }
+        }
+
+        public Vector3 size
+        {
+            get => m_Size;
+            set
+            {
+                m_Size = value;
+                m_BoundsVersion = -1;
+            }
+        }
+
+        // The rotated, scaled box's world AABB.
         public override Bounds bounds
         {
             get
             {
                 Transform t = transform;
-                var b = new Bounds(t.TransformPoint(center), Vector3.zero);
-                Vector3 h = size * 0.5f;
-                for (int i = 0; i < 8; i++)
-                    b.Encapsulate(t.TransformPoint(center + new Vector3((i & 1) == 0 ? -h.x : h.x, (i & 2) == 0 ? -h.y : h.y, (i & 4) == 0 ? -h.z : h.z)));
-                return b;
+                Quaternion r = t.rotation;
+                Vector3 h = Vector3.Scale(size * 0.5f, t.lossyScale);
+                Vector3 ax = r * new Vector3(h.x, 0, 0), ay = r * new Vector3(0, h.y, 0), az = r * new Vector3(0, 0, h.z);
+                var extents = new Vector3(Math.Abs(ax.x) + Math.Abs(ay.x) + Math.Abs(az.x),
+                    Math.Abs(ax.y) + Math.Abs(ay.y) + Math.Abs(az.y), Math.Abs(ax.z) + Math.Abs(ay.z) + Math.Abs(az.z));
+                return new Bounds(t.TransformPoint(center), extents * 2);
             }
         }
     }

@@ -20,6 +20,9 @@ namespace UnityEngine
         [NonSerialized] internal Quaternion m_LocalRotation = Quaternion.identity;
         [NonSerialized] internal Vector3 m_LocalScale = Vector3.one;
 
+        // Bumped by every move, so colliders can keep their world bounds between moves.
+        internal static int s_Version;
+
         internal Transform()
         {
         }
@@ -27,37 +30,49 @@ namespace UnityEngine
         public Vector3 localPosition
         {
             get => m_LocalPosition;
-            set => m_LocalPosition = value;
+            set
+            {
+                m_LocalPosition = value;
+                s_Version++;
+            }
         }
 
         public Quaternion localRotation
         {
             get => m_LocalRotation;
-            set => m_LocalRotation = value.normalized;
+            set
+            {
+                m_LocalRotation = value.normalized;
+                s_Version++;
+            }
         }
 
         public Vector3 localScale
         {
             get => m_LocalScale;
-            set => m_LocalScale = value;
+            set
+            {
+                m_LocalScale = value;
+                s_Version++;
+            }
         }
 
         public Vector3 localEulerAngles
         {
             get => m_LocalRotation.eulerAngles;
-            set => m_LocalRotation = Quaternion.Euler(value);
+            set => localRotation = Quaternion.Euler(value);
         }
 
         public Vector3 position
         {
             get => m_Parent == null ? m_LocalPosition : m_Parent.TransformPoint(m_LocalPosition);
-            set => m_LocalPosition = m_Parent == null ? value : m_Parent.InverseTransformPoint(value);
+            set => localPosition = m_Parent == null ? value : m_Parent.InverseTransformPoint(value);
         }
 
         public Quaternion rotation
         {
             get => m_Parent == null ? m_LocalRotation : m_Parent.rotation * m_LocalRotation;
-            set => m_LocalRotation = (m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value).normalized;
+            set => localRotation = m_Parent == null ? value : Quaternion.Inverse(m_Parent.rotation) * value;
         }
 
         public Vector3 lossyScale => m_Parent == null ? m_LocalScale : Vector3.Scale(m_Parent.lossyScale, m_LocalScale);
@@ -105,12 +120,13 @@ namespace UnityEngine
             m_Parent?.m_Children.Remove(this);
             m_Parent = parent;
             parent?.m_Children.Add(this);
+            s_Version++;
             if (worldPositionStays)
             {
                 position = worldPosition;
                 rotation = worldRotation;
                 Vector3 parentScale = parent == null ? Vector3.one : parent.lossyScale;
-                m_LocalScale = new Vector3(Div(worldScale.x, parentScale.x), Div(worldScale.y, parentScale.y), Div(worldScale.z, parentScale.z));
+                localScale = new Vector3(Div(worldScale.x, parentScale.x), Div(worldScale.y, parentScale.y), Div(worldScale.z, parentScale.z));
             }
             if (parent != null && parent.m_GameObject.m_Asset && !go.m_Asset)
                 Scene.MakeAsset(go);
@@ -185,7 +201,7 @@ namespace UnityEngine
         public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self)
         {
             if (relativeTo == Space.Self)
-                m_LocalRotation = (m_LocalRotation * Quaternion.AngleAxis(angle, axis)).normalized;
+                localRotation = m_LocalRotation * Quaternion.AngleAxis(angle, axis);
             else
                 rotation = Quaternion.AngleAxis(angle, axis) * rotation;
         }

@@ -1,0 +1,186 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using UnityEngine;
+using Xunit;
+
+/// <summary>
+/// A program of this build run as its own process: the master stand-in, a dedicated server or a
+/// client, driven through its console and read through its output.
+/// </summary>
+public sealed class Program : IDisposable
+{
+    public static readonly string Folder = Path.GetDirectoryName(typeof(ShManager).Assembly.Location);
+    public readonly string dataPath = Directory.CreateTempSubdirectory("game").FullName;
+    readonly Process process;
+    readonly List<string> lines = new List<string>();
+
+    public Program(string assembly, string arguments)
+    {
+        var info = new ProcessStartInfo("dotnet", Path.Combine(Folder, assembly) + " " + arguments)
+        {
+            WorkingDirectory = dataPath,
+            RedirectStandardInput = true,
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        info.Environment["PERSISTENT_DATA_PATH"] = dataPath;
+        process = Process.Start(info);
+        process.OutputDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+        process.ErrorDataReceived += (s, e) => { if (e.Data != null) lock (lines) lines.Add(e.Data); };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    public static Program Master() => new Program("Master.dll", string.Empty);
+
+    public static Program Server(params string[] arguments) => new Program("Game.dll", "-batchmode -nographics " + string.Join(" ", arguments));
+
+    public static Program Client() => new Program("Game.dll", string.Empty);
+
+    public bool HasExited => process.HasExited;
+
+    public string Output
+    {
+        get { lock (lines) return string.Join("\n", lines); }
+    }
+
+    public void Send(string line)
+    {
+        process.StandardInput.WriteLine(line);
+        process.StandardInput.Flush();
+    }
+
+    /// <summary>Waits for a line of output that contains the text.</summary>
+    public bool WaitFor(string text, float seconds = 20f)
+    {
+        return Client.Wait(() => { lock (lines) return lines.Any(l => l.Contains(text)); }, seconds);
+    }
+
+    public void Dispose()
+    {
+        if (!process.HasExited)
+        {
+            process.Kill(true);
+            process.WaitForExit();
+        }
+    }
+}
+
+/// <summary>The master stand-in and a dedicated server, shared by the tests that play online.</summary>
+public sealed class Servers : IDisposable
+{
+    public readonly Program master = Program.Master();
+    public readonly Program server;
+
+    public Servers()
+    {
+        Assert.True(master.WaitFor("Master:"), master.Output);
+        server = Program.Server();
+        Assert.True(master.WaitFor("Registered:"), master.Output + server.Output);
+    }
+
+    public void Dispose()
+    {
+        server.Dispose();
+        master.Dispose();
+    }
+}
+
+[CollectionDefinition("Online")]
+public class OnlineCollection : ICollectionFixture<Servers>
+{
+}
+
+/// <summary>
+/// A client run in this process from the host's scene, frame by frame, so a test reads its state.
+/// </summary>
+public sealed class Client : IDisposable
+{
+    static int count;
+    public readonly ShManager manager;
+
+    public Client()
+    {
+        Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", Directory.CreateTempSubdirectory("client").FullName);
+        EngineLoop.Reset();
+        EngineLoop.BuildScene = Scene.Build;
+        EngineLoop.BuildScene();
+        manager = UnityEngine.Object.FindObjectOfType<ShManager>();
+        EngineLoop.Step();
+    }
+
+    public ClManager clManager => manager.clManager;
+
+    public ShPlayer player => manager.clManager.myPlayer;
+
+    public static string NewName() => "Tester" + Environment.ProcessId % 1000 + "x" + Interlocked.Increment(ref count);
+
+    /// <summary>Waits in real time, for the network, until the condition holds.</summary>
+    public static bool Wait(Func<bool> condition, float seconds = 20f)
+    {
+        var clock = Stopwatch.StartNew();
+        while (!condition())
+        {
+            if (clock.Elapsed.TotalSeconds > seconds)
+            {
+                return false;
+            }
+            Thread.Sleep(20);
+        }
+        return true;
+    }
+
+    /// <summary>Runs frames, about as fast as the real loop, until the condition holds.</summary>
+    public bool Until(Func<bool> condition, float seconds = 20f)
+    {
+        return Wait(() =>
+        {
+            EngineLoop.Step();
+            return condition();
+        }, seconds);
+    }
+
+    public void Frames(int frames)
+    {
+        for (int i = 0; i < frames; i++)
+        {
+            EngineLoop.Step();
+            Thread.Sleep(5);
+        }
+    }
+
+    public void Command(string line)
+    {
+        EngineLoop.Command(line);
+        EngineLoop.Step();
+    }
+
+    public T Menu<T>() where T : Component => UnityEngine.Object.FindObjectOfType<T>();
+
+    /// <summary>Registers a new character on the server at this machine and waits for its player.</summary>
+    public ShPlayer Register(string name, string password = "secret")
+    {
+        clManager.ConnectToServer(manager.localHost);
+        Assert.True(Until(() => Menu<LoginMenu>()), "no login menu");
+        Command("send LoginMenu Register");
+        Command("type usernameField " + name);
+        Command("type passwordField " + password);
+        Command("send RegisterMenu Confirm");
+        Assert.True(Until(() => player && clManager.loaded), "no player after register");
+        return player;
+    }
+
+    public void Dispose()
+    {
+        if (manager)
+        {
+            clManager.DisconnectSelf();
+            EngineLoop.Step();
+        }
+        EngineLoop.Reset();
+    }
+}
