@@ -564,6 +564,17 @@ public class ClPlayer : ClMovable
     public void ClExitTransport()
     {
         ShTransport transport = player.curTransport;
+
+        // A rider seated before this client saw it is known only to its transport's riders.
+        foreach (ShEntity entity in clManager.localEntities)
+        {
+            ShTransport local = entity as ShTransport;
+            if (!transport && local && System.Array.IndexOf(local.riders, player) >= 0)
+            {
+                transport = local;
+            }
+        }
+
         int seat = System.Array.IndexOf(transport.riders, player);
         transport.riders[seat] = null;
         player.curTransport = null;

@@ -11,14 +11,14 @@ using Xunit;
 /// A program of this build run as its own process: the master stand-in, a dedicated server or a
 /// client, driven through its console and read through its output.
 /// </summary>
-public sealed class Program : IDisposable
+public sealed class GameProcess : IDisposable
 {
     public static readonly string Folder = Path.GetDirectoryName(typeof(ShManager).Assembly.Location);
     public readonly string dataPath = Directory.CreateTempSubdirectory("game").FullName;
     readonly Process process;
     readonly List<string> lines = new List<string>();
 
-    public Program(string assembly, string arguments)
+    public GameProcess(string assembly, string arguments)
     {
         var info = new ProcessStartInfo("dotnet", Path.Combine(Folder, assembly) + " " + arguments)
         {
@@ -35,11 +35,11 @@ public sealed class Program : IDisposable
         process.BeginErrorReadLine();
     }
 
-    public static Program Master() => new Program("Master.dll", string.Empty);
+    public static GameProcess Master() => new GameProcess("Master.dll", string.Empty);
 
-    public static Program Server(params string[] arguments) => new Program("Game.dll", "-batchmode -nographics " + string.Join(" ", arguments));
+    public static GameProcess Server(params string[] arguments) => new GameProcess("Game.dll", "-batchmode -nographics " + string.Join(" ", arguments));
 
-    public static Program Client() => new Program("Game.dll", string.Empty);
+    public static GameProcess ClientProcess() => new GameProcess("Game.dll", string.Empty);
 
     public bool HasExited => process.HasExited;
 
@@ -60,6 +60,30 @@ public sealed class Program : IDisposable
         return Client.Wait(() => { lock (lines) return lines.Any(l => l.Contains(text)); }, seconds);
     }
 
+    /// <summary>Registers a character from the main menu through the console, as a person would.</summary>
+    public void Register(string name, string password = "secret")
+    {
+        Assert.True(Shows("newsText"), Output);
+        foreach (var line in new[] { "send MainMenu Multiplayer", "send ServersMenu Localhost", "send LoginMenu Register",
+            "type usernameField " + name, "type passwordField " + password, "send RegisterMenu Confirm" })
+        {
+            Send(line);
+            Thread.Sleep(line.Contains("Localhost") ? 1000 : 200);
+        }
+        Assert.True(Shows("healthText"), Output);
+    }
+
+    /// <summary>Asks for the screen until a text of that name is on it.</summary>
+    public bool Shows(string text, float seconds = 20f)
+    {
+        return Client.Wait(() =>
+        {
+            Send("screen");
+            Thread.Sleep(200);
+            return Output.Contains(text);
+        }, seconds);
+    }
+
     public void Dispose()
     {
         if (!process.HasExited)
@@ -73,13 +97,13 @@ public sealed class Program : IDisposable
 /// <summary>The master stand-in and a dedicated server, shared by the tests that play online.</summary>
 public sealed class Servers : IDisposable
 {
-    public readonly Program master = Program.Master();
-    public readonly Program server;
+    public readonly GameProcess master = GameProcess.Master();
+    public readonly GameProcess server;
 
     public Servers()
     {
         Assert.True(master.WaitFor("Master:"), master.Output);
-        server = Program.Server();
+        server = GameProcess.Server();
         Assert.True(master.WaitFor("Registered:"), master.Output + server.Output);
     }
 
