@@ -32,12 +32,12 @@ public static class Scene
         Set(manager, "clManager", clManager, "svManager", svManager, "mainCamera", Camera(),
             "version", "1.0", "versionURL", "http://127.0.0.1:5580/version", "serverlistURL", "http://127.0.0.1:5580/serverlist",
             "newsURL", "http://127.0.0.1:5580/news", "masterAddress", "127.0.0.1", "localHost", "127.0.0.1",
-            "applicationName", Environment.ProcessPath, "batchmodeArgument", "-batchmode", "singleplayerArgument", "-singleplayer",
+            "applicationName", System.IO.Path.Combine(AppContext.BaseDirectory, "Game"), "batchmodeArgument", "-batchmode", "singleplayerArgument", "-singleplayer",
             "nographicsArgument", "-nographics", "grassTag", "Grass", "fireTag", "Fire", "usernameKey", "Username",
             "passwordKey", "Password", "hSensitivityKey", "HSensitivity", "vSensitivityKey", "VSensitivity", "volumeKey", "Volume",
             "bounds", new Bounds(Vector3.zero, new Vector3(400, 100, 400)), "collisionDamageMinimum", 10, "collisionDamageScalar", 1,
             "apartmentLimit", 10, "capsuleHeight", 3.8f, "headLocalPosition", new Vector3(0, 1.6f, 0),
-            "timeScale", 0.1f, "waveScale", 0.5f, "cloudOffset", new Vector3(1, 0, 0),
+            "waterLevel", -10, "timeScale", 0.1f, "waveScale", 0.5f, "cloudOffset", new Vector3(1, 0, 0),
             "cloudsMaterial", material, "skyMat", new Material(material) { mainTexture = new Texture2D(4, 4) },
             "waterTile", new Mesh { vertices = new[] { Vector3.zero, Vector3.right, Vector3.forward } },
             "offsetsRYG", new[] { 0.5f, 0, -0.5f }, "colorsRYG", new[] { Color.red, Color.yellow, Color.green },
@@ -46,6 +46,7 @@ public static class Scene
         Set(svManager, "manager", manager, "saveVersion", "1", "sectorRange", 2, "sectorSize", 64, "territorySize", 100,
             "adminFile", Beside("admins.txt"), "whitelistFile", Beside("whitelist.txt"), "banFile", Beside("bans.txt"),
             "settingsFile", Beside("settings.txt"), "serverInfoFile", Beside("serverinfo.txt"),
+            "markerGoalPrefab", Prefab("MarkerGoal", typeof(SpriteRenderer)), "markerSelfPrefab", Prefab("MarkerSelf", typeof(SpriteRenderer)),
             "playerWorldWaypoints", Waypoints<WaypointGroup>("PlayerWaypoints", 0), "vehicleWorldWaypoints", Waypoints<VehicleWaypointGroup>("VehicleWaypoints", 4));
         Set(clManager, "manager", manager, "UIRect", root.transform, "messageLimit", 10, "footstepClips", new[] { clip },
             "consumableClips", new[] { clip, clip, clip, clip }, "mapMarkerPrefab", Prefab("MapMarker", typeof(SpriteRenderer)),
@@ -67,10 +68,7 @@ public static class Scene
             Box(Obj(prop, interior, typeof(BoxCollider)), size).transform.localPosition = position;
         }
         var spawnT = Obj("Spawns", null).transform;
-        foreach (var x in new[] { -4, 0, 4 })
-        {
-            Obj("Spawn", spawnT).transform.position = new Vector3(x, 0, 10);
-        }
+        Obj("Spawn", spawnT);
         var mapIconsT = Obj("MapIcons", null).transform;
         Obj("ATM", mapIconsT, typeof(SpriteRenderer)).GetComponent<SpriteRenderer>().sprite = Sprite.Create(new Texture2D(1, 1), new Rect(0, 0, 1, 1), Vector2.zero);
         Set(manager, "placesT", placesT, "spawnT", spawnT, "mapIconsT", mapIconsT, "prefabArray", new[] { "Props/Floor.prefab", "Props/Wall.prefab" });
@@ -81,6 +79,10 @@ public static class Scene
         manager.entityArray = entities.ToArray();
         Fill(manager, svManager, clManager);
     }
+
+    // This same program: its own executable, also when the dotnet host runs it
+    static string Self() => System.IO.Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet"
+        ? System.IO.Path.Combine(AppContext.BaseDirectory, typeof(Scene).Assembly.GetName().Name) : Environment.ProcessPath;
 
     static string Beside(string file) => System.IO.Path.Combine(AppContext.BaseDirectory, "server", file);
 
@@ -204,37 +206,38 @@ public static class Scene
 
     static void Entities(ShManager manager, Transform outside, Transform interior)
     {
-        var small = new Vector3(0.5f, 0.5f, 0.5f);
+        var small = new Vector3(0.5f, 2, 0.5f); // as tall as a player's eyes, which look straight ahead
         ShItem Item<T>(string name, params object[] values) where T : ShItem => Kind<T>(name, small, Append(values, "itemName", name, "needItem", true));
 
-        var money = Item<ShEquipable>("Money", "value", 1, "sortIndex", 0);
+        var money = Item<ShEquipable>("Money", "value", 1);
         var hands = Item<ShWeapon>("Hands", "needItem", false, "grip", Grip.None, "damage", 10, "range", 2, "useDelay", 0.5f, "damageIndex", DamageIndex.Melee);
-        var ammo = Item<ShEquipable>("Ammo", "value", 2, "weight", 0.05f, "sortIndex", 5);
-        var pistol = Item<ShGun>("Pistol", "value", 500, "weight", 1, "sortIndex", 1, "grip", Grip.Pistol, "ammoItem", ammo, "damage", 25, "clipSize", 12,
+        var ammo = Item<ShEquipable>("Ammo", "value", 2, "weight", 0.05f);
+        var pistol = Item<ShGun>("Pistol", "value", 500, "weight", 1, "grip", Grip.Pistol, "ammoItem", ammo, "damage", 25, "clipSize", 12,
             "useDelay", 0.25f, "accuracy", 0.01f, "damageIndex", DamageIndex.Gun);
-        var phone = Item<ShPhone>("Phone", "value", 100, "weight", 0.2f, "sortIndex", 6, "grip", Grip.Phone, "menu", List<PhoneMenu, ClPhoneCallButton>());
-        var handcuffs = Item<ShRetainer>("Handcuffs", "value", 100, "weight", 0.5f, "sortIndex", 6, "range", 3, "damageIndex", DamageIndex.Stun);
-        var defibrillator = Item<ShHealer>("Defibrillator", "value", 400, "weight", 2, "sortIndex", 6, "range", 3, "canRevive", true, "healAmount", 100);
-        var extinguisher = Item<ShExtinguisher>("Extinguisher", "value", 200, "weight", 4, "sortIndex", 6, "range", 8);
+        var phone = Item<ShPhone>("Phone", "value", 100, "weight", 0.2f, "grip", Grip.Phone, "menu", List<PhoneMenu, ClPhoneCallButton>());
+        var handcuffs = Item<ShRetainer>("Handcuffs", "value", 100, "weight", 0.5f, "range", 3, "damageIndex", DamageIndex.Stun);
+        Set(handcuffs, "ammoItem", handcuffs); // a pair is used up on the one it cuffs
+        var defibrillator = Item<ShHealer>("Defibrillator", "value", 400, "weight", 2, "range", 3, "canRevive", true, "healAmount", 100);
+        var extinguisher = Item<ShExtinguisher>("Extinguisher", "value", 200, "weight", 4, "range", 8);
         var consumables = new ShConsumable[]
         {
-            (ShConsumable)Item<ShConsumable>("Burger", "value", 10, "weight", 0.3f, "sortIndex", 3, "statBoost", new[] { 0.5f, 0, 0, 0 }),
-            (ShConsumable)Item<ShConsumable>("Water", "value", 5, "weight", 0.5f, "sortIndex", 3, "consumableIndex", ConsumableIndex.Drink, "statBoost", new[] { 0, 0.5f, 0, 0 }),
-            (ShConsumable)Item<ShConsumable>("Weed", "value", 50, "weight", 0.1f, "sortIndex", 3, "illegal", true, "consumableIndex", ConsumableIndex.Drug, "statBoost", new[] { 0, 0, 0.2f, -0.5f }),
-            (ShConsumable)Item<ShConsumable>("Bandage", "value", 30, "weight", 0.1f, "sortIndex", 3, "consumableIndex", ConsumableIndex.Medical, "healthBoost", 30, "statBoost", new float[4]),
+            (ShConsumable)Item<ShConsumable>("Burger", "value", 10, "weight", 0.3f, "statBoost", new[] { 0.5f, 0, 0, 0 }),
+            (ShConsumable)Item<ShConsumable>("Water", "value", 5, "weight", 0.5f, "consumableIndex", ConsumableIndex.Drink, "statBoost", new[] { 0, 0.5f, 0, 0 }),
+            (ShConsumable)Item<ShConsumable>("Weed", "value", 50, "weight", 0.1f, "illegal", true, "consumableIndex", ConsumableIndex.Drug, "statBoost", new[] { 0, 0, 0.2f, -0.5f }),
+            (ShConsumable)Item<ShConsumable>("Bandage", "value", 30, "weight", 0.1f, "consumableIndex", ConsumableIndex.Medical, "healthBoost", 30, "statBoost", new float[4]),
         };
         var nullWearables = new ShWearable[Enum.GetValues(typeof(WearableType)).Length];
         for (int i = 0; i < nullWearables.Length; i++)
         {
             nullWearables[i] = (ShWearable)Kind<ShWearable>("No" + (WearableType)i, small, "itemName", "No " + (WearableType)i, "type", (WearableType)i);
         }
-        var cap = (ShWearable)Item<ShWearable>("Cap", "value", 20, "weight", 0.1f, "sortIndex", 4, "type", WearableType.Head);
-        var vest = (ShWearable)Item<ShWearable>("Vest", "value", 300, "weight", 3, "sortIndex", 4, "type", WearableType.Armor, "protection", 0.5f);
-        var furniture = Kind<ShFurniture>("Table", new Vector3(2, 1, 1), "itemName", "Table", "needItem", true, "value", 150, "weight", 5, "sortIndex", 7);
-        var license = Item<ShEquipable>("License", "value", 200, "sortIndex", 6);
-        Set(manager, "money", money, "hands", hands, "toolkit", Item<ShEquipable>("Toolkit", "value", 100, "weight", 1, "sortIndex", 6),
-            "lockpick", Item<ShEquipable>("Lockpick", "value", 50, "weight", 0.1f, "sortIndex", 6, "illegal", true),
-            "bomb", Item<ShEquipable>("Bomb", "value", 1000, "weight", 2, "sortIndex", 6, "illegal", true),
+        var cap = (ShWearable)Item<ShWearable>("Cap", "value", 20, "weight", 0.1f, "type", WearableType.Head);
+        var vest = (ShWearable)Item<ShWearable>("Vest", "value", 300, "weight", 3, "type", WearableType.Armor, "protection", 0.5f);
+        var furniture = Kind<ShFurniture>("Cabinet", new Vector3(1, 2, 1), "itemName", "Cabinet", "needItem", true, "value", 150, "weight", 5);
+        var license = Item<ShEquipable>("License", "value", 200);
+        Set(manager, "money", money, "hands", hands, "toolkit", Item<ShEquipable>("Toolkit", "value", 100, "weight", 1),
+            "lockpick", Item<ShEquipable>("Lockpick", "value", 50, "weight", 0.1f, "illegal", true),
+            "bomb", Item<ShEquipable>("Bomb", "value", 1000, "weight", 2, "illegal", true),
             "surrender", Kind<ShEquipable>("Surrender", small, "itemName", "Surrender", "grip", Grip.Surrender, "moveSpeed", 0),
             "arrested", Kind<ShEquipable>("Arrested", small, "itemName", "Arrested", "grip", Grip.Arrested, "moveSpeed", 0.5f),
             "restrained", Kind<ShEquipable>("Restrained", small, "itemName", "Restrained", "grip", Grip.Arrested, "moveSpeed", 0),
@@ -260,6 +263,7 @@ public static class Scene
         var merchant = Player("Merchant", options, "playerType", PlayerType.Merchant, "hasInventory", true,
             "initialItems", Stock((money, 5000), (pistol, 5), (ammo, 200), (consumables[0], 20), (consumables[1], 20), (consumables[3], 10),
             (cap, 5), (vest, 3), (phone, 5), (license, 10), (manager.toolkit, 5), (manager.lockpick, 5), (furniture, 5), (handcuffs, 2)));
+        var boss = Player("Boss", options, "playerType", PlayerType.Boss, "startJob", JobIndex.Paramedic);
 
         // vehicles, one of them an emergency vehicle; both can be bought
         var car = Vehicle<ShVehicle>("Car", 2, license, "value", 2000);
@@ -275,13 +279,18 @@ public static class Scene
         var territory = Kind<ShTerritory>("Territory", new Vector3(1, 1, 1), "ownerIndex", 0);
         var atm = Kind<ShATM>("ATM", new Vector3(1, 2, 1));
 
+        // a row in front of the spawn point, and behind each door a spawn point facing it; a player
+        // faces ahead (nothing turns it without a mouse) and walks sideways to what it wants to use
         var placed = new (ShEntity, Transform, Vector3)[]
         {
-            (atm, outside, new Vector3(5, 0, 0)), (merchant, outside, new Vector3(-5, 0, 0)), (crate, outside, new Vector3(0, 0, -5)),
-            (car, outside, new Vector3(15, 0, 0)), (police, outside, new Vector3(15, 0, 10)), (apartment, outside, new Vector3(0, 0, 20)),
-            (exit, interior, new Vector3(0, 0, -5)), (safe, interior, new Vector3(5, 0, 0)), (vault, outside, new Vector3(-15, 0, 0)),
-            (jail, outside, new Vector3(-60, 0, 60)), (territory, outside, new Vector3(100, 0, 100)), (furniture, outside, new Vector3(-5, 0, -5)),
+            (atm, outside, new Vector3(0, 0, 4)), (merchant, outside, new Vector3(4, 0, 4)), (crate, outside, new Vector3(8, 0, 4)),
+            (vault, outside, new Vector3(12, 0, 4)), (apartment, outside, new Vector3(16, 0, 4)), (furniture, outside, new Vector3(20, 0, 4)),
+            (boss, outside, new Vector3(24, 0, 4)),
+            (consumables[0], outside, new Vector3(-4, 0, 4)), (car, outside, new Vector3(-8, 0, 6)), (police, outside, new Vector3(-12, 0, 6)),
+            (exit, interior, new Vector3(0, 0, 4)), (safe, interior, new Vector3(4, 0, 4)),
+            (jail, outside, new Vector3(-60, 0, 60)), (territory, outside, new Vector3(100, 0, 100)),
         };
+        apartment.spawnPoint.localPosition = exit.spawnPoint.localPosition = new Vector3(0, 0, -3);
         var world = new Dictionary<ShEntity, ShEntity>();
         foreach (var (prefab, placeT, position) in placed)
         {
@@ -323,6 +332,7 @@ public static class Scene
     {
         var player = Kind<ShPlayer>(name, new Vector3(1, 2, 1), Append(values, "wearableOptions", options, "maxSpeed", 6, "maxStat", 100, "viewAngleLimit", 80));
         player.originT.localPosition = player.clPlayer.headBone.localPosition = new Vector3(0, 1.6f, 0);
+        player.gameObject.layer = 9; // the players' layer (MaskIndex.playerMask), which healers hit
         return player;
     }
 
@@ -342,6 +352,8 @@ public static class Scene
             wheels[i] = Obj("wheel" + i, transport.transform, typeof(WheelCollider)).GetComponent<WheelCollider>();
             wheels[i].transform.localPosition = new Vector3(i % 2 == 0 ? -1 : 1, 0.5f, i < 2 ? 1.5f : -1.5f);
         }
+        // the dashboard: what riders look at from inside, as the car's own box can't be seen from in it
+        Box(Obj("Dashboard", transport.transform, typeof(BoxCollider)), new Vector3(2, 0.4f, 0.3f)).transform.localPosition = new Vector3(0, 0.8f, 2);
         Set(transport.gameObject, "seats", seats, "wheels", wheels, "wheelsModels", Array.ConvertAll(wheels, w => w.transform),
             "lights", new[] { Obj("light", transport.transform, typeof(Light)).GetComponent<Light>() });
         if (transport is ShEmergencyVehicle)
@@ -374,7 +386,7 @@ public static class Scene
         {
             Fill(part).enabled = false;
         }
-        entity.index = entities.Count;
+        entity.index = entity.sortIndex = entities.Count; // an item button is named by its sort index
         entities.Add(entity);
         return entity;
     }
@@ -499,7 +511,8 @@ public static class Scene
     // What the scene file holds for the fields left unset: empty strings, arrays and lists, new
     // serializable objects, the object's own parts, and for UI references (texts, fields, buttons,
     // panels, child objects) and other parts a child object named after the field; sounds get a
-    // clip, and a worn mesh stays unset, as it would need the skin's bones
+    // clip; an entity's objects (mostly prefabs it makes) and its worn mesh (it would need the
+    // skin's bones) stay unset
     static void Fill(params Component[] components)
     {
         foreach (var component in components)
@@ -540,7 +553,7 @@ public static class Scene
             {
                 value = Activator.CreateInstance(type);
             }
-            else if (type == typeof(GameObject))
+            else if (type == typeof(GameObject) && !(owner is ShEntity || owner is SvEntity || owner is ClEntity))
             {
                 value = Obj(field.Name, owner.transform);
             }

@@ -171,12 +171,12 @@ public class ClPlayer : ClMovable
     }
 
     /// <summary>
-    /// The entity in view within useRange of the eyes. With nothing in sight the own player is the
-    /// target, so its own actions show.
+    /// The entity in view within useRange of the eyes. With nothing in sight the target is the
+    /// transport ridden, else the own player, so its own actions show.
     /// </summary>
     private void UpdateHighlight()
     {
-        ShEntity target = player;
+        ShEntity target = player.curTransport ? (ShEntity)player.curTransport : player;
         RaycastHit hit;
 
         if (!player.IsDead() && Physics.Raycast(player.originT.position, player.originT.forward, out hit, useRange, MaskIndex.hitscanMask))

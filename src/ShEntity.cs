@@ -103,6 +103,12 @@ public class ShEntity : MonoBehaviour
             svEntity = null;
             clEntity.Initialize();
             clEntity.enabled = true;
+
+            // Others wait hidden for the server's activate; the own player gets none
+            if (this != manager.clManager.myPlayer)
+            {
+                gameObject.SetActive(false);
+            }
         }
     }
 

@@ -19,6 +19,9 @@ public class SvPlayer : SvMovable
     public float waypointRange = 3f;
     [SerializeField]
     private float jumpVelocity = 6f;
+    // The job a placed player holds from the start; a boss gives its own.
+    [SerializeField]
+    private byte startJob;
 
     [System.NonSerialized]
     public int connection = Connection.Serverside;
@@ -108,6 +111,7 @@ public class SvPlayer : SvMovable
             // Random spawns wait in their pool; the rest hold their post from the start.
             if (!randomSpawn)
             {
+                player.job = player.jobs[startJob];
                 ResetAI();
             }
             return;
@@ -264,6 +268,12 @@ public class SvPlayer : SvMovable
             if (player.ownedApartment)
             {
                 RemoveApartment();
+            }
+
+            // Its vehicles go back to the state they had at load.
+            foreach (ShTransport transport in player.ownedTransports)
+            {
+                transport.svTransport.SvSetOwner(null);
             }
 
             foreach (ShEntity entity in subscribedEntities.ToArray())

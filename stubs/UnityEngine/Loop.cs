@@ -174,6 +174,8 @@ namespace UnityEngine
             Coroutines.Resume(Coroutines.Phase.Update);
             Scene.Dispatch(m => m.LateUpdate);
             Scene.Dispatch(m => m.OnGUI);
+            // as the engine: objects destroyed this frame are gone before the end-of-frame coroutines
+            Scene.EndOfFrame();
             Coroutines.Resume(Coroutines.Phase.EndOfFrame);
             Scene.EndOfFrame();
             Input.EndFrame();

@@ -260,6 +260,7 @@ namespace UnityEngine
         public float drag;
         public float angularDrag = 0.05f;
         public bool isKinematic;
+        public bool useGravity = true;
 
         public Rigidbody()
         {
@@ -322,8 +323,40 @@ namespace UnityEngine
             AddTorque(Vector3.Cross(position - transform.position, force), mode);
         }
 
-        // Each fixed step: drag, then the transform moves by the velocities (gravity is left out, as
-        // nothing would hold a body up).
+        // The lowest point of the body's own colliders, or its transform.
+        float Bottom()
+        {
+            float bottom = transform.position.y;
+            foreach (Collider c in GetComponentsInChildren<Collider>())
+                if (c.enabled && !c.isTrigger && c.attachedRigidbody == this)
+                    bottom = Math.Min(bottom, c.WorldBounds().min.y);
+            return bottom;
+        }
+
+        // Up onto the highest collider top under the body between its bottom before the step (a
+        // small step up included) and after it.
+        void Land(float before)
+        {
+            float after = Bottom();
+            Vector3 p = transform.position;
+            float top = float.NegativeInfinity;
+            foreach (Collider c in Collider.Active())
+            {
+                if (c.isTrigger || c.attachedRigidbody == this)
+                    continue;
+                Bounds b = c.WorldBounds();
+                if (b.max.y >= after && b.max.y <= before + 0.3f && b.max.y > top && p.x >= b.min.x && p.x <= b.max.x && p.z >= b.min.z && p.z <= b.max.z)
+                    top = b.max.y;
+            }
+            if (top > float.NegativeInfinity)
+            {
+                transform.position = p + new Vector3(0, top - after, 0);
+                velocity.y = 0;
+            }
+        }
+
+        // Each fixed step: gravity and drag, then the transform moves by the velocities; a falling
+        // body lands on the top of a collider under it.
         internal static void Simulate(float dt)
         {
             all.RemoveAll(r => r.m_Destroyed || (r.m_GameObject != null && r.m_GameObject.m_Asset));
@@ -331,11 +364,16 @@ namespace UnityEngine
             {
                 if (r.isKinematic || r.m_Destroyed || r.m_GameObject == null || !r.m_GameObject.m_Live || !r.m_GameObject.activeInHierarchy)
                     continue;
+                if (r.useGravity)
+                    r.velocity += Physics.gravity * dt;
                 r.velocity *= Math.Max(0, 1 - r.drag * dt);
                 r.angularVelocity *= Math.Max(0, 1 - r.angularDrag * dt);
                 Transform t = r.transform;
+                float bottom = r.Bottom();
                 if (r.velocity.sqrMagnitude > 0)
                     t.position += r.velocity * dt;
+                if (r.useGravity && r.velocity.y <= 0)
+                    r.Land(bottom);
                 float speed = r.angularVelocity.magnitude;
                 if (speed > 0)
                     t.rotation = Quaternion.AngleAxis(speed * dt * Mathf.Rad2Deg, r.angularVelocity) * t.rotation;

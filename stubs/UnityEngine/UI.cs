@@ -187,6 +187,13 @@ namespace UnityEngine.UI
     public class Toggle : Selectable
     {
         public bool isOn = true;
+
+        // A click flips it; from the console: send OBJECT OnPointerClick.
+        public virtual void OnPointerClick(PointerEventData eventData)
+        {
+            if (IsInteractable())
+                isOn = !isOn;
+        }
     }
 
     public class InputField : Selectable

@@ -7,6 +7,9 @@ using System.Threading;
 using UnityEngine;
 using Xunit;
 
+// The programs listen on fixed ports (server 5557, master 5558, HTTP 5580): one collection at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 /// <summary>
 /// A program of this build run as its own process: the master stand-in, a dedicated server or a
 /// client, driven through its console and read through its output.
@@ -126,10 +129,13 @@ public sealed class Client : IDisposable
 {
     static int count;
     public readonly ShManager manager;
+    public readonly string dataPath;
 
-    public Client()
+    /// <summary>A client with its own new prefs folder, or the folder of an earlier client (a restart).</summary>
+    public Client(string dataPath = null)
     {
-        Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", Directory.CreateTempSubdirectory("client").FullName);
+        this.dataPath = dataPath ?? Directory.CreateTempSubdirectory("client").FullName;
+        Environment.SetEnvironmentVariable("PERSISTENT_DATA_PATH", this.dataPath);
         EngineLoop.Reset();
         EngineLoop.BuildScene = Scene.Build;
         EngineLoop.BuildScene();
@@ -198,6 +204,18 @@ public sealed class Client : IDisposable
         return player;
     }
 
+    /// <summary>Logs in with a character registered before and waits for its player.</summary>
+    public ShPlayer Login(string name, string password = "secret")
+    {
+        clManager.ConnectToServer(manager.localHost);
+        Assert.True(Until(() => Menu<LoginMenu>()), "no login menu");
+        Command("type usernameField " + name);
+        Command("type passwordField " + password);
+        Command("send LoginMenu Confirm");
+        Assert.True(Until(() => player && clManager.loaded), "no player after login");
+        return player;
+    }
+
     public void Dispose()
     {
         if (manager)
@@ -206,5 +224,35 @@ public sealed class Client : IDisposable
             EngineLoop.Step();
         }
         EngineLoop.Reset();
+    }
+}
+
+/// <summary>Characters written straight into the server's saves, to log in with what a job needs.</summary>
+public static class Characters
+{
+    /// <summary>Saves a new character at the spawn with the job, the items and the one in hand; returns its name.</summary>
+    public static string Save(Servers servers, ShManager manager, byte job, ShItem inHand, params (ShItem item, int count)[] items)
+    {
+        var selector = new System.Runtime.Serialization.SurrogateSelector();
+        foreach (var type in new[] { typeof(Vector3), typeof(Quaternion) })
+        {
+            selector.AddSurrogate(type, new System.Runtime.Serialization.StreamingContext(System.Runtime.Serialization.StreamingContextStates.All),
+                (System.Runtime.Serialization.ISerializationSurrogate)Activator.CreateInstance(typeof(ShManager).Assembly.GetType(type.Name + "SerializationSurrogate"), true));
+        }
+        var bytes = items.SelectMany(i => ShManager.NetworkOrder(BitConverter.GetBytes(i.item.index)).Concat(ShManager.NetworkOrder(BitConverter.GetBytes(i.count)))).ToArray();
+        string name = Client.NewName();
+        var data = new PlayerData
+        {
+            saveVersion = manager.svManager.saveVersion, username = name, passhash = Animator.StringToHash("secret"), jobIndex = job,
+            skinEntityIndex = manager.skinPrefabs[0].GetComponent<ShPlayer>().index, rotation = Quaternion.identity,
+            myItems = bytes, wearables = new byte[0], offenses = new byte[0], equipableIndex = (inHand ?? manager.hands).index,
+        };
+        string path = Path.Combine(servers.server.dataPath, "PlayerData", Animator.StringToHash(name) + ".dat");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        using (var file = File.Create(path))
+        {
+            new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { SurrogateSelector = selector }.Serialize(file, data);
+        }
+        return name;
     }
 }

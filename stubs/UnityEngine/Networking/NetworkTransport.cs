@@ -17,8 +17,11 @@ namespace UnityEngine.Networking
     public static class NetworkTransport
     {
         // A frame is an Int32 length (little-endian), the channel byte and the message. The first frame each
-        // side sends is the hello: its message is the sender's network timestamp.
+        // side sends is the hello: its message is the sender's network timestamp. An idle side sends an
+        // empty frame on channel Ping every PingTimeout; a side that hears nothing for DisconnectTimeout
+        // is dropped (a killed or hung peer).
         const int MaxFrame = 1 << 20;
+        const byte Ping = 255;
 
         class Host
         {
@@ -355,6 +358,7 @@ namespace UnityEngine.Networking
                 if (connectTimeout > 0 && !conn.client.ConnectAsync(conn.remote.Address, conn.remote.Port).Wait(connectTimeout))
                     throw new TimeoutException();
                 conn.client.NoDelay = true;
+                conn.client.ReceiveTimeout = (int)conn.host.topology.DefaultConfig.DisconnectTimeout;
                 var stream = conn.client.GetStream();
                 Background(() => WriteLoop(conn, stream));
                 writing = true;
@@ -370,6 +374,8 @@ namespace UnityEngine.Networking
                     stream.ReadExactly(frame, 0, length);
                     var data = new byte[length - 1];
                     Buffer.BlockCopy(frame, 1, data, 0, data.Length);
+                    if (frame[0] == Ping && data.Length == 0)
+                        continue;
                     if (!connected)
                     {
                         conn.clockOffset = BinaryPrimitives.ReadInt32LittleEndian(data) - GetNetworkTimestamp();
@@ -406,8 +412,17 @@ namespace UnityEngine.Networking
                 var stamp = new byte[4];
                 BinaryPrimitives.WriteInt32LittleEndian(stamp, GetNetworkTimestamp());
                 stream.Write(Frame(0, stamp, 4));
-                foreach (var frame in conn.outgoing.GetConsumingEnumerable())
+                int ping = (int)conn.host.topology.DefaultConfig.PingTimeout;
+                while (!conn.outgoing.IsCompleted)
+                {
+                    if (!conn.outgoing.TryTake(out byte[] frame, ping))
+                    {
+                        if (conn.outgoing.IsCompleted)
+                            break;
+                        frame = Frame(Ping, stamp, 0);
+                    }
                     stream.Write(frame, 0, frame.Length);
+                }
                 conn.client.Client.Shutdown(SocketShutdown.Send);
             }
             catch (Exception)

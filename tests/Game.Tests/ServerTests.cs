@@ -1,0 +1,453 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
+using UnityEngine;
+using UnityEngine.UI;
+using Xunit;
+
+/// <summary>Steps of the login menu, and a server file changed for one test.</summary>
+public static class ServerSteps
+{
+    /// <summary>Connects and confirms the login menu; true when the player arrives.</summary>
+    public static bool LogIn(this Client client, string name, string password = "secret", string version = null)
+    {
+        client.clManager.ConnectToServer(client.manager.localHost);
+        Assert.True(client.Until(() => client.Menu<LoginMenu>()), "no login menu");
+        client.manager.version = version ?? client.manager.version;
+        client.Command("type usernameField " + name);
+        client.Command("type passwordField " + password);
+        client.Command("send LoginMenu Confirm");
+        return client.Until(() => client.player && client.clManager.loaded || Shown("Login failed"), 10f) && client.player;
+    }
+
+    /// <summary>Connects and confirms the register menu; true when the player arrives.</summary>
+    public static bool Registers(this Client client, string name)
+    {
+        client.clManager.ConnectToServer(client.manager.localHost);
+        Assert.True(client.Until(() => client.Menu<LoginMenu>()), "no login menu");
+        client.Command("send LoginMenu Register");
+        client.Command("type usernameField " + name);
+        client.Command("type passwordField secret");
+        client.Command("send RegisterMenu Confirm");
+        return client.Until(() => client.player && client.clManager.loaded || Shown("Register failed"), 10f) && client.player;
+    }
+
+    /// <summary>Writes a character's save into the server's folder, as the server writes it.</summary>
+    public static string WriteSave(string dataPath, ShManager manager, string name, Action<PlayerData> change = null)
+    {
+        var selector = new SurrogateSelector();
+        foreach (var type in new[] { typeof(Vector3), typeof(Quaternion) })
+        {
+            selector.AddSurrogate(type, new StreamingContext(StreamingContextStates.All),
+                (ISerializationSurrogate)Activator.CreateInstance(typeof(ShManager).Assembly.GetType(type.Name + "SerializationSurrogate"), true));
+        }
+        var data = new PlayerData
+        {
+            saveVersion = manager.svManager.saveVersion, username = name, passhash = Animator.StringToHash("secret"),
+            skinEntityIndex = manager.skinPrefabs[0].GetComponent<ShPlayer>().index, position = new Vector3(0, 0, 10), rotation = Quaternion.identity,
+            myItems = new byte[0], wearables = new byte[0], offenses = new byte[0], equipableIndex = manager.hands.index,
+        };
+        change?.Invoke(data);
+        string path = Path.Combine(dataPath, "PlayerData", Animator.StringToHash(name) + ".dat");
+        Directory.CreateDirectory(Path.GetDirectoryName(path));
+        using (var file = File.Create(path))
+        {
+            new BinaryFormatter { SurrogateSelector = selector }.Serialize(file, data);
+        }
+        return path;
+    }
+
+    /// <summary>The admin's timescale menu, as the admin menu opens it.</summary>
+    public static void Timescale(this Client client, float timescale)
+    {
+        client.clManager.ShowTimescaleMenu();
+        client.Menu<TimescaleMenu>().inputField.text = timescale.ToString();
+        client.Menu<TimescaleMenu>().SendTimescale();
+        client.Frames(5);
+    }
+
+    public static bool Shown(string text) => UnityEngine.Object.FindObjectsOfType<Text>().Any(t => t.text == text);
+
+    /// <summary>Whether the server lets a connection from this machine reach the login menu and stay.</summary>
+    public static bool Admitted(this Client client)
+    {
+        client.clManager.ConnectToServer(client.manager.localHost);
+        client.Until(() => client.Menu<LoginMenu>(), 5f);
+        client.Frames(60);
+        return client.Menu<LoginMenu>();
+    }
+
+    /// <summary>Adds lines to a file beside the server program until disposed.</summary>
+    public static IDisposable Edit(string file, params string[] lines)
+    {
+        string path = Path.Combine(GameProcess.Folder, "server", file);
+        string old = File.ReadAllText(path);
+        File.AppendAllText(path, Environment.NewLine + string.Join(Environment.NewLine, lines) + Environment.NewLine);
+        return new Restore(() => File.WriteAllText(path, old));
+    }
+
+    sealed class Restore : IDisposable
+    {
+        readonly System.Action action;
+        public Restore(System.Action action) => this.action = action;
+        public void Dispose() => action();
+    }
+}
+
+[Collection("Online")]
+public class ServerTests
+{
+    readonly Servers servers;
+
+    public ServerTests(Servers servers)
+    {
+        this.servers = servers;
+    }
+
+    [Fact]
+    public void ServerRegistersAndCountsPlayers()
+    {
+        Assert.Contains("Registered: Local Server at ::ffff:127.0.0.1, version 1.0, max 16", servers.master.Output);
+        using (var client = new Client())
+        {
+            client.Register(Client.NewName());
+            Assert.True(servers.master.WaitFor("Players: Local Server 1"), servers.master.Output);
+        }
+        Assert.True(servers.master.WaitFor("Players: Local Server 0"), servers.master.Output);
+    }
+
+    [Fact]
+    public void BannedAddressIsRefused()
+    {
+        using (var client = new Client())
+        {
+            using (ServerSteps.Edit("bans.txt", "::ffff:127.0.0.1"))
+            {
+                Assert.False(client.Admitted());
+            }
+        }
+        using (var client = new Client())
+        {
+            Assert.True(client.Admitted());
+        }
+    }
+
+    [Theory]
+    [InlineData("", true)]
+    [InlineData("#", false)]
+    public void AdminListGivesAdmin(string prefix, bool admin)
+    {
+        string name = Client.NewName();
+        using (var client = new Client())
+        using (ServerSteps.Edit("admins.txt", prefix + name))
+        {
+            Assert.Equal(admin, client.Register(name).admin);
+        }
+    }
+
+    [Fact]
+    public void SaveIsRestoredAtLogin()
+    {
+        string name = Client.NewName();
+        Vector3 position;
+        using (var client = new Client())
+        {
+            client.Register(name);
+            Vector3 start = client.player.GetPosition();
+            client.Command("send ServerInfoMenu CloseMenu");
+            client.Command("hold W");
+            client.Frames(40);
+            client.Command("release W");
+            client.Frames(30);
+            position = client.player.GetPosition();
+            Assert.True((position - start).magnitude > 1f, "did not move");
+        }
+        using (var client = new Client())
+        {
+            Assert.True(client.LogIn(name));
+            Assert.True((client.player.GetPosition() - position).magnitude < 0.5f, client.player.GetPosition() + " " + position);
+        }
+    }
+
+    [Theory]
+    [InlineData("password")]
+    [InlineData("version")]
+    [InlineData("logged in")]
+    public void LoginFailsWithMessage(string fault)
+    {
+        string name = Client.NewName();
+        using (var other = fault == "logged in" ? GameProcess.ClientProcess() : null)
+        {
+            if (other != null)
+            {
+                other.Register(name);
+            }
+            else
+            {
+                using (var first = new Client())
+                {
+                    first.Register(name);
+                }
+            }
+            using (var client = new Client())
+            {
+                Assert.False(client.LogIn(name, fault == "password" ? "wrong" : "secret", fault == "version" ? "0.9" : null));
+                Assert.True(ServerSteps.Shown("Login failed"));
+            }
+        }
+    }
+
+    [Theory]
+    [InlineData(2, false)]
+    [InlineData(16, true)]
+    [InlineData(17, false)]
+    public void UsernameLengthIsLimited(int length, bool valid)
+    {
+        using (var client = new Client())
+        {
+            Assert.Equal(valid, client.Registers(Client.NewName().PadRight(length, 'n').Substring(0, length)));
+        }
+    }
+
+    [Fact]
+    public void QuotesAndSpacesLeaveNames()
+    {
+        string name = Client.NewName();
+        using (var client = new Client())
+        {
+            Assert.Equal(name, client.Register(" \"" + name + "'").username);
+        }
+        using (var client = new Client())
+        {
+            Assert.True(client.LogIn(name));
+        }
+    }
+
+    [Theory]
+    [InlineData("1", true)]
+    [InlineData("0", false)]
+    [InlineData(null, false)]
+    public void SaveOfOtherVersionIsDropped(string saveVersion, bool kept)
+    {
+        string name = Client.NewName();
+        using (var client = new Client())
+        {
+            string path = ServerSteps.WriteSave(servers.server.dataPath, client.manager, name, data => data.saveVersion = saveVersion);
+            if (saveVersion == null)
+            {
+                File.WriteAllText(path, "not a save");
+            }
+            Assert.Equal(kept, client.LogIn(name));
+            Assert.Equal(kept, File.Exists(path));
+        }
+    }
+
+    [Fact]
+    public void GangMembersEarnSalary()
+    {
+        string name = Client.NewName();
+        using (ServerSteps.Edit("admins.txt", name))
+        using (var client = new Client())
+        {
+            ServerSteps.WriteSave(servers.server.dataPath, client.manager, name, data => data.jobIndex = JobIndex.GangsterRed);
+            Assert.True(client.LogIn(name));
+            int money = client.player.MyMoneyCount();
+            try
+            {
+                // a minute passes in 2 s; the red gang holds the one territory
+                client.Timescale(30);
+                Assert.True(client.Until(() => client.player.MyMoneyCount() == money + 10, 10f), "money " + client.player.MyMoneyCount());
+            }
+            finally
+            {
+                client.Timescale(1);
+            }
+        }
+    }
+
+    [Fact]
+    public void VoteStarterWaitsAMinute()
+    {
+        string name = Client.NewName();
+        using (ServerSteps.Edit("admins.txt", name))
+        using (var client = new Client())
+        {
+            client.Register(name);
+            try
+            {
+                // the 10 s vote ends in 1 s, the starter's minute in 6 s
+                client.Timescale(10);
+                client.manager.missions[0].StartVote();
+                Assert.True(client.Until(() => client.clManager.votePanel));
+                Assert.True(client.Until(() => !client.clManager.votePanel));
+                var clock = System.Diagnostics.Stopwatch.StartNew();
+                int frame = 0;
+                Assert.True(client.Until(() =>
+                {
+                    if (++frame % 30 == 0)
+                    {
+                        client.manager.missions[0].StartVote();
+                    }
+                    return client.clManager.votePanel;
+                }));
+                Assert.InRange(clock.Elapsed.TotalSeconds, 3, 8);
+            }
+            finally
+            {
+                client.Timescale(1);
+            }
+        }
+    }
+
+    [Fact]
+    public void AIPlayersAndVehiclesSpawnAroundPlayer()
+    {
+        using (var client = new Client())
+        {
+            client.Register(Client.NewName());
+            var locals = client.clManager.localEntities;
+            Assert.True(client.Until(() => locals.OfType<ShTransport>().Any(t => t.ActiveController())), "no driven vehicle");
+            var walkers = locals.OfType<ShPlayer>().Where(p => p != client.player && !p.curTransport).ToDictionary(p => p, p => p.GetPosition());
+            client.Frames(60);
+            Assert.Contains(walkers, w => w.Key && (w.Key.GetPosition() - w.Value).magnitude > 1f);
+        }
+    }
+
+    [Fact]
+    public void MerchantRestocks()
+    {
+        string name = Client.NewName();
+        using (ServerSteps.Edit("admins.txt", name))
+        using (var client = new Client())
+        {
+            // facing the merchant, with money to buy
+            var money = ShManager.NetworkOrder(BitConverter.GetBytes(client.manager.money.index)).Concat(ShManager.NetworkOrder(BitConverter.GetBytes(100000)));
+            ServerSteps.WriteSave(servers.server.dataPath, client.manager, name, data => { data.position = new Vector3(4, 0, 0); data.myItems = money.ToArray(); });
+            Assert.True(client.LogIn(name));
+            client.Command("send ServerInfoMenu CloseMenu");
+            int food = client.manager.consumables[0].index;
+            int Stock()
+            {
+                client.Command("key Mouse2");
+                Assert.True(client.Until(() => client.Menu<EntityActionMenu>()), "no action menu");
+                client.Command("send Shop OnPointerClick");
+                Assert.True(client.Until(() => client.Menu<ShoppingMenu>()), "no shop");
+                return client.player.otherEntity.myItems[food].count;
+            }
+            int stock = Stock();
+            client.Menu<ShoppingMenu>().TakeAmount(food, 10);
+            Assert.True(client.Until(() => client.player.MyItemCount(food) == 10));
+            client.Command("send ShoppingMenu CloseMenu");
+            try
+            {
+                // a restock a minute, a minute in 2 s
+                client.Timescale(30);
+                client.Until(() => false, 3f);
+            }
+            finally
+            {
+                client.Timescale(1);
+            }
+            Assert.InRange(Stock(), stock - 9, stock - 1);
+        }
+    }
+
+    [Fact]
+    public void TimeOfDayReachesClient()
+    {
+        using (var client = new Client())
+        {
+            // the client's own clock starts at 0; the server's started at noon (720 s) and runs on
+            client.manager.time = 0f;
+            client.Register(Client.NewName());
+            Assert.InRange(client.manager.time, 720f, 720f + (float)Environment.TickCount64);
+        }
+    }
+}
+
+/// <summary>A server of its own whose settings turn the whitelist on, with one listed name.</summary>
+public sealed class WhitelistServer : IDisposable
+{
+    public readonly string listed = Client.NewName();
+    readonly IDisposable settings = ServerSteps.Edit("settings.txt", "ServerName = Listed Only", "Players = 3", "Whitelist = true");
+    readonly IDisposable whitelist;
+    public readonly Servers servers;
+
+    public WhitelistServer()
+    {
+        whitelist = ServerSteps.Edit("whitelist.txt", listed);
+        servers = new Servers();
+    }
+
+    public void Dispose()
+    {
+        servers.Dispose();
+        whitelist.Dispose();
+        settings.Dispose();
+    }
+}
+
+public class WhitelistTests : IClassFixture<WhitelistServer>
+{
+    readonly WhitelistServer server;
+
+    public WhitelistTests(WhitelistServer server)
+    {
+        this.server = server;
+    }
+
+    [Fact]
+    public void SettingsReachMaster()
+    {
+        Assert.Contains("Registered: Listed Only at ::ffff:127.0.0.1, version 1.0, max 3, whitelist", server.servers.master.Output);
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public void OnlyListedNamesRegister(bool listed)
+    {
+        using (var client = new Client())
+        {
+            Assert.Equal(listed, client.Registers(listed ? server.listed : Client.NewName()));
+        }
+    }
+}
+
+public class KickTests
+{
+    [Fact]
+    public void KickedAddressIsRefusedUntilTimeout()
+    {
+        string admin = Client.NewName(), other = Client.NewName();
+        using (ServerSteps.Edit("admins.txt", admin))
+        using (var servers = new Servers())
+        using (var victim = GameProcess.ClientProcess())
+        {
+            victim.Register(other);
+            using (var client = new Client())
+            {
+                client.Register(admin);
+                // 600 s of kick block pass in 12 s
+                client.Timescale(50);
+                Assert.True(client.Until(() => UnityEngine.Object.FindObjectsOfType<ShPlayer>().Any(p => p.username == other)));
+                int id = UnityEngine.Object.FindObjectsOfType<ShPlayer>().First(p => p.username == other).ID;
+                client.clManager.SendToServer(Channel.Reliable, (byte)Packets.Kick, id);
+                Assert.True(client.Until(() => !UnityEngine.Object.FindObjectsOfType<ShPlayer>().Any(p => p.username == other)));
+            }
+            using (var client = new Client())
+            {
+                Assert.False(client.Admitted());
+            }
+            Assert.True(Client.Wait(() =>
+            {
+                using (var client = new Client())
+                {
+                    return client.Admitted();
+                }
+            }, 30f));
+        }
+    }
+}
