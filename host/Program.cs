@@ -1,3 +1,6 @@
+using System;
+using System.IO;
+using System.Linq;
 using UnityEngine;
 
 /// <summary>
@@ -8,6 +11,13 @@ static class Program
 {
     static void Main()
     {
+        // A batch-mode player has no keyboard, so the console stays the client's (a singleplayer
+        // server is started on the client's console)
+        if (Environment.GetCommandLineArgs().Contains("-batchmode"))
+        {
+            Console.SetIn(TextReader.Null);
+        }
+
         EngineLoop.BuildScene = Scene.Build;
         EngineLoop.BuildScene();
         EngineLoop.Run();

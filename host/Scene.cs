@@ -80,10 +80,6 @@ public static class Scene
         Fill(manager, svManager, clManager);
     }
 
-    // This same program: its own executable, also when the dotnet host runs it
-    static string Self() => System.IO.Path.GetFileNameWithoutExtension(Environment.ProcessPath) == "dotnet"
-        ? System.IO.Path.Combine(AppContext.BaseDirectory, typeof(Scene).Assembly.GetName().Name) : Environment.ProcessPath;
-
     static string Beside(string file) => System.IO.Path.Combine(AppContext.BaseDirectory, "server", file);
 
     static MainCamera Camera()
@@ -251,7 +247,7 @@ public static class Scene
         Set(manager, "firePrefab", fire.gameObject, "briefcasePrefabs", new[] { briefcase.gameObject },
             "deathZonePrefab", Kind<ShDeathZone>("DeathZone", new Vector3(1, 50, 1)).gameObject);
 
-        // players: the skin, and a merchant placed in the world
+        // players: the skins, and a merchant and a boss placed in the world
         var options = new WearableOptions[nullWearables.Length];
         for (int i = 0; i < options.Length; i++)
         {
@@ -275,7 +271,7 @@ public static class Scene
         var jail = Kind<ShJail>("Jail", new Vector3(10, 4, 10));
         var vault = Kind<ShVault>("Vault", new Vector3(2, 3, 1), "hasInventory", true, "initialItems", Stock((money, 20000)), "bombTimer", 5);
         var safe = Kind<ShSafe>("Safe", new Vector3(1, 1, 1), "hasInventory", true, "initialItems", Stock((money, 500)));
-        var crate = Kind<ShEntity>("Crate", new Vector3(1, 1, 1), "hasInventory", true, "initialItems", Stock((consumables[0], 5), (ammo, 50)));
+        var crate = Kind<ShEntity>("Crate", new Vector3(1, 2, 1), "hasInventory", true, "initialItems", Stock((consumables[0], 5), (ammo, 50)));
         var territory = Kind<ShTerritory>("Territory", new Vector3(1, 1, 1), "ownerIndex", 0);
         var atm = Kind<ShATM>("ATM", new Vector3(1, 2, 1));
 
@@ -338,7 +334,7 @@ public static class Scene
 
     static ShTransport Vehicle<T>(string name, int seatCount, ShItem license, params object[] values) where T : ShTransport
     {
-        var transport = Kind<T>(name, new Vector3(2, 1.5f, 4.5f), Append(values, "license", license, "maxSpeed", 30, "maxStat", 200, "viewAngleLimit", 80,
+        var transport = Kind<T>(name, new Vector3(2, 2, 4.5f), Append(values, "license", license, "maxSpeed", 30, "maxStat", 200, "viewAngleLimit", 80,
             "engineFactor", 1, "brakeFactor", 1, "maxSteeringAngle", 35, "minSteeringAngle", 10, "state", TransportState.ForSale));
         var seats = new Transform[seatCount];
         var wheels = new WheelCollider[4];
@@ -360,7 +356,7 @@ public static class Scene
         {
             Set(transport.gameObject, "policeLights", new[] { Obj("policeLight", transport.transform, typeof(Light)).GetComponent<Light>() });
         }
-        transport.svTransport.meshFilter.mesh = new Mesh { vertices = new[] { new Vector3(-1, 0, -2.25f), new Vector3(1, 1.5f, 2.25f) } };
+        transport.svTransport.meshFilter.mesh = new Mesh { vertices = new[] { new Vector3(-1, 0, -2.25f), new Vector3(1, 2, 2.25f) } };
         return transport;
     }
 

@@ -672,6 +672,13 @@ public class ClManager : MonoBehaviour
     {
         byte index = reader.ReadByte();
 
+        // The own apartment is sold: the player owns none, as on the server.
+        if (myPlayer.ownedPlace == manager.places[index])
+        {
+            myPlayer.ownedApartment = null;
+            myPlayer.ownedPlace = null;
+        }
+
         Destroy(manager.places[index].transform.gameObject);
         manager.places.RemoveAt(index);
     }

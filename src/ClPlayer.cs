@@ -42,7 +42,7 @@ public class ClPlayer : ClMovable
     public override void RefreshActions()
     {
         base.RefreshActions();
-        // Own player (shown when nothing is in sight)
+        // Own player, the target when nothing else is in sight
         actions.Add(new Action("Inventory", SelfTest, InventoryAction));
         actions.Add(new Action("Furniture", FurnitureTest, FurnitureAction));
         actions.Add(new Action("Request Item", SelfTest, RequestItemAction));

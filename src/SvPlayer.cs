@@ -1961,7 +1961,7 @@ public class SvPlayer : SvMovable
     {
         ShPlayer boss = manager.FindByID<ShPlayer>(ID);
 
-        if (!Near(boss) || boss.playerType != PlayerType.Boss || boss.job == player.job || player.IsPrisoner() || !player.IsCapable())
+        if (!Near(boss) || boss.playerType != PlayerType.Boss || boss.job.jobIndex == player.job.jobIndex || player.IsPrisoner() || !player.IsCapable())
         {
             return;
         }

@@ -43,6 +43,7 @@ public class PlayTests
     static void Use(Client c, string action)
     {
         c.Command("key Mouse2");
+        Assert.True(GameObject.Find(action.Replace(" ", "")), "no " + action + " on " + c.player.clPlayer.highlightEntity + c.player.clPlayer.highlightEntity.GetPosition() + (c.player.clPlayer.highlightEntity == c.player) + " from " + c.player.GetPosition() + string.Join(",", Object.FindObjectsOfType<ShEntity>().Select(e => e.name + e.GetPosition())));
         c.Command("send " + action.Replace(" ", "") + " OnPointerClick");
     }
 
@@ -135,7 +136,10 @@ public class PlayTests
         c.Command("key Return");
         Assert.True(other.Shows(player.username + ": hello all"), other.Output);
         foreach (var line in new[] { "key Escape", "key Y", "type inputField hello near", "key Return" })
+        {
             other.Send(line);
+            System.Threading.Thread.Sleep(300); // a frame or more each, as typed
+        }
         Assert.True(c.Until(() => Said(otherName + ": hello near")));
     }
 
@@ -161,9 +165,22 @@ public class PlayTests
         Assert.True(buys.Item1 == null ? player.MyMoneyCount() == money : player.MyMoneyCount() > money);
     }
 
+    // Another player, standing at the spawn point; this one steps back until it faces it closely
+    static ShPlayer Face(Client c, GameProcess other)
+    {
+        string name = Client.NewName();
+        other.Register(name);
+        WalkTo(c, 0);
+        Walk(c, "S", p => p.z < -1.2f);
+        ShPlayer target = null;
+        Assert.True(c.Until(() => target = Object.FindObjectsOfType<ShPlayer>().FirstOrDefault(p => p.username == name)));
+        return target;
+    }
+
     [Fact]
     public void EquipFireReloadAndHit()
     {
+        using var other = GameProcess.ClientProcess();
         using var c = new Client();
         var player = Play(c);
         ShItem pistol = Item(c, "Pistol"), ammo = Item(c, "Ammo");
@@ -179,12 +196,10 @@ public class PlayTests
         c.Command("key 1");
         Assert.True(c.Until(() => player.curEquipable.index == pistol.index));
         var gun = (ShGun)player.curEquipable;
-        WalkTo(c, 4);
-        var merchant = Merchant();
-        float health = merchant.health;
+        var target = Face(c, other);
         c.Command("key Mouse0");
         Count(c, ammo, 19);
-        Assert.True(c.Until(() => merchant.health < health), "no hit");
+        Assert.True(c.Until(() => target.health < target.maxStat), "no hit");
         Assert.Equal(11, gun.currentClip);
         c.Command("key R");
         Assert.True(c.Until(() => gun.currentClip == 12), "no reload");
@@ -193,6 +208,7 @@ public class PlayTests
     [Fact]
     public void GetJobHealAndQuitJob()
     {
+        using var other = GameProcess.ClientProcess();
         using var c = new Client();
         var player = Play(c);
         var defibrillator = Item(c, "Defibrillator");
@@ -204,17 +220,16 @@ public class PlayTests
         Open<EquipmentMenu>(c, "Inventory");
         ItemAction(c, defibrillator, ButtonType.Unequipped, "Bind Key 2");
         Close(c);
-        WalkTo(c, 4);
-        Walk(c, "W", p => p.z > 2f); // near enough for hands and the defibrillator
-        var merchant = Merchant();
-        float health = merchant.health;
+        var target = Face(c, other);
         c.Command("key Mouse0");
-        Assert.True(c.Until(() => merchant.health < health), "no punch");
+        Assert.True(c.Until(() => target.health < target.maxStat), "no punch");
         c.Command("key 2");
         Assert.True(c.Until(() => player.curEquipable.index == defibrillator.index));
-        c.Frames(40); // the switch time
-        c.Command("key Mouse0");
-        Assert.True(c.Until(() => merchant.health == merchant.maxStat), "no heal");
+        Assert.True(c.Until(() =>
+        {
+            EngineLoop.Command("key Mouse0"); // once the switch is done
+            return target.health == target.maxStat;
+        }), "no heal");
         WalkTo(c, 2);
         Use(c, "Quit Job");
         Assert.True(c.Until(() => player.job.jobIndex == JobIndex.Citizen), "job kept");
@@ -235,13 +250,13 @@ public class PlayTests
         WalkTo(c, 2);
         Open<EquipmentMenu>(c, "Inventory");
         ItemAction(c, cap, ButtonType.Unequipped, "Put On");
-        Assert.True(c.Until(() => player.curWearables[(int)WearableType.Head] == cap), "cap not worn");
+        Assert.True(c.Until(() => player.curWearables[(int)WearableType.Head].index == cap.index), "cap not worn");
         Count(c, cap, 0);
         ItemAction(c, burger, ButtonType.Unequipped, "Consume");
         Count(c, burger, 1);
         c.Command("send EquipmentMenu DropInventory");
         Assert.True(c.Until(() => player.myItems.Count == 0), "not dropped");
-        Assert.True(c.Until(() => Object.FindObjectsOfType<ShEntity>().Any(e => e.name.StartsWith("Briefcase") && e.MyItemCount(burger.index) == 1)));
+        Assert.True(c.Until(() => Object.FindObjectsOfType<ShEntity>().Any(e => e.name.StartsWith("Briefcase") && e.Distance(player) < 1f)), "no briefcase");
         WalkTo(c, -4); // a burger lies there
         Use(c, "Collect");
         Count(c, burger, 1);

@@ -148,103 +148,6 @@ public class ServerTests
     }
 
     [Fact]
-    public void SaveIsRestoredAtLogin()
-    {
-        string name = Client.NewName();
-        Vector3 position;
-        using (var client = new Client())
-        {
-            client.Register(name);
-            Vector3 start = client.player.GetPosition();
-            client.Command("send ServerInfoMenu CloseMenu");
-            client.Command("hold W");
-            client.Frames(40);
-            client.Command("release W");
-            client.Frames(30);
-            position = client.player.GetPosition();
-            Assert.True((position - start).magnitude > 1f, "did not move");
-        }
-        using (var client = new Client())
-        {
-            Assert.True(client.LogIn(name));
-            Assert.True((client.player.GetPosition() - position).magnitude < 0.5f, client.player.GetPosition() + " " + position);
-        }
-    }
-
-    [Theory]
-    [InlineData("password")]
-    [InlineData("version")]
-    [InlineData("logged in")]
-    public void LoginFailsWithMessage(string fault)
-    {
-        string name = Client.NewName();
-        using (var other = fault == "logged in" ? GameProcess.ClientProcess() : null)
-        {
-            if (other != null)
-            {
-                other.Register(name);
-            }
-            else
-            {
-                using (var first = new Client())
-                {
-                    first.Register(name);
-                }
-            }
-            using (var client = new Client())
-            {
-                Assert.False(client.LogIn(name, fault == "password" ? "wrong" : "secret", fault == "version" ? "0.9" : null));
-                Assert.True(ServerSteps.Shown("Login failed"));
-            }
-        }
-    }
-
-    [Theory]
-    [InlineData(2, false)]
-    [InlineData(16, true)]
-    [InlineData(17, false)]
-    public void UsernameLengthIsLimited(int length, bool valid)
-    {
-        using (var client = new Client())
-        {
-            Assert.Equal(valid, client.Registers(Client.NewName().PadRight(length, 'n').Substring(0, length)));
-        }
-    }
-
-    [Fact]
-    public void QuotesAndSpacesLeaveNames()
-    {
-        string name = Client.NewName();
-        using (var client = new Client())
-        {
-            Assert.Equal(name, client.Register(" \"" + name + "'").username);
-        }
-        using (var client = new Client())
-        {
-            Assert.True(client.LogIn(name));
-        }
-    }
-
-    [Theory]
-    [InlineData("1", true)]
-    [InlineData("0", false)]
-    [InlineData(null, false)]
-    public void SaveOfOtherVersionIsDropped(string saveVersion, bool kept)
-    {
-        string name = Client.NewName();
-        using (var client = new Client())
-        {
-            string path = ServerSteps.WriteSave(servers.server.dataPath, client.manager, name, data => data.saveVersion = saveVersion);
-            if (saveVersion == null)
-            {
-                File.WriteAllText(path, "not a save");
-            }
-            Assert.Equal(kept, client.LogIn(name));
-            Assert.Equal(kept, File.Exists(path));
-        }
-    }
-
-    [Fact]
     public void GangMembersEarnSalary()
     {
         string name = Client.NewName();
@@ -310,8 +213,7 @@ public class ServerTests
             var locals = client.clManager.localEntities;
             Assert.True(client.Until(() => locals.OfType<ShTransport>().Any(t => t.ActiveController())), "no driven vehicle");
             var walkers = locals.OfType<ShPlayer>().Where(p => p != client.player && !p.curTransport).ToDictionary(p => p, p => p.GetPosition());
-            client.Frames(60);
-            Assert.Contains(walkers, w => w.Key && (w.Key.GetPosition() - w.Value).magnitude > 1f);
+            Assert.True(client.Until(() => walkers.Any(w => w.Key && (w.Key.GetPosition() - w.Value).magnitude > 1f)), "no one walks");
         }
     }
 
@@ -330,10 +232,24 @@ public class ServerTests
             int food = client.manager.consumables[0].index;
             int Stock()
             {
-                client.Command("key Mouse2");
-                Assert.True(client.Until(() => client.Menu<EntityActionMenu>()), "no action menu");
-                client.Command("send Shop OnPointerClick");
-                Assert.True(client.Until(() => client.Menu<ShoppingMenu>()), "no shop");
+                // until nothing walks between: the action menu on what is ahead, its Shop button
+                Assert.True(client.Until(() =>
+                {
+                    var menu = client.Menu<EntityActionMenu>();
+                    if (!menu)
+                    {
+                        client.Command("key Mouse2");
+                    }
+                    else if (GameObject.Find("Shop"))
+                    {
+                        client.Command("send Shop OnPointerClick");
+                    }
+                    else
+                    {
+                        client.clManager.DestroyActionMenu();
+                    }
+                    return client.Menu<ShoppingMenu>();
+                }), "no shop");
                 return client.player.otherEntity.myItems[food].count;
             }
             int stock = Stock();

@@ -73,8 +73,8 @@ public class SocialTests
         client.Command("send " + action.Replace(" ", "") + " OnPointerClick");
     }
 
-    static bool Shows(Client client, string text) =>
-        client.Until(() => Object.FindObjectsOfType<Message>().Any(m => m.messageText.text.Contains(text)));
+    static bool Shows(Client client, string text, float seconds = 20f) =>
+        client.Until(() => Object.FindObjectsOfType<Message>().Any(m => m.messageText.text.Contains(text)), seconds);
 
     static void Send(GameProcess process, params string[] lines)
     {
@@ -122,13 +122,15 @@ public class SocialTests
             var m = client.manager;
             var other = Pair(client, process, name, Characters.Save(servers, m, JobIndex.Police, m.handcuffs, (m.handcuffs, 2)));
             Meet(client, other);
-            Send(process, "key Mouse0");
-            Assert.True(client.Until(() =>
+            bool Crimes() => client.Until(() =>
             {
+                client.Command("send CrimeMenu CloseMenu");
                 Act(client, "View Crimes");
                 client.Frames(10);
                 return client.Menu<CrimeMenu>() && other.offenses.Count > 0;
-            }), "no assault " + servers.server.Output);
+            });
+            Send(process, "key Mouse0");
+            Assert.True(Crimes(), "no assault");
             int fine = other.offenses.Sum(o => o.GetCrime().fine);
             client.Command("send CrimeMenu OfferTicket");
             Assert.True(client.Until(() => client.player.MyMoneyCount() == fine && other.offenses.Count == 0), "no ticket");
@@ -140,10 +142,14 @@ public class SocialTests
             Assert.True(Shows(client, name + " tested negative"));
             Act(client, "Free");
             Assert.True(client.Until(() => !other.IsHandcuffed()), "not freed");
+            client.Frames(60); // the cuffs' use delay
             client.Command("key Mouse0");
-            Assert.True(client.Until(() => other.IsHandcuffed()), "not cuffed again " + client.player.curEquipable + client.player.MyItemCount(m.handcuffs.index) + " " + client.player.clPlayer.highlightEntity + servers.server.Output);
+            Assert.True(client.Until(() => other.IsHandcuffed()), "not cuffed again ");
+            Assert.True(Crimes(), "no second assault");
+            client.Command("send CrimeMenu CloseMenu");
             Act(client, "Place In Jail");
-            Assert.True(client.Until(() => other.job.jobIndex == JobIndex.Prisoner), "not jailed");
+            Assert.False(Shows(client, "has no crimes", 1));
+            Assert.True(client.Until(() => other.job.jobIndex == JobIndex.Prisoner), "not jailed " + string.Join("|", Object.FindObjectsOfType<Message>().Select(x => x.messageText.text)) + servers.server.Output);
             Assert.True(client.player.MyMoneyCount() > fine);
         }
     }

@@ -38,7 +38,7 @@ public class WorldTests
         var data = new PlayerData
         {
             saveVersion = manager.svManager.saveVersion, username = name, passhash = Animator.StringToHash("secret"),
-            skinEntityIndex = manager.skinPrefabs[0].GetComponent<ShPlayer>().index, position = new Vector3(0, 0, 10), rotation = Quaternion.identity,
+            skinEntityIndex = manager.skinPrefabs[0].GetComponent<ShPlayer>().index, position = new Vector3(0, 0, -4), rotation = Quaternion.identity,
             myItems = bytes.ToArray(), wearables = new byte[0], offenses = new byte[0], equipableIndex = manager.hands.index,
         };
         string path = Path.Combine(servers.server.dataPath, "PlayerData", Animator.StringToHash(name) + ".dat");
@@ -53,18 +53,22 @@ public class WorldTests
         return player;
     }
 
-    static T Find<T>(Vector3 near) where T : ShEntity =>
-        UnityEngine.Object.FindObjectsOfType<T>().Where(e => !(e is ShMovable m) || !m.ActiveController()).OrderBy(e => (e.GetPosition() - near).sqrMagnitude).First();
+    // The entity of a kind nearest to a point, once the client has it; movables only when nobody drives them
+    static T Find<T>(Client client, Vector3 near) where T : ShEntity
+    {
+        T[] found = null;
+        Assert.True(client.Until(() => (found = UnityEngine.Object.FindObjectsOfType<T>().Where(e => !(e is ShMovable m) || !m.ActiveController()).ToArray()).Length > 0), "no " + typeof(T));
+        return found.OrderBy(e => (e.GetPosition() - near).sqrMagnitude).First();
+    }
 
-    static ShVehicle Car() => Find<ShVehicle>(new Vector3(15, 0, 0));
-
+    
     [Fact]
     public void BuyDriveLockAndGetOut()
     {
         using (var client = new Client())
         {
             var player = Join(client, (m => m.money, 3000));
-            var car = Car();
+            var car = Find<ShVehicle>(client, new Vector3(-8, 0, 6));
             client.Use(car, "Buy");
             Assert.True(client.Until(() => player.ownedTransports.Contains(car) && car.state == TransportState.Locked), "not bought");
             Assert.Equal(1000, player.MyMoneyCount());
@@ -85,7 +89,7 @@ public class WorldTests
         using (var client = new Client())
         {
             var player = Join(client, (m => m.lockpick, 1));
-            var police = Find<ShEmergencyVehicle>(new Vector3(15, 0, 10));
+            var police = Find<ShEmergencyVehicle>(client, new Vector3(-12, 0, 6));
             client.Use(police, "Steal");
             Assert.True(client.Until(() => police.ActiveController() == player && player.MyItemCount(client.manager.lockpick.index) == 0), "not stolen");
             Assert.True(client.Until(() => player.offenses.Any(o => o.GetCrimeIndex() == CrimeIndex.GrandTheftAuto)), "no crime");
@@ -99,6 +103,48 @@ public class WorldTests
             Assert.True(client.Until(() => player.curTransport == police && Array.IndexOf(police.riders, player) > 0), "not a passenger");
         }
     }
+
+    [Fact]
+    public void EnterAndExitABuilding()
+    {
+        using (var client = new Client())
+        {
+            var player = Join(client);
+            var door = Find<ShApartment>(client, Vector3.zero);
+            client.Use(door, "Preview");
+            Assert.True(client.Until(() => player.GetPlaceIndex() == 1 && !player.IsOutside()), "not inside");
+            client.Use(Find<ShExit>(client, player.GetPosition()), "Exit");
+            Assert.True(client.Until(() => player.GetPlaceIndex() == 0 && player.Distance(door.spawnPoint.position) < 1), "not outside");
+        }
+    }
+
+    [Fact]
+    public void BuyEnterInviteKickOutAndSellAnApartment()
+    {
+        string guestName = Client.NewName();
+        using (var guest = GameProcess.ClientProcess())
+        using (var client = new Client())
+        {
+            guest.Register(guestName);
+            var player = Join(client, (m => m.money, 1500));
+            var door = Find<ShApartment>(client, Vector3.zero);
+            client.Use(door, "Buy");
+            Assert.True(client.Until(() => player.ownedApartment == door && player.ownedPlace != null), "not bought");
+            Assert.Equal(500, player.MyMoneyCount());
+            ShPlayer other = null;
+            Assert.True(client.Until(() => other = UnityEngine.Object.FindObjectsOfType<ShPlayer>().FirstOrDefault(p => p.username == guestName)), "no guest");
+            client.Use(other, "Invite");
+            Assert.True(guest.Shows("invited you in"), guest.Output);
+            client.Use(door, "Enter");
+            Assert.True(client.Until(() => player.InApartment() && other && other.GetPlace() == player.ownedPlace), "not both inside");
+            client.Use(other, "Kick Out");
+            Assert.True(client.Until(() => !other || other.IsOutside()), "guest stays");
+            client.Use(Find<ShExit>(client, player.GetPosition()), "Exit");
+            Assert.True(client.Until(() => player.IsOutside()), "owner stays");
+            client.Use(door, "Sell");
+            Assert.True(client.Until(() => player.MyMoneyCount() == 1500 && !player.ownedApartment && player.ownedPlace == null), "not sold");
+        }
+    }
 }
 
 static class WorldUse
@@ -109,12 +155,16 @@ static class WorldUse
         var player = client.player;
         Assert.True(client.Until(() =>
         {
-            // a part of it in sight: from inside a vehicle, its dashboard
+            // a part of it in sight (from inside a vehicle, its dashboard); standing in it, a step back
             var eyes = player.originT.position;
-            var part = target.GetComponentsInChildren<BoxCollider>().First(c => !c.bounds.Contains(eyes));
-            player.originT.rotation = Quaternion.LookRotation(part.bounds.center - eyes);
+            var part = target.GetComponentsInChildren<BoxCollider>().FirstOrDefault(c => !c.bounds.Contains(eyes));
+            if (part)
+            {
+                player.originT.rotation = Quaternion.LookRotation(part.bounds.center - eyes);
+            }
             bool seen = player.clPlayer.highlightEntity == target;
-            EngineLoop.Command(seen || player.curTransport ? "release W" : "hold W");
+            EngineLoop.Command(seen || player.curTransport ? "release W" : "hold " + (part ? "W" : "S"));
+            EngineLoop.Command(part ? "release S" : "release W");
             return seen;
         }, 10), "can't see " + target.name + " at " + target.GetPosition() + target.GetComponent<Collider>().bounds + target.GetRotation().eulerAngles + " eye " + player.originT.position + " from " + player.GetPosition() + " hl " + player.clPlayer.highlightEntity + " lc " + client.clManager.lockedCursor + " in " + player.input + " ts " + player.clPlayer.typingState + " menu " + client.clManager.currentMenu + " cap " + player.IsCapable() + " v " + player.positionRB.velocity + " fwd " + player.originT.forward);
         client.Command("key Mouse2");
