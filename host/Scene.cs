@@ -230,6 +230,8 @@ public static class Scene
         var cap = (ShWearable)Item<ShWearable>("Cap", "value", 20, "weight", 0.1f, "type", WearableType.Head);
         var vest = (ShWearable)Item<ShWearable>("Vest", "value", 300, "weight", 3, "type", WearableType.Armor, "protection", 0.5f);
         var furniture = Kind<ShFurniture>("Cabinet", new Vector3(1, 2, 1), "itemName", "Cabinet", "needItem", true, "value", 150, "weight", 5);
+        // placed, it is itself (as ShPlaceable takes when unset) and uses itself up
+        Set(furniture, "placeableEntity", null, "ammoItem", furniture);
         var license = Item<ShEquipable>("License", "value", 200);
         Set(manager, "money", money, "hands", hands, "toolkit", Item<ShEquipable>("Toolkit", "value", 100, "weight", 1),
             "lockpick", Item<ShEquipable>("Lockpick", "value", 50, "weight", 0.1f, "illegal", true),

@@ -355,6 +355,8 @@ public class ClPlayer : ClMovable
             else
             {
                 clManager.SendToServer(Channel.Unreliable, (byte)Packets.UpdatePlayer, player.GetPosition(), player.GetRotation());
+                // The view's pitch too: the server aims what the player uses from it.
+                clManager.SendToServer(Channel.Unreliable, (byte)Packets.UpdateRotation, player.GetRotationT().rotation);
             }
         }
     }

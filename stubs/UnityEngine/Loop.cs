@@ -41,7 +41,9 @@ namespace UnityEngine
         /// stdin are applied at the start of a frame.</summary>
         public static void Run()
         {
-            if (consoleThread == null)
+            // A -batchmode player has no keyboard or screen: it leaves the console (which a server
+            // started by a client shares with it) to the client
+            if (consoleThread == null && Array.IndexOf(Environment.GetCommandLineArgs(), "-batchmode") < 0)
             {
                 consoleThread = new Thread(() =>
                 {

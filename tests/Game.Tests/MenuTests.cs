@@ -59,6 +59,7 @@ public class MenuTests
             client.Command("send MainMenu Controls");
             Button<ClControlButton>("functionLabel", "Jump").ShowActionMenu();
             client.Command("send Remap OnPointerClick");
+            client.Command("key Mouse0");
             client.Command("key J");
             Assert.Equal("J", Label(Button<ClControlButton>("functionLabel", "Jump"), "keyLabel"));
             client.Command("send ControlsMenu Confirm");
@@ -69,6 +70,10 @@ public class MenuTests
             Assert.Equal(0.25f, AudioListener.volume);
             Assert.False(client.manager.mainCamera.fogComponent.enabled);
             Assert.Equal(KeyCode.J, client.manager.keyInput[(int)Key.Jump].key);
+            client.Command("send MainMenu Controls");
+            Assert.False(Button<ClControlButton>("functionLabel", "Fire").GetComponent<Button>().interactable);
+            client.Command("send ControlsMenu Defaults");
+            Assert.Equal("Space", Label(Button<ClControlButton>("functionLabel", "Jump"), "keyLabel"));
         }
     }
 
@@ -98,6 +103,11 @@ public class MenuTests
             Assert.True(client.Until(() => client.Menu<ServerInfoMenu>()), "no server info");
             client.Command("key Escape");
             client.Command("key Escape");
+            client.Command("send PauseMenu Settings");
+            client.Command("send SettingsMenu Confirm");
+            // in game, a closed menu gives the controls back instead of the main menu
+            Assert.True(!client.Menu<MainMenu>() && client.clManager.lockedCursor, "not back in game");
+            client.Command("key Escape");
             Assert.True(client.Menu<PauseMenu>(), "no pause menu");
             client.Command("send PauseMenu Suicide");
             Assert.True(client.Until(() => player.IsDead()), "alive");
@@ -118,6 +128,22 @@ public class MenuTests
             Assert.True(client.Until(() => Shown("functionText")?.StartsWith("Job: Citizen") == true), "no status");
             client.Command("key F2");
             Assert.True(client.Until(() => !client.clManager.currentFunctionMenu), "not closed");
+        }
+    }
+
+    [Fact]
+    public void F4ClosesFunctionMenuAndShowsServerInfo()
+    {
+        using (var client = new Client())
+        {
+            client.Register(Client.NewName());
+            Assert.True(client.Until(() => client.Menu<ServerInfoMenu>()), "no server info at start");
+            client.Command("key Escape");
+            Assert.False(client.Menu<ServerInfoMenu>());
+            client.Command("key F1");
+            Assert.True(client.Until(() => client.clManager.currentFunctionMenu), "no function menu");
+            client.Command("key F4");
+            Assert.True(client.Until(() => client.Menu<ServerInfoMenu>() && !client.clManager.currentFunctionMenu), "no server info");
         }
     }
 
@@ -179,7 +205,7 @@ public class SingleplayerTests
                 client.Command("send RegisterMenu Confirm");
                 Assert.True(client.Until(() => client.player && client.clManager.loaded), "no player");
             }
-            Assert.True(Client.Wait(() => LocalServers().Length == 0, 10), "server still running" + Process.Start(new ProcessStartInfo("ss", "-tanp") { RedirectStandardOutput = true }).StandardOutput.ReadToEnd());
+            Assert.True(Client.Wait(() => LocalServers().Length == 0, 10), "server still running");
         }
         finally
         {

@@ -15,11 +15,13 @@ public class PlayTests
     {
     }
 
-    static ShPlayer Play(Client c)
+    internal static ShPlayer Play(Client c)
     {
         var player = c.Register(Client.NewName());
         c.Command("key Escape"); // the server info shown at login
         Assert.True(c.Until(() => c.clManager.lockedCursor && !c.clManager.currentMenu), "menu open");
+        Assert.True(c.Until(() => Object.FindObjectOfType<ShATM>()), "nothing around"); // the sector's entities follow
+
         return player;
     }
 
@@ -31,7 +33,7 @@ public class PlayTests
         c.Frames(20); // the last position reaches the server
     }
 
-    static void WalkTo(Client c, float x)
+    internal static void WalkTo(Client c, float x)
     {
         if (x > c.player.GetPosition().x)
             Walk(c, "D", p => p.x >= x - 0.1f);
@@ -47,7 +49,7 @@ public class PlayTests
         c.Command("send " + action.Replace(" ", "") + " OnPointerClick");
     }
 
-    static T Open<T>(Client c, string action) where T : Component
+    internal static T Open<T>(Client c, string action) where T : Component
     {
         Use(c, action);
         Assert.True(c.Until(() => c.Menu<T>()), "no " + typeof(T).Name);
@@ -70,18 +72,18 @@ public class PlayTests
         c.Command("send " + action.Replace(" ", "") + " OnPointerClick");
     }
 
-    static void Count(Client c, ShItem item, int count)
+    internal static void Count(Client c, ShItem item, int count)
     {
         Assert.True(c.Until(() => c.player.MyItemCount(item.index) == count), item.itemName + " " + c.player.MyItemCount(item.index));
     }
 
-    static ShItem Item(Client c, string name) => c.manager.entityArray.OfType<ShItem>().First(i => i.itemName == name);
+    internal static ShItem Item(Client c, string name) => c.manager.entityArray.OfType<ShItem>().First(i => i.itemName == name);
 
     static ShPlayer Merchant() => Object.FindObjectsOfType<ShPlayer>().First(p => p.playerType == PlayerType.Merchant);
 
-    static bool Said(string text) => Object.FindObjectsOfType<Message>().Any(m => m.messageText.text.Contains(text));
+    internal static bool Said(string text) => Object.FindObjectsOfType<Message>().Any(m => m.messageText.text.Contains(text));
 
-    static void Buy(Client c, ShItem item, int amount)
+    internal static void Buy(Client c, ShItem item, int amount)
     {
         int count = c.player.MyItemCount(item.index);
         ItemAction(c, item, ButtonType.Buyable, "Buy X");
@@ -107,7 +109,7 @@ public class PlayTests
             c.Command("hold LeftAlt");
             Assert.Equal(StanceIndex.Crouch, player.stance.index);
             c.Command("release LeftAlt");
-            Assert.Equal(StanceIndex.Stand, player.stance.index);
+            Assert.True(c.Until(() => player.stance.index == StanceIndex.Stand), "still crouching");
             var camera = c.manager.mainCamera;
             var mode = camera.cameraMode;
             c.Command("key C");
@@ -158,11 +160,13 @@ public class PlayTests
         Count(c, item, 1);
         Assert.True(player.MyMoneyCount() < money);
         ItemAction(c, item, ButtonType.Sellable, "Get Item Value");
-        Assert.True(c.Until(() => Said(buys.Item1 == null ? "Outta my face" : item.itemName + " sells for $")));
+        string answer = buys.Item1 == null ? "Outta my face" : item.itemName + " sells for $";
+        Assert.True(c.Until(() => Said(answer)));
+        var value = Object.FindObjectsOfType<Message>().Select(m => m.messageText.text).First(t => t.Contains(answer)).Split('$');
         money = player.MyMoneyCount();
         ItemAction(c, item, ButtonType.Sellable, "Sell One");
         Count(c, item, buys.Item1 == null ? 1 : 0);
-        Assert.True(buys.Item1 == null ? player.MyMoneyCount() == money : player.MyMoneyCount() > money);
+        Assert.Equal(money + (buys.Item1 == null ? 0 : int.Parse(value[1])), player.MyMoneyCount()); // sold for the value asked
     }
 
     // Another player, standing at the spawn point; this one steps back until it faces it closely
@@ -252,6 +256,9 @@ public class PlayTests
         ItemAction(c, cap, ButtonType.Unequipped, "Put On");
         Assert.True(c.Until(() => player.curWearables[(int)WearableType.Head].index == cap.index), "cap not worn");
         Count(c, cap, 0);
+        ItemAction(c, cap, ButtonType.Equipped, "Take Off");
+        Count(c, cap, 1);
+        Assert.Equal(c.manager.nullWearable[(int)WearableType.Head].index, player.curWearables[(int)WearableType.Head].index);
         ItemAction(c, burger, ButtonType.Unequipped, "Consume");
         Count(c, burger, 1);
         c.Command("send EquipmentMenu DropInventory");
@@ -295,6 +302,154 @@ public class PlayTests
         Assert.True(c.Until(() => player.MyMoneyCount() == money - 60 && Shows(c, "bankBalanceText", "$60")), "no withdraw");
     }
 
-    static bool Shows(Client c, string name, string text) =>
+    internal static bool Shows(Client c, string name, string text) =>
         Object.FindObjectsOfType<UnityEngine.UI.Text>().Any(t => t.name == name && t.text == text);
+}
+
+/// <summary>
+/// The rules under those jobs, as the server answers them: each refused move is followed by an
+/// allowed one, whose answer shows that the refused one changed nothing.
+/// </summary>
+[Collection("Online")]
+public class PlayRuleTests
+{
+    public PlayRuleTests(Servers servers)
+    {
+    }
+
+    static ShPlayer Shop(Client c)
+    {
+        var player = PlayTests.Play(c);
+        PlayTests.WalkTo(c, 4);
+        PlayTests.Open<ShoppingMenu>(c, "Shop");
+        return player;
+    }
+
+    [Theory]
+    [InlineData("Pistol", 3, "Not enough funds")] // 3 x 500 for 1000
+    [InlineData("Burger", 50, null)] // more than the stock
+    [InlineData("Burger", 0, null)]
+    public void ShopRefusesABuy(string name, int amount, string message)
+    {
+        using var c = new Client();
+        var player = Shop(c);
+        ShItem item = PlayTests.Item(c, name), burger = PlayTests.Item(c, "Burger");
+        int money = player.MyMoneyCount();
+        c.Menu<ShoppingMenu>().TakeAmount(item.index, amount);
+        c.Menu<ShoppingMenu>().TakeAmount(burger.index, 1);
+        PlayTests.Count(c, burger, 1);
+        Assert.Equal(item == burger ? 1 : 0, player.MyItemCount(item.index));
+        Assert.Equal(money - burger.GetValue(Merchant(c).MyItemCount(burger.index) + 1, true), player.MyMoneyCount());
+        Assert.True(message == null || PlayTests.Said(message));
+    }
+
+    [Fact]
+    public void BankBalanceKeptAcrossLogin()
+    {
+        string name;
+        int money;
+        using (var c = new Client())
+        {
+            var player = PlayTests.Play(c);
+            name = player.username;
+            money = player.MyMoneyCount();
+            PlayTests.Open<ATMMenu>(c, "Access ATM");
+            c.Command("type inputField 100");
+            c.Command("send ATMMenu Deposit");
+            Assert.True(c.Until(() => PlayTests.Shows(c, "bankBalanceText", "$100")));
+        }
+        using (var c = new Client())
+        {
+            var player = c.Login(name);
+            Assert.Equal(money - 100, player.MyMoneyCount());
+            c.Command("key Escape");
+            Assert.True(c.Until(() => Object.FindObjectOfType<ShATM>()));
+            PlayTests.Open<ATMMenu>(c, "Access ATM");
+            Assert.True(c.Until(() => PlayTests.Shows(c, "bankBalanceText", "$100")), "balance lost");
+        }
+    }
+
+    [Theory]
+    [InlineData(Packets.TrySetEquipable, "Pistol")]
+    [InlineData(Packets.SetWearable, "Cap")]
+    public void ServerRefusesWhatIsNotCarried(Packets packet, string name)
+    {
+        using var c = new Client();
+        var player = PlayTests.Play(c);
+        var item = PlayTests.Item(c, name);
+        c.clManager.SendToServer(Channel.Reliable, (byte)packet, item.index);
+        c.Command("key 6"); // surrender: allowed, and answered after the refused one
+        Assert.True(c.Until(() => player.curEquipable.index == c.manager.surrender.index));
+        Assert.DoesNotContain(item.index, player.curWearables.Where(w => w).Select(w => w.index));
+    }
+
+    static ShPlayer Merchant(Client c) => Object.FindObjectsOfType<ShPlayer>().First(p => p.playerType == PlayerType.Merchant);
+
+    [Theory]
+    [InlineData("Deposit", 5000)] // more than the cash
+    [InlineData("Withdraw", 50)] // more than the balance
+    [InlineData("Deposit", -5)]
+    public void AtmRefuses(string method, int amount)
+    {
+        using var c = new Client();
+        var player = PlayTests.Play(c);
+        int money = player.MyMoneyCount();
+        PlayTests.Open<ATMMenu>(c, "Access ATM");
+        c.Command("type inputField " + amount);
+        c.Command("send ATMMenu " + method);
+        c.Command("type inputField 10");
+        c.Command("send ATMMenu Deposit");
+        Assert.True(c.Until(() => player.MyMoneyCount() == money - 10 && PlayTests.Shows(c, "bankBalanceText", "$10")), "balance");
+    }
+
+    [Theory]
+    [InlineData(DeltaInv.OtherToMe, 100)] // more than the crate holds
+    [InlineData(DeltaInv.MeToOther, 1)] // a burger the player has not
+    [InlineData(DeltaInv.OtherToMe, -1)]
+    public void ContainerRefusesATransfer(byte deltaType, int amount)
+    {
+        using var c = new Client();
+        var player = PlayTests.Play(c);
+        var burger = PlayTests.Item(c, "Burger");
+        PlayTests.WalkTo(c, 8);
+        var menu = PlayTests.Open<ViewMenu>(c, "View Items");
+        int stock = player.otherEntity.MyItemCount(burger.index);
+        if (deltaType == DeltaInv.OtherToMe)
+            menu.TakeAmount(burger.index, amount);
+        else
+            menu.GiveAmount(burger.index, amount);
+        menu.TakeAmount(burger.index, 1);
+        PlayTests.Count(c, burger, 1);
+        Assert.True(c.Until(() => player.otherEntity.MyItemCount(burger.index) == stock - 1));
+        menu.GiveAmount(burger.index, 1);
+        PlayTests.Count(c, burger, 0);
+    }
+
+    [Fact]
+    public void ShotsTakeAmmoUntilNoneIsLeft()
+    {
+        using var c = new Client();
+        var player = Shop(c);
+        ShItem pistol = PlayTests.Item(c, "Pistol"), ammo = PlayTests.Item(c, "Ammo");
+        PlayTests.Buy(c, pistol, 1);
+        PlayTests.Buy(c, ammo, 2);
+        c.Command("key Escape");
+        Assert.True(c.Until(() => !c.clManager.currentMenu));
+        PlayTests.WalkTo(c, 2); // nothing in the line of fire
+        c.clManager.SendToServer(Channel.Reliable, (byte)Packets.TrySetEquipable, pistol.index);
+        Assert.True(c.Until(() => player.curEquipable.index == pistol.index));
+        var gun = (ShGun)player.curEquipable;
+        Assert.Equal(2, gun.currentClip);
+        for (int left = 1; left >= 0; left--)
+        {
+            Assert.True(c.Until(() =>
+            {
+                EngineLoop.Command("key Mouse0"); // once the gun is ready again
+                return player.MyItemCount(ammo.index) == left;
+            }), "no shot");
+        }
+        Assert.Equal(0, gun.currentClip);
+        Assert.False(player.Fire());
+        Assert.False(gun.CanReload());
+    }
 }

@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
@@ -14,26 +15,28 @@ public class SocialTests
         this.servers = servers;
     }
 
-    // The process registers, the client registers or logs in as a saved character; both close the
-    // server's info. Returns the other player as this client sees it
-    static ShPlayer Pair(Client client, GameProcess process, string name, string saved = null)
+    // The process registers (or logs in as a saved character), the client registers (or joins as
+    // given); both close the server's info. Returns the other player as this client sees it
+    internal static ShPlayer Pair(Client client, GameProcess process, string name, System.Action join = null, bool saved = false)
     {
-        process.Register(name);
-        if (saved == null)
+        if (saved)
         {
-            client.Register(Client.NewName());
+            Assert.True(process.Shows("newsText"), process.Output);
+            Send(process, "send MainMenu Multiplayer", "send ServersMenu Localhost", "", "type usernameField " + name, "type passwordField secret", "send LoginMenu Confirm");
+            Assert.True(process.Shows("healthText"), process.Output);
         }
         else
         {
-            client.Login(saved);
-            Assert.True(client.Until(() => client.Menu<ServerInfoMenu>()), "no server info");
+            process.Register(name);
         }
+        (join ?? (() => client.Register(Client.NewName())))();
+        Assert.True(client.Until(() => client.Menu<ServerInfoMenu>()), "no server info");
         Send(process, "send ServerInfoMenu CloseMenu");
         client.Command("send ServerInfoMenu CloseMenu");
         return Find(client, name);
     }
 
-    static ShPlayer Find(Client client, string name)
+    internal static ShPlayer Find(Client client, string name)
     {
         ShPlayer found = null;
         Assert.True(client.Until(() => found = Object.FindObjectsOfType<ShPlayer>().FirstOrDefault(p => p.username == name)), "no " + name);
@@ -67,16 +70,16 @@ public class SocialTests
     }
 
     // Picks an action on the entity in sight from the Use menu
-    static void Act(Client client, string action)
+    internal static void Act(Client client, string action)
     {
         client.Command("key Mouse2");
         client.Command("send " + action.Replace(" ", "") + " OnPointerClick");
     }
 
-    static bool Shows(Client client, string text, float seconds = 20f) =>
+    internal static bool Shows(Client client, string text, float seconds = 20f) =>
         client.Until(() => Object.FindObjectsOfType<Message>().Any(m => m.messageText.text.Contains(text)), seconds);
 
-    static void Send(GameProcess process, params string[] lines)
+    internal static void Send(GameProcess process, params string[] lines)
     {
         foreach (var line in lines)
         {
@@ -120,7 +123,7 @@ public class SocialTests
         using (var client = new Client())
         {
             var m = client.manager;
-            var other = Pair(client, process, name, Characters.Save(servers, m, JobIndex.Police, m.handcuffs, (m.handcuffs, 2)));
+            var other = Pair(client, process, name, () => client.Login(Characters.Save(servers, m, JobIndex.Police, m.handcuffs, (m.handcuffs, 2))));
             Meet(client, other);
             bool Crimes() => client.Until(() =>
             {
@@ -135,7 +138,9 @@ public class SocialTests
             client.Command("send CrimeMenu OfferTicket");
             Assert.True(client.Until(() => client.player.MyMoneyCount() == fine && other.offenses.Count == 0), "no ticket");
             client.Command("send CrimeMenu CloseMenu");
+            float health = client.player.health;
             Send(process, "key Mouse0");
+            Assert.True(client.Until(() => client.player.health < health), "not hit again " + health);
             client.Command("key Mouse0");
             Assert.True(client.Until(() => other.IsHandcuffed()), "not cuffed");
             Act(client, "Drug Test");
@@ -151,6 +156,172 @@ public class SocialTests
             Assert.False(Shows(client, "has no crimes", 1));
             Assert.True(client.Until(() => other.job.jobIndex == JobIndex.Prisoner), "not jailed " + string.Join("|", Object.FindObjectsOfType<Message>().Select(x => x.messageText.text)) + servers.server.Output);
             Assert.True(client.player.MyMoneyCount() > fine);
+        }
+    }
+
+    [Fact]
+    public void HandsUpRestrainSearchAndRob()
+    {
+        string name = Client.NewName();
+        using (var process = GameProcess.ClientProcess())
+        using (var client = new Client())
+        {
+            var m = client.manager;
+            var pistol = m.entityArray.OfType<ShGun>().First();
+            var other = Pair(client, process, name, () => client.Login(Characters.Save(servers, m, JobIndex.Citizen, pistol, (pistol, 1), (pistol.ammoItem, 12))));
+            Meet(client, other);
+            Act(client, "Hands Up");
+            Assert.True(process.Shows("Hands up!"), process.Output);
+            Send(process, "key Alpha6");
+            Assert.True(client.Until(() => other.curEquipable.index == m.surrender.index), "no surrender");
+            Act(client, "Restrain");
+            Assert.True(client.Until(() => other.IsRestrained()), "not restrained");
+            Act(client, "Search");
+            Assert.True(client.Until(() => client.Menu<SearchingMenu>()), "no search");
+            client.Menu<SearchingMenu>().TakeAmount(m.money.index, 100);
+            Assert.True(client.Until(() => client.player.MyMoneyCount() == 100 && client.player.offenses.Any(o => o.GetCrimeIndex() == CrimeIndex.Robbery)), "not robbed");
+        }
+    }
+
+    [Fact]
+    public void RobASafe()
+    {
+        using (var client = new Client())
+        {
+            var m = client.manager;
+            client.Login(Characters.Save(servers, m, JobIndex.Citizen, null));
+            Assert.True(client.Until(() => client.Menu<ServerInfoMenu>()), "no server info");
+            client.Command("send ServerInfoMenu CloseMenu");
+            ShApartment door = null;
+            Assert.True(client.Until(() => door = Object.FindObjectOfType<ShApartment>()), "no door");
+            client.Use(door, "Preview");
+            Assert.True(client.Until(() => !client.player.IsOutside()), "not inside");
+            ShSafe safe = null;
+            Assert.True(client.Until(() => safe = Object.FindObjectOfType<ShSafe>()), "no safe");
+            client.Use(safe, "Rob");
+            Assert.True(client.Until(() => client.Menu<SearchingMenu>()), "no safe");
+            client.Menu<SearchingMenu>().TakeAmount(m.money.index, 500);
+            Assert.True(client.Until(() => client.player.MyMoneyCount() == 500 && client.player.offenses.Any(o => o.GetCrimeIndex() == CrimeIndex.GrandLarceny)), "not robbed");
+        }
+    }
+
+    static bool Text(string text) => Object.FindObjectsOfType<UnityEngine.UI.Text>().Any(t => t.text == text);
+
+    [Fact]
+    public void MissionVoteStartsBattleRoyale()
+    {
+        string name = Client.NewName();
+        using (var process = GameProcess.ClientProcess())
+        using (var client = new Client())
+        {
+            var other = Pair(client, process, name);
+            client.Command("key Tab");
+            client.Command("send PlayersMenu MissionsMenu");
+            ClMissionButton button = null;
+            Assert.True(client.Until(() => button = Object.FindObjectOfType<ClMissionButton>()), "no missions");
+            button.ShowActionMenu();
+            client.Command("send StartVote OnPointerClick");
+            Assert.True(process.Shows("voteText: Battle Royale"), process.Output);
+            Send(process, "key PageUp");
+            Assert.True(client.Until(() => Text("2 player(s)")), "no vote");
+            Assert.True(client.Until(() => Object.FindObjectOfType<ShDeathZone>() && Text("2")), "no battle");
+            client.Command("key Escape");
+            client.Command("send PauseMenu Suicide");
+            Assert.True(Shows(client, name + " has won Battle Royale!"));
+        }
+    }
+
+    [Fact]
+    public void KickVoteNeedsMoreThanTwoPlayers()
+    {
+        string name = Client.NewName();
+        using (var process = GameProcess.ClientProcess())
+        using (var client = new Client())
+        {
+            var other = Pair(client, process, name);
+            client.Command("key Tab");
+            ClPlayerButton button = null;
+            Assert.True(client.Until(() => button = Object.FindObjectsOfType<ClPlayerButton>().FirstOrDefault(b => b.playerInfo.player == other)), "no button");
+            button.ShowActionMenu();
+            client.Command("send VoteKick OnPointerClick");
+            Assert.True(process.Shows("voteText: Kick " + name), process.Output);
+            Send(process, "key PageUp");
+            Assert.True(client.Until(() => Text("2 player(s)")), "no vote");
+            Assert.True(client.Until(() => !Object.FindObjectOfType<VoteKickPanel>()), "vote stays");
+            client.Frames(30);
+            Assert.True(other);
+        }
+    }
+}
+
+[CollectionDefinition("Admin")]
+public class AdminCollection : ICollectionFixture<Servers>
+{
+}
+
+/// <summary>Admin actions, on a server of their own: a kick blocks this machine's address.</summary>
+[Collection("Admin")]
+public class AdminTests
+{
+    readonly Servers servers;
+
+    public AdminTests(Servers servers)
+    {
+        this.servers = servers;
+    }
+
+    [Fact]
+    public void AdminRemovesJobArrestsTeleportsTimescalesBansAndKicks()
+    {
+        string admins = Path.Combine(GameProcess.Folder, "server", "admins.txt"), bans = Path.Combine(GameProcess.Folder, "server", "bans.txt");
+        string adminsText = File.ReadAllText(admins), bansText = File.ReadAllText(bans), admin = Client.NewName(), kicked = Client.NewName();
+        try
+        {
+            File.AppendAllText(admins, System.Environment.NewLine + admin);
+            using (var process = GameProcess.ClientProcess())
+            using (var second = GameProcess.ClientProcess())
+            using (var client = new Client())
+            {
+                var m = client.manager;
+                var other = SocialTests.Pair(client, process, Characters.Save(servers, m, JobIndex.Police, null), () => client.Register(admin), true);
+                Assert.True(client.player.admin);
+                void Admin(ShPlayer target, string action)
+                {
+                    client.Command("key Tab");
+                    ClPlayerButton button = null;
+                    Assert.True(client.Until(() => button = Object.FindObjectsOfType<ClPlayerButton>().FirstOrDefault(b => b.playerInfo.player == target)), "no button");
+                    button.ShowActionMenu();
+                    client.Command("send " + action.Replace(" ", "") + " OnPointerClick");
+                    client.Command("send PlayersMenu CloseMenu");
+                }
+                Admin(other, "Remove Job");
+                Assert.True(client.Until(() => other.job.jobIndex == JobIndex.Citizen), "job stays");
+                Admin(other, "Arrest");
+                Assert.True(client.Until(() => other.IsHandcuffed()), "not arrested");
+                client.Command("hold S");
+                client.Frames(30);
+                client.Command("release S");
+                Assert.True(client.player.Distance(other) > 2);
+                Admin(other, "Teleport");
+                Assert.True(client.Until(() => client.player.Distance(other) < 0.5f), "not there");
+                foreach (var line in new[] { "key Tab", "send PlayersMenu AdminMenu", "send AdminMenu TimescaleMenu", "type inputField 2", "send TimescaleMenu SendTimescale" })
+                {
+                    client.Command(line);
+                }
+                Assert.True(client.Until(() => Time.timeScale == 2), "no timescale");
+                Admin(other, "Ban");
+                Assert.True(client.Until(() => !other) && File.ReadAllText(bans).Contains("127.0.0.1"), "not banned");
+                File.WriteAllText(bans, bansText);
+                second.Register(kicked);
+                var third = SocialTests.Find(client, kicked);
+                Admin(third, "Kick");
+                Assert.True(client.Until(() => !third) && SocialTests.Shows(client, kicked + " was kicked"), "not kicked");
+            }
+        }
+        finally
+        {
+            File.WriteAllText(admins, adminsText);
+            File.WriteAllText(bans, bansText);
         }
     }
 }

@@ -145,6 +145,46 @@ public class WorldTests
             Assert.True(client.Until(() => player.MyMoneyCount() == 1500 && !player.ownedApartment && player.ownedPlace == null), "not sold");
         }
     }
+
+    [Fact]
+    public void BuyPlaceRepositionAndSellFurniture()
+    {
+        using (var client = new Client())
+        {
+            var player = Join(client, (m => m.money, 1150));
+            var door = Find<ShApartment>(client, Vector3.zero);
+            client.Use(door, "Buy");
+            Assert.True(client.Until(() => player.ownedApartment == door), "no apartment");
+            client.Use(door, "Enter");
+            Assert.True(client.Until(() => player.InApartment()), "not inside");
+            client.Use(player, "Furniture");
+            ClItemButton button = null;
+            Assert.True(client.Until(() => button = UnityEngine.Object.FindObjectsOfType<ClItemButton>().FirstOrDefault(b => b.itemInfo?.invItem.item is ShFurniture)), "no furniture");
+            button.ShowActionMenu();
+            client.Command("send Buy&Equip OnPointerClick");
+            Assert.True(client.Until(() => player.curEquipable is ShFurniture && player.MyMoneyCount() == 0), "not bought");
+            var placed = Place(client);
+            client.Use(placed, "Reposition");
+            Assert.True(client.Until(() => !placed && player.curEquipable is ShFurniture), "not in hand again");
+            placed = Place(client);
+            client.Use(placed, "Sell");
+            Assert.True(client.Until(() => !placed && player.MyMoneyCount() == 150), "not sold");
+        }
+    }
+
+    // Puts the furniture in hand on the floor ahead; the piece placed in the apartment
+    ShFurniture Place(Client client)
+    {
+        var player = client.player;
+        player.originT.rotation = Quaternion.Euler(45, 0, 0);
+        client.Frames(10);
+        Console.WriteLine("HIT " + ((ShUsable)player.curEquipable).HitCheck(out var hit) + hit.point + hit.collider + " use " + ((ShUsable)player.curEquipable).CanUse());
+        client.Command("key Mouse0");
+        ShFurniture placed = null;
+        Assert.True(client.Until(() => (placed = UnityEngine.Object.FindObjectsOfType<ShFurniture>().FirstOrDefault(f => f.GetParent() == player.ownedPlace.transform))
+            && !(player.curEquipable is ShFurniture)), "not placed " + string.Join("|", client.clManager.gameMessageBox.GetComponentsInChildren<UnityEngine.UI.Text>().Select(t => t.text)) + player.curEquipable + " sw " + player.switching + " mode " + player.mode + " st " + player.stance.functional + " lc " + client.clManager.lockedCursor + " menu " + client.clManager.currentMenu + " ts " + player.clPlayer.typingState + player.originT.position + player.originT.forward + " " + player.GetParent().position + string.Join("\n", servers.server.Output.Split('\n').Where(l => l.Contains("DBG") || l.Contains("xception"))));
+        return placed;
+    }
 }
 
 static class WorldUse
@@ -158,7 +198,11 @@ static class WorldUse
             // a part of it in sight (from inside a vehicle, its dashboard); standing in it, a step back
             var eyes = player.originT.position;
             var part = target.GetComponentsInChildren<BoxCollider>().FirstOrDefault(c => !c.bounds.Contains(eyes));
-            if (part)
+            if (target == player)
+            {
+                player.originT.rotation = Quaternion.Euler(-80, 0, 0);
+            }
+            else if (part)
             {
                 player.originT.rotation = Quaternion.LookRotation(part.bounds.center - eyes);
             }
