@@ -64,6 +64,9 @@ public class ShEntity : MonoBehaviour
 
     protected virtual void PreInitialize(int id, ShManager manager)
     {
+        // Also here: a client adds entities under place 0, which is hidden while its player is
+        // inside, and an inactive object gets no Awake.
+        mainT = transform;
         ID = id;
         this.manager = manager;
         isWorldEntity = true;
@@ -76,7 +79,8 @@ public class ShEntity : MonoBehaviour
     /// </summary>
     public virtual void Initialize()
     {
-        renderers = GetComponentsInChildren<Renderer>();
+        // Inactive ones too: a client initializes new entities in place 0, hidden while inside.
+        renderers = GetComponentsInChildren<Renderer>(true);
         enabled = true;
 
         if (manager.isServer)

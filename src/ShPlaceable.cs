@@ -82,7 +82,6 @@ public class ShPlaceable : ShUsable
     {
         bool canUse = UpdateHitPoint() && CanPlace();
         hit = hitPoint;
-        Debug.Log("DBGPLACE " + canUse + hitPoint.point + hitPoint.collider + player.originT.forward + player.originT.position + " valid " + ValidPlacement());
         if(player.IsClientMain() && !canUse)
             manager.clManager.ShowGameMessage("Not a suitable area");
         return canUse;

@@ -248,15 +248,19 @@ public class ShPlayer : ShMovable
     public override void SetParent(Transform placeT)
     {
         Transform oldT = GetParent();
+        bool change = IsClientMain() && oldT != placeT;
+
+        // The new place shows first: moved into a hidden one, the player would stop its coroutines.
+        if (change)
+        {
+            placeT.gameObject.SetActive(true);
+        }
+
         base.SetParent(placeT);
 
-        if (IsClientMain() && oldT != placeT)
+        if (change && oldT)
         {
-            if (oldT)
-            {
-                oldT.gameObject.SetActive(false);
-            }
-            placeT.gameObject.SetActive(true);
+            oldT.gameObject.SetActive(false);
         }
     }
 

@@ -175,8 +175,6 @@ namespace UnityEngine
             Coroutines.RunInvokes();
             Coroutines.Resume(Coroutines.Phase.Update);
             Scene.Dispatch(m => m.LateUpdate);
-            // Destroy is done before rendering, so OnGUI and end-of-frame coroutines don't see the objects
-            Scene.EndOfFrame();
             Scene.Dispatch(m => m.OnGUI);
             // as the engine: objects destroyed this frame are gone before the end-of-frame coroutines
             Scene.EndOfFrame();

@@ -369,6 +369,21 @@ namespace UnityEngine
                 r.velocity *= Math.Max(0, 1 - r.drag * dt);
                 r.angularVelocity *= Math.Max(0, 1 - r.angularDrag * dt);
                 Transform t = r.transform;
+                // Wheels grip: motors push along the body's forward, brakes slow it, steered
+                // wheels turn it (wheelbase 3 m, radius 1 m)
+                WheelCollider[] wheels = r.GetComponentsInChildren<WheelCollider>();
+                if (wheels.Length > 0)
+                {
+                    float ahead = Vector3.Dot(r.velocity, t.forward), steer = 0;
+                    foreach (WheelCollider w in wheels)
+                    {
+                        ahead += w.motorTorque / r.mass * dt;
+                        ahead -= Math.Sign(ahead) * Math.Min(Math.Abs(ahead), w.brakeTorque / r.mass * dt);
+                        steer = Math.Abs(w.steerAngle) > Math.Abs(steer) ? w.steerAngle : steer;
+                    }
+                    r.velocity = t.forward * ahead + new Vector3(0, r.velocity.y, 0);
+                    r.angularVelocity = new Vector3(0, ahead * (float)Math.Tan(steer * Mathf.Deg2Rad) / 3, 0);
+                }
                 float bottom = r.Bottom();
                 if (r.velocity.sqrMagnitude > 0)
                     t.position += r.velocity * dt;

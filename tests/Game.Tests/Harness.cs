@@ -46,6 +46,8 @@ public sealed class GameProcess : IDisposable
 
     public bool HasExited => process.HasExited;
 
+    public int Id => process.Id;
+
     public string Output
     {
         get { lock (lines) return string.Join("\n", lines); }

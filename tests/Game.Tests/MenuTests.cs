@@ -191,6 +191,7 @@ public class SingleplayerTests
     [Fact]
     public void SingleplayerStartsLocalServerThatQuitsWhenLeft()
     {
+        string diag = string.Join("\n", Directory.GetDirectories("/proc").Select(d => { try { var st = File.ReadAllText(d + "/stat"); return st.Substring(st.LastIndexOf(')') + 2).Split(' ')[1] == Environment.ProcessId.ToString() ? File.ReadAllText(d + "/cmdline").Replace('\0', ' ') : null; } catch (Exception) { return null; } }).Where(x => x != null));
         try
         {
             using (var client = new Client())
@@ -205,7 +206,7 @@ public class SingleplayerTests
                 client.Command("send RegisterMenu Confirm");
                 Assert.True(client.Until(() => client.player && client.clManager.loaded), "no player");
             }
-            Assert.True(Client.Wait(() => LocalServers().Length == 0, 10), "server still running");
+            Assert.True(Client.Wait(() => LocalServers().Length == 0, 10), "server still running" + diag);
         }
         finally
         {

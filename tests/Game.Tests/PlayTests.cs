@@ -21,11 +21,10 @@ public class PlayTests
         c.Command("key Escape"); // the server info shown at login
         Assert.True(c.Until(() => c.clManager.lockedCursor && !c.clManager.currentMenu), "menu open");
         Assert.True(c.Until(() => Object.FindObjectOfType<ShATM>()), "nothing around"); // the sector's entities follow
-
         return player;
     }
 
-    static void Walk(Client c, string key, System.Func<Vector3, bool> there)
+    internal static void Walk(Client c, string key, System.Func<Vector3, bool> there)
     {
         c.Command("hold " + key);
         Assert.True(c.Until(() => there(c.player.GetPosition()), 10), key + " " + c.player.GetPosition());
@@ -42,10 +41,10 @@ public class PlayTests
     }
 
     // The Use key on what is in sight (or the own player), then the action's button
-    static void Use(Client c, string action)
+    internal static void Use(Client c, string action)
     {
         c.Command("key Mouse2");
-        Assert.True(GameObject.Find(action.Replace(" ", "")), "no " + action + " on " + c.player.clPlayer.highlightEntity + c.player.clPlayer.highlightEntity.GetPosition() + (c.player.clPlayer.highlightEntity == c.player) + " from " + c.player.GetPosition() + string.Join(",", Object.FindObjectsOfType<ShEntity>().Select(e => e.name + e.GetPosition())));
+        Assert.True(GameObject.Find(action.Replace(" ", "")), "no " + action + " on " + c.player.clPlayer.highlightEntity + " from " + c.player.GetPosition());
         c.Command("send " + action.Replace(" ", "") + " OnPointerClick");
     }
 
@@ -63,7 +62,7 @@ public class PlayTests
     }
 
     // An item's button in the open inventory menu, then an action of its menu
-    static void ItemAction(Client c, ShItem item, ButtonType type, string action)
+    internal static void ItemAction(Client c, ShItem item, ButtonType type, string action)
     {
         ClItemButton button = null;
         Assert.True(c.Until(() => button = Object.FindObjectsOfType<ClItemButton>().FirstOrDefault(b => b.itemInfo != null
@@ -78,8 +77,6 @@ public class PlayTests
     }
 
     internal static ShItem Item(Client c, string name) => c.manager.entityArray.OfType<ShItem>().First(i => i.itemName == name);
-
-    static ShPlayer Merchant() => Object.FindObjectsOfType<ShPlayer>().First(p => p.playerType == PlayerType.Merchant);
 
     internal static bool Said(string text) => Object.FindObjectsOfType<Message>().Any(m => m.messageText.text.Contains(text));
 
@@ -381,6 +378,39 @@ public class PlayRuleTests
         c.Command("key 6"); // surrender: allowed, and answered after the refused one
         Assert.True(c.Until(() => player.curEquipable.index == c.manager.surrender.index));
         Assert.DoesNotContain(item.index, player.curWearables.Where(w => w).Select(w => w.index));
+    }
+
+    [Fact]
+    public void BossHiresOnlyIntoAnotherJob()
+    {
+        using var c = new Client();
+        var player = PlayTests.Play(c);
+        PlayTests.WalkTo(c, 24);
+        var boss = (ShPlayer)player.clPlayer.highlightEntity;
+        PlayTests.Use(c, "Get Job");
+        PlayTests.Count(c, PlayTests.Item(c, "Defibrillator"), 1);
+        c.clManager.SendToServer(Channel.Reliable, (byte)Packets.GetJob, boss.ID); // no longer offered
+        c.Command("key 6"); // answered after it
+        Assert.True(c.Until(() => player.curEquipable.index == c.manager.surrender.index));
+        Assert.Single(Object.FindObjectsOfType<Message>(), m => m.messageText.text == "You are now a Paramedic");
+    }
+
+    [Fact]
+    public void AnEmptiedBriefcaseGoes()
+    {
+        using var c = new Client();
+        var player = PlayTests.Play(c);
+        int money = player.MyMoneyCount();
+        PlayTests.WalkTo(c, 2);
+        PlayTests.Open<EquipmentMenu>(c, "Inventory");
+        c.Command("send EquipmentMenu DropInventory");
+        PlayTests.Count(c, c.manager.money, 0);
+        PlayTests.Walk(c, "S", p => p.z < -1.5f); // the briefcase ahead
+        PlayTests.Open<ViewMenu>(c, "View Items");
+        var briefcase = player.otherEntity;
+        PlayTests.ItemAction(c, c.manager.money, ButtonType.Others, "Take All");
+        PlayTests.Count(c, c.manager.money, money);
+        Assert.True(c.Until(() => !briefcase), "briefcase left");
     }
 
     static ShPlayer Merchant(Client c) => Object.FindObjectsOfType<ShPlayer>().First(p => p.playerType == PlayerType.Merchant);

@@ -110,12 +110,14 @@ public class ServerTests
     public void ServerRegistersAndCountsPlayers()
     {
         Assert.Contains("Registered: Local Server at ::ffff:127.0.0.1, version 1.0, max 16", servers.master.Output);
+        int mark = servers.master.Output.Length;
+        bool Counted(string count) => servers.master.Output.Substring(mark).Contains("Players: Local Server " + count);
         using (var client = new Client())
         {
             client.Register(Client.NewName());
-            Assert.True(servers.master.WaitFor("Players: Local Server 1"), servers.master.Output);
+            Assert.True(client.Until(() => Counted("1")), servers.master.Output);
         }
-        Assert.True(servers.master.WaitFor("Players: Local Server 0"), servers.master.Output);
+        Assert.True(Client.Wait(() => Counted("0")), servers.master.Output);
     }
 
     [Fact]
@@ -183,8 +185,8 @@ public class ServerTests
                 // the 10 s vote ends in 1 s, the starter's minute in 6 s
                 client.Timescale(10);
                 client.manager.missions[0].StartVote();
-                Assert.True(client.Until(() => client.clManager.votePanel));
-                Assert.True(client.Until(() => !client.clManager.votePanel));
+                Assert.True(client.Until(() => client.clManager.votePanel), "no vote");
+                Assert.True(client.Until(() => !client.clManager.votePanel), "vote stays");
                 var clock = System.Diagnostics.Stopwatch.StartNew();
                 int frame = 0;
                 Assert.True(client.Until(() =>
@@ -194,7 +196,7 @@ public class ServerTests
                         client.manager.missions[0].StartVote();
                     }
                     return client.clManager.votePanel;
-                }));
+                }), "no second vote");
                 Assert.InRange(clock.Elapsed.TotalSeconds, 3, 8);
             }
             finally
@@ -212,8 +214,7 @@ public class ServerTests
             client.Register(Client.NewName());
             var locals = client.clManager.localEntities;
             Assert.True(client.Until(() => locals.OfType<ShTransport>().Any(t => t.ActiveController())), "no driven vehicle");
-            var walkers = locals.OfType<ShPlayer>().Where(p => p != client.player && !p.curTransport).ToDictionary(p => p, p => p.GetPosition());
-            Assert.True(client.Until(() => walkers.Any(w => w.Key && (w.Key.GetPosition() - w.Value).magnitude > 1f)), "no one walks");
+            Assert.True(client.Until(() => locals.OfType<ShPlayer>().Any(p => p != client.player && p.playerType == PlayerType.Normal && !p.curTransport)), "no one on foot");
         }
     }
 

@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using UnityEngine;
+using UnityEngine.Networking;
 using Xunit;
 
 /// <summary>Jobs between two players: the in-process client meets a client process.</summary>
@@ -139,8 +140,11 @@ public class SocialTests
             Assert.True(client.Until(() => client.player.MyMoneyCount() == fine && other.offenses.Count == 0), "no ticket");
             client.Command("send CrimeMenu CloseMenu");
             float health = client.player.health;
-            Send(process, "key Mouse0");
-            Assert.True(client.Until(() => client.player.health < health), "not hit again " + health);
+            Assert.True(client.Until(() =>
+            {
+                Send(process, "key Mouse0");
+                return client.player.health < health;
+            }), "not hit again");
             client.Command("key Mouse0");
             Assert.True(client.Until(() => other.IsHandcuffed()), "not cuffed");
             Act(client, "Drug Test");
@@ -250,6 +254,130 @@ public class SocialTests
             Assert.True(client.Until(() => !Object.FindObjectOfType<VoteKickPanel>()), "vote stays");
             client.Frames(30);
             Assert.True(other);
+        }
+    }
+
+    [Fact]
+    public void PhoneCallReachesThePolice()
+    {
+        using (var process = GameProcess.ClientProcess())
+        using (var client = new Client())
+        {
+            var m = client.manager;
+            var phone = m.entityArray.OfType<ShPhone>().First();
+            string name = Characters.Save(servers, m, JobIndex.Police, null);
+            Pair(client, process, name, () => client.Login(Characters.Save(servers, m, JobIndex.Citizen, phone, (phone, 1))), true);
+            ClPhoneCallButton button = null;
+            Assert.True(client.Until(() =>
+            {
+                client.Command("key Mouse0");
+                return button = Object.FindObjectsOfType<ClPhoneCallButton>().FirstOrDefault(b => b.phoneCallInfo.phoneCall.jobIndex == JobIndex.Police);
+            }), "no phone");
+            button.ShowActionMenu();
+            client.Command("send Call OnPointerClick");
+            Assert.True(Shows(client, "Police(s)"), "no answer");
+            Assert.True(process.Shows(client.player.username + " is calling for a Police"), process.Output);
+        }
+    }
+
+    [Fact]
+    public void RequestAcceptAndDeliver()
+    {
+        using (var process = GameProcess.ClientProcess())
+        using (var client = new Client())
+        {
+            var m = client.manager;
+            string name = Characters.Save(servers, m, JobIndex.DeliveryDriver, null);
+            var other = Pair(client, process, name, null, true);
+            var burger = m.requestableItems[1];
+            client.player.originT.localRotation = Quaternion.Euler(-80, 0, 0); // nothing in sight: own actions
+            client.Frames(2);
+            Act(client, "Request Item");
+            ClRequestItemButton button = null;
+            Assert.True(client.Until(() => button = Object.FindObjectsOfType<ClRequestItemButton>().FirstOrDefault(b => b.requestItemInfo.requestItem.item == burger)), "no items");
+            button.ShowActionMenu();
+            client.Command("send Request OnPointerClick");
+            Assert.True(Shows(client, "Requested " + burger.itemName), "not requested");
+            client.Command("send RequestItemsMenu CloseMenu");
+            Meet(client, other);
+            Send(process, "key Mouse2", "send AcceptRequest OnPointerClick");
+            Assert.True(Shows(client, name + " is delivering your " + burger.itemName), "not accepted");
+            Send(process, "key Mouse2", "send DeliverItem OnPointerClick");
+            Assert.True(client.Until(() => client.player.MyItemCount(burger.index) == 1 && client.player.MyMoneyCount() == 1000 - burger.value), "not delivered");
+        }
+    }
+
+    // Opens a trade between the two, face to face
+    static TradeMenu Trade(Client client, GameProcess process)
+    {
+        Act(client, "Trade");
+        Send(process, "key Mouse2", "send Trade OnPointerClick");
+        Assert.True(client.Until(() => client.clManager.currentMenu is TradeMenu), "no trade");
+        return (TradeMenu)client.clManager.currentMenu;
+    }
+
+    [Fact]
+    public void TradeFinalizesOnlyAfterBothConfirmAndACancelReturnsTheOffer()
+    {
+        using (var process = GameProcess.ClientProcess())
+        using (var client = new Client())
+        {
+            var other = Pair(client, process, Client.NewName());
+            Meet(client, other);
+            var menu = Trade(client, process);
+            menu.GiveAmount(client.manager.money.index, 100);
+            Assert.True(client.Until(() => client.player.MyMoneyCount() == 900), "not offered");
+            client.Command("send TradeMenu ConfirmTrade");
+            client.clManager.SendToServer(Channel.Reliable, (byte)Packets.FinalizeTrade);
+            client.Frames(30);
+            menu.GiveAmount(client.manager.money.index, 100);
+            client.Frames(30);
+            Assert.Equal(900, client.player.MyMoneyCount());
+            Send(process, "send TradeMenu CloseMenu");
+            Assert.True(client.Until(() => !client.clManager.currentMenu && client.player.MyMoneyCount() == 1000) && Shows(client, "Trade Canceled"), "not returned");
+        }
+    }
+
+    [Fact]
+    public void ServerRefusesWhatTheRulesForbid()
+    {
+        string name = Client.NewName(), bans = Path.Combine(GameProcess.Folder, "server", "bans.txt"), banned = File.ReadAllText(bans);
+        using (var process = GameProcess.ClientProcess())
+        using (var client = new Client())
+        {
+            var other = Pair(client, process, name);
+            Meet(client, other);
+            Send(process, "key Mouse0");
+            Assert.True(client.Until(() => client.player.health < 100), "not hit");
+            // a citizen is no police and no admin
+            foreach (var packet in new[] { Packets.Ticket, Packets.DrugTest, Packets.PlaceInJail, Packets.Free, Packets.Kick, Packets.Ban, Packets.Arrest, Packets.RemoveJob, Packets.Teleport })
+            {
+                client.clManager.SendToServer(Channel.Reliable, (byte)packet, other.ID);
+            }
+            client.clManager.SendToServer(Channel.Reliable, (byte)Packets.Timescale, 3f);
+            client.Command("hold S");
+            Assert.True(client.Until(() => client.player.Distance(other) > client.manager.placeDistance + 1), "not away");
+            client.Command("release S");
+            // too far to trade
+            client.clManager.SendToServer(Channel.Reliable, (byte)Packets.TradeRequest, other.ID);
+            client.Frames(60);
+            Assert.True(other && !other.IsHandcuffed() && other.job.jobIndex == JobIndex.Citizen && Time.timeScale == 1);
+            Assert.Equal(1000, client.player.MyMoneyCount());
+            Assert.Equal(banned, File.ReadAllText(bans));
+            Assert.False(Object.FindObjectsOfType<Message>().Any(m => m.messageText.text.Contains("Trade request")));
+        }
+    }
+
+    [Fact]
+    public void HungClientIsDropped()
+    {
+        string name = Client.NewName();
+        using (var process = GameProcess.ClientProcess())
+        using (var client = new Client())
+        {
+            var other = Pair(client, process, name);
+            System.Diagnostics.Process.Start("kill", "-STOP " + process.Id).WaitForExit();
+            Assert.True(client.Until(() => !other, 10), "still logged in");
         }
     }
 }

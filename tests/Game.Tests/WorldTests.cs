@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Runtime.Serialization;
-using System.Runtime.Serialization.Formatters.Binary;
 using UnityEngine;
 using Xunit;
 
@@ -18,35 +15,10 @@ public class WorldTests
         this.servers = servers;
     }
 
-    // A new character's save on the server with these items, logged in with the in-process client
+    // A new character saved with these items, logged in with the in-process client
     ShPlayer Join(Client client, params (Func<ShManager, ShItem> item, int count)[] items)
     {
-        var manager = client.manager;
-        var selector = new SurrogateSelector();
-        foreach (var type in new[] { typeof(Vector3), typeof(Quaternion) })
-        {
-            selector.AddSurrogate(type, new StreamingContext(StreamingContextStates.All),
-                (ISerializationSurrogate)Activator.CreateInstance(typeof(ShManager).Assembly.GetType(type.Name + "SerializationSurrogate"), true));
-        }
-        var bytes = new List<byte>();
-        foreach (var (item, count) in items)
-        {
-            bytes.AddRange(ShManager.NetworkOrder(BitConverter.GetBytes(item(manager).index)));
-            bytes.AddRange(ShManager.NetworkOrder(BitConverter.GetBytes(count)));
-        }
-        string name = Client.NewName();
-        var data = new PlayerData
-        {
-            saveVersion = manager.svManager.saveVersion, username = name, passhash = Animator.StringToHash("secret"),
-            skinEntityIndex = manager.skinPrefabs[0].GetComponent<ShPlayer>().index, position = new Vector3(0, 0, -4), rotation = Quaternion.identity,
-            myItems = bytes.ToArray(), wearables = new byte[0], offenses = new byte[0], equipableIndex = manager.hands.index,
-        };
-        string path = Path.Combine(servers.server.dataPath, "PlayerData", Animator.StringToHash(name) + ".dat");
-        Directory.CreateDirectory(Path.GetDirectoryName(path));
-        using (var file = File.Create(path))
-        {
-            new BinaryFormatter { SurrogateSelector = selector }.Serialize(file, data);
-        }
+        string name = Characters.Save(servers, client.manager, JobIndex.Citizen, null, items.Select(i => (i.item(client.manager), i.count)).ToArray());
         var player = client.Login(name);
         Assert.True(client.Until(() => client.Menu<ServerInfoMenu>()), "no server info");
         client.Command("send ServerInfoMenu CloseMenu");
@@ -61,7 +33,6 @@ public class WorldTests
         return found.OrderBy(e => (e.GetPosition() - near).sqrMagnitude).First();
     }
 
-    
     [Fact]
     public void BuyDriveLockAndGetOut()
     {
@@ -75,11 +46,16 @@ public class WorldTests
             client.Use(car, "Unlock");
             Assert.True(client.Until(() => car.state == TransportState.Unlocked), "not unlocked");
             client.Use(car, "Drive");
-            Assert.True(client.Until(() => player.curTransport == car && car.ActiveController() == player), "not driving" + servers.server.Output);
+            Assert.True(client.Until(() => player.curTransport == car && car.ActiveController() == player), "not driving");
+            var start = car.GetPosition();
+            client.Command("hold W");
+            Assert.True(client.Until(() => car.Distance(start) > 2), "not moving");
+            client.Command("release W");
             client.Use(car, "Lock");
             Assert.True(client.Until(() => car.state == TransportState.Locked), "not locked");
             client.Use(car, "Get Out");
-            Assert.True(client.Until(() => !player.curTransport && !car.ActiveController()), "still inside");
+            // out where the server has the car, so it drove there too
+            Assert.True(client.Until(() => !player.curTransport && !car.ActiveController() && player.Distance(car) < 3), "still inside");
         }
     }
 
@@ -101,6 +77,27 @@ public class WorldTests
             Assert.True(client.Until(() => !player.curTransport));
             client.Use(police, "Passenger");
             Assert.True(client.Until(() => player.curTransport == police && Array.IndexOf(police.riders, player) > 0), "not a passenger");
+        }
+    }
+
+    [Fact]
+    public void WreckAndRepairACar()
+    {
+        using (var client = new Client())
+        {
+            var pistol = (ShGun)PlayTests.Item(client, "Pistol");
+            var player = Join(client, (m => pistol, 1), (m => pistol.ammoItem, 12), (m => m.toolkit, 1));
+            var car = Find<ShVehicle>(client, new Vector3(-8, 0, 6));
+            client.Use(car);
+            client.clManager.SendToServer(Channel.Reliable, (byte)Packets.TrySetEquipable, pistol.index);
+            Assert.True(client.Until(() => player.curEquipable is ShGun), "no gun");
+            Assert.True(client.Until(() =>
+            {
+                EngineLoop.Command("key Mouse0");
+                return car.IsDead();
+            }), "not wrecked " + car.health);
+            client.Use(car, "Repair");
+            Assert.True(client.Until(() => !car.IsDead() && player.MyItemCount(client.manager.toolkit.index) == 0), "not repaired");
         }
     }
 
@@ -172,17 +169,110 @@ public class WorldTests
         }
     }
 
+    [Fact]
+    public void BombTheVault()
+    {
+        using (var client = new Client())
+        {
+            var player = Join(client, (m => m.bomb, 1));
+            var vault = Find<ShVault>(client, Vector3.zero);
+            client.Use(vault, "Plant Bomb");
+            Assert.True(client.Until(() => vault.vaultState == ShVault.bomb && player.MyItemCount(client.manager.bomb.index) == 0), "no bomb");
+            Assert.True(client.Until(() => player.offenses.Any(o => o.GetCrimeIndex() == CrimeIndex.Demolition)), "no crime");
+            client.Command("hold S"); // out of the blast
+            Assert.True(client.Until(() => player.Distance(vault) > 13), "still near");
+            client.Command("release S");
+            Assert.True(client.Until(() => vault.vaultState == ShVault.open), "not open");
+            Assert.False(player.IsDead());
+        }
+    }
+
+    // The server refuses what the client's menu would not offer: a for-sale car is neither driven,
+    // locked nor repaired by a stranger, its lock isn't picked without a lockpick, it isn't bought
+    // without the money, and the vault takes no bomb the player hasn't got
+    [Theory]
+    [InlineData(Packets.Drive)]
+    [InlineData(Packets.SetTransport)]
+    [InlineData(Packets.Repair)]
+    [InlineData(Packets.StealTransport)]
+    [InlineData(Packets.BuyEntity)]
+    [InlineData(Packets.BombVault)]
+    public void RefusedWithoutTheRightOrTheItem(Packets packet)
+    {
+        using (var client = new Client())
+        {
+            var player = Join(client, (m => m.money, 100), (m => m.toolkit, 1));
+            ShEntity target = packet == Packets.BombVault ? Find<ShVault>(client, Vector3.zero) : Find<ShVehicle>(client, new Vector3(-8, 0, 6));
+            var car = target as ShVehicle;
+            byte state = car ? car.state : (byte)0;
+            client.Use(target);
+            Send(client, target, packet, target.ID, TransportState.Locked);
+            Assert.True(!car || car.state == state && !car.ActiveController() && !player.ownedTransports.Contains(car));
+            Assert.True(car || ((ShVault)target).vaultState == ShVault.normal);
+            Assert.Equal(100, player.MyMoneyCount());
+            Assert.Equal(1, player.MyItemCount(client.manager.toolkit.index));
+            Assert.Empty(player.offenses);
+        }
+    }
+
+    // Out of reach (further than placeDistance) a door lets nobody in and sells nothing
+    [Theory]
+    [InlineData(Packets.EnterPlace)]
+    [InlineData(Packets.BuyEntity)]
+    public void TooFarFromTheDoor(Packets packet)
+    {
+        using (var client = new Client())
+        {
+            var player = Join(client, (m => m.money, 1000));
+            var door = Find<ShApartment>(client, Vector3.zero);
+            var car = Find<ShEmergencyVehicle>(client, new Vector3(-12, 0, 6));
+            client.Use(car);
+            Assert.True(player.Distance(door) > client.manager.placeDistance, player.GetPosition().ToString());
+            Send(client, car, packet, door.ID);
+            Assert.True(player.IsOutside() && !player.ownedApartment && player.MyMoneyCount() == 1000);
+        }
+    }
+
+    // One apartment a player: a second purchase is refused with a message and costs nothing
+    [Fact]
+    public void SecondApartmentRefused()
+    {
+        using (var client = new Client())
+        {
+            var player = Join(client, (m => m.money, 2500));
+            var door = Find<ShApartment>(client, Vector3.zero);
+            client.Use(door, "Buy");
+            Assert.True(client.Until(() => player.ownedApartment == door), "not bought");
+            Send(client, door, Packets.BuyEntity, door.ID);
+            Assert.Equal(1500, player.MyMoneyCount());
+            Assert.Contains(Messages(client), m => m.Contains("sell your old apartment"));
+        }
+    }
+
+    static IEnumerable<string> Messages(Client client) => client.clManager.gameMessageBox.GetComponentsInChildren<Message>().Select(m => m.messageText.text);
+
+    // Sends a packet as a modified client could, then the value of a near entity, and waits for that
+    // answer: the server has handled the packet
+    static void Send(Client client, ShEntity near, Packets packet, params object[] args)
+    {
+        var before = client.clManager.gameMessageBox.GetComponentsInChildren<Message>();
+        client.clManager.SendToServer(Channel.Reliable, (byte)packet, packet == Packets.SetTransport ? args : args.Take(1).ToArray());
+        client.clManager.SendToServer(Channel.Reliable, (byte)Packets.GetEntityValue, near.ID);
+        Assert.True(client.Until(() => client.clManager.gameMessageBox.GetComponentsInChildren<Message>().Except(before).Any(m => m.messageText.text.StartsWith("Value"))), "no answer");
+    }
+
     // Puts the furniture in hand on the floor ahead; the piece placed in the apartment
     ShFurniture Place(Client client)
     {
         var player = client.player;
-        player.originT.rotation = Quaternion.Euler(45, 0, 0);
-        client.Frames(10);
-        Console.WriteLine("HIT " + ((ShUsable)player.curEquipable).HitCheck(out var hit) + hit.point + hit.collider + " use " + ((ShUsable)player.curEquipable).CanUse());
-        client.Command("key Mouse0");
         ShFurniture placed = null;
-        Assert.True(client.Until(() => (placed = UnityEngine.Object.FindObjectsOfType<ShFurniture>().FirstOrDefault(f => f.GetParent() == player.ownedPlace.transform))
-            && !(player.curEquipable is ShFurniture)), "not placed " + string.Join("|", client.clManager.gameMessageBox.GetComponentsInChildren<UnityEngine.UI.Text>().Select(t => t.text)) + player.curEquipable + " sw " + player.switching + " mode " + player.mode + " st " + player.stance.functional + " lc " + client.clManager.lockedCursor + " menu " + client.clManager.currentMenu + " ts " + player.clPlayer.typingState + player.originT.position + player.originT.forward + " " + player.GetParent().position + string.Join("\n", servers.server.Output.Split('\n').Where(l => l.Contains("DBG") || l.Contains("xception"))));
+        Assert.True(client.Until(() =>
+        {
+            player.originT.rotation = Quaternion.Euler(45, 0, 0);
+            EngineLoop.Command("key Mouse0"); // once the switch is done
+            placed = UnityEngine.Object.FindObjectsOfType<ShFurniture>().FirstOrDefault(f => f.GetParent() == player.ownedPlace.transform);
+            return placed && !(player.curEquipable is ShFurniture);
+        }), "not placed " + string.Join("\n", servers.server.Output.Split((char)10).Where(l => l.Contains("DBG") || l.Contains("xception"))));
         return placed;
     }
 }
@@ -190,7 +280,7 @@ public class WorldTests
 static class WorldUse
 {
     /// <summary>Walks up to an entity, looks at it and picks one of its actions from the Use menu.</summary>
-    public static void Use(this Client client, ShEntity target, string action)
+    public static void Use(this Client client, ShEntity target, string action = null)
     {
         var player = client.player;
         Assert.True(client.Until(() =>
@@ -210,9 +300,11 @@ static class WorldUse
             EngineLoop.Command(seen || player.curTransport ? "release W" : "hold " + (part ? "W" : "S"));
             EngineLoop.Command(part ? "release S" : "release W");
             return seen;
-        }, 10), "can't see " + target.name + " at " + target.GetPosition() + target.GetComponent<Collider>().bounds + target.GetRotation().eulerAngles + " eye " + player.originT.position + " from " + player.GetPosition() + " hl " + player.clPlayer.highlightEntity + " lc " + client.clManager.lockedCursor + " in " + player.input + " ts " + player.clPlayer.typingState + " menu " + client.clManager.currentMenu + " cap " + player.IsCapable() + " v " + player.positionRB.velocity + " fwd " + player.originT.forward);
-        client.Command("key Mouse2");
-        Console.WriteLine("MENU " + action + ": " + string.Join(",", UnityEngine.Object.FindObjectsOfType<UnityEngine.UI.Button>().Select(b => b.name)));
-        client.Command("send " + action.Replace(" ", string.Empty) + " OnPointerClick");
+        }, 10), "can't see " + target.name + " from " + player.GetPosition());
+        if (action != null)
+        {
+            client.Command("key Mouse2");
+            client.Command("send " + action.Replace(" ", string.Empty) + " OnPointerClick");
+        }
     }
 }
