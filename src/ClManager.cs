@@ -673,7 +673,7 @@ public class ClManager : MonoBehaviour
         byte index = reader.ReadByte();
 
         // The own apartment is sold: the player owns none, as on the server.
-        if (myPlayer.ownedPlace == manager.places[index])
+        if (myPlayer && myPlayer.ownedPlace == manager.places[index])
         {
             myPlayer.ownedApartment = null;
             myPlayer.ownedPlace = null;

@@ -1,5 +1,6 @@
 // A stand-in for the Unity engine: physics queries test the colliders' world bounds; a Rigidbody
-// holds its velocity and moves its transform each fixed step. There is no solver and no contact.
+// holds its velocity and moves its transform each fixed step, and a falling body lands on the top of
+// a collider under it. There is no solver and no other contact.
 using System;
 using System.Collections.Generic;
 

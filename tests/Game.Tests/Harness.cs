@@ -107,14 +107,23 @@ public sealed class Servers : IDisposable
 
     public Servers()
     {
-        Assert.True(master.WaitFor("Master:"), master.Output);
-        server = GameProcess.Server();
-        Assert.True(master.WaitFor("Registered:"), master.Output + server.Output);
+        try
+        {
+            Assert.True(master.WaitFor("Master:"), master.Output);
+            server = GameProcess.Server();
+            Assert.True(master.WaitFor("Registered:"), master.Output + server.Output);
+        }
+        catch (Exception)
+        {
+            // a fixture that fails is not disposed: its programs would hold the ports for the next tests
+            Dispose();
+            throw;
+        }
     }
 
     public void Dispose()
     {
-        server.Dispose();
+        server?.Dispose();
         master.Dispose();
     }
 }

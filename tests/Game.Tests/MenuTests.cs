@@ -17,7 +17,7 @@ public class MenuTests
         this.servers = servers;
     }
 
-    public static string Label(Component c, string name) => c.GetComponentsInChildren<Text>().First(t => t.name == name).text;
+    static string Label(Component c, string name) => c.GetComponentsInChildren<Text>().First(t => t.name == name).text;
 
     static string Shown(string name) => UnityEngine.Object.FindObjectsOfType<Text>().FirstOrDefault(t => t.name == name)?.text;
 
@@ -191,7 +191,6 @@ public class SingleplayerTests
     [Fact]
     public void SingleplayerStartsLocalServerThatQuitsWhenLeft()
     {
-        string diag = string.Join("\n", Directory.GetDirectories("/proc").Select(d => { try { var st = File.ReadAllText(d + "/stat"); return st.Substring(st.LastIndexOf(')') + 2).Split(' ')[1] == Environment.ProcessId.ToString() ? File.ReadAllText(d + "/cmdline").Replace('\0', ' ') : null; } catch (Exception) { return null; } }).Where(x => x != null));
         try
         {
             using (var client = new Client())
@@ -206,7 +205,7 @@ public class SingleplayerTests
                 client.Command("send RegisterMenu Confirm");
                 Assert.True(client.Until(() => client.player && client.clManager.loaded), "no player");
             }
-            Assert.True(Client.Wait(() => LocalServers().Length == 0, 10), "server still running" + diag);
+            Assert.True(Client.Wait(() => LocalServers().Length == 0, 10), "server still running" + string.Join("\n", Directory.GetDirectories("/proc").Select(d => { try { return File.ReadAllText(d + "/cmdline").Replace('\0', ' '); } catch (Exception) { return null; } }).Where(x => x != null && x.Contains("dll"))) + Process.Start(new ProcessStartInfo("ss", "-tanp") { RedirectStandardOutput = true }).StandardOutput.ReadToEnd());
         }
         finally
         {

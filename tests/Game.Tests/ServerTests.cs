@@ -110,8 +110,8 @@ public class ServerTests
     public void ServerRegistersAndCountsPlayers()
     {
         Assert.Contains("Registered: Local Server at ::ffff:127.0.0.1, version 1.0, max 16", servers.master.Output);
-        int mark = servers.master.Output.Length;
-        bool Counted(string count) => servers.master.Output.Substring(mark).Contains("Players: Local Server " + count);
+        // the master's latest count, sent on a change every 5 s
+        bool Counted(string count) => servers.master.Output.Split('\n').LastOrDefault(l => l.StartsWith("Players:")) == "Players: Local Server " + count;
         using (var client = new Client())
         {
             client.Register(Client.NewName());

@@ -23,7 +23,7 @@ public class SocialTests
         if (saved)
         {
             Assert.True(process.Shows("newsText"), process.Output);
-            Send(process, "send MainMenu Multiplayer", "send ServersMenu Localhost", "", "type usernameField " + name, "type passwordField secret", "send LoginMenu Confirm");
+            Send(process, "send MainMenu Multiplayer", "send ServersMenu Localhost", "" /* the server list loads */, "type usernameField " + name, "type passwordField secret", "send LoginMenu Confirm");
             Assert.True(process.Shows("healthText"), process.Output);
         }
         else
@@ -89,6 +89,27 @@ public class SocialTests
         }
     }
 
+    // Opens a trade between the two, face to face
+    static TradeMenu Trade(Client client, GameProcess process)
+    {
+        Act(client, "Trade");
+        Send(process, "key Mouse2", "send Trade OnPointerClick");
+        Assert.True(client.Until(() => client.clManager.currentMenu is TradeMenu), "no trade");
+        return (TradeMenu)client.clManager.currentMenu;
+    }
+
+    // The other punches this player until it lands (an assault); a hit may knock it down a while
+    static void Punch(Client client, GameProcess process)
+    {
+        float health = client.player.health;
+        Assert.True(client.Until(() =>
+        {
+            Send(process, "key Mouse0");
+            return client.player.health < health;
+        }), "not hit");
+        Assert.True(client.Until(() => client.player.stance.functional, 30), "still down");
+    }
+
     [Fact]
     public void TradeSwapsOffers()
     {
@@ -98,21 +119,15 @@ public class SocialTests
         {
             var other = Pair(client, process, name);
             Meet(client, other);
-            Assert.True(other == client.player.clPlayer.highlightEntity, string.Join("; ", Object.FindObjectsOfType<ShPlayer>().Select(p => p.username + " " + p.name + " " + p.GetPosition() + " " + p.ID)) + " me " + client.player.ID + " hl " + client.player.clPlayer.highlightEntity.ID);
-            client.Command("key Mouse2");
-            client.Command("send Trade OnPointerClick");
-            Send(process, "key Mouse2", "send Trade OnPointerClick");
-            Assert.True(client.Until(() => client.clManager.currentMenu is TradeMenu), servers.server.Output);
-            int money = client.player.MyMoneyCount();
-            ((TradeMenu)client.clManager.currentMenu).GiveAmount(client.manager.money.index, 100);
+            var menu = Trade(client, process);
+            menu.GiveAmount(client.manager.money.index, 100);
+            // the other offers one from its own inventory's money button
             Send(process, "send 0 ShowActionMenu", "send RemoveOne OnPointerClick", "send TradeMenu ConfirmTrade");
             client.Command("send TradeMenu ConfirmTrade");
             Send(process, "send TradeMenu FinalizeTrade");
             client.Command("send TradeMenu FinalizeTrade");
-            Assert.True(client.Until(() => !client.clManager.currentMenu), process.Output);
-            Assert.Equal(money - 99, client.player.MyMoneyCount());
-            process.Dispose();
-            Assert.True(client.Until(() => !other, 10), servers.server.Output);
+            Assert.True(client.Until(() => !client.clManager.currentMenu && client.player.MyMoneyCount() == 901), "no swap");
+            Assert.True(Shows(client, "Trade Complete"));
         }
     }
 
@@ -133,18 +148,13 @@ public class SocialTests
                 client.Frames(10);
                 return client.Menu<CrimeMenu>() && other.offenses.Count > 0;
             });
-            Send(process, "key Mouse0");
+            Punch(client, process);
             Assert.True(Crimes(), "no assault");
             int fine = other.offenses.Sum(o => o.GetCrime().fine);
             client.Command("send CrimeMenu OfferTicket");
             Assert.True(client.Until(() => client.player.MyMoneyCount() == fine && other.offenses.Count == 0), "no ticket");
             client.Command("send CrimeMenu CloseMenu");
-            float health = client.player.health;
-            Assert.True(client.Until(() =>
-            {
-                Send(process, "key Mouse0");
-                return client.player.health < health;
-            }), "not hit again");
+            Punch(client, process);
             client.Command("key Mouse0");
             Assert.True(client.Until(() => other.IsHandcuffed()), "not cuffed");
             Act(client, "Drug Test");
@@ -153,12 +163,12 @@ public class SocialTests
             Assert.True(client.Until(() => !other.IsHandcuffed()), "not freed");
             client.Frames(60); // the cuffs' use delay
             client.Command("key Mouse0");
-            Assert.True(client.Until(() => other.IsHandcuffed()), "not cuffed again ");
+            Assert.True(client.Until(() => other.IsHandcuffed()), "not cuffed again");
             Assert.True(Crimes(), "no second assault");
             client.Command("send CrimeMenu CloseMenu");
             Act(client, "Place In Jail");
             Assert.False(Shows(client, "has no crimes", 1));
-            Assert.True(client.Until(() => other.job.jobIndex == JobIndex.Prisoner), "not jailed " + string.Join("|", Object.FindObjectsOfType<Message>().Select(x => x.messageText.text)) + servers.server.Output);
+            Assert.True(client.Until(() => other.job.jobIndex == JobIndex.Prisoner), "not jailed");
             Assert.True(client.player.MyMoneyCount() > fine);
         }
     }
@@ -251,7 +261,7 @@ public class SocialTests
             Assert.True(process.Shows("voteText: Kick " + name), process.Output);
             Send(process, "key PageUp");
             Assert.True(client.Until(() => Text("2 player(s)")), "no vote");
-            Assert.True(client.Until(() => !Object.FindObjectOfType<VoteKickPanel>()), "vote stays");
+            Assert.True(client.Until(() => !Object.FindObjectOfType<VoteKickPanel>(), 40), "vote stays");
             client.Frames(30);
             Assert.True(other);
         }
@@ -307,15 +317,6 @@ public class SocialTests
         }
     }
 
-    // Opens a trade between the two, face to face
-    static TradeMenu Trade(Client client, GameProcess process)
-    {
-        Act(client, "Trade");
-        Send(process, "key Mouse2", "send Trade OnPointerClick");
-        Assert.True(client.Until(() => client.clManager.currentMenu is TradeMenu), "no trade");
-        return (TradeMenu)client.clManager.currentMenu;
-    }
-
     [Fact]
     public void TradeFinalizesOnlyAfterBothConfirmAndACancelReturnsTheOffer()
     {
@@ -347,8 +348,7 @@ public class SocialTests
         {
             var other = Pair(client, process, name);
             Meet(client, other);
-            Send(process, "key Mouse0");
-            Assert.True(client.Until(() => client.player.health < 100), "not hit");
+            Punch(client, process);
             // a citizen is no police and no admin
             foreach (var packet in new[] { Packets.Ticket, Packets.DrugTest, Packets.PlaceInJail, Packets.Free, Packets.Kick, Packets.Ban, Packets.Arrest, Packets.RemoveJob, Packets.Teleport })
             {

@@ -189,7 +189,8 @@ public class WorldTests
 
     // The server refuses what the client's menu would not offer: a for-sale car is neither driven,
     // locked nor repaired by a stranger, its lock isn't picked without a lockpick, it isn't bought
-    // without the money, and the vault takes no bomb the player hasn't got
+    // without the money; the vault takes no bomb the player hasn't got; furniture is bought, sold or
+    // moved only in the own apartment
     [Theory]
     [InlineData(Packets.Drive)]
     [InlineData(Packets.SetTransport)]
@@ -197,19 +198,25 @@ public class WorldTests
     [InlineData(Packets.StealTransport)]
     [InlineData(Packets.BuyEntity)]
     [InlineData(Packets.BombVault)]
+    [InlineData(Packets.BuyFurniture)]
+    [InlineData(Packets.RemoveEntity)]
+    [InlineData(Packets.RepositionEntity)]
     public void RefusedWithoutTheRightOrTheItem(Packets packet)
     {
         using (var client = new Client())
         {
-            var player = Join(client, (m => m.money, 100), (m => m.toolkit, 1));
-            ShEntity target = packet == Packets.BombVault ? Find<ShVault>(client, Vector3.zero) : Find<ShVehicle>(client, new Vector3(-8, 0, 6));
+            var player = Join(client, (m => m.money, 200), (m => m.toolkit, 1));
+            ShEntity target = packet == Packets.BombVault ? Find<ShVault>(client, Vector3.zero)
+                : packet == Packets.BuyFurniture || packet == Packets.RemoveEntity || packet == Packets.RepositionEntity ? Find<ShFurniture>(client, new Vector3(20, 0, 4))
+                : Find<ShVehicle>(client, new Vector3(-8, 0, 6));
             var car = target as ShVehicle;
             byte state = car ? car.state : (byte)0;
             client.Use(target);
-            Send(client, target, packet, target.ID, TransportState.Locked);
+            Send(client, target, packet, packet == Packets.BuyFurniture ? target.index : target.ID, TransportState.Locked);
             Assert.True(!car || car.state == state && !car.ActiveController() && !player.ownedTransports.Contains(car));
-            Assert.True(car || ((ShVault)target).vaultState == ShVault.normal);
-            Assert.Equal(100, player.MyMoneyCount());
+            Assert.True(!(target is ShVault vault) || vault.vaultState == ShVault.normal);
+            Assert.True(target && player.curEquipable.index == client.manager.hands.index);
+            Assert.Equal(200, player.MyMoneyCount());
             Assert.Equal(1, player.MyItemCount(client.manager.toolkit.index));
             Assert.Empty(player.offenses);
         }
@@ -230,6 +237,30 @@ public class WorldTests
             Assert.True(player.Distance(door) > client.manager.placeDistance, player.GetPosition().ToString());
             Send(client, car, packet, door.ID);
             Assert.True(player.IsOutside() && !player.ownedApartment && player.MyMoneyCount() == 1000);
+        }
+    }
+
+    // An apartment is saved with its owner: the next login owns it again, the money not refunded
+    [Fact]
+    public void ApartmentKeptOverLogins()
+    {
+        string name, save;
+        DateTime written;
+        using (var client = new Client())
+        {
+            var player = Join(client, (m => m.money, 1000));
+            name = player.username;
+            save = System.IO.Path.Combine(servers.server.dataPath, "PlayerData", Animator.StringToHash(name) + ".dat");
+            written = System.IO.File.GetLastWriteTimeUtc(save);
+            var door = Find<ShApartment>(client, Vector3.zero);
+            client.Use(door, "Buy");
+            Assert.True(client.Until(() => player.ownedApartment == door), "not bought");
+        }
+        Assert.True(Client.Wait(() => System.IO.File.GetLastWriteTimeUtc(save) > written), "not saved at leaving");
+        using (var client = new Client())
+        {
+            var player = client.Login(name);
+            Assert.True(client.Until(() => player.ownedApartment && player.ownedPlace != null && player.MyMoneyCount() == 0), "not owned again");
         }
     }
 
