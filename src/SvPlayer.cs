@@ -160,6 +160,15 @@ public class SvPlayer : SvMovable
 
         SendToSelf(Channel.Reliable, ClPacket.ProgressMenu, world.Count);
 
+        // The apartment copies made before this player came, as SvApartment tells every client.
+        foreach (ShApartment apartment in svManager.apartments)
+        {
+            foreach (KeyValuePair<byte, Place> clone in apartment.svApartment.clones)
+            {
+                SendToSelf(Channel.Reliable, ClPacket.CloneInterior, clone.Value.GetIndex(), apartment.svApartment.place.GetIndex(), clone.Key);
+            }
+        }
+
         foreach (ShEntity entity in world)
         {
             object[] initializeArgs = null;

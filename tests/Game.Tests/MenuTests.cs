@@ -205,7 +205,7 @@ public class SingleplayerTests
                 client.Command("send RegisterMenu Confirm");
                 Assert.True(client.Until(() => client.player && client.clManager.loaded), "no player");
             }
-            Assert.True(Client.Wait(() => LocalServers().Length == 0, 10), "server still running" + string.Join("\n", Directory.GetDirectories("/proc").Select(d => { try { return File.ReadAllText(d + "/cmdline").Replace('\0', ' '); } catch (Exception) { return null; } }).Where(x => x != null && x.Contains("dll"))) + Process.Start(new ProcessStartInfo("ss", "-tanp") { RedirectStandardOutput = true }).StandardOutput.ReadToEnd());
+            Assert.True(Client.Wait(() => LocalServers().Length == 0, 10), "server still running\n" + Process.Start(new ProcessStartInfo("ss", "-tan") { RedirectStandardOutput = true }).StandardOutput.ReadToEnd());
         }
         finally
         {

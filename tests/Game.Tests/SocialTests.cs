@@ -53,19 +53,31 @@ public class SocialTests
         client.player.originT.localRotation = Quaternion.identity;
     }
 
-    // Walks (key W) to stand in front of the other player, face to face
-    static void Meet(Client client, ShPlayer other)
+    // The other steps back (key S) from the spawn, where other tests leave things; this player
+    // walks (key W) to stand in front of it, face to face
+    static void Meet(Client client, GameProcess process, ShPlayer other)
     {
-        var spot = other.GetPosition() + other.transform.forward * 1.5f;
-        Face(client, spot);
+        Send(process, "hold S");
+        bool back = client.Until(() => other.GetPosition().z < -3);
+        Send(process, "release S");
+        Assert.True(back, "not back");
+        var last = other.GetPosition();
+        Assert.True(client.Until(() =>
+        {
+            client.Frames(10);
+            bool still = Vector3.Distance(last, other.GetPosition()) < 0.01f;
+            last = other.GetPosition();
+            return still;
+        }), "not still");
+        Vector3 Spot() => other.GetPosition() + other.transform.forward * 1.5f;
         client.Command("hold W");
         bool there = client.Until(() =>
         {
-            Face(client, spot);
-            return client.player.Distance(spot) < 0.4f;
+            Face(client, Spot());
+            return client.player.Distance(Spot()) < 0.4f;
         });
         client.Command("release W");
-        Assert.True(there, "at " + client.player.GetPosition() + " not " + spot);
+        Assert.True(there, "at " + client.player.GetPosition() + " not " + Spot());
         Face(client, other.GetPosition());
         client.Frames(20);
     }
@@ -118,7 +130,7 @@ public class SocialTests
         using (var client = new Client())
         {
             var other = Pair(client, process, name);
-            Meet(client, other);
+            Meet(client, process, other);
             var menu = Trade(client, process);
             menu.GiveAmount(client.manager.money.index, 100);
             // the other offers one from its own inventory's money button
@@ -140,14 +152,20 @@ public class SocialTests
         {
             var m = client.manager;
             var other = Pair(client, process, name, () => client.Login(Characters.Save(servers, m, JobIndex.Police, m.handcuffs, (m.handcuffs, 2))));
-            Meet(client, other);
-            bool Crimes() => client.Until(() =>
+            Meet(client, process, other);
+            bool Crimes()
             {
-                client.Command("send CrimeMenu CloseMenu");
-                Act(client, "View Crimes");
-                client.Frames(10);
-                return client.Menu<CrimeMenu>() && other.offenses.Count > 0;
-            });
+                for (int i = 0; i < 5; i++)
+                {
+                    client.Command("send CrimeMenu CloseMenu");
+                    Act(client, "View Crimes");
+                    if (client.Until(() => client.Menu<CrimeMenu>() && other.offenses.Count > 0, 4))
+                    {
+                        return true;
+                    }
+                }
+                return false;
+            }
             Punch(client, process);
             Assert.True(Crimes(), "no assault");
             int fine = other.offenses.Sum(o => o.GetCrime().fine);
@@ -183,7 +201,7 @@ public class SocialTests
             var m = client.manager;
             var pistol = m.entityArray.OfType<ShGun>().First();
             var other = Pair(client, process, name, () => client.Login(Characters.Save(servers, m, JobIndex.Citizen, pistol, (pistol, 1), (pistol.ammoItem, 12))));
-            Meet(client, other);
+            Meet(client, process, other);
             Act(client, "Hands Up");
             Assert.True(process.Shows("Hands up!"), process.Output);
             Send(process, "key Alpha6");
@@ -309,7 +327,7 @@ public class SocialTests
             client.Command("send Request OnPointerClick");
             Assert.True(Shows(client, "Requested " + burger.itemName), "not requested");
             client.Command("send RequestItemsMenu CloseMenu");
-            Meet(client, other);
+            Meet(client, process, other);
             Send(process, "key Mouse2", "send AcceptRequest OnPointerClick");
             Assert.True(Shows(client, name + " is delivering your " + burger.itemName), "not accepted");
             Send(process, "key Mouse2", "send DeliverItem OnPointerClick");
@@ -324,7 +342,7 @@ public class SocialTests
         using (var client = new Client())
         {
             var other = Pair(client, process, Client.NewName());
-            Meet(client, other);
+            Meet(client, process, other);
             var menu = Trade(client, process);
             menu.GiveAmount(client.manager.money.index, 100);
             Assert.True(client.Until(() => client.player.MyMoneyCount() == 900), "not offered");
@@ -347,7 +365,7 @@ public class SocialTests
         using (var client = new Client())
         {
             var other = Pair(client, process, name);
-            Meet(client, other);
+            Meet(client, process, other);
             Punch(client, process);
             // a citizen is no police and no admin
             foreach (var packet in new[] { Packets.Ticket, Packets.DrugTest, Packets.PlaceInJail, Packets.Free, Packets.Kick, Packets.Ban, Packets.Arrest, Packets.RemoveJob, Packets.Teleport })
@@ -364,7 +382,7 @@ public class SocialTests
             Assert.True(other && !other.IsHandcuffed() && other.job.jobIndex == JobIndex.Citizen && Time.timeScale == 1);
             Assert.Equal(1000, client.player.MyMoneyCount());
             Assert.Equal(banned, File.ReadAllText(bans));
-            Assert.False(Object.FindObjectsOfType<Message>().Any(m => m.messageText.text.Contains("Trade request")));
+            Assert.DoesNotContain(Object.FindObjectsOfType<Message>(), m => m.messageText.text.Contains("Trade request"));
         }
     }
 

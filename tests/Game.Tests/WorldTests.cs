@@ -34,7 +34,7 @@ public class WorldTests
     }
 
     [Fact]
-    public void BuyDriveLockAndGetOut()
+    public void BuyDriveLockGetOutAndRideAlong()
     {
         using (var client = new Client())
         {
@@ -56,11 +56,32 @@ public class WorldTests
             client.Use(car, "Get Out");
             // out where the server has the car, so it drove there too
             Assert.True(client.Until(() => !player.curTransport && !car.ActiveController() && player.Distance(car) < 3), "still inside");
+            client.Use(car, "Passenger");
+            Assert.True(client.Until(() => player.curTransport == car && Array.IndexOf(car.riders, player) > 0), "not a passenger");
+        }
+    }
+
+    // A car goes back on sale when its owner leaves, as ownership isn't saved
+    [Fact]
+    public void LeftOwnersCarForSaleAgain()
+    {
+        using (var client = new Client())
+        {
+            var player = Join(client, (m => m.money, 2000));
+            var car = Find<ShVehicle>(client, new Vector3(-8, 0, 6));
+            client.Use(car, "Buy");
+            Assert.True(client.Until(() => player.ownedTransports.Contains(car)), "not bought");
+            Leave(client);
+        }
+        using (var client = new Client())
+        {
+            Join(client);
+            Assert.Equal(TransportState.ForSale, Find<ShVehicle>(client, new Vector3(-8, 0, 6)).state);
         }
     }
 
     [Fact]
-    public void StealSirenAndRideAlong()
+    public void StealAndSiren()
     {
         using (var client = new Client())
         {
@@ -73,10 +94,6 @@ public class WorldTests
             Assert.True(client.Until(() => police.siren), "no siren");
             client.Use(police, "Siren Off");
             Assert.True(client.Until(() => !police.siren), "siren stays");
-            client.Use(police, "Get Out");
-            Assert.True(client.Until(() => !player.curTransport));
-            client.Use(police, "Passenger");
-            Assert.True(client.Until(() => player.curTransport == police && Array.IndexOf(police.riders, player) > 0), "not a passenger");
         }
     }
 
@@ -244,23 +261,42 @@ public class WorldTests
     [Fact]
     public void ApartmentKeptOverLogins()
     {
-        string name, save;
-        DateTime written;
+        string name;
         using (var client = new Client())
         {
             var player = Join(client, (m => m.money, 1000));
             name = player.username;
-            save = System.IO.Path.Combine(servers.server.dataPath, "PlayerData", Animator.StringToHash(name) + ".dat");
-            written = System.IO.File.GetLastWriteTimeUtc(save);
             var door = Find<ShApartment>(client, Vector3.zero);
             client.Use(door, "Buy");
             Assert.True(client.Until(() => player.ownedApartment == door), "not bought");
+            Leave(client);
         }
-        Assert.True(Client.Wait(() => System.IO.File.GetLastWriteTimeUtc(save) > written), "not saved at leaving");
         using (var client = new Client())
         {
             var player = client.Login(name);
             Assert.True(client.Until(() => player.ownedApartment && player.ownedPlace != null && player.MyMoneyCount() == 0), "not owned again");
+        }
+    }
+
+    // A player who comes after an apartment was bought learns of its copy, so its sale (which
+    // removes the copy on every client) leaves that client playing
+    [Fact]
+    public void LateComerSeesTheApartmentSold()
+    {
+        using (var late = GameProcess.ClientProcess())
+        using (var client = new Client())
+        {
+            var player = Join(client, (m => m.money, 1000));
+            var door = Find<ShApartment>(client, Vector3.zero);
+            client.Use(door, "Buy");
+            Assert.True(client.Until(() => player.ownedApartment == door), "not bought");
+            late.Register(Client.NewName());
+            client.Use(door, "Sell");
+            Assert.True(client.Until(() => !player.ownedApartment), "not sold");
+            client.Command("key T");
+            client.Command("type inputField sold it");
+            client.Command("key Return");
+            Assert.True(late.Shows(player.username + ": sold it"), late.Output);
         }
     }
 
@@ -278,6 +314,15 @@ public class WorldTests
             Assert.Equal(1500, player.MyMoneyCount());
             Assert.Contains(Messages(client), m => m.Contains("sell your old apartment"));
         }
+    }
+
+    // Disconnects and waits until the server has saved the player that left
+    void Leave(Client client)
+    {
+        string save = System.IO.Path.Combine(servers.server.dataPath, "PlayerData", Animator.StringToHash(client.player.username) + ".dat");
+        var written = System.IO.File.GetLastWriteTimeUtc(save);
+        client.Dispose();
+        Assert.True(Client.Wait(() => System.IO.File.GetLastWriteTimeUtc(save) > written), "not saved at leaving");
     }
 
     static IEnumerable<string> Messages(Client client) => client.clManager.gameMessageBox.GetComponentsInChildren<Message>().Select(m => m.messageText.text);

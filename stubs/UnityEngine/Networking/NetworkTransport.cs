@@ -28,6 +28,8 @@ namespace UnityEngine.Networking
             public HostTopology topology;
             public TcpListener listener;
             public Dictionary<int, Conn> conns = new Dictionary<int, Conn>();
+            // ids whose disconnect the game is handling: not given to a new connection until it asks again
+            public HashSet<int> closing = new HashSet<int>();
             public ConcurrentQueue<Event> events = new ConcurrentQueue<Event>();
         }
 
@@ -158,6 +160,7 @@ namespace UnityEngine.Networking
                 if (conn == null)
                     return false;
                 conn.host.conns.Remove(connectionId);
+                conn.host.closing.Add(connectionId);
                 conn.outgoing.CompleteAdding();
                 return true;
             }
@@ -210,6 +213,8 @@ namespace UnityEngine.Networking
                 host = Find(hostId, out error);
             if (host == null)
                 return NetworkEventType.Nothing;
+            lock (sync)
+                host.closing.Clear();
 
             while (host.events.TryDequeue(out var e))
             {
@@ -219,7 +224,10 @@ namespace UnityEngine.Networking
                     if (!host.conns.TryGetValue(e.conn.id, out var current) || current != e.conn)
                         continue;
                     if (e.type == NetworkEventType.DisconnectEvent)
+                    {
                         host.conns.Remove(e.conn.id);
+                        host.closing.Add(e.conn.id);
+                    }
                 }
                 connectionId = e.conn.id;
                 channelId = e.channel;
@@ -298,13 +306,13 @@ namespace UnityEngine.Networking
             return null;
         }
 
-        // The lowest free id from 1, or null when the host is full; call inside the lock
+        // The lowest free id from 1 (not one just dropped), or null when the host is full; call inside the lock
         static Conn NewConn(Host host, TcpClient client, IPEndPoint remote)
         {
             if (host.conns.Count >= host.topology.MaxDefaultConnections)
                 return null;
             int id = 1;
-            while (host.conns.ContainsKey(id))
+            while (host.conns.ContainsKey(id) || host.closing.Contains(id))
                 id++;
             var conn = new Conn { host = host, id = id, client = client, remote = remote };
             host.conns[id] = conn;
