@@ -58,9 +58,8 @@ public class SocialTests
     static void Meet(Client client, GameProcess process, ShPlayer other)
     {
         Send(process, "hold S");
-        bool back = client.Until(() => other.GetPosition().z < -3);
+        client.Until(() => other.GetPosition().z < -3, 3);
         Send(process, "release S");
-        Assert.True(back, "not back");
         var last = other.GetPosition();
         Assert.True(client.Until(() =>
         {

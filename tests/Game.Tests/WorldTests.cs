@@ -338,7 +338,7 @@ public class WorldTests
     }
 
     // Puts the furniture in hand on the floor ahead; the piece placed in the apartment
-    ShFurniture Place(Client client)
+    static ShFurniture Place(Client client)
     {
         var player = client.player;
         ShFurniture placed = null;
@@ -348,14 +348,14 @@ public class WorldTests
             EngineLoop.Command("key Mouse0"); // once the switch is done
             placed = UnityEngine.Object.FindObjectsOfType<ShFurniture>().FirstOrDefault(f => f.GetParent() == player.ownedPlace.transform);
             return placed && !(player.curEquipable is ShFurniture);
-        }), "not placed " + string.Join("\n", servers.server.Output.Split((char)10).Where(l => l.Contains("DBG") || l.Contains("xception"))));
+        }), "not placed");
         return placed;
     }
 }
 
 static class WorldUse
 {
-    /// <summary>Walks up to an entity, looks at it and picks one of its actions from the Use menu.</summary>
+    /// <summary>Walks up to an entity and looks at it; then picks the action (if any) from the Use menu.</summary>
     public static void Use(this Client client, ShEntity target, string action = null)
     {
         var player = client.player;
