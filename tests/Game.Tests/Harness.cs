@@ -99,7 +99,7 @@ public sealed class GameProcess : IDisposable
     }
 }
 
-/// <summary>The master stand-in and a dedicated server, shared by the tests that play online.</summary>
+/// <summary>The master stand-in and a dedicated server, fresh for each test class that plays online.</summary>
 public sealed class Servers : IDisposable
 {
     public readonly GameProcess master = GameProcess.Master();
@@ -126,11 +126,6 @@ public sealed class Servers : IDisposable
         server?.Dispose();
         master.Dispose();
     }
-}
-
-[CollectionDefinition("Online")]
-public class OnlineCollection : ICollectionFixture<Servers>
-{
 }
 
 /// <summary>
@@ -241,29 +236,17 @@ public sealed class Client : IDisposable
 /// <summary>Characters written straight into the server's saves, to log in with what a job needs.</summary>
 public static class Characters
 {
-    /// <summary>Saves a new character at the spawn with the job, the items and the one in hand; returns its name.</summary>
+    /// <summary>Saves a new character at the origin with the job, the items and the one in hand; returns its name.</summary>
     public static string Save(Servers servers, ShManager manager, byte job, ShItem inHand, params (ShItem item, int count)[] items)
     {
-        var selector = new System.Runtime.Serialization.SurrogateSelector();
-        foreach (var type in new[] { typeof(Vector3), typeof(Quaternion) })
-        {
-            selector.AddSurrogate(type, new System.Runtime.Serialization.StreamingContext(System.Runtime.Serialization.StreamingContextStates.All),
-                (System.Runtime.Serialization.ISerializationSurrogate)Activator.CreateInstance(typeof(ShManager).Assembly.GetType(type.Name + "SerializationSurrogate"), true));
-        }
-        var bytes = items.SelectMany(i => ShManager.NetworkOrder(BitConverter.GetBytes(i.item.index)).Concat(ShManager.NetworkOrder(BitConverter.GetBytes(i.count)))).ToArray();
         string name = Client.NewName();
-        var data = new PlayerData
+        ServerSteps.WriteSave(servers.server.dataPath, manager, name, data =>
         {
-            saveVersion = manager.svManager.saveVersion, username = name, passhash = Animator.StringToHash("secret"), jobIndex = job,
-            skinEntityIndex = manager.skinPrefabs[0].GetComponent<ShPlayer>().index, rotation = Quaternion.identity,
-            myItems = bytes, wearables = new byte[0], offenses = new byte[0], equipableIndex = (inHand ?? manager.hands).index,
-        };
-        string path = Path.Combine(servers.server.dataPath, "PlayerData", Animator.StringToHash(name) + ".dat");
-        Directory.CreateDirectory(Path.GetDirectoryName(path));
-        using (var file = File.Create(path))
-        {
-            new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter { SurrogateSelector = selector }.Serialize(file, data);
-        }
+            data.jobIndex = job;
+            data.position = Vector3.zero;
+            data.myItems = items.SelectMany(i => ShManager.NetworkOrder(BitConverter.GetBytes(i.item.index)).Concat(ShManager.NetworkOrder(BitConverter.GetBytes(i.count)))).ToArray();
+            data.equipableIndex = (inHand ?? manager.hands).index;
+        });
         return name;
     }
 }

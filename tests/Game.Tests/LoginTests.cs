@@ -4,8 +4,7 @@ using System.Linq;
 using UnityEngine;
 using Xunit;
 
-[Collection("Online")]
-public class LoginTests
+public class LoginTests : IClassFixture<Servers>
 {
     readonly Servers servers;
 

@@ -7,8 +7,7 @@ using UnityEngine.UI;
 using Xunit;
 
 /// <summary>The menus: main menu, settings, controls, server browser, pause and function menus, voice.</summary>
-[Collection("Online")]
-public class MenuTests
+public class MenuTests : IClassFixture<Servers>
 {
     readonly Servers servers;
 

@@ -8,8 +8,7 @@ using Xunit;
 /// the spawn point facing a row of things to use (the ATM straight ahead) and walks sideways to
 /// the one it wants.
 /// </summary>
-[Collection("Online")]
-public class PlayTests
+public class PlayTests : IClassFixture<Servers>
 {
     public PlayTests(Servers servers)
     {
@@ -307,8 +306,7 @@ public class PlayTests
 /// The rules under those jobs, as the server answers them: each refused move is followed by an
 /// allowed one, whose answer shows that the refused one changed nothing.
 /// </summary>
-[Collection("Online")]
-public class PlayRuleTests
+public class PlayRuleTests : IClassFixture<Servers>
 {
     public PlayRuleTests(Servers servers)
     {

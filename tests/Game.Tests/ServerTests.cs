@@ -96,8 +96,7 @@ public static class ServerSteps
     }
 }
 
-[Collection("Online")]
-public class ServerTests
+public class ServerTests : IClassFixture<Servers>
 {
     readonly Servers servers;
 

@@ -6,8 +6,7 @@ using UnityEngine.Networking;
 using Xunit;
 
 /// <summary>Jobs between two players: the in-process client meets a client process.</summary>
-[Collection("Online")]
-public class SocialTests
+public class SocialTests : IClassFixture<Servers>
 {
     readonly Servers servers;
 
@@ -399,14 +398,8 @@ public class SocialTests
     }
 }
 
-[CollectionDefinition("Admin")]
-public class AdminCollection : ICollectionFixture<Servers>
-{
-}
-
 /// <summary>Admin actions, on a server of their own: a kick blocks this machine's address.</summary>
-[Collection("Admin")]
-public class AdminTests
+public class AdminTests : IClassFixture<Servers>
 {
     readonly Servers servers;
 

@@ -5,8 +5,7 @@ using UnityEngine;
 using Xunit;
 
 /// <summary>Vehicles, buildings, apartments, furniture and the vault, from the running client.</summary>
-[Collection("Online")]
-public class WorldTests
+public class WorldTests : IClassFixture<Servers>
 {
     readonly Servers servers;
 
