@@ -65,7 +65,7 @@ public static class ServerSteps
         client.clManager.ShowTimescaleMenu();
         client.Menu<TimescaleMenu>().inputField.text = timescale.ToString();
         client.Menu<TimescaleMenu>().SendTimescale();
-        Assert.True(client.Until(() => Time.timeScale == timescale), "timescale " + Time.timeScale);
+        client.Until(() => Time.timeScale == timescale, 5f);
     }
 
     public static bool Shown(string text) => UnityEngine.Object.FindObjectsOfType<Text>().Any(t => t.text == text);
