@@ -208,13 +208,21 @@ public class ServerTests : IClassFixture<Servers>
     [Fact]
     public void AIPlayersAndVehiclesSpawnAroundPlayer()
     {
-        using (var client = new Client())
+        // each spawn point rolls when a player comes near, so a few visits make a spawn certain
+        for (int visit = 0; visit < 3; visit++)
         {
-            client.Register(Client.NewName());
-            var locals = client.clManager.localEntities;
-            Assert.True(client.Until(() => locals.OfType<ShTransport>().Any(t => t.ActiveController())), "no driven vehicle");
-            Assert.True(client.Until(() => locals.OfType<ShPlayer>().Any(p => p != client.player && p.playerType == PlayerType.Normal && !p.curTransport)), "no one on foot");
+            using (var client = new Client())
+            {
+                client.Register(Client.NewName());
+                var locals = client.clManager.localEntities;
+                if (client.Until(() => locals.OfType<ShTransport>().Any(t => t.ActiveController())
+                    && locals.OfType<ShPlayer>().Any(p => p != client.player && p.playerType == PlayerType.Normal && !p.curTransport), 15f))
+                {
+                    return;
+                }
+            }
         }
+        Assert.Fail("no driven vehicle and no one on foot");
     }
 
     [Fact]
