@@ -180,6 +180,9 @@ public sealed class Client : IDisposable
         }, seconds);
     }
 
+    /// <summary>Runs frames for that many seconds.</summary>
+    public void Run(float seconds) => Until(() => false, seconds);
+
     public void Frames(int frames)
     {
         for (int i = 0; i < frames; i++)
@@ -206,7 +209,8 @@ public sealed class Client : IDisposable
         Command("type usernameField " + name);
         Command("type passwordField " + password);
         Command("send RegisterMenu Confirm");
-        Assert.True(Until(() => player && clManager.loaded), "no player after register");
+        // the server info is the last of the login; the admin right comes before it
+        Assert.True(Until(() => player && clManager.loaded && Menu<ServerInfoMenu>()), "no player after register");
         return player;
     }
 
@@ -218,7 +222,7 @@ public sealed class Client : IDisposable
         Command("type usernameField " + name);
         Command("type passwordField " + password);
         Command("send LoginMenu Confirm");
-        Assert.True(Until(() => player && clManager.loaded), "no player after login");
+        Assert.True(Until(() => player && clManager.loaded && Menu<ServerInfoMenu>()), "no player after login");
         return player;
     }
 

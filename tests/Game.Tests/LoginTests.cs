@@ -25,11 +25,10 @@ public class LoginTests : IClassFixture<Servers>
             Vector3 start = client.player.GetPosition();
             client.Command("send ServerInfoMenu CloseMenu");
             client.Command("hold W");
-            client.Frames(40);
+            Assert.True(client.Until(() => (client.player.GetPosition() - start).magnitude > 1f, 5f), "did not move");
             client.Command("release W");
-            client.Frames(30);
+            client.Run(0.3f);
             position = client.player.GetPosition();
-            Assert.True((position - start).magnitude > 1f, "did not move");
         }
         using (var client = new Client())
         {

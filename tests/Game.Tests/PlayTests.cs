@@ -29,7 +29,7 @@ public class PlayTests : IClassFixture<Servers>
         c.Command("hold " + key);
         Assert.True(c.Until(() => there(c.player.GetPosition()), 10), key + " " + c.player.GetPosition());
         c.Command("release " + key);
-        c.Frames(20); // the last position reaches the server
+        c.Run(0.3f); // the last position reaches the server
     }
 
     internal static void WalkTo(Client c, float x)
@@ -112,7 +112,7 @@ public class PlayTests : IClassFixture<Servers>
             c.Command("key C");
             Assert.NotEqual(mode, camera.cameraMode);
             moved = player.GetPosition();
-            c.Frames(20);
+            c.Run(0.3f);
         }
         using (var c = new Client())
         {

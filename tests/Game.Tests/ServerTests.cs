@@ -75,7 +75,7 @@ public static class ServerSteps
     {
         client.clManager.ConnectToServer(client.manager.localHost);
         client.Until(() => client.Menu<LoginMenu>(), 5f);
-        client.Frames(60);
+        client.Run(1f);
         return client.Menu<LoginMenu>();
     }
 

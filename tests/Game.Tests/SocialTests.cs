@@ -66,7 +66,7 @@ public class SocialTests : IClassFixture<Servers>
             bool still = Vector3.Distance(last, other.GetPosition()) < 0.01f;
             last = other.GetPosition();
             return still;
-        }), "not still");
+        }), "not still: " + last + " " + other.stance.index + "\n" + process.Output);
         Vector3 Spot() => other.GetPosition() + other.transform.forward * 1.5f;
         client.Command("hold W");
         bool there = client.Until(() =>
@@ -177,7 +177,7 @@ public class SocialTests : IClassFixture<Servers>
             Assert.True(Shows(client, name + " tested negative"));
             Act(client, "Free");
             Assert.True(client.Until(() => !other.IsHandcuffed()), "not freed");
-            client.Frames(60); // the cuffs' use delay
+            client.Run(1.5f); // the cuffs' use delay of 1 s, on both sides
             client.Command("key Mouse0");
             Assert.True(client.Until(() => other.IsHandcuffed()), "not cuffed again");
             Assert.True(Crimes(), "no second assault");
@@ -278,7 +278,7 @@ public class SocialTests : IClassFixture<Servers>
             Send(process, "key PageUp");
             Assert.True(client.Until(() => Text("2 player(s)")), "no vote");
             Assert.True(client.Until(() => !Object.FindObjectOfType<VoteKickPanel>(), 40), "vote stays");
-            client.Frames(30);
+            client.Run(0.5f);
             Assert.True(other);
         }
     }
@@ -346,9 +346,9 @@ public class SocialTests : IClassFixture<Servers>
             Assert.True(client.Until(() => client.player.MyMoneyCount() == 900), "not offered");
             client.Command("send TradeMenu ConfirmTrade");
             client.clManager.SendToServer(Channel.Reliable, (byte)Packets.FinalizeTrade);
-            client.Frames(30);
+            client.Run(0.5f);
             menu.GiveAmount(client.manager.money.index, 100);
-            client.Frames(30);
+            client.Run(0.5f);
             Assert.Equal(900, client.player.MyMoneyCount());
             Send(process, "send TradeMenu CloseMenu");
             Assert.True(client.Until(() => !client.clManager.currentMenu && client.player.MyMoneyCount() == 1000) && Shows(client, "Trade Canceled"), "not returned");
@@ -376,7 +376,7 @@ public class SocialTests : IClassFixture<Servers>
             client.Command("release S");
             // too far to trade
             client.clManager.SendToServer(Channel.Reliable, (byte)Packets.TradeRequest, other.ID);
-            client.Frames(60);
+            client.Run(1f);
             Assert.True(other && !other.IsHandcuffed() && other.job.jobIndex == JobIndex.Citizen && Time.timeScale == 1);
             Assert.Equal(1000, client.player.MyMoneyCount());
             Assert.Equal(banned, File.ReadAllText(bans));
@@ -437,9 +437,8 @@ public class AdminTests : IClassFixture<Servers>
                 Admin(other, "Arrest");
                 Assert.True(client.Until(() => other.IsHandcuffed()), "not arrested");
                 client.Command("hold S");
-                client.Frames(30);
+                Assert.True(client.Until(() => client.player.Distance(other) > 2, 5f), "not away");
                 client.Command("release S");
-                Assert.True(client.player.Distance(other) > 2);
                 Admin(other, "Teleport");
                 Assert.True(client.Until(() => client.player.Distance(other) < 0.5f), "not there");
                 foreach (var line in new[] { "key Tab", "send PlayersMenu AdminMenu", "send AdminMenu TimescaleMenu", "type inputField 2", "send TimescaleMenu SendTimescale" })
