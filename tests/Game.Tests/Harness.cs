@@ -222,7 +222,15 @@ public sealed class Client : IDisposable
         Command("type usernameField " + name);
         Command("type passwordField " + password);
         Command("send LoginMenu Confirm");
-        Assert.True(Until(() => player && clManager.loaded && Menu<ServerInfoMenu>()), "no player after login");
+        // the server refuses a character that it has not yet dropped at its last logout; the menu stays to try again
+        Assert.True(Until(() =>
+        {
+            if (ServerSteps.Shown("Login failed"))
+            {
+                Command("send LoginMenu Confirm");
+            }
+            return player && clManager.loaded && Menu<ServerInfoMenu>();
+        }), "no player after login");
         return player;
     }
 

@@ -32,7 +32,7 @@ public class LoginTests : IClassFixture<Servers>
         }
         using (var client = new Client())
         {
-            Assert.True(client.LogIn(name));
+            client.Login(name);
             Assert.True((client.player.GetPosition() - position).magnitude < 0.5f, client.player.GetPosition() + " " + position);
         }
     }
@@ -87,7 +87,7 @@ public class LoginTests : IClassFixture<Servers>
         }
         using (var client = new Client())
         {
-            Assert.True(client.LogIn(name));
+            client.Login(name);
         }
     }
 

@@ -104,7 +104,7 @@ public class SocialTests : IClassFixture<Servers>
     {
         Act(client, "Trade");
         Send(process, "key Mouse2", "send Trade OnPointerClick");
-        Assert.True(client.Until(() => client.clManager.currentMenu is TradeMenu), "no trade");
+        Assert.True(client.Until(() => client.clManager.currentMenu is TradeMenu), "no trade\n" + process.Output);
         return (TradeMenu)client.clManager.currentMenu;
     }
 
