@@ -72,8 +72,15 @@ namespace UnityEngine
             HandleQuit();
         }
 
-        /// <summary>Exactly one frame of 1/60 s.</summary>
-        public static void Step() => Frame(1f / 60f);
+        static readonly Stopwatch stepClock = new Stopwatch();
+
+        /// <summary>One frame as long as the real time since the last step (the first 1/60 s), at most maximumDeltaTime, as Run's are.</summary>
+        public static void Step()
+        {
+            float dt = stepClock.IsRunning ? (float)Math.Min(stepClock.Elapsed.TotalSeconds, Time.maximumDeltaTime) : 1f / 60f;
+            stepClock.Restart();
+            Frame(dt);
+        }
 
         /// <summary>One console line: key K | hold K | release K | type OBJECT TEXT | send OBJECT METHOD [ARG] | screen</summary>
         public static void Command(string line)
@@ -145,6 +152,7 @@ namespace UnityEngine
             Application.m_QuitRequested = false;
             Application.m_QuitHandled = false;
             Time.Reset();
+            stepClock.Reset();
             PlayerPrefs.Unload();
             while (consoleLines.TryDequeue(out _))
             {

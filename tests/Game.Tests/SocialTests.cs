@@ -116,7 +116,7 @@ public class SocialTests : IClassFixture<Servers>
         {
             Send(process, "key Mouse0");
             return client.player.health < health;
-        }), "not hit");
+        }), "not hit\n" + process.Output);
         Assert.True(client.Until(() => client.player.stance.functional, 30), "still down");
     }
 
