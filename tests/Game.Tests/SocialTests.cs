@@ -53,7 +53,8 @@ public class SocialTests : IClassFixture<Servers>
     }
 
     // The other steps back (key S) from the spawn, where other tests leave things; this player
-    // walks (key W) to stand in front of it, face to face
+    // walks (key W) to stand in front of it, face to face. Nothing turns the other: it faces +z as
+    // it spawned, which this client's smoothed view of its rotation may not yet show
     static void Meet(Client client, GameProcess process, ShPlayer other)
     {
         Send(process, "hold S");
@@ -67,7 +68,7 @@ public class SocialTests : IClassFixture<Servers>
             last = other.GetPosition();
             return still;
         }), "not still: " + last + " " + other.stance.index + "\n" + process.Output);
-        Vector3 Spot() => other.GetPosition() + other.transform.forward * 1.5f;
+        Vector3 Spot() => other.GetPosition() + Vector3.forward * 1.5f;
         client.Command("hold W");
         bool there = client.Until(() =>
         {
