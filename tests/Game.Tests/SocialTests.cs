@@ -53,12 +53,13 @@ public class SocialTests : IClassFixture<Servers>
     }
 
     // The other steps back (key S) from the spawn, where other tests leave things; this player
-    // walks (key W) to stand in front of it, face to face. Nothing turns the other: it faces +z as
-    // it spawned, which this client's smoothed view of its rotation may not yet show
+    // walks (key W) to stand in front of it, face to face. It faces away from where it stepped back:
+    // this client's smoothed view of its rotation may lag
     static void Meet(Client client, GameProcess process, ShPlayer other)
     {
+        var from = other.GetPosition();
         Send(process, "hold S");
-        client.Until(() => other.GetPosition().z < -3, 3);
+        client.Until(() => Vector3.Distance(from, other.GetPosition()) > 3, 3);
         Send(process, "release S");
         var last = other.GetPosition();
         Assert.True(client.Until(() =>
@@ -68,7 +69,9 @@ public class SocialTests : IClassFixture<Servers>
             last = other.GetPosition();
             return still;
         }), "not still: " + last + " " + other.stance.index + "\n" + process.Output);
-        Vector3 Spot() => other.GetPosition() + Vector3.forward * 1.5f;
+        var facing = Vector3.Scale(from - other.GetPosition(), new Vector3(1, 0, 1));
+        facing = facing.magnitude > 1 ? facing.normalized : other.transform.forward;
+        Vector3 Spot() => other.GetPosition() + facing * 1.5f;
         client.Command("hold W");
         bool there = client.Until(() =>
         {
