@@ -53,13 +53,11 @@ public class SocialTests : IClassFixture<Servers>
     }
 
     // The other steps back (key S) from the spawn, where other tests leave things; this player
-    // walks (key W) to stand in front of it, face to face. It faces away from where it stepped back:
-    // this client's smoothed view of its rotation may lag
+    // walks (key W) to stand in front of it, face to face
     static void Meet(Client client, GameProcess process, ShPlayer other)
     {
-        var from = other.GetPosition();
         Send(process, "hold S");
-        client.Until(() => Vector3.Distance(from, other.GetPosition()) > 3, 3);
+        client.Until(() => other.GetPosition().z < -3, 3);
         Send(process, "release S");
         var last = other.GetPosition();
         Assert.True(client.Until(() =>
@@ -69,9 +67,7 @@ public class SocialTests : IClassFixture<Servers>
             last = other.GetPosition();
             return still;
         }), "not still: " + last + " " + other.stance.index + "\n" + process.Output);
-        var facing = Vector3.Scale(from - other.GetPosition(), new Vector3(1, 0, 1));
-        facing = facing.magnitude > 1 ? facing.normalized : other.transform.forward;
-        Vector3 Spot() => other.GetPosition() + facing * 1.5f;
+        Vector3 Spot() => other.GetPosition() + other.transform.forward * 1.5f;
         client.Command("hold W");
         bool there = client.Until(() =>
         {
@@ -85,10 +81,20 @@ public class SocialTests : IClassFixture<Servers>
     }
 
     // Picks an action on the entity in sight from the Use menu
+    // Again while the menu lacks the action: what is in sight may change in a frame
     internal static void Act(Client client, string action)
     {
-        client.Command("key Mouse2");
-        client.Command("send " + action.Replace(" ", "") + " OnPointerClick");
+        string button = action.Replace(" ", "");
+        Assert.True(client.Until(() =>
+        {
+            if (!GameObject.Find(button))
+            {
+                client.clManager.DestroyActionMenu();
+                client.Command("key Mouse2");
+            }
+            return GameObject.Find(button);
+        }, 10), "no " + action);
+        client.Command("send " + button + " OnPointerClick");
     }
 
     internal static bool Shows(Client client, string text, float seconds = 20f) =>
