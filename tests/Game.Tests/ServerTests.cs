@@ -229,6 +229,29 @@ public class ServerTests : IClassFixture<Servers>
     public void MerchantRestocks()
     {
         string name = Client.NewName();
+        int food = 0, stock;
+        int Stock(Client client)
+        {
+            // until nothing walks between: the action menu on what is ahead, its Shop button
+            Assert.True(client.Until(() =>
+            {
+                var menu = client.Menu<EntityActionMenu>();
+                if (!menu)
+                {
+                    client.Command("key Mouse2");
+                }
+                else if (GameObject.Find("Shop"))
+                {
+                    client.Command("send Shop OnPointerClick");
+                }
+                else
+                {
+                    client.clManager.DestroyActionMenu();
+                }
+                return client.Menu<ShoppingMenu>();
+            }), "no shop");
+            return client.player.otherEntity.myItems[food].count;
+        }
         using (ServerSteps.Edit("admins.txt", name))
         using (var client = new Client())
         {
@@ -237,30 +260,8 @@ public class ServerTests : IClassFixture<Servers>
             ServerSteps.WriteSave(servers.server.dataPath, client.manager, name, data => { data.position = new Vector3(4, 0, 0); data.myItems = money.ToArray(); });
             Assert.True(client.LogIn(name));
             client.Command("send ServerInfoMenu CloseMenu");
-            int food = client.manager.consumables[0].index;
-            int Stock()
-            {
-                // until nothing walks between: the action menu on what is ahead, its Shop button
-                Assert.True(client.Until(() =>
-                {
-                    var menu = client.Menu<EntityActionMenu>();
-                    if (!menu)
-                    {
-                        client.Command("key Mouse2");
-                    }
-                    else if (GameObject.Find("Shop"))
-                    {
-                        client.Command("send Shop OnPointerClick");
-                    }
-                    else
-                    {
-                        client.clManager.DestroyActionMenu();
-                    }
-                    return client.Menu<ShoppingMenu>();
-                }), "no shop");
-                return client.player.otherEntity.myItems[food].count;
-            }
-            int stock = Stock();
+            food = client.manager.consumables[0].index;
+            stock = Stock(client);
             client.Menu<ShoppingMenu>().TakeAmount(food, 10);
             Assert.True(client.Until(() => client.player.MyItemCount(food) == 10));
             client.Command("send ShoppingMenu CloseMenu");
@@ -274,7 +275,13 @@ public class ServerTests : IClassFixture<Servers>
             {
                 client.Timescale(1);
             }
-            Assert.InRange(Stock(), stock - 9, stock - 1);
+        }
+        // a new client: at timescale 30 this one's smoothing of bodies that moved overshoots them
+        using (var client = new Client())
+        {
+            client.Login(name);
+            client.Command("send ServerInfoMenu CloseMenu");
+            Assert.InRange(Stock(client), stock - 9, stock - 1);
         }
     }
 
