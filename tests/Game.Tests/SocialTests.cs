@@ -59,12 +59,15 @@ public class SocialTests : IClassFixture<Servers>
         Send(process, "hold S");
         client.Until(() => other.GetPosition().z < -3, 3);
         Send(process, "release S");
+        // still in place and in this client's smoothed view of its facing
         var last = other.GetPosition();
+        var turn = other.GetRotation();
         Assert.True(client.Until(() =>
         {
             client.Frames(10);
-            bool still = Vector3.Distance(last, other.GetPosition()) < 0.01f;
+            bool still = Vector3.Distance(last, other.GetPosition()) < 0.01f && Quaternion.Angle(turn, other.GetRotation()) < 0.5f;
             last = other.GetPosition();
+            turn = other.GetRotation();
             return still;
         }), "not still: " + last + " " + other.stance.index + "\n" + process.Output);
         Vector3 Spot() => other.GetPosition() + other.transform.forward * 1.5f;
