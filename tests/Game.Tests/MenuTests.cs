@@ -204,7 +204,11 @@ public class SingleplayerTests
                 client.Command("send RegisterMenu Confirm");
                 Assert.True(client.Until(() => client.player && client.clManager.loaded), "no player");
             }
-            Assert.True(Client.Wait(() => LocalServers().Length == 0, 30), "server still running\n" + Process.Start(new ProcessStartInfo("ss", "-tan") { RedirectStandardOutput = true }).StandardOutput.ReadToEnd());
+            if (!Client.Wait(() => LocalServers().Length == 0, 30))
+            {
+                // its sockets, asked for only when it stays
+                Assert.Fail("server still running\n" + Process.Start(new ProcessStartInfo("ss", "-tan") { RedirectStandardOutput = true }).StandardOutput.ReadToEnd());
+            }
         }
         finally
         {

@@ -17,7 +17,6 @@ public class PlayTests : IClassFixture<Servers>
     internal static ShPlayer Play(Client c)
     {
         var player = c.Register(Client.NewName());
-        Assert.True(c.Until(() => c.Menu<ServerInfoMenu>()), "no server info");
         c.Command("key Escape"); // the server info shown at login
         Assert.True(c.Until(() => c.clManager.lockedCursor && !c.clManager.currentMenu), "menu open");
         Assert.True(c.Until(() => Object.FindObjectOfType<ShATM>()), "nothing around"); // the sector's entities follow

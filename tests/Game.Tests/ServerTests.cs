@@ -269,7 +269,7 @@ public class ServerTests : IClassFixture<Servers>
             {
                 // a restock a minute, a minute in 2 s
                 client.Timescale(30);
-                client.Until(() => false, 3f);
+                client.Run(3f);
             }
             finally
             {

@@ -83,8 +83,8 @@ public class SocialTests : IClassFixture<Servers>
         client.Frames(20);
     }
 
-    // Picks an action on the entity in sight from the Use menu
-    // Again while the menu lacks the action: what is in sight may change in a frame
+    // Picks an action on the entity in sight from the Use menu, opened again while it lacks the
+    // action: what is in sight may change in a frame
     internal static void Act(Client client, string action)
     {
         string button = action.Replace(" ", "");
