@@ -203,7 +203,7 @@ public static class Scene
     static void Entities(ShManager manager, Transform outside, Transform interior)
     {
         var small = new Vector3(0.5f, 2, 0.5f); // as tall as a player's eyes, which look straight ahead
-        ShItem Item<T>(string name, params object[] values) where T : ShItem => Kind<T>(name, small, Append(values, "itemName", name, "needItem", true));
+        ShItem Item<T>(string name, params object[] values) where T : ShItem => Kind<T>(name, small, Append(new object[] { "itemName", name, "needItem", true }, values));
 
         var money = Item<ShEquipable>("Money", "value", 1);
         var hands = Item<ShWeapon>("Hands", "needItem", false, "grip", Grip.None, "damage", 10, "range", 2, "useDelay", 0.5f, "damageIndex", DamageIndex.Melee);
@@ -228,7 +228,7 @@ public static class Scene
             nullWearables[i] = (ShWearable)Kind<ShWearable>("No" + (WearableType)i, small, "itemName", "No " + (WearableType)i, "type", (WearableType)i);
         }
         var cap = (ShWearable)Item<ShWearable>("Cap", "value", 20, "weight", 0.1f, "type", WearableType.Head);
-        var vest = (ShWearable)Item<ShWearable>("Vest", "value", 300, "weight", 3, "type", WearableType.Armor, "protection", 0.5f);
+        var vest = (ShWearable)Item<ShWearable>("Vest", "value", 300, "weight", 3, "type", WearableType.Armor, "protection", 50); // percent
         var furniture = Kind<ShFurniture>("Cabinet", new Vector3(1, 2, 1), "itemName", "Cabinet", "needItem", true, "value", 150, "weight", 5);
         // placed, it is itself (as ShPlaceable takes when unset) and uses itself up
         Set(furniture, "placeableEntity", null, "ammoItem", furniture);
@@ -260,8 +260,10 @@ public static class Scene
         Set(manager, "skinPrefabs", new[] { skin.gameObject, Player("Worker", options).gameObject });
         var merchant = Player("Merchant", options, "playerType", PlayerType.Merchant, "hasInventory", true,
             "initialItems", Stock((money, 5000), (pistol, 5), (ammo, 200), (consumables[0], 20), (consumables[1], 20), (consumables[3], 10),
-            (cap, 5), (vest, 3), (phone, 5), (license, 10), (manager.toolkit, 5), (manager.lockpick, 5), (furniture, 5), (handcuffs, 2)));
-        var boss = Player("Boss", options, "playerType", PlayerType.Boss, "startJob", JobIndex.Paramedic);
+            (cap, 5), (vest, 3), (phone, 5), (license, 10), (manager.toolkit, 5), (manager.lockpick, 5), (furniture, 5), (handcuffs, 2), (manager.bomb, 2)));
+        // a boss for each job that one hires into, in a row
+        byte[] bossJobs = { JobIndex.Paramedic, JobIndex.Police, JobIndex.Firefighter, JobIndex.GangsterRed, JobIndex.GangsterGreen, JobIndex.GangsterBlue, JobIndex.Mayor, JobIndex.DeliveryDriver, JobIndex.TaxiDriver };
+        var bosses = Array.ConvertAll(bossJobs, job => Player("Boss", options, "playerType", PlayerType.Boss, "startJob", job));
 
         // vehicles, one of them an emergency vehicle; both can be bought
         var car = Vehicle<ShVehicle>("Car", 2, license, "value", 2000);
@@ -274,7 +276,7 @@ public static class Scene
         var vault = Kind<ShVault>("Vault", new Vector3(2, 3, 1), "hasInventory", true, "initialItems", Stock((money, 20000)), "bombTimer", 5);
         var safe = Kind<ShSafe>("Safe", new Vector3(1, 1, 1), "hasInventory", true, "initialItems", Stock((money, 500)));
         var crate = Kind<ShEntity>("Crate", new Vector3(1, 2, 1), "hasInventory", true, "initialItems", Stock((consumables[0], 5), (ammo, 50)));
-        var territory = Kind<ShTerritory>("Territory", new Vector3(1, 1, 1), "ownerIndex", 0);
+        var territory = Kind<ShTerritory>("Territory", new Vector3(1, 1, 1), "ownerIndex", 0, "attackTime", 180);
         var atm = Kind<ShATM>("ATM", new Vector3(1, 2, 1));
 
         // a row in front of the spawn point, and behind each door a spawn point facing it; a player
@@ -283,11 +285,10 @@ public static class Scene
         {
             (atm, outside, new Vector3(0, 0, 4)), (merchant, outside, new Vector3(4, 0, 4)), (crate, outside, new Vector3(8, 0, 4)),
             (vault, outside, new Vector3(12, 0, 4)), (apartment, outside, new Vector3(16, 0, 4)), (furniture, outside, new Vector3(20, 0, 4)),
-            (boss, outside, new Vector3(24, 0, 4)),
             (consumables[0], outside, new Vector3(-4, 0, 4)), (car, outside, new Vector3(-8, 0, 6)), (police, outside, new Vector3(-12, 0, 6)),
             (exit, interior, new Vector3(0, 0, 4)), (safe, interior, new Vector3(4, 0, 4)),
             (jail, outside, new Vector3(-60, 0, 60)), (territory, outside, new Vector3(100, 0, 100)),
-        };
+        }.Concat(bosses.Select((boss, i) => ((ShEntity)boss, outside, new Vector3(24 + 4 * i, 0, 4)))).ToArray();
         apartment.spawnPoint.localPosition = exit.spawnPoint.localPosition = new Vector3(0, 0, -3);
         var world = new Dictionary<ShEntity, ShEntity>();
         foreach (var (prefab, placeT, position) in placed)

@@ -649,6 +649,11 @@ public class ClPlayer : ClMovable
     public void ClShopping(int otherID, byte[] items)
     {
         SetOtherEntity(otherID, items);
+        // shown at what the server charges for one at this stock
+        foreach (ShInventoryItem invItem in player.otherEntity.myItems.Values)
+        {
+            invItem.currentValue = invItem.item.GetValue(invItem.count, true);
+        }
         clManager.ShowShoppingingInventory();
     }
 

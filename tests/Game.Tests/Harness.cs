@@ -249,13 +249,17 @@ public sealed class Client : IDisposable
 public static class Characters
 {
     /// <summary>Saves a new character at the origin with the job, the items and the one in hand; returns its name.</summary>
-    public static string Save(Servers servers, ShManager manager, byte job, ShItem inHand, params (ShItem item, int count)[] items)
+    public static string Save(Servers servers, ShManager manager, byte job, ShItem inHand, params (ShItem item, int count)[] items) =>
+        Save(servers, manager, job, inHand, Vector3.zero, items);
+
+    /// <summary>The same, at a position, facing ahead.</summary>
+    public static string Save(Servers servers, ShManager manager, byte job, ShItem inHand, Vector3 position, params (ShItem item, int count)[] items)
     {
         string name = Client.NewName();
         ServerSteps.WriteSave(servers.server.dataPath, manager, name, data =>
         {
             data.jobIndex = job;
-            data.position = Vector3.zero;
+            data.position = position;
             data.myItems = items.SelectMany(i => ShManager.NetworkOrder(BitConverter.GetBytes(i.item.index)).Concat(ShManager.NetworkOrder(BitConverter.GetBytes(i.count)))).ToArray();
             data.equipableIndex = (inHand ?? manager.hands).index;
         });

@@ -152,9 +152,13 @@ public class PlayTests : IClassFixture<Servers>
         var buys = new[] { ("clothes", "Cap"), ("food", "Burger"), ("weapons", "Pistol") }.FirstOrDefault(b => Said(b.Item1));
         var item = Item(c, buys.Item2 ?? "Burger");
         int money = player.MyMoneyCount();
+        // bought at the price shown
+        ClItemButton button = null;
+        Assert.True(c.Until(() => button = Object.FindObjectsOfType<ClItemButton>().FirstOrDefault(b => b.itemInfo?.type == ButtonType.Buyable && b.itemInfo.invItem.item == item)));
+        var price = button.GetComponentsInChildren<UnityEngine.UI.Text>().First(t => t.name == "extraLabel").text;
         ItemAction(c, item, ButtonType.Buyable, "Buy One");
         Count(c, item, 1);
-        Assert.True(player.MyMoneyCount() < money);
+        Assert.Equal(money - int.Parse(price.TrimStart('$')), player.MyMoneyCount());
         ItemAction(c, item, ButtonType.Sellable, "Get Item Value");
         string answer = buys.Item1 == null ? "Outta my face" : item.itemName + " sells for $";
         Assert.True(c.Until(() => Said(answer)));
@@ -308,8 +312,11 @@ public class PlayTests : IClassFixture<Servers>
 /// </summary>
 public class PlayRuleTests : IClassFixture<Servers>
 {
+    readonly Servers servers;
+
     public PlayRuleTests(Servers servers)
     {
+        this.servers = servers;
     }
 
     static ShPlayer Shop(Client c)
@@ -391,6 +398,35 @@ public class PlayRuleTests : IClassFixture<Servers>
         c.Command("key 6"); // answered after it
         Assert.True(c.Until(() => player.curEquipable.index == c.manager.surrender.index));
         Assert.Single(Object.FindObjectsOfType<Message>(), m => m.messageText.text == "You are now a Paramedic");
+    }
+
+    // The bosses stand in a row from x 24, each hiring into its own job; the police boss takes
+    // no wanted player
+    [Fact]
+    public void EachBossHiresIntoItsJobButPoliceRefuseTheWanted()
+    {
+        using var c = new Client();
+        string name = Client.NewName();
+        ServerSteps.WriteSave(servers.server.dataPath, c.manager, name, data =>
+        {
+            data.position = Vector3.zero;
+            data.offenses = new[] { CrimeIndex.Assault }.Concat(ShManager.NetworkOrder(System.BitConverter.GetBytes(600f))).ToArray();
+        });
+        var player = c.Login(name);
+        c.Command("key Escape");
+        ShPlayer[] bosses = null;
+        Assert.True(c.Until(() => (bosses = Object.FindObjectsOfType<ShPlayer>().Where(p => p.playerType == PlayerType.Boss).OrderBy(p => p.GetPosition().x).ToArray()).Length == 9), "bosses");
+        Assert.True(player.wantedLevel > 0);
+        foreach (var boss in bosses)
+        {
+            PlayTests.WalkTo(c, boss.GetPosition().x);
+            PlayTests.Use(c, "Get Job");
+            if (boss.job.jobIndex == JobIndex.Police)
+            {
+                Assert.True(c.Until(() => PlayTests.Said("Criminal record: application denied")), "not refused");
+            }
+            Assert.True(c.Until(() => player.job.jobIndex == (boss.job.jobIndex == JobIndex.Police ? JobIndex.Paramedic : boss.job.jobIndex)), boss.job.info.jobName);
+        }
     }
 
     [Fact]

@@ -397,6 +397,70 @@ public class SocialTests : IClassFixture<Servers>
         }
     }
 
+    // A worn vest's protection is a percent: 50 halves a punch of 10
+    [Fact]
+    public void VestTakesItsPercentOffAPunch()
+    {
+        string name = Client.NewName();
+        using (var process = GameProcess.ClientProcess())
+        using (var client = new Client())
+        {
+            var vest = PlayTests.Item(client, "Vest");
+            var other = Pair(client, process, name, () => client.Login(Characters.Save(servers, client.manager, JobIndex.Citizen, null, (vest, 1))));
+            client.Use(client.player, "Inventory");
+            PlayTests.ItemAction(client, vest, ButtonType.Unequipped, "Put On");
+            Assert.True(client.Until(() => client.player.armorLevel == 50), "no armor");
+            client.Command("key Escape");
+            Meet(client, process, other);
+            Assert.True(client.Until(() =>
+            {
+                Send(process, "key Mouse0");
+                return client.Until(() => client.player.health < 100, 2);
+            }), "not hit\n" + process.Output);
+            Assert.Equal(95, client.player.health);
+        }
+    }
+
+    // A green gangster kills a red one on the red gang's territory: a gang war starts, and with
+    // two more of its defenders killed before the war's time is up the territory is green
+    [Fact]
+    public void GangWarWonTakesTheTerritory()
+    {
+        using (var process = GameProcess.ClientProcess())
+        using (var client = new Client())
+        {
+            var m = client.manager;
+            var pistol = m.entityArray.OfType<ShGun>().First();
+            // the territory's cell runs from 50 to 150; the attacker faces its victim, an admin
+            string name = Characters.Save(servers, m, JobIndex.GangsterGreen, pistol, new Vector3(90, 0, 90), (pistol, 1), (pistol.ammoItem, 48));
+            string victim = Characters.Save(servers, m, JobIndex.GangsterRed, null, new Vector3(90, 0, 93));
+            using (ServerSteps.Edit("admins.txt", victim))
+            {
+                var attacker = Pair(client, process, name, () => client.Login(victim), true);
+                ShTerritory territory = null;
+                Assert.True(client.Until(() => territory = Object.FindObjectOfType<ShTerritory>()), "no territory");
+                for (int kill = 0; kill < 3; kill++)
+                {
+                    if (kill > 0)
+                    {
+                        // back from the spawn point: to the attacker, then a few steps ahead of it
+                        Assert.True(client.Until(() => !client.player.IsDead() && client.player.Distance(attacker) > 20, 30), "no respawn");
+                        client.clManager.SendToServer(Channel.Reliable, (byte)Packets.Teleport, attacker.ID);
+                        Assert.True(client.Until(() => client.player.Distance(attacker) < 1), "not teleported");
+                        PlayTests.Walk(client, "W", p => p.z > attacker.GetPosition().z + 3);
+                    }
+                    Assert.True(client.Until(() =>
+                    {
+                        Send(process, "key Mouse0", "key R");
+                        return client.player.IsDead();
+                    }, 30), "not killed\n" + process.Output);
+                    Assert.True(kill > 0 || client.Until(() => territory.attackerIndex == 1), "no war");
+                }
+                Assert.True(client.Until(() => territory.ownerIndex == 1), "territory kept");
+            }
+        }
+    }
+
     [Fact]
     public void HungClientIsDropped()
     {

@@ -185,12 +185,19 @@ public class WorldTests : IClassFixture<Servers>
         }
     }
 
+    // A bomb bought from the merchant opens the vault, and its money is taken
     [Fact]
     public void BombTheVault()
     {
         using (var client = new Client())
         {
-            var player = Join(client, (m => m.bomb, 1));
+            var player = Join(client, (m => m.money, 2000));
+            ShPlayer merchant = null;
+            Assert.True(client.Until(() => merchant = UnityEngine.Object.FindObjectsOfType<ShPlayer>().FirstOrDefault(p => p.playerType == PlayerType.Merchant)), "no merchant");
+            client.Use(merchant, "Shop");
+            Assert.True(client.Until(() => client.Menu<ShoppingMenu>()), "no shop");
+            PlayTests.Buy(client, client.manager.bomb, 1);
+            client.Command("key Escape");
             var vault = Find<ShVault>(client, Vector3.zero);
             client.Use(vault, "Plant Bomb");
             Assert.True(client.Until(() => vault.vaultState == ShVault.bomb && player.MyItemCount(client.manager.bomb.index) == 0), "no bomb");
@@ -200,6 +207,11 @@ public class WorldTests : IClassFixture<Servers>
             client.Command("release S");
             Assert.True(client.Until(() => vault.vaultState == ShVault.open), "not open");
             Assert.False(player.IsDead());
+            int money = player.MyMoneyCount();
+            client.Use(vault, "View Items");
+            Assert.True(client.Until(() => client.Menu<ViewMenu>()), "not viewed");
+            client.Menu<ViewMenu>().TakeAmount(client.manager.money.index, 20000);
+            Assert.True(client.Until(() => player.MyMoneyCount() == money + 20000), "no money");
         }
     }
 
