@@ -123,7 +123,19 @@ namespace UnityEngine
                     {
                         UI.Text text = go.GetComponent<UI.Text>();
                         if (text != null && text.enabled && go.activeInHierarchy)
-                            Console.WriteLine(go.m_Name + ": " + (text.text ?? string.Empty).Replace("\r", "").Replace("\n", " | "));
+                        {
+                            // a text is shown as the object a click on it reaches, numbered when its name is shared
+                            GameObject shown = go.GetComponentInParent<UI.Selectable>()?.gameObject ?? go;
+                            int n = 0, of = 0;
+                            foreach (GameObject other in Scene.Live())
+                                if (other.m_Name == shown.m_Name && other.activeInHierarchy)
+                                {
+                                    of++;
+                                    if (other == shown)
+                                        n = of;
+                                }
+                            Console.WriteLine(shown.m_Name + (of > 1 ? "#" + n : "") + ": " + (text.text ?? string.Empty).Replace("\r", "").Replace("\n", " | "));
+                        }
                     }
                     Console.Out.Flush();
                     break;
@@ -133,13 +145,21 @@ namespace UnityEngine
             }
         }
 
-        // An active object by name, else by name with "(Clone)".
+        // An active object by name, else by name with "(Clone)"; NAME#N is the N-th, in the order screen shows them.
         static GameObject FindByName(string name)
         {
+            int hash = name.LastIndexOf('#');
+            if (hash <= 0 || !int.TryParse(name.Substring(hash + 1), out int count))
+                count = 1;
+            else
+                name = name.Substring(0, hash);
             foreach (string n in new[] { name, name + "(Clone)" })
+            {
+                int left = count;
                 foreach (GameObject go in Scene.Live())
-                    if (go.m_Name == n && go.activeInHierarchy)
+                    if (go.m_Name == n && go.activeInHierarchy && --left == 0)
                         return go;
+            }
             return null;
         }
 

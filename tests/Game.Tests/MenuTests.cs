@@ -76,6 +76,20 @@ public class MenuTests : IClassFixture<Servers>
         }
     }
 
+    // NAME#2 is the second row of a list, not the first
+    [Fact]
+    public void ConsoleRemapsTheSecondControl()
+    {
+        using (var client = new Client())
+        {
+            client.Command("send MainMenu Controls");
+            client.Command("send ControlButton#2 ShowActionMenu");
+            client.Command("send Remap OnPointerClick");
+            client.Command("key K");
+            Assert.Equal((KeyCode.Mouse0, KeyCode.K), (client.manager.keyInput[0].key, client.manager.keyInput[1].key));
+        }
+    }
+
     [Fact]
     public void ServerListShowsServerPingsAndJoins()
     {

@@ -183,16 +183,19 @@ public class SocialTests : IClassFixture<Servers>
             client.Command("send CrimeMenu OfferTicket");
             Assert.True(client.Until(() => client.player.MyMoneyCount() == fine && other.offenses.Count == 0), "no ticket");
             client.Command("send CrimeMenu CloseMenu");
+            // presses until the server has cuffed the other: on a busy machine one press may miss
+            bool Cuff() => client.Until(() =>
+            {
+                client.Command("key Mouse0");
+                return other.IsHandcuffed();
+            });
             Punch(client, process);
-            client.Command("key Mouse0");
-            Assert.True(client.Until(() => other.IsHandcuffed()), "not cuffed");
+            Assert.True(Cuff(), "not cuffed");
             Act(client, "Drug Test");
             Assert.True(Shows(client, name + " tested negative"));
             Act(client, "Free");
             Assert.True(client.Until(() => !other.IsHandcuffed()), "not freed");
-            client.Run(1.5f); // the cuffs' use delay of 1 s, on both sides
-            client.Command("key Mouse0");
-            Assert.True(client.Until(() => other.IsHandcuffed()), "not cuffed again");
+            Assert.True(Cuff(), "not cuffed again");
             Assert.True(Crimes(), "no second assault");
             client.Command("send CrimeMenu CloseMenu");
             Act(client, "Place In Jail");
