@@ -419,8 +419,15 @@ public class PlayRuleTests : IClassFixture<Servers>
         Assert.True(player.wantedLevel > 0);
         foreach (var boss in bosses)
         {
-            PlayTests.WalkTo(c, boss.GetPosition().x);
-            PlayTests.Use(c, "Get Job");
+            // again while another walks between
+            Assert.True(c.Until(() =>
+            {
+                c.clManager.DestroyActionMenu();
+                PlayTests.WalkTo(c, boss.GetPosition().x);
+                c.Command("key Mouse2");
+                return GameObject.Find("GetJob");
+            }, 30), "no Get Job from " + boss.job.info.jobName);
+            c.Command("send GetJob OnPointerClick");
             if (boss.job.jobIndex == JobIndex.Police)
             {
                 Assert.True(c.Until(() => PlayTests.Said("Criminal record: application denied")), "not refused");
