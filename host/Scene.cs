@@ -59,6 +59,9 @@ public static class Scene
         var interior = Obj("Interior", placesT).transform;
         interior.position = new Vector3(0, 200, 0);
         Box(Obj("Ground", outside, typeof(BoxCollider)), new Vector3(400, 1, 400)).transform.localPosition = new Vector3(0, -0.5f, 0);
+        var grass = Box(Obj("Grass", outside, typeof(BoxCollider)), new Vector3(3, 0.1f, 3));
+        grass.transform.localPosition = new Vector3(-24, 0.05f, 4);
+        grass.tag = "Grass";
         var intersection = Obj("Intersection", outside).AddComponent<Intersection>();
         intersection.lonFlares = new[] { Obj("Lon", intersection.transform, typeof(Light)).GetComponent<Light>() };
         intersection.latFlares = new[] { Obj("Lat", intersection.transform, typeof(Light)).GetComponent<Light>() };
@@ -242,6 +245,32 @@ public static class Scene
             "handcuffs", handcuffs, "defibrillator", defibrillator, "extinguisher", extinguisher, "consumables", consumables, "nullWearable", nullWearables,
             "requestableItems", new ShItem[] { pistol, consumables[0] });
 
+        // a processor (placed as the cabinet) makes weed of leaves, which a seed grows on grass; two
+        // thrown explosives, one on contact and one timed, the turret firing the first; a flashlight
+        var leaves = Item<ShDrugMaterial>("Leaves", "value", 30);
+        var seed = Item<ShSeed>("Seed", "value", 20, "placeableEntity", leaves.gameObject, "growTime", 5);
+        var processor = Kind<ShProcessor>("Processor", new Vector3(1, 2, 1), "itemName", "Processor", "needItem", true, "value", 500,
+            "input", Stock((leaves, 1)), "output", Stock((consumables[2], 1)));
+        var blast = new Vector3(0.3f, 0.3f, 0.3f);
+        var impact = Kind<ShContact>("Impact", blast, "velocity", 10, "damage", 100, "range", 10);
+        var timed = Kind<ShExplosion>("Timed", blast, "velocity", 10, "damage", 100, "range", 10, "destroyAfter", 3);
+        timed.positionRB.drag = 2; // it comes to rest
+        var impactGrenade = Item<ShProjectile>("ImpactGrenade", "value", 300, "thrownEntity", impact.gameObject);
+        var grenade = Item<ShProjectile>("Grenade", "value", 300, "thrownEntity", timed.gameObject);
+        foreach (ShUsable used in new[] { seed, processor, impactGrenade, grenade })
+        {
+            Set(used, "ammoItem", used); // each is used up
+        }
+        var turret = Kind<ShTurret>("Turret", new Vector3(1, 2, 1), "maxStat", 200, "fireDelay", 1, "steeringCount", 0);
+        turret.barrelT.SetParent(turret.turretT, false);
+        turret.turretT.localPosition = new Vector3(0, 1.5f, 0);
+        var muzzle = Obj("muzzle", turret.barrelT, typeof(ParticleSystem)).GetComponent<ParticleSystem>();
+        muzzle.transform.localPosition = new Vector3(0, 0, 1);
+        Set(turret.gameObject, "seats", new[] { Obj("seat", turret.transform).transform }, "lights", new[] { Obj("light", turret.transform, typeof(Light)).GetComponent<Light>() },
+            "weapons", new[] { new Weapon { weaponPrefab = impact.gameObject, transform = muzzle.transform, particles = muzzle } });
+        var flashlight = Item<ShLight>("Flashlight", "value", 50);
+        flashlight.GetComponentInChildren<Light>().enabled = false; // on in a player's hand
+
         // world entities that appear on their own
         var fire = Kind<ShDamage>("Fire", new Vector3(2, 2, 2), "radius", 3);
         fire.gameObject.tag = "Fire";
@@ -260,7 +289,8 @@ public static class Scene
         Set(manager, "skinPrefabs", new[] { skin.gameObject, Player("Worker", options).gameObject });
         var merchant = Player("Merchant", options, "playerType", PlayerType.Merchant, "hasInventory", true,
             "initialItems", Stock((money, 5000), (pistol, 5), (ammo, 200), (consumables[0], 20), (consumables[1], 20), (consumables[3], 10),
-            (cap, 5), (vest, 3), (phone, 5), (license, 10), (manager.toolkit, 5), (manager.lockpick, 5), (furniture, 5), (handcuffs, 2)));
+            (cap, 5), (vest, 3), (phone, 5), (license, 10), (manager.toolkit, 5), (manager.lockpick, 5), (furniture, 5), (handcuffs, 2),
+            (seed, 10), (impactGrenade, 5), (grenade, 5), (flashlight, 5)));
         var boss = Player("Boss", options, "playerType", PlayerType.Boss, "startJob", JobIndex.Paramedic);
 
         // vehicles, one of them an emergency vehicle; both can be bought
@@ -285,6 +315,7 @@ public static class Scene
             (vault, outside, new Vector3(12, 0, 4)), (apartment, outside, new Vector3(16, 0, 4)), (furniture, outside, new Vector3(20, 0, 4)),
             (boss, outside, new Vector3(24, 0, 4)),
             (consumables[0], outside, new Vector3(-4, 0, 4)), (car, outside, new Vector3(-8, 0, 6)), (police, outside, new Vector3(-12, 0, 6)),
+            (processor, outside, new Vector3(-16, 0, 4)), (turret, outside, new Vector3(-20, 0, 4)),
             (exit, interior, new Vector3(0, 0, 4)), (safe, interior, new Vector3(4, 0, 4)),
             (jail, outside, new Vector3(-60, 0, 60)), (territory, outside, new Vector3(100, 0, 100)),
         };

@@ -126,6 +126,16 @@ public class SvEntity : MonoBehaviour
         }
 
         entity.DestroyExtras();
+
+        if (destroyAfter > 0f)
+        {
+            StartCoroutine(DestroyAfter());
+        }
+    }
+    private IEnumerator DestroyAfter()
+    {
+        yield return new WaitForSeconds(destroyAfter);
+        entity.Destroy();
     }
     public ShExit GetDoor()
     {

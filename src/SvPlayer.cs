@@ -1403,21 +1403,6 @@ public class SvPlayer : SvMovable
         }
 
         SvSetEquipable(manager.hands.index);
-
-        if (briefcase.svEntity.destroyAfter > 0f)
-        {
-            briefcase.StartCoroutine(DestroyAfter(briefcase, briefcase.svEntity.destroyAfter));
-        }
-    }
-
-    private static IEnumerator DestroyAfter(ShEntity entity, float delay)
-    {
-        yield return new WaitForSeconds(delay);
-
-        if (entity)
-        {
-            entity.Destroy();
-        }
     }
 
     public void SvCollect(int ID)

@@ -1,5 +1,6 @@
 // A stand-in for the Unity engine: the keyboard and mouse are the console (EngineLoop.Command):
-// "key K" presses a key for one frame, "hold K" and "release K" hold and let go of it.
+// "key K" presses a key for one frame, "hold K" and "release K" hold and let go of it, "mouse X Y"
+// moves the mouse by X, Y for one frame.
 using System;
 using System.Collections.Generic;
 
@@ -44,6 +45,7 @@ namespace UnityEngine
         static readonly HashSet<KeyCode> down = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> up = new HashSet<KeyCode>();
         static readonly HashSet<KeyCode> releaseAfterFrame = new HashSet<KeyCode>();
+        internal static Vector2 mouse;
 
         public static Vector3 mousePosition => Vector3.zero;
 
@@ -67,14 +69,15 @@ namespace UnityEngine
             }
         }
 
-        // The console has no mouse, so the mouse axes stay still.
+        // The mouse moves only in the frame of a "mouse X Y" line.
         public static float GetAxis(string axisName)
         {
             switch (axisName)
             {
                 case "Mouse X":
+                    return mouse.x;
                 case "Mouse Y":
-                    return 0;
+                    return mouse.y;
                 default:
                     throw new ArgumentException("Input Axis " + axisName + " is not setup.");
             }
@@ -116,6 +119,7 @@ namespace UnityEngine
         {
             down.Clear();
             up.Clear();
+            mouse = Vector2.zero;
             foreach (KeyCode key in releaseAfterFrame)
                 if (held.Remove(key))
                     up.Add(key);
@@ -128,6 +132,7 @@ namespace UnityEngine
             down.Clear();
             up.Clear();
             releaseAfterFrame.Clear();
+            mouse = Vector2.zero;
         }
     }
 }

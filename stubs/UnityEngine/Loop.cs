@@ -5,6 +5,7 @@ using System.Collections;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.Linq.Expressions;
 using System.Reflection;
 using System.Threading;
@@ -98,6 +99,13 @@ namespace UnityEngine
                     else
                         Console.WriteLine("Unknown key: " + line);
                     break;
+                case "mouse":
+                    if (parts.Length > 2 && float.TryParse(parts[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                        && float.TryParse(parts[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float y))
+                        Input.mouse = new Vector2(x, y);
+                    else
+                        Console.WriteLine("Unknown mouse move: " + line);
+                    break;
                 case "type":
                     UI.InputField field = parts.Length > 1 ? FindByName(parts[1])?.GetComponent<UI.InputField>() : null;
                     if (field != null)
@@ -174,6 +182,7 @@ namespace UnityEngine
                 Scene.RunStarts();
                 Scene.Dispatch(m => m.FixedUpdate);
                 Rigidbody.Simulate(Time.fixedDeltaTime);
+                Contacts.Step();
                 Coroutines.Resume(Coroutines.Phase.Fixed);
                 Time.m_InFixedStep = false;
             }

@@ -1,6 +1,6 @@
 // A stand-in for the Unity engine: physics queries test the colliders' world bounds; a Rigidbody
 // holds its velocity and moves its transform each fixed step, and a falling body lands on the top of
-// a collider under it. There is no solver and no other contact.
+// a collider under it. There is no solver; contacts are in Contacts.cs.
 using System;
 using System.Collections.Generic;
 
@@ -105,7 +105,7 @@ namespace UnityEngine
             return false;
         }
 
-        static Vector3 FaceNormal(Bounds b, Vector3 p)
+        internal static Vector3 FaceNormal(Bounds b, Vector3 p)
         {
             Vector3 local = p - b.center, e = b.extents;
             int axis = 0;

@@ -10,8 +10,11 @@ using Xunit;
 /// </summary>
 public class PlayTests : IClassFixture<Servers>
 {
+    readonly Servers servers;
+
     public PlayTests(Servers servers)
     {
+        this.servers = servers;
     }
 
     internal static ShPlayer Play(Client c)
@@ -300,6 +303,92 @@ public class PlayTests : IClassFixture<Servers>
 
     internal static bool Shows(Client c, string name, string text) =>
         Object.FindObjectsOfType<UnityEngine.UI.Text>().Any(t => t.name == name && t.text == text);
+
+    // A character saved with the items and the one named in hand, logged in and playing
+    ShPlayer Join(Client c, string inHand, params (string name, int count)[] items)
+    {
+        var player = c.Login(Characters.Save(servers, c.manager, JobIndex.Citizen, inHand == null ? null : Item(c, inHand),
+            items.Select(i => (Item(c, i.name), i.count)).ToArray()));
+        c.Command("key Escape"); // the server info shown at login
+        Assert.True(c.Until(() => !c.clManager.currentMenu && Object.FindObjectOfType<ShATM>()), "not playing");
+        return player;
+    }
+
+    // Fires (uses) what is in hand once it is ready, until the condition holds
+    static void Fire(Client c, System.Func<bool> done, string message)
+    {
+        Assert.True(c.Until(() =>
+        {
+            EngineLoop.Command("key Mouse0");
+            return done();
+        }), message);
+    }
+
+    [Fact]
+    public void ProcessLeavesIntoWeed()
+    {
+        using var c = new Client();
+        Join(c, null, ("Leaves", 1));
+        ShProcessor processor = null;
+        Assert.True(c.Until(() => processor = Object.FindObjectOfType<ShProcessor>()), "no processor");
+        c.Use(processor, "Process Drugs");
+        Count(c, Item(c, "Weed"), 1);
+        Count(c, Item(c, "Leaves"), 0);
+    }
+
+    [Fact]
+    public void PlantASeedOnGrassAndSeeItGrow()
+    {
+        using var c = new Client();
+        var player = Join(c, "Seed", ("Seed", 1));
+        WalkTo(c, -24);
+        c.Command("mouse 0 -8"); // looks down at the grass ahead
+        c.Run(0.3f); // the view reaches the server
+        Fire(c, () => player.MyItemCount(Item(c, "Seed").index) == 0, "not planted");
+        // grown where it was planted (the preview in hand is no world entity)
+        Assert.True(c.Until(() => Object.FindObjectsOfType<ShDrugMaterial>().Any(d => d.isWorldEntity && d.Distance(new Vector3(-24, 0.1f, 3.4f)) < 0.5f)), "nothing grew");
+    }
+
+    [Fact]
+    public void FireTheTurret()
+    {
+        using var c = new Client();
+        var player = Join(c, null);
+        ShTurret turret = null;
+        Assert.True(c.Until(() => turret = Object.FindObjectOfType<ShTurret>()), "no turret");
+        c.Use(turret, "Drive");
+        Assert.True(c.Until(() => player.curTransport == turret), "not in the turret");
+        ShContact shell = null;
+        Fire(c, () => shell = Object.FindObjectOfType<ShContact>(), "no shot");
+        Assert.True(c.Until(() => !shell), "no blast"); // destroyed, not only out of sight
+    }
+
+    [Theory]
+    [InlineData("ImpactGrenade")]
+    [InlineData("Grenade")]
+    public void ThrowAnExplosiveAndGetHurt(string name)
+    {
+        using var c = new Client();
+        var player = Join(c, name, (name, 1));
+        WalkTo(c, -28); // nothing ahead
+        Fire(c, () => player.MyItemCount(Item(c, name).index) == 0, "not thrown");
+        Assert.True(c.Until(() => player.health < player.maxStat), "not hurt");
+    }
+
+    [Fact]
+    public void TurnOnAFlashlight()
+    {
+        using var c = new Client();
+        var player = Join(c, null, ("Flashlight", 1));
+        var flashlight = Item(c, "Flashlight");
+        WalkTo(c, 2);
+        Open<EquipmentMenu>(c, "Inventory");
+        ItemAction(c, flashlight, ButtonType.Unequipped, "Bind Key 1");
+        Close(c);
+        c.Command("key 1");
+        Assert.True(c.Until(() => player.curEquipable.index == flashlight.index), "not in hand");
+        Assert.True(player.curEquipable.GetComponentInChildren<Light>().enabled, "no light");
+    }
 }
 
 /// <summary>
