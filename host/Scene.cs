@@ -58,7 +58,12 @@ public static class Scene
         var outside = Obj("Outside", placesT).transform;
         var interior = Obj("Interior", placesT).transform;
         interior.position = new Vector3(0, 200, 0);
-        Box(Obj("Ground", outside, typeof(BoxCollider)), new Vector3(400, 1, 400)).transform.localPosition = new Vector3(0, -0.5f, 0);
+        // the ground, around a basin ahead of the row's left end whose floor is below the water level
+        foreach (var (size, position) in new[] { (new Vector3(128, 1, 400), new Vector3(-136, -0.5f, 0)), (new Vector3(256, 1, 400), new Vector3(72, -0.5f, 0)),
+            (new Vector3(16, 1, 212), new Vector3(-64, -0.5f, -94)), (new Vector3(16, 1, 152), new Vector3(-64, -0.5f, 124)), (new Vector3(16, 1, 36), new Vector3(-64, -14.5f, 30)) })
+        {
+            Box(Obj("Ground", outside, typeof(BoxCollider)), size).transform.localPosition = position;
+        }
         var intersection = Obj("Intersection", outside).AddComponent<Intersection>();
         intersection.lonFlares = new[] { Obj("Lon", intersection.transform, typeof(Light)).GetComponent<Light>() };
         intersection.latFlares = new[] { Obj("Lat", intersection.transform, typeof(Light)).GetComponent<Light>() };
@@ -266,6 +271,23 @@ public static class Scene
         // vehicles, one of them an emergency vehicle; both can be bought
         var car = Vehicle<ShVehicle>("Car", 2, license, "value", 2000);
         var police = Vehicle<ShEmergencyVehicle>("PoliceCar", 4, license, "value", 5000);
+        // an airplane and a helicopter without wheels, and a boat with its motor at the stern, free to use
+        var airplane = Vehicle<ShAirplane>("Airplane", 2, license, "steeringCount", 0, "thrustStrength", 12, "turnStrength", 1, "criticalAngle", 20);
+        var helo = Vehicle<ShHelo>("Helicopter", 2, license, "steeringCount", 0, "cyclicStrength", 2.5f);
+        var rotor = Box(Obj("Rotor", helo.transform, typeof(BoxCollider)), new Vector3(2, 0.2f, 2));
+        rotor.transform.localPosition = new Vector3(0, 2.2f, 0);
+        Set(helo, "rotorCollider", rotor.GetComponent<BoxCollider>());
+        var boat = Vehicle<ShBoat>("Boat", 2, license, "maxSteeringAngle", 5, "minSteeringAngle", 2, "engineFactor", 12, "stabilityFactor", 1, "motorT", new Func<Component, object>(c =>
+        {
+            var motor = Obj("Motor", c.transform).transform;
+            motor.localPosition = new Vector3(0, 0, -2);
+            return motor;
+        }));
+        airplane.positionRB.drag = 0.3f;
+        airplane.positionRB.angularDrag = 2;
+        helo.positionRB.drag = 0.5f;
+        helo.positionRB.angularDrag = 5;
+        boat.positionRB.drag = boat.positionRB.angularDrag = 2; // as in the water, where a driver's client keeps what it had
 
         // the door to the interior and its exit inside, each the other's other side
         var apartment = Kind<ShApartment>("Apartment", new Vector3(2, 3, 0.5f), "value", 1000);
@@ -285,6 +307,7 @@ public static class Scene
             (vault, outside, new Vector3(12, 0, 4)), (apartment, outside, new Vector3(16, 0, 4)), (furniture, outside, new Vector3(20, 0, 4)),
             (boss, outside, new Vector3(24, 0, 4)),
             (consumables[0], outside, new Vector3(-4, 0, 4)), (car, outside, new Vector3(-8, 0, 6)), (police, outside, new Vector3(-12, 0, 6)),
+            (airplane, outside, new Vector3(-48, 0, 6)), (helo, outside, new Vector3(-56, 0, 6)), (boat, outside, new Vector3(-64, -11, 30)),
             (exit, interior, new Vector3(0, 0, 4)), (safe, interior, new Vector3(4, 0, 4)),
             (jail, outside, new Vector3(-60, 0, 60)), (territory, outside, new Vector3(100, 0, 100)),
         };
@@ -336,10 +359,10 @@ public static class Scene
 
     static ShTransport Vehicle<T>(string name, int seatCount, ShItem license, params object[] values) where T : ShTransport
     {
-        var transport = Kind<T>(name, new Vector3(2, 2, 4.5f), Append(values, "license", license, "maxSpeed", 30, "maxStat", 200, "viewAngleLimit", 80,
-            "engineFactor", 1, "brakeFactor", 1, "maxSteeringAngle", 35, "minSteeringAngle", 10, "state", TransportState.ForSale));
+        var transport = Kind<T>(name, new Vector3(2, 2, 4.5f), Append(new object[] { "license", license, "maxSpeed", 30, "maxStat", 200, "viewAngleLimit", 80,
+            "maxSteeringAngle", 35, "minSteeringAngle", 10 }, values));
         var seats = new Transform[seatCount];
-        var wheels = new WheelCollider[4];
+        var wheels = new WheelCollider[transport is ShVehicle ? 4 : 0];
         for (int i = 0; i < seats.Length; i++)
         {
             seats[i] = Obj("seat" + i, transport.transform).transform;
@@ -352,8 +375,11 @@ public static class Scene
         }
         // the dashboard: what riders look at from inside, as the car's own box can't be seen from in it
         Box(Obj("Dashboard", transport.transform, typeof(BoxCollider)), new Vector3(2, 0.4f, 0.3f)).transform.localPosition = new Vector3(0, 0.8f, 2);
-        Set(transport.gameObject, "seats", seats, "wheels", wheels, "wheelsModels", Array.ConvertAll(wheels, w => w.transform),
-            "lights", new[] { Obj("light", transport.transform, typeof(Light)).GetComponent<Light>() });
+        Set(transport.gameObject, "seats", seats, "wheels", wheels, "lights", new[] { Obj("light", transport.transform, typeof(Light)).GetComponent<Light>() });
+        if (transport is ShVehicle)
+        {
+            Set(transport.gameObject, "engineFactor", 1, "brakeFactor", 1, "state", TransportState.ForSale, "wheelsModels", Array.ConvertAll(wheels, w => w.transform));
+        }
         if (transport is ShEmergencyVehicle)
         {
             Set(transport.gameObject, "policeLights", new[] { Obj("policeLight", transport.transform, typeof(Light)).GetComponent<Light>() });

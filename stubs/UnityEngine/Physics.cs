@@ -1,6 +1,7 @@
 // A stand-in for the Unity engine: physics queries test the colliders' world bounds; a Rigidbody
 // holds its velocity and moves its transform each fixed step, and a falling body lands on the top of
-// a collider under it. There is no solver and no other contact.
+// a collider under it, where one without wheels slides against friction. There is no solver and no
+// other contact.
 using System;
 using System.Collections.Generic;
 
@@ -336,7 +337,7 @@ namespace UnityEngine
 
         // Up onto the highest collider top under the body between its bottom before the step (a
         // small step up included) and after it.
-        void Land(float before)
+        bool Land(float before)
         {
             float after = Bottom();
             Vector3 p = transform.position;
@@ -354,10 +355,12 @@ namespace UnityEngine
                 transform.position = p + new Vector3(0, top - after, 0);
                 velocity.y = 0;
             }
+            return top > float.NegativeInfinity;
         }
 
         // Each fixed step: gravity and drag, then the transform moves by the velocities; a falling
-        // body lands on the top of a collider under it.
+        // body lands on the top of a collider under it. Resting there, a body without wheels slides
+        // against friction (0.6, as the default material's) until it stops.
         internal static void Simulate(float dt)
         {
             all.RemoveAll(r => r.m_Destroyed || (r.m_GameObject != null && r.m_GameObject.m_Asset));
@@ -388,8 +391,15 @@ namespace UnityEngine
                 float bottom = r.Bottom();
                 if (r.velocity.sqrMagnitude > 0)
                     t.position += r.velocity * dt;
-                if (r.useGravity && r.velocity.y <= 0)
-                    r.Land(bottom);
+                if (r.useGravity && r.velocity.y <= 0 && r.Land(bottom) && wheels.Length == 0)
+                {
+                    float slide = new Vector2(r.velocity.x, r.velocity.z).magnitude, left = Math.Max(0, slide + 0.6f * Physics.gravity.y * dt);
+                    if (slide > 0)
+                    {
+                        r.velocity.x *= left / slide;
+                        r.velocity.z *= left / slide;
+                    }
+                }
                 float speed = r.angularVelocity.magnitude;
                 if (speed > 0)
                     t.rotation = Quaternion.AngleAxis(speed * dt * Mathf.Rad2Deg, r.angularVelocity) * t.rotation;

@@ -350,6 +350,86 @@ public class WorldTests : IClassFixture<Servers>
         }), "not placed");
         return placed;
     }
+
+    // Holds the keys until the condition holds, then lets them go
+    static void Hold(Client client, string keys, Func<bool> condition, string what)
+    {
+        foreach (var key in keys.Split(' '))
+        {
+            client.Command("hold " + key);
+        }
+        bool done = client.Until(condition, 30);
+        foreach (var key in keys.Split(' '))
+        {
+            client.Command("release " + key);
+        }
+        Assert.True(done, what);
+    }
+
+    static float Pitch(ShEntity entity) => Mathf.DeltaAngle(0, entity.GetRotation().eulerAngles.x);
+
+    static float Bottom(ShEntity entity) => entity.GetComponent<BoxCollider>().bounds.min.y;
+
+    // Full thrust (LeftShift) rolls it, the nose lifted (S) it takes off; levelled (W) without thrust
+    // it glides down to the ground and stops
+    [Fact]
+    public void FlyTheAirplane()
+    {
+        using (var client = new Client())
+        {
+            var player = Join(client);
+            var plane = Find<ShAirplane>(client, new Vector3(-48, 0, 6));
+            Hold(client, "A", () => player.GetPosition().x < -46, "not there");
+            client.Use(plane, "Drive");
+            Assert.True(client.Until(() => plane.ActiveController() == player), "not flying");
+            Hold(client, "LeftShift", () => plane.positionRB.velocity.z > 10, "no speed");
+            Hold(client, "LeftShift S", () => Bottom(plane) > 1, "not up");
+            Hold(client, "LeftShift", () => plane.GetPosition().y > 3, "not climbing");
+            Hold(client, "LeftShift W", () => Pitch(plane) > 0, "not level");
+            Assert.True(client.Until(() => Mathf.Abs(Bottom(plane)) < 0.01f && plane.positionRB.velocity.magnitude < 0.5f, 40), "not landed");
+            Assert.True(plane.GetPosition().z > 100, "not far");
+        }
+    }
+
+    // It climbs while LeftShift is held, moves tilted forward (W), stops tilted back (S) and sinks
+    // to the ground when let go
+    [Fact]
+    public void FlyTheHelicopter()
+    {
+        using (var client = new Client())
+        {
+            var player = Join(client);
+            var helo = Find<ShHelo>(client, new Vector3(-56, 0, 6));
+            Hold(client, "A", () => player.GetPosition().x < -54, "not there");
+            client.Use(helo, "Drive");
+            Assert.True(client.Until(() => helo.ActiveController() == player), "not flying");
+            var start = helo.GetPosition();
+            Hold(client, "LeftShift", () => helo.GetPosition().y > 3, "not up");
+            Hold(client, "LeftShift W", () => Pitch(helo) > 5, "not tilted");
+            Hold(client, "LeftShift", () => helo.GetPosition().z > start.z + 5, "not moved");
+            Hold(client, "S", () => Pitch(helo) < 0, "not level");
+            Assert.True(client.Until(() => Mathf.Abs(Bottom(helo)) < 0.01f && helo.positionRB.velocity.magnitude < 0.5f, 40), "not landed");
+        }
+    }
+
+    // From the row the player walks into the basin ahead and swims to the boat, which W drives and
+    // A turns on the water
+    [Fact]
+    public void SailTheBoat()
+    {
+        using (var client = new Client())
+        {
+            var player = Join(client);
+            var boat = Find<ShBoat>(client, new Vector3(-64, -11, 30));
+            Hold(client, "A", () => player.GetPosition().x < -63, "not there");
+            client.Use(boat, "Drive");
+            Assert.True(client.Until(() => boat.ActiveController() == player), "not sailing");
+            var start = boat.GetPosition();
+            Hold(client, "W", () => boat.Distance(start) > 10, "not sailing");
+            Hold(client, "W A", () => Mathf.DeltaAngle(0, boat.GetRotation().eulerAngles.y) < -30, "not turned");
+            Assert.True(boat.isUnderwater);
+        }
+    }
 }
 
 static class WorldUse
