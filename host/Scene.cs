@@ -58,9 +58,9 @@ public static class Scene
         var outside = Obj("Outside", placesT).transform;
         var interior = Obj("Interior", placesT).transform;
         interior.position = new Vector3(0, 200, 0);
-        // the ground, around a basin ahead of the row's left end whose floor is below the water level
-        foreach (var (size, position) in new[] { (new Vector3(128, 1, 400), new Vector3(-136, -0.5f, 0)), (new Vector3(256, 1, 400), new Vector3(72, -0.5f, 0)),
-            (new Vector3(16, 1, 212), new Vector3(-64, -0.5f, -94)), (new Vector3(16, 1, 152), new Vector3(-64, -0.5f, 124)), (new Vector3(16, 1, 36), new Vector3(-64, -14.5f, 30)) })
+        // the ground, around a basin ahead of the row's left end and beyond it, its floor below the water level
+        foreach (var (size, position) in new[] { (new Vector3(80, 1, 400), new Vector3(-160, -0.5f, 0)), (new Vector3(258, 1, 400), new Vector3(71, -0.5f, 0)),
+            (new Vector3(62, 1, 212), new Vector3(-89, -0.5f, -94)), (new Vector3(62, 1, 152), new Vector3(-89, -0.5f, 124)), (new Vector3(62, 1, 36), new Vector3(-89, -14.5f, 30)) })
         {
             Box(Obj("Ground", outside, typeof(BoxCollider)), size).transform.localPosition = position;
         }
@@ -287,7 +287,7 @@ public static class Scene
         airplane.positionRB.angularDrag = 2;
         helo.positionRB.drag = 0.5f;
         helo.positionRB.angularDrag = 5;
-        boat.positionRB.drag = boat.positionRB.angularDrag = 2; // as in the water, where a driver's client keeps what it had
+        boat.positionRB.drag = boat.positionRB.angularDrag = 2; // the water's: a driver's client sets the body's own, and the boat never leaves the water to swap it
 
         // the door to the interior and its exit inside, each the other's other side
         var apartment = Kind<ShApartment>("Apartment", new Vector3(2, 3, 0.5f), "value", 1000);
