@@ -261,7 +261,7 @@ public class PlayTests : IClassFixture<Servers>
         Count(c, cap, 0);
         ItemAction(c, cap, ButtonType.Equipped, "Take Off");
         Count(c, cap, 1);
-        Assert.Equal(c.manager.nullWearable[(int)WearableType.Head].index, player.curWearables[(int)WearableType.Head].index);
+        Assert.True(c.Until(() => player.curWearables[(int)WearableType.Head].index == c.manager.nullWearable[(int)WearableType.Head].index), "cap still worn");
         ItemAction(c, burger, ButtonType.Unequipped, "Consume");
         Count(c, burger, 1);
         c.Command("send EquipmentMenu DropInventory");

@@ -415,11 +415,7 @@ public class SocialTests : IClassFixture<Servers>
             Assert.True(client.Until(() => client.player.armorLevel == 50), "no armor");
             client.Command("key Escape");
             Meet(client, process, other);
-            Assert.True(client.Until(() =>
-            {
-                Send(process, "key Mouse0");
-                return client.Until(() => client.player.health < 100, 2);
-            }), "not hit\n" + process.Output);
+            Punch(client, process);
             Assert.Equal(95, client.player.health);
         }
     }
