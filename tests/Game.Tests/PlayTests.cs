@@ -489,39 +489,50 @@ public class PlayRuleTests : IClassFixture<Servers>
         Assert.Single(Object.FindObjectsOfType<Message>(), m => m.messageText.text == "You are now a Paramedic");
     }
 
+    // Walks (again while another walks between) to the boss at x and picks Get Job
+    static void GetJob(Client c, float x)
+    {
+        Assert.True(c.Until(() =>
+        {
+            c.clManager.DestroyActionMenu();
+            PlayTests.WalkTo(c, x);
+            c.Command("key Mouse2");
+            return GameObject.Find("GetJob");
+        }, 30), "no Get Job at " + x);
+        c.Command("send GetJob OnPointerClick");
+    }
+
     // The bosses stand in a row from x 24, each hiring into its own job; the police boss takes
-    // no wanted player
+    // no wanted player (and hunts one: the wanted player starts in front of it)
     [Fact]
     public void EachBossHiresIntoItsJobButPoliceRefuseTheWanted()
     {
-        using var c = new Client();
-        string name = Client.NewName();
-        ServerSteps.WriteSave(servers.server.dataPath, c.manager, name, data =>
+        float policeX;
+        using (var c = new Client())
         {
-            data.position = Vector3.zero;
-            data.offenses = new[] { CrimeIndex.Assault }.Concat(ShManager.NetworkOrder(System.BitConverter.GetBytes(600f))).ToArray();
-        });
-        var player = c.Login(name);
-        c.Command("key Escape");
-        ShPlayer[] bosses = null;
-        Assert.True(c.Until(() => (bosses = Object.FindObjectsOfType<ShPlayer>().Where(p => p.playerType == PlayerType.Boss).OrderBy(p => p.GetPosition().x).ToArray()).Length == 9), "bosses");
-        Assert.True(player.wantedLevel > 0);
-        foreach (var boss in bosses)
-        {
-            // again while another walks between
-            Assert.True(c.Until(() =>
+            var player = PlayTests.Play(c);
+            ShPlayer[] bosses = null;
+            Assert.True(c.Until(() => (bosses = Object.FindObjectsOfType<ShPlayer>().Where(p => p.playerType == PlayerType.Boss).OrderBy(p => p.GetPosition().x).ToArray()).Length == 9), "bosses");
+            policeX = bosses.First(b => b.job.jobIndex == JobIndex.Police).GetPosition().x;
+            foreach (var boss in bosses)
             {
-                c.clManager.DestroyActionMenu();
-                PlayTests.WalkTo(c, boss.GetPosition().x);
-                c.Command("key Mouse2");
-                return GameObject.Find("GetJob");
-            }, 30), "no Get Job from " + boss.job.info.jobName);
-            c.Command("send GetJob OnPointerClick");
-            if (boss.job.jobIndex == JobIndex.Police)
-            {
-                Assert.True(c.Until(() => PlayTests.Said("Criminal record: application denied")), "not refused");
+                GetJob(c, boss.GetPosition().x);
+                Assert.True(c.Until(() => player.job.jobIndex == boss.job.jobIndex), boss.job.info.jobName);
             }
-            Assert.True(c.Until(() => player.job.jobIndex == (boss.job.jobIndex == JobIndex.Police ? JobIndex.Paramedic : boss.job.jobIndex)), boss.job.info.jobName);
+        }
+        using (var c = new Client())
+        {
+            string name = Client.NewName();
+            ServerSteps.WriteSave(servers.server.dataPath, c.manager, name, data =>
+            {
+                data.position = new Vector3(policeX, 0, 0);
+                data.offenses = new[] { CrimeIndex.Assault }.Concat(ShManager.NetworkOrder(System.BitConverter.GetBytes(600f))).ToArray();
+            });
+            var player = c.Login(name);
+            c.Command("key Escape");
+            GetJob(c, policeX);
+            Assert.True(c.Until(() => PlayTests.Said("Criminal record: application denied")), "not refused");
+            Assert.Equal(JobIndex.Citizen, player.job.jobIndex);
         }
     }
 
