@@ -232,11 +232,7 @@ public class PlayTests : IClassFixture<Servers>
         Assert.True(c.Until(() => target.health < target.maxStat), "no punch");
         c.Command("key 2");
         Assert.True(c.Until(() => player.curEquipable.index == defibrillator.index));
-        Assert.True(c.Until(() =>
-        {
-            EngineLoop.Command("key Mouse0"); // once the switch is done
-            return target.health == target.maxStat;
-        }), "no heal");
+        Fire(c, () => target.health == target.maxStat, "no heal"); // once the switch is done
         WalkTo(c, 2);
         Use(c, "Quit Job");
         Assert.True(c.Until(() => player.job.jobIndex == JobIndex.Citizen), "job kept");
@@ -319,7 +315,7 @@ public class PlayTests : IClassFixture<Servers>
     }
 
     // Fires (uses) what is in hand once it is ready, until the condition holds
-    static void Fire(Client c, System.Func<bool> done, string message)
+    internal static void Fire(Client c, System.Func<bool> done, string message)
     {
         Assert.True(c.Until(() =>
         {
@@ -613,11 +609,7 @@ public class PlayRuleTests : IClassFixture<Servers>
         Assert.Equal(2, gun.currentClip);
         for (int left = 1; left >= 0; left--)
         {
-            Assert.True(c.Until(() =>
-            {
-                EngineLoop.Command("key Mouse0"); // once the gun is ready again
-                return player.MyItemCount(ammo.index) == left;
-            }), "no shot");
+            PlayTests.Fire(c, () => player.MyItemCount(ammo.index) == left, "no shot"); // once the gun is ready again
         }
         Assert.Equal(0, gun.currentClip);
         Assert.False(player.Fire());

@@ -378,6 +378,17 @@ public class WorldTests : IClassFixture<Servers>
         Assert.True(done, what);
     }
 
+    // A new player walks left (A) past x to the vehicle of that kind nearest the point and takes its controls
+    T Board<T>(Client client, Vector3 near, float x) where T : ShTransport
+    {
+        var player = Join(client);
+        var vehicle = Find<T>(client, near);
+        Hold(client, "A", () => player.GetPosition().x < x, "not there");
+        client.Use(vehicle, "Drive");
+        Assert.True(client.Until(() => vehicle.ActiveController() == player), "not at the controls");
+        return vehicle;
+    }
+
     static float Pitch(ShEntity entity) => Mathf.DeltaAngle(0, entity.GetRotation().eulerAngles.x);
 
     static float Bottom(ShEntity entity) => entity.GetComponent<BoxCollider>().bounds.min.y;
@@ -389,11 +400,7 @@ public class WorldTests : IClassFixture<Servers>
     {
         using (var client = new Client())
         {
-            var player = Join(client);
-            var plane = Find<ShAirplane>(client, new Vector3(-48, 0, 6));
-            Hold(client, "A", () => player.GetPosition().x < -46, "not there");
-            client.Use(plane, "Drive");
-            Assert.True(client.Until(() => plane.ActiveController() == player), "not flying");
+            var plane = Board<ShAirplane>(client, new Vector3(-48, 0, 6), -46);
             Hold(client, "LeftShift", () => plane.positionRB.velocity.z > 10, "no speed");
             Hold(client, "LeftShift S", () => Bottom(plane) > 1, "not up");
             Hold(client, "LeftShift", () => plane.GetPosition().y > 3, "not climbing");
@@ -410,11 +417,7 @@ public class WorldTests : IClassFixture<Servers>
     {
         using (var client = new Client())
         {
-            var player = Join(client);
-            var helo = Find<ShHelo>(client, new Vector3(-56, 0, 6));
-            Hold(client, "A", () => player.GetPosition().x < -54, "not there");
-            client.Use(helo, "Drive");
-            Assert.True(client.Until(() => helo.ActiveController() == player), "not flying");
+            var helo = Board<ShHelo>(client, new Vector3(-56, 0, 6), -54);
             var start = helo.GetPosition();
             Hold(client, "LeftShift", () => helo.GetPosition().y > 3, "not up");
             Hold(client, "LeftShift W", () => Pitch(helo) > 5, "not tilted");
@@ -431,11 +434,7 @@ public class WorldTests : IClassFixture<Servers>
     {
         using (var client = new Client())
         {
-            var player = Join(client);
-            var boat = Find<ShBoat>(client, new Vector3(-64, -11, 30));
-            Hold(client, "A", () => player.GetPosition().x < -63, "not there");
-            client.Use(boat, "Drive");
-            Assert.True(client.Until(() => boat.ActiveController() == player), "not sailing");
+            var boat = Board<ShBoat>(client, new Vector3(-64, -11, 30), -63);
             var start = boat.GetPosition();
             Hold(client, "W", () => boat.Distance(start) > 10, "not sailing");
             Hold(client, "W A", () => Mathf.DeltaAngle(0, boat.GetRotation().eulerAngles.y) < -30, "not turned");
