@@ -11,23 +11,26 @@ namespace UnityEngine
         internal static void Step()
         {
             var colliders = new List<Collider>(Collider.Active());
+            var bounds = colliders.ConvertAll(c => c.WorldBounds());
             var now = new Dictionary<Rigidbody, HashSet<Collider>>();
-            foreach (Collider own in colliders)
+            for (int i = 0; i < colliders.Count; i++)
             {
+                Collider own = colliders[i];
                 Rigidbody body = own.isTrigger ? null : own.attachedRigidbody;
                 if (body == null || body.isKinematic)
                     continue;
                 if (!now.TryGetValue(body, out HashSet<Collider> touches))
                     now[body] = touches = new HashSet<Collider>();
                 // a body landed on a collider touches it, within rounding
-                Bounds b = own.WorldBounds();
+                Bounds b = bounds[i];
                 b.extents += Vector3.one * 0.01f;
-                foreach (Collider other in colliders)
+                for (int j = 0; j < colliders.Count; j++)
                 {
-                    if (other.isTrigger || !other.WorldBounds().Intersects(b) || other.attachedRigidbody == body || !touches.Add(other)
+                    Collider other = colliders[j];
+                    if (other.isTrigger || !bounds[j].Intersects(b) || other.attachedRigidbody == body || !touches.Add(other)
                         || (touching.TryGetValue(body, out HashSet<Collider> before) && before.Contains(other)))
                         continue;
-                    Bounds o = other.WorldBounds();
+                    Bounds o = bounds[j];
                     Vector3 point = Vector3.Min(o.max, Vector3.Max(o.min, b.center));
                     Rigidbody otherBody = other.attachedRigidbody;
                     var collision = new Collision
