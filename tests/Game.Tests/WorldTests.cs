@@ -463,7 +463,7 @@ static class WorldUse
                 player.originT.rotation = Quaternion.LookRotation(part.bounds.center - eyes);
             }
             bool seen = player.clPlayer.highlightEntity == target;
-            EngineLoop.Command(seen || player.curTransport ? "release W" : "hold " + (part ? "W" : "S"));
+            EngineLoop.Command((seen || player.curTransport ? "release " : "hold ") + (part ? "W" : "S"));
             EngineLoop.Command(part ? "release S" : "release W");
             return seen;
         }, 10), "can't see " + target.name + " from " + player.GetPosition());
