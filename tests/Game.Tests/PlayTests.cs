@@ -448,7 +448,8 @@ public class PlayRuleTests : IClassFixture<Servers>
         using (var c = new Client())
         {
             var player = c.Login(name);
-            Assert.Equal(money - 100, player.MyMoneyCount());
+            // a save's items are sent after the server info
+            Assert.True(c.Until(() => player.MyMoneyCount() == money - 100), "money " + player.MyMoneyCount());
             c.Command("key Escape");
             Assert.True(c.Until(() => Object.FindObjectOfType<ShATM>()));
             PlayTests.Open<ATMMenu>(c, "Access ATM");
