@@ -260,6 +260,7 @@ public static class Scene
         var impact = Kind<ShContact>("Impact", blast, "velocity", 10, "damage", 100, "range", 10);
         var timed = Kind<ShExplosion>("Timed", blast, "velocity", 10, "damage", 100, "range", 10, "destroyAfter", 3);
         timed.positionRB.drag = 2; // it comes to rest
+        impact.positionRB.mass = timed.positionRB.mass = 0.5f;
         var impactGrenade = Item<ShProjectile>("ImpactGrenade", "value", 300, "thrownEntity", impact.gameObject);
         var grenade = Item<ShProjectile>("Grenade", "value", 300, "thrownEntity", timed.gameObject);
         foreach (ShUsable used in new[] { seed, processor, impactGrenade, grenade })
@@ -269,6 +270,8 @@ public static class Scene
         var turret = Kind<ShTurret>("Turret", new Vector3(1, 2, 1), "maxStat", 200, "fireDelay", 1, "steeringCount", 0);
         turret.barrelT.SetParent(turret.turretT, false);
         turret.turretT.localPosition = new Vector3(0, 1.5f, 0);
+        turret.positionRB.mass = 2000;
+        turret.exitTransform.localPosition = new Vector3(-1.5f, 0, 0);
         var muzzle = Obj("muzzle", turret.barrelT, typeof(ParticleSystem)).GetComponent<ParticleSystem>();
         muzzle.transform.localPosition = new Vector3(0, 0, 1);
         Set(turret.gameObject, "seats", new[] { Obj("seat", turret.transform).transform }, "lights", new[] { Obj("light", turret.transform, typeof(Light)).GetComponent<Light>() },
@@ -386,6 +389,7 @@ public static class Scene
         var player = Kind<ShPlayer>(name, new Vector3(1, 2, 1), Append(values, "wearableOptions", options, "maxSpeed", 6, "maxStat", 100, "viewAngleLimit", 80));
         player.originT.localPosition = player.clPlayer.headBone.localPosition = new Vector3(0, 1.6f, 0);
         player.gameObject.layer = 9; // the players' layer (MaskIndex.playerMask), which healers hit
+        player.positionRB.mass = 70; // kilograms, as each kind's body: a blast pushes with an impulse
         return player;
     }
 
@@ -400,6 +404,8 @@ public static class Scene
             seats[i] = Obj("seat" + i, transport.transform).transform;
             seats[i].localPosition = new Vector3(i % 2 == 0 ? -0.5f : 0.5f, 1, 1 - i / 2 * 1.5f);
         }
+        transport.exitTransform.localPosition = new Vector3(-2, 0, 1); // beside the driver's seat, outside the box
+        transport.positionRB.mass = 1500;
         for (int i = 0; i < wheels.Length; i++)
         {
             wheels[i] = Obj("wheel" + i, transport.transform, typeof(WheelCollider)).GetComponent<WheelCollider>();

@@ -107,12 +107,12 @@ public class BattleRoyale : Mission
 		}
 	}
 	/// <summary>
-	/// Clears the player list, removes the zone and resets every client's counter to 0.
+	/// Clears the player list, resets every client's counter to 0 and removes the zone.
 	/// </summary>
 	public override void ExitMission()
 	{
 		base.ExitMission();
-		deathZome.Destroy();
 		SendCount(0);
+		deathZome.Destroy();
 	}
 }

@@ -358,9 +358,11 @@ public class PlayTests : IClassFixture<Servers>
         Assert.True(c.Until(() => turret = Object.FindObjectOfType<ShTurret>()), "no turret");
         c.Use(turret, "Drive");
         Assert.True(c.Until(() => player.curTransport == turret), "not in the turret");
+        var at = turret.GetPosition();
         ShContact shell = null;
         Fire(c, () => shell = Object.FindObjectOfType<ShContact>(), "no shot");
         Assert.True(c.Until(() => !shell), "no blast"); // destroyed, not only out of sight
+        Assert.False(c.Until(() => turret.Distance(at) > 1, 2), "pushed to " + turret.GetPosition());
     }
 
     [Theory]
@@ -371,8 +373,10 @@ public class PlayTests : IClassFixture<Servers>
         using var c = new Client();
         var player = Join(c, name, (name, 1));
         WalkTo(c, -28); // nothing ahead
+        var at = player.GetPosition();
         Fire(c, () => player.MyItemCount(Item(c, name).index) == 0, "not thrown");
         Assert.True(c.Until(() => player.health < player.maxStat), "not hurt");
+        Assert.False(c.Until(() => player.Distance(at) > 5, 2), "pushed to " + player.GetPosition());
     }
 
     [Fact]

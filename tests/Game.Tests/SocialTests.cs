@@ -271,9 +271,9 @@ public class SocialTests : IClassFixture<Servers>
             Send(process, "key PageUp");
             Assert.True(client.Until(() => Text("2 player(s)")), "no vote");
             Assert.True(client.Until(() => Object.FindObjectOfType<ShDeathZone>() && Text("2")), "no battle");
-            client.Command("key Escape");
-            client.Command("send PauseMenu Suicide");
-            Assert.True(Shows(client, name + " has won Battle Royale!"));
+            Send(process, "key Escape", "send PauseMenu Suicide");
+            Assert.True(Shows(client, client.player.username + " has won Battle Royale!"));
+            Assert.True(client.Until(() => !Object.FindObjectOfType<Counter>()), "counter stays");
         }
     }
 

@@ -55,6 +55,7 @@ public class WorldTests : IClassFixture<Servers>
             client.Use(car, "Get Out");
             // out where the server has the car, so it drove there too
             Assert.True(client.Until(() => !player.curTransport && !car.ActiveController() && player.Distance(car) < 3), "still inside");
+            Assert.True(client.Until(() => Mathf.Abs(car.transform.InverseTransformPoint(player.GetPosition()).x) > 1.5f), "inside the car's box");
             client.Use(car, "Passenger");
             Assert.True(client.Until(() => player.curTransport == car && Array.IndexOf(car.riders, player) > 0), "not a passenger");
         }
