@@ -59,13 +59,15 @@ public class SocialTests : IClassFixture<Servers>
         Send(process, "hold S");
         client.Until(() => other.GetPosition().z < -3, 3);
         Send(process, "release S");
-        // still in place and in this client's smoothed view of its facing
+        // still in place, in this client's smoothed view of its facing, and at the place last
+        // reported (a body that slid past it is put back within 5 s)
         var last = other.GetPosition();
         var turn = other.GetRotation();
         Assert.True(client.Until(() =>
         {
             client.Frames(10);
-            bool still = Vector3.Distance(last, other.GetPosition()) < 0.01f && Quaternion.Angle(turn, other.GetRotation()) < 0.5f;
+            bool still = Vector3.Distance(last, other.GetPosition()) < 0.01f && Quaternion.Angle(turn, other.GetRotation()) < 0.5f
+                && Vector3.Distance(other.GetPosition(), other.clPhysical.latestState.position) < 0.1f;
             last = other.GetPosition();
             turn = other.GetRotation();
             return still;
