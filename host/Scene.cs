@@ -112,7 +112,8 @@ public static class Scene
     {
         var group = Obj(name, null).AddComponent<T>();
         var nodes = new List<WaypointNode>();
-        foreach (var corner in new[] { new Vector3(-40, 0, -40), new Vector3(40, 0, -40), new Vector3(40, 0, 40), new Vector3(-40, 0, 40) })
+        // behind the spawn point, beyond the sectors that count the row's 10 players: no more spawn among as many
+        foreach (var corner in new[] { new Vector3(-40, 0, -176), new Vector3(40, 0, -176), new Vector3(40, 0, -136), new Vector3(-40, 0, -136) })
         {
             var node = Obj("Node", group.transform).AddComponent<WaypointNode>();
             node.transform.position = corner + new Vector3(offset, 0, offset);

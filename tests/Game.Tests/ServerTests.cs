@@ -208,15 +208,16 @@ public class ServerTests : IClassFixture<Servers>
     [Fact]
     public void AIPlayersAndVehiclesSpawnAroundPlayer()
     {
-        // each spawn point rolls when a player comes near, so a few visits make a spawn certain
+        // each spawn point rolls when a player comes near (here 100 m behind the spawn point, in sight of the roads),
+        // so a few visits make a spawn certain; a driver seated before this client saw it has no curTransport here
         for (int visit = 0; visit < 3; visit++)
         {
             using (var client = new Client())
             {
-                client.Register(Client.NewName());
+                client.Login(Characters.Save(servers, client.manager, JobIndex.Citizen, null, new Vector3(0, 0, -100)));
                 var locals = client.clManager.localEntities;
-                if (client.Until(() => locals.OfType<ShTransport>().Any(t => t.ActiveController())
-                    && locals.OfType<ShPlayer>().Any(p => p != client.player && p.playerType == PlayerType.Normal && !p.curTransport), 15f))
+                if (client.Until(() => locals.OfType<ShTransport>().Any(t => t.ActiveController()) && locals.OfType<ShPlayer>().Any(p => p != client.player
+                    && p.playerType == PlayerType.Normal && !locals.OfType<ShTransport>().Any(t => System.Array.IndexOf(t.riders, p) >= 0)), 15f))
                 {
                     return;
                 }
