@@ -417,7 +417,8 @@ public static class Scene
         Set(transport.gameObject, "seats", seats, "wheels", wheels, "lights", new[] { Obj("light", transport.transform, typeof(Light)).GetComponent<Light>() });
         if (transport is ShVehicle)
         {
-            Set(transport.gameObject, "engineFactor", 1, "brakeFactor", 1, "state", TransportState.ForSale, "wheelsModels", Array.ConvertAll(wheels, w => w.transform));
+            // the wheels' models apart from the wheels, which the server keeps when it drops the models; brakes of 5 m/s²
+            Set(transport.gameObject, "engineFactor", 1, "brakeFactor", 5, "state", TransportState.ForSale, "wheelsModels", Array.ConvertAll(wheels, w => Obj("WheelModel", transport.transform).transform));
         }
         if (transport is ShEmergencyVehicle)
         {

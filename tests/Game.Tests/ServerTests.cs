@@ -219,6 +219,10 @@ public class ServerTests : IClassFixture<Servers>
                 if (client.Until(() => locals.OfType<ShTransport>().Any(t => t.ActiveController()) && locals.OfType<ShPlayer>().Any(p => p != client.player
                     && p.playerType == PlayerType.Normal && !locals.OfType<ShTransport>().Any(t => System.Array.IndexOf(t.riders, p) >= 0)), 15f))
                 {
+                    // the server drives it along the road
+                    var driven = locals.OfType<ShTransport>().First(t => t.ActiveController());
+                    Vector3 start = driven.GetPosition();
+                    Assert.True(client.Until(() => driven.Distance(start) > 5), "the driven vehicle stands");
                     return;
                 }
             }
