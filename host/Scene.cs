@@ -112,7 +112,7 @@ public static class Scene
     {
         var group = Obj(name, null).AddComponent<T>();
         var nodes = new List<WaypointNode>();
-        // behind the spawn point, beyond the sectors that count the row's 10 players: no more spawn among as many
+        // behind the spawn point, beyond the sectors that count the row's 10 players, as a sector with 10 spawns no more
         foreach (var corner in new[] { new Vector3(-40, 0, -176), new Vector3(40, 0, -176), new Vector3(40, 0, -136), new Vector3(-40, 0, -136) })
         {
             var node = Obj("Node", group.transform).AddComponent<WaypointNode>();
@@ -417,7 +417,8 @@ public static class Scene
         Set(transport.gameObject, "seats", seats, "wheels", wheels, "lights", new[] { Obj("light", transport.transform, typeof(Light)).GetComponent<Light>() });
         if (transport is ShVehicle)
         {
-            // the wheels' models apart from the wheels, which the server keeps when it drops the models; brakes of 5 m/s²
+            // the wheels' models apart from the wheels, which the server keeps when it drops the models; brakes five times
+            // the engine, so an AI driver stops in time to turn at a corner
             Set(transport.gameObject, "engineFactor", 1, "brakeFactor", 5, "state", TransportState.ForSale, "wheelsModels", Array.ConvertAll(wheels, w => Obj("WheelModel", transport.transform).transform));
         }
         if (transport is ShEmergencyVehicle)
