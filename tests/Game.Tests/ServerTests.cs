@@ -216,11 +216,11 @@ public class ServerTests : IClassFixture<Servers>
             {
                 client.Login(Characters.Save(servers, client.manager, JobIndex.Citizen, null, new Vector3(0, 0, -100)));
                 var locals = client.clManager.localEntities;
-                if (client.Until(() => locals.OfType<ShTransport>().Any(t => t.ActiveController()) && locals.OfType<ShPlayer>().Any(p => p != client.player
+                ShTransport driven = null;
+                if (client.Until(() => (driven = locals.OfType<ShTransport>().FirstOrDefault(t => t.ActiveController())) && locals.OfType<ShPlayer>().Any(p => p != client.player
                     && p.playerType == PlayerType.Normal && !locals.OfType<ShTransport>().Any(t => System.Array.IndexOf(t.riders, p) >= 0)), 15f))
                 {
                     // the server drives it along the road
-                    var driven = locals.OfType<ShTransport>().First(t => t.ActiveController());
                     Vector3 start = driven.GetPosition();
                     Assert.True(client.Until(() => driven.Distance(start) > 5), "the driven vehicle stands");
                     return;
