@@ -19,13 +19,17 @@ public class ATMMenu : Menu
 
     public void Deposit()
     {
-        manager.clManager.SendToServer(Channel.Reliable, 45, int.Parse(inputField.text));
+        int amount;
+        if (int.TryParse(inputField.text, out amount))
+            manager.clManager.SendToServer(Channel.Reliable, 45, amount);
         inputField.text = "0";
     }
 
     public void Withdraw()
     {
-        manager.clManager.SendToServer(Channel.Reliable, 46, int.Parse(inputField.text));
+        int amount;
+        if (int.TryParse(inputField.text, out amount))
+            manager.clManager.SendToServer(Channel.Reliable, 46, amount);
         inputField.text = "0";
     }
 }

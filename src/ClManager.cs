@@ -984,7 +984,7 @@ public class ClManager : MonoBehaviour
     {
         if (votePanel)
         {
-            Destroy(votePanel);
+            Destroy(votePanel.gameObject);
             votePanel = null;
         }
 

@@ -27,10 +27,10 @@ public abstract class ClMovable : ClPhysical {
         else if (movable.manager.GetKeyDown(Key.Fast)) movable.mode = 2;
         else movable.mode = 0;
 
-        // Sending only on a change keeps the unreliable channel quiet while keys are held steady.
-        // A lost packet is not resent until the input or mode changes again.
+        // Sending only on a change keeps the channel quiet while keys are held steady. The channel
+        // is reliable and in order, so the last change always reaches the server.
         if (movable.input != movable.lastInput || movable.mode != movable.lastMode) {
-            clManager.SendToServer(Channel.Unreliable, (byte)Packets.UpdateInput, movable.input, movable.mode);
+            clManager.SendToServer(Channel.Fragmented, (byte)Packets.UpdateInput, movable.input, movable.mode);
             movable.lastInput = movable.input;
             movable.lastMode = movable.mode;
         }

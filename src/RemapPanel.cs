@@ -35,6 +35,7 @@ public class RemapPanel : MonoBehaviour {
                     keyInput.SetKey (validKeyCode);
                     controlsMenu.Refill ();
                     Cancel ();
+                    yield break;
                 }
             }
             yield return null;

@@ -51,10 +51,13 @@ public class SettingsMenu : ListMenu {
     /// Text fields that fail to parse are not saved. Toggles are always applied and saved.
     /// </summary>
     public void Confirm () {
-        if (float.TryParse (hSensitivityField.text, out manager.hSensitivity)) {
+        float sensitivity;
+        if (float.TryParse (hSensitivityField.text, out sensitivity)) {
+            manager.hSensitivity = sensitivity;
             PlayerPrefs.SetFloat (manager.hSensitivityKey, manager.hSensitivity);
         }
-        if (float.TryParse (vSensitivityField.text, out manager.vSensitivity)) {
+        if (float.TryParse (vSensitivityField.text, out sensitivity)) {
+            manager.vSensitivity = sensitivity;
             PlayerPrefs.SetFloat (manager.vSensitivityKey, manager.vSensitivity);
         }
         float volume;

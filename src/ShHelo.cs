@@ -60,7 +60,7 @@ public class ShHelo : ShAircraft
         }
 
         // A small velocity kick away from the contact point.
-        positionRB.AddForceAtPosition(collision.contacts[0].normal * 0.25f, GetPositionT().InverseTransformPoint(collision.contacts[0].point), ForceMode.VelocityChange);
+        positionRB.AddForceAtPosition(collision.contacts[0].normal * 0.25f, collision.contacts[0].point, ForceMode.VelocityChange);
 
         if (manager.isServer)
         {

@@ -37,7 +37,7 @@ public abstract class ShHitscan : ShUsable
 
         if (manager.isClient)
         {
-            if (player.clPlayer.isMain)
+            if (player.clPlayer.isMain && hitTarget)
                 manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.CheckHit,
                     player.originT.rotation, hitTarget.ID, currentBurst, UnityEngine.Networking.NetworkTransport.GetNetworkTimestamp());
         }

@@ -786,7 +786,7 @@ public class SvManager : MonoBehaviour
 	private IEnumerator SingleplayerLoop()
 	{
 		yield return new WaitForSecondsRealtime(3f);
-		File.Create(manager.serverTempFile);
+		File.Create(manager.serverTempFile).Close();
 		float endServerTimeout = Time.time + 20f;
 
 		while (connections.Count == 0 && Time.time < endServerTimeout)

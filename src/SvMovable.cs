@@ -210,7 +210,7 @@ public abstract class SvMovable : SvPhysical
 
             if (movable.Distance(corner) > svPlayer.waypointRange)
             {
-                int nextCornerIndex = Mathf.Min(svPlayer.cornerIndex + 1, svPlayer.corners.Length - 1);
+                int nextCornerIndex = Mathf.Min(svPlayer.cornerIndex + 1, cornerCount - 1);
                 MoveTo(corner, svPlayer.corners[nextCornerIndex]);
             }
             else

@@ -55,6 +55,7 @@ public class MenuTests : IClassFixture<Servers>
             Assert.Equal(1280, Screen.width);
             Assert.False(Button<ClResolutionButton>("widthLabel", "1280").GetComponent<Button>().interactable);
             client.Command("send SettingsMenu Confirm");
+            Assert.Equal(kept, client.manager.hSensitivity);
             client.Command("send MainMenu Controls");
             Button<ClControlButton>("functionLabel", "Jump").ShowActionMenu();
             client.Command("send Remap OnPointerClick");

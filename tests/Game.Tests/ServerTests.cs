@@ -185,6 +185,10 @@ public class ServerTests : IClassFixture<Servers>
                 client.Timescale(10);
                 client.manager.missions[0].StartVote();
                 Assert.True(client.Until(() => client.clManager.votePanel), "no vote");
+                // a vote that starts while the last one's panel shows takes the panel's place
+                client.clManager.ShowVoteMenu(VoteIndex.Mission, 0);
+                client.Frames(1);
+                Assert.Single(UnityEngine.Object.FindObjectsOfType<Text>(), t => t.name == "voteText");
                 Assert.True(client.Until(() => !client.clManager.votePanel), "vote stays");
                 var clock = System.Diagnostics.Stopwatch.StartNew();
                 int frame = 0;

@@ -428,6 +428,21 @@ public class WorldTests : IClassFixture<Servers>
         }
     }
 
+    // A rotor that strikes a roof straight above the helicopter is pushed down, not turned
+    [Fact]
+    public void RotorStrikeKicksTheHelicopterAway()
+    {
+        using (var client = new Client())
+        {
+            var helo = Board<ShHelo>(client, new Vector3(-56, 0, 6), -54);
+            var roof = new GameObject("Roof").AddComponent<BoxCollider>();
+            roof.transform.position = helo.GetPosition() + new Vector3(0, 3.5f, 0);
+            Func<float> tilt = () => Vector3.Angle(helo.GetPositionT().up, Vector3.up);
+            Hold(client, "LeftShift", () => helo.GetPosition().y > 1 || tilt() > 5, "not up");
+            Assert.True(tilt() < 5, "turned " + helo.GetRotation().eulerAngles);
+        }
+    }
+
     // From the row the player walks into the basin ahead and swims to the boat, which W drives and
     // A turns on the water
     [Fact]
