@@ -21,7 +21,7 @@ public class ATMMenu : Menu
     {
         int amount;
         if (int.TryParse(inputField.text, out amount))
-            manager.clManager.SendToServer(Channel.Reliable, 45, amount);
+            manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.Deposit, amount);
         inputField.text = "0";
     }
 
@@ -29,7 +29,7 @@ public class ATMMenu : Menu
     {
         int amount;
         if (int.TryParse(inputField.text, out amount))
-            manager.clManager.SendToServer(Channel.Reliable, 46, amount);
+            manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.Withdraw, amount);
         inputField.text = "0";
     }
 }

@@ -32,12 +32,12 @@ public class ChatMenu : Menu
                     if (manager.clManager.myPlayer.clPlayer.typingState == TypingState.Local)
                     {
                         manager.clManager.ShowGameMessage(inputField.text);
-                        manager.clManager.SendToServer(Channel.Unsequenced, 47, inputField.text);
+                        manager.clManager.SendToServer(Channel.Unsequenced, (byte)Packets.LocalMessage, inputField.text);
                     }
                     else
                     {
                         manager.clManager.ShowChatMessage(manager.clManager.myPlayer, inputField.text);
-                        manager.clManager.SendToServer(Channel.Unsequenced, 48, inputField.text);
+                        manager.clManager.SendToServer(Channel.Unsequenced, (byte)Packets.GlobalMessage, inputField.text);
                     }
                 }
                 DestroyMenu();

@@ -68,6 +68,6 @@ public class ClVault : ClEntity
     }
     protected void PlantBombAction()
     {
-        clManager.SendToServer(Channel.Reliable, 68, vault.ID);
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.BombVault, vault.ID);
     }
 }

@@ -87,6 +87,6 @@ public class CrimeMenu : ListMenu
 
     public void OfferTicket()
     {
-        manager.clManager.SendToServer(Channel.Reliable, 35, player.ID);
+        manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.Ticket, player.ID);
     }
 }

@@ -13,7 +13,7 @@ public class EquipmentMenu : InventoryMenu
 
     public void DropInventory()
     {
-        manager.clManager.SendToServer(Channel.Reliable, 12);
+        manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.Drop);
         DestroyMenu();
     }
 

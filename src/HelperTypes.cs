@@ -92,6 +92,6 @@ public sealed class PhoneCall
 	{
 		// The menu closes before the request goes out. Only callIndex is sent, not jobIndex.
 		manager.clManager.CloseCurrentMenu();
-		manager.clManager.SendToServer(Channel.Reliable, 81, callIndex);
+		manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.SendCall, callIndex);
 	}
 }

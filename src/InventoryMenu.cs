@@ -133,7 +133,7 @@ public abstract class InventoryMenu : ListMenu
 
     public override void CloseMenu()
     {
-        manager.clManager.SendToServer(Channel.Reliable, 11);
+        manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.StopInventory);
         base.CloseMenu();
     }
 

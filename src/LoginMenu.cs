@@ -10,7 +10,7 @@ public class LoginMenu : CredentialMenu
     {
         base.Confirm();
         registerButton.interactable = false;
-        manager.clManager.SendToServer(Channel.Reliable, 1, manager.version, usernameField.text, Animator.StringToHash(passwordField.text));
+        manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.LoadCharacter, manager.version, usernameField.text, Animator.StringToHash(passwordField.text));
     }
 
     public override void Fail()

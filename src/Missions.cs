@@ -27,7 +27,7 @@ public abstract class Mission
 	/// </summary>
 	public void StartVote()
 	{
-		manager.clManager.SendToServer(Channel.Reliable, 53, VoteIndex.Mission, index);
+		manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.StartVote, VoteIndex.Mission, index);
 		manager.clManager.CloseCurrentMenu();
 	}
 	/// <summary>

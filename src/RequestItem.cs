@@ -15,6 +15,6 @@ public sealed class RequestItem
 	}
 	public void RequestAdd()
 	{
-		manager.clManager.SendToServer(Channel.Reliable, 75, index);
+		manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.RequestAdd, index);
 	}
 }
