@@ -94,7 +94,7 @@ public class BattleRoyale : Mission
 					player.svEntity.SendToAll(Channel.Unsequenced, ClPacket.GameMessage, player.username + " has won Battle Royale!"); 
 					// One player left gets 3000; if nobody is left, nobody is paid and the round
 					// still ends.
-					player.TransferMoney(1, 3000, true);
+					player.TransferMoney(DeltaInv.AddToMe, 3000, true);
 					break;
 				}
 				// Clearing curMission ends the round and lets a new mission vote pass CheckVote.

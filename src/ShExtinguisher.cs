@@ -28,7 +28,7 @@ public class ShExtinguisher : ShHitscan
 			destroyable.svDestroyable.Damage(DamageIndex.Null, 20, null, null);
 
 			if (player.job.jobIndex == 5)
-				player.TransferMoney(1, 100);
+				player.TransferMoney(DeltaInv.AddToMe, 100);
         }
     }
     #endregion

@@ -41,7 +41,7 @@ public class ShHealer : ShHitscan
 
 					// Job index 4 earns 250 per revive.
 					if (player.job.jobIndex == 4)
-						player.TransferMoney(1, 250);
+						player.TransferMoney(DeltaInv.AddToMe, 250);
                 }
                 else
                 {
@@ -57,10 +57,10 @@ public class ShHealer : ShHitscan
 				// of 120.
 				if (!canRevive)
 				{
-					player.TransferItem(2, ammoItem.index, 1);
+					player.TransferItem(DeltaInv.RemoveFromMe, ammoItem.index, 1);
 
 					if (player.job.jobIndex == 4)
-						player.TransferMoney(1, 120);
+						player.TransferMoney(DeltaInv.AddToMe, 120);
 				}
             }
         }

@@ -31,10 +31,10 @@ public class ShProcessor : ShPlaceable
 
 		// Apply
 		foreach (ShInventoryItem inventoryItem in input)
-			player.TransferItem(2, inventoryItem.item.index, inventoryItem.count);
+			player.TransferItem(DeltaInv.RemoveFromMe, inventoryItem.item.index, inventoryItem.count);
 
 		foreach (ShInventoryItem inventoryItem in output)
-			player.TransferItem(1, inventoryItem.item.index, inventoryItem.count);
+			player.TransferItem(DeltaInv.AddToMe, inventoryItem.item.index, inventoryItem.count);
 
 	}
 	#endregion

@@ -29,7 +29,7 @@ public class ShRetainer : ShHitscan
         if (!targetPlayer)
             return;
 		
-        player.TransferItem(2, ammoItem.index, 1);
+        player.TransferItem(DeltaInv.RemoveFromMe, ammoItem.index, 1);
 
         targetPlayer.svPlayer.Arrest();
 

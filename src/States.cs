@@ -830,8 +830,8 @@ public class RobState : CloseDistanceState
                         // Int Random.Range excludes the max: a stack of 5 loses 1 to 4, and a
                         // stack of 1 loses 1 since min equals max.
                         int amount = Random.Range(1, invItem.count);
-                        victim.TransferItem((int)DeltaInv.RemoveFromMe, invItem.item.index, amount, true);
-                        player.TransferItem((int)DeltaInv.AddToMe, invItem.item.index, amount, true);
+                        victim.TransferItem(DeltaInv.RemoveFromMe, invItem.item.index, amount, true);
+                        player.TransferItem(DeltaInv.AddToMe, invItem.item.index, amount, true);
                         player.svPlayer.SvAddCrime(CrimeIndex.Robbery);
                     }
                 }

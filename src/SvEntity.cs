@@ -543,13 +543,13 @@ public class SvEntity : MonoBehaviour
 
     /// <summary>
     /// Only the buyer's balance is checked here; where the money goes depends on the transfer mode
-    /// 2.
+    /// RemoveFromMe.
     /// </summary>
     public virtual bool BuyEntity(ShPlayer buyer)
     {
         if (buyer.MyMoneyCount() >= entity.value)
         {
-            buyer.TransferMoney(2, entity.value, true);
+            buyer.TransferMoney(DeltaInv.RemoveFromMe, entity.value, true);
             return true;
         }
         buyer.svPlayer.SendToSelf(Channel.Unsequenced, ClPacket.GameMessage, "Not enough funds");
@@ -615,7 +615,7 @@ public class SvEntity : MonoBehaviour
         // Items not in the defaults are sold off, rounding up so even one item leaves eventually.
         foreach (int index in sellItems)
         {
-            entity.TransferItem(2, index, Mathf.CeilToInt(entity.MyItemCount(index) * amount), true);
+            entity.TransferItem(DeltaInv.RemoveFromMe, index, Mathf.CeilToInt(entity.MyItemCount(index) * amount), true);
         }
 
         foreach (ShInventoryItem defaultItem in defaultItems.Values)
@@ -624,14 +624,14 @@ public class SvEntity : MonoBehaviour
             if (dif > 0)
             {
                 dif = Mathf.CeilToInt(dif * amount);
-                entity.TransferItem(2, defaultItem.item.index, dif, true);
+                entity.TransferItem(DeltaInv.RemoveFromMe, defaultItem.item.index, dif, true);
             }
             else if (dif < 0)
             {
                 // Flooring a negative gap rounds away from zero, so a shortfall of 3 at 0.1 still
                 // restocks 1.
                 dif = Mathf.FloorToInt(dif * amount);
-                entity.TransferItem(1, defaultItem.item.index, -dif, true);
+                entity.TransferItem(DeltaInv.AddToMe, defaultItem.item.index, -dif, true);
             }
         }
     }

@@ -71,7 +71,7 @@ public class SvJail : SvEntity
                     {
                         // Pays each prisoner of the winning colour centred in a local sector. Both
                         // scores then return to 0.
-                        player.TransferMoney(1, 150, true);
+                        player.TransferMoney(DeltaInv.AddToMe, 150, true);
                     }
                 }
             }

@@ -279,7 +279,7 @@ public class SvManager : MonoBehaviour
 				{
 					if (player.job.info.gangIndex == gang.gangIndex && !player.IsDead())
 					{
-						player.TransferMoney(1, count, true);
+						player.TransferMoney(DeltaInv.AddToMe, count, true);
 					}
 				}
 			}
@@ -921,7 +921,7 @@ public class SvManager : MonoBehaviour
 		player.svPlayer.connection = connection;
 		AddExistingEntity(player);
 		player.svPlayer.SetInitialWearables();
-		player.TransferMoney(1, startMoney, true);
+		player.TransferMoney(DeltaInv.AddToMe, startMoney, true);
 		player.svPlayer.Save();
 	}
 
