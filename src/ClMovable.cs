@@ -23,9 +23,9 @@ public abstract class ClMovable : ClPhysical {
         else movable.input.z = 0.0f;
 
         // Slow takes priority over Fast when both are pressed; mode is 0 when neither is.
-        if (movable.manager.GetKeyDown(Key.Slow)) movable.mode = 1;
-        else if (movable.manager.GetKeyDown(Key.Fast)) movable.mode = 2;
-        else movable.mode = 0;
+        if (movable.manager.GetKeyDown(Key.Slow)) movable.mode = MoveMode.Slow;
+        else if (movable.manager.GetKeyDown(Key.Fast)) movable.mode = MoveMode.Fast;
+        else movable.mode = MoveMode.Normal;
 
         // Sending only on a change keeps the channel quiet while keys are held steady. The channel
         // is reliable and in order, so the last change always reaches the server.

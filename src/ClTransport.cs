@@ -66,9 +66,8 @@ public abstract class ClTransport : ClMovable
 
     protected bool DriveTest()
     {
-        // State 0 is unlocked and 1 is locked. Owners can drive either way. Lock and Unlock below
-        // send these values.
-        return (transport.state == 0 || clManager.myPlayer.ownedTransports.Contains(transport)) && !clManager.myPlayer.IsHandcuffed()
+        // Owners can drive a locked transport too.
+        return (transport.state == TransportState.Unlocked || clManager.myPlayer.ownedTransports.Contains(transport)) && !clManager.myPlayer.IsHandcuffed()
             && !transport.IsDead() && !clManager.myPlayer.curTransport && !transport.ActiveController();
     }
 
@@ -80,7 +79,7 @@ public abstract class ClTransport : ClMovable
     protected bool StealTest()
     {
         // Needs at least one lockpick and works only on vehicles the player doesn't own.
-        return transport.state != 0 && !clManager.myPlayer.ownedTransports.Contains(transport) && !transport.ActiveController()
+        return transport.state != TransportState.Unlocked && !clManager.myPlayer.ownedTransports.Contains(transport) && !transport.ActiveController()
             && !clManager.myPlayer.IsHandcuffed() && clManager.myPlayer.MyItemCount(transport.manager.lockpick.index) > 0;
     }
 
@@ -91,7 +90,7 @@ public abstract class ClTransport : ClMovable
 
     protected bool PassengerTest()
     {
-        if (transport.state == 0 || clManager.myPlayer.ownedTransports.Contains(transport))
+        if (transport.state == TransportState.Unlocked || clManager.myPlayer.ownedTransports.Contains(transport))
         {
             if (!clManager.myPlayer.IsRestrained() && !transport.IsDead() && !clManager.myPlayer.curTransport)
             {
@@ -123,28 +122,27 @@ public abstract class ClTransport : ClMovable
 
     protected bool LockTest()
     {
-        return transport.state == 0 && clManager.myPlayer.ownedTransports.Contains(transport);
+        return transport.state == TransportState.Unlocked && clManager.myPlayer.ownedTransports.Contains(transport);
     }
 
     protected bool UnlockTest()
     {
-        return transport.state == 1 && clManager.myPlayer.ownedTransports.Contains(transport);
+        return transport.state == TransportState.Locked && clManager.myPlayer.ownedTransports.Contains(transport);
     }
 
     protected void LockAction()
     {
-        clManager.SendToServer(Channel.Reliable, (byte)Packets.SetTransport, entity.ID, (byte)1);
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.SetTransport, entity.ID, TransportState.Locked);
     }
 
     protected void UnlockAction()
     {
-        clManager.SendToServer(Channel.Reliable, (byte)Packets.SetTransport, entity.ID, (byte)0);
+        clManager.SendToServer(Channel.Reliable, (byte)Packets.SetTransport, entity.ID, TransportState.Unlocked);
     }
 
     protected override bool BuyEntityTest()
     {
-        // State 2 marks the vehicle as for sale.
-        return transport.state == 2;
+        return transport.state == TransportState.ForSale;
     }
 
     protected bool RepairTest()
@@ -181,11 +179,11 @@ public abstract class ClTransport : ClMovable
             return;
         }
 
-        byte[] temp = new byte[4];
+        byte[] temp = new byte[Sizes.ID];
 
         for (int i = 0; i < transport.riders.Length; ++i)
         {
-            Array.ConstrainedCopy(array, i * 4, temp, 0, 4);
+            Array.ConstrainedCopy(array, i * Sizes.ID, temp, 0, Sizes.ID);
             transport.riders[i] = entity.manager.FindByID<ShPlayer>(BitConverter.ToInt32(ShManager.NetworkOrder(temp), 0));
         }
     }

@@ -46,8 +46,8 @@ public class Job
 
     public virtual void ResetJobAI()
     {
-        // Criminal.ServerCoroutine only acts while the state index is 6, the value set here.
-        player.svPlayer.SetState(6);
+        // Criminal.ServerCoroutine only acts in the Waypoint state set here.
+        player.svPlayer.SetState(StateIndex.Waypoint);
     }
 
 }

@@ -35,10 +35,10 @@ public class Police : Job
             && player.Distance(spawnPlayer) < player.manager.visibleRange)
         {
             player.svPlayer.targetEntity = spawnPlayer;
-            if (player.svPlayer.SetState(9))
+            if (player.svPlayer.SetState(StateIndex.Attack))
                 return;
         }
-        // Also the path taken when SetState(9) fails.
+        // Also the path taken when SetState(StateIndex.Attack) fails.
         base.ResetJobAI();
     }
 

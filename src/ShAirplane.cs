@@ -29,12 +29,12 @@ public class ShAirplane : ShAircraft
 
         float thrust;
 
-        // Mode 2 gives full thrust and mode 1 gives half thrust backward. Any other mode coasts.
-        if (mode == 2)
+        // Fast gives full thrust and Slow gives half thrust backward. Normal coasts.
+        if (mode == MoveMode.Fast)
         {
             thrust = thrustStrength;
         }
-        else if (mode == 1)
+        else if (mode == MoveMode.Slow)
         {
             thrust = -0.5f * thrustStrength;
         }

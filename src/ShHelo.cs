@@ -16,8 +16,8 @@ public class ShHelo : ShAircraft
     public override void Initialize()
     {
         base.Initialize();
-        // Collective sits just under hover. With gravity 9.81 it is 8.81, so mode 0 sinks slowly,
-        // mode 2 (x1.25) climbs and mode 1 (x0.5) drops faster.
+        // Collective sits just under hover. With gravity 9.81 it is 8.81, so Normal sinks slowly,
+        // Fast (x1.25) climbs and Slow (x0.5) drops faster.
         collectiveStrength = -Physics.gravity.y - 1;
     }
 
@@ -27,11 +27,11 @@ public class ShHelo : ShAircraft
 
         float thrust = collectiveStrength;
 
-        if (mode == 1)
+        if (mode == MoveMode.Slow)
         {
             thrust *= slowInput;
         }
-        else if (mode == 2)
+        else if (mode == MoveMode.Fast)
         {
             thrust *= fastInput;
         }

@@ -608,20 +608,20 @@ public class ShManager: MonoBehaviour
         if (direction == Direction.Longitude)
         {
             if (lightTime == (cycleTime / 2) - 1)
-                return 1; // Longitude YELLOW
+                return LightColor.Yellow;
             else if (lightTime < cycleTime / 2)
-                return 2; // Longitude GREEN
+                return LightColor.Green;
             else
-                return 0; // Longitude RED
+                return LightColor.Red;
         }
         else
         {
             if (lightTime == cycleTime - 1)
-                return 1; // Latitude YELLOW
+                return LightColor.Yellow;
             else if (lightTime >= cycleTime / 2)
-                return 2; // Latitude GREEN
+                return LightColor.Green;
             else
-                return 0; // Latitude RED
+                return LightColor.Red;
         }
     }
 

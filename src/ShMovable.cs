@@ -74,7 +74,7 @@ public abstract class ShMovable : ShPhysical
     public virtual void ResetInputs()
     {
         input = lastInput = Vector3.zero;
-        mode = lastMode = 0;
+        mode = lastMode = MoveMode.Normal;
     }
 
     public override void RestoreStats()

@@ -111,11 +111,11 @@ public abstract class ShTransport : ShMovable
 	{
 		float top = maxSpeed;
 
-		if (mode == 1)
+		if (mode == MoveMode.Slow)
 		{
 			top *= slowInput;
 		}
-		else if (mode == 2)
+		else if (mode == MoveMode.Fast)
 		{
 			top *= fastInput;
 		}
@@ -213,11 +213,11 @@ public abstract class ShTransport : ShMovable
 			limit = maxSpeed;
 		}
 
-		if (mode == 1)
+		if (mode == MoveMode.Slow)
 		{
 			limit *= slowInput;
 		}
-		else if (mode == 2)
+		else if (mode == MoveMode.Fast)
 		{
 			limit *= fastInput;
 		}

@@ -73,7 +73,7 @@ public abstract class SvTransport : SvMovable
 
 	private bool IsAbandoned()
 	{
-		return !transport.ActiveController() && transport.state != 1;
+		return !transport.ActiveController() && transport.state != TransportState.Locked;
 	}
 
 	/// <summary>
@@ -130,7 +130,7 @@ public abstract class SvTransport : SvMovable
 
     protected byte[] SerializeRiders()
     {
-        byte[] array = new byte[transport.riders.Length * 4];
+        byte[] array = new byte[transport.riders.Length * Sizes.ID];
 
         int index = 0;
 
@@ -139,7 +139,7 @@ public abstract class SvTransport : SvMovable
             ShPlayer player = transport.riders[i];
             int ID = player ? player.ID : 0;
             ShManager.NetworkOrder(BitConverter.GetBytes(ID)).CopyTo(array, index);
-            index += 4;
+            index += Sizes.ID;
         }
 
         return array;
@@ -155,7 +155,7 @@ public abstract class SvTransport : SvMovable
 
 		// With a buyer the vehicle becomes locked. With none it goes back to the state it had at
 		// load.
-		transport.state = buyer ? (byte)1 : initialState;
+		transport.state = buyer ? TransportState.Locked : initialState;
 		SendToLocalPlayers(Channel.Reliable, ClPacket.TransportState, transport.ID, transport.state);
 	}
 }

@@ -19,15 +19,15 @@ public class SvVehicle : SvTransport
                 // reads Latitude.
                 if (Mathf.Abs(Vector3.Dot(t.forward, Vector3.forward)) >= 0.5f)
                 {
-                    // Any intersection color other than 2 counts as blocked.
-                    if (vehicle.manager.GetIntersectionColor(Direction.Longitude) != 2)
+                    // Any intersection color other than green counts as blocked.
+                    if (vehicle.manager.GetIntersectionColor(Direction.Longitude) != LightColor.Green)
                     {
                         return true;
                     }
                 }
                 else
                 {
-                    if (vehicle.manager.GetIntersectionColor(Direction.Latitude) != 2)
+                    if (vehicle.manager.GetIntersectionColor(Direction.Latitude) != LightColor.Green)
                     {
                         return true;
                     }
