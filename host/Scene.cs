@@ -389,7 +389,7 @@ public static class Scene
     {
         var player = Kind<ShPlayer>(name, new Vector3(1, 2, 1), Append(values, "wearableOptions", options, "maxSpeed", 6, "maxStat", 100, "viewAngleLimit", 80));
         player.originT.localPosition = player.clPlayer.headBone.localPosition = new Vector3(0, 1.6f, 0);
-        player.gameObject.layer = 9; // the players' layer (MaskIndex.playerMask), which healers hit
+        player.gameObject.layer = LayerIndex.playerLayer; // which healers hit
         player.positionRB.mass = 70; // kilograms, as each kind's body: a blast pushes with an impulse
         return player;
     }

@@ -61,7 +61,7 @@ public class ClEntity : ClActionable {
             isNew = false;
         } else {
             var mapMarker = Instantiate(clManager.mapMarkerPrefab, entity.GetPositionT(), false);
-            mapMarker.layer = 12;//Units layer
+            mapMarker.layer = LayerIndex.mapLayer;
             mapMarkerSprite = mapMarker.GetComponent<SpriteRenderer>();
             isNew = true;
         }

@@ -746,8 +746,8 @@ public class ClManager : MonoBehaviour
         {
             int connection = NetworkTransport.Connect(manager.host, address, manager.serverPort, 0, out manager.rError);
 
-            // Connect returns 0 when it cannot start a connection, so either signal aborts.
-            if (manager.rError != 0 || connection == 0)
+            // Connect returns Connection.Error when it cannot connect, so either signal aborts.
+            if (manager.rError != 0 || connection == Connection.Error)
             {
                 ReloadGame();
                 return;

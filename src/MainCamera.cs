@@ -301,12 +301,12 @@ public class MainCamera : MonoBehaviour
 
     private void SetHeadCastingMode(ShadowCastingMode mode)
     {
-        ShWearable headWearable = player.curWearables[0];
+        ShWearable headWearable = player.curWearables[(int)WearableType.Head];
         if (headWearable && headWearable.skinnedMesh)
         {
             headWearable.skinnedMesh.shadowCastingMode = mode;
         }
-        headWearable = player.curWearables[1];
+        headWearable = player.curWearables[(int)WearableType.Face];
         if (headWearable && headWearable.skinnedMesh)
         {
             headWearable.skinnedMesh.shadowCastingMode = mode;

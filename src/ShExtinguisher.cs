@@ -15,8 +15,8 @@ public class ShExtinguisher : ShHitscan
     }
 
     /// <summary>
-    /// Deals 20 damage with no damage type or source to the hit destroyable. A holder whose job
-    /// index is 5 is paid 100 per hit.
+    /// Deals 20 damage with no damage type or source to the hit destroyable. A firefighter holding
+    /// it is paid 100 per hit.
     /// </summary>
     public override void HitEffect(ShEntity hitTarget, ShPlayer source, Collider collider)
     {
@@ -27,7 +27,7 @@ public class ShExtinguisher : ShHitscan
         {
 			destroyable.svDestroyable.Damage(DamageIndex.Null, 20, null, null);
 
-			if (player.job.jobIndex == 5)
+			if (player.job.jobIndex == JobIndex.Firefighter)
 				player.TransferMoney(DeltaInv.AddToMe, 100);
         }
     }

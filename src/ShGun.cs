@@ -72,7 +72,7 @@ public class ShGun : ShWeapon
             return false;
         }
         Vector3 shootVector = ShootVector();
-        if (Physics.Raycast(player.originT.position, shootVector, out hit, range, 1 + 256 + 1536))
+        if (Physics.Raycast(player.originT.position, shootVector, out hit, range, MaskIndex.hitscanMask))
         {
             ShMovable movable = hit.collider.GetComponentInParent<ShMovable>();
             if (manager.isClient)

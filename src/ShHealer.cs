@@ -13,12 +13,12 @@ public class ShHealer : ShHitscan
     #region Methods
 
     /// <summary>
-    /// Only colliders on layer 9 count as hits.
+    /// Only colliders on the player layer count as hits.
     /// </summary>
     public override bool HitCheck(out RaycastHit hit)
     {
         if (base.HitCheck(out hit))
-            return hit.collider.gameObject.layer == 9;
+            return hit.collider.gameObject.layer == LayerIndex.playerLayer;
         return false;
     }
 
@@ -39,8 +39,8 @@ public class ShHealer : ShHitscan
                 {
                     targetPlayer.StartCoroutine(targetPlayer.svPlayer.Recover());
 
-					// Job index 4 earns 250 per revive.
-					if (player.job.jobIndex == 4)
+					// A paramedic earns 250 per revive.
+					if (player.job.jobIndex == JobIndex.Paramedic)
 						player.TransferMoney(DeltaInv.AddToMe, 250);
                 }
                 else
@@ -53,13 +53,13 @@ public class ShHealer : ShHitscan
             {
                 targetPlayer.svPlayer.Heal(healAmount);
 
-				// Only non-reviving healers use up one ammo item per heal and pay job 4 a reward
+				// Only non-reviving healers use up one ammo item per heal and pay a paramedic a reward
 				// of 120.
 				if (!canRevive)
 				{
 					player.TransferItem(DeltaInv.RemoveFromMe, ammoItem.index, 1);
 
-					if (player.job.jobIndex == 4)
+					if (player.job.jobIndex == JobIndex.Paramedic)
 						player.TransferMoney(DeltaInv.AddToMe, 120);
 				}
             }

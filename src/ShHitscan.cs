@@ -16,9 +16,9 @@ public abstract class ShHitscan : ShUsable
 
 	public override bool HitCheck(out RaycastHit hit)
 	{
-        // Layer mask 1+256+1536 covers layers 0, 8, 9 and 10. Hits on the user's own colliders are
+        // The hitscan mask covers layers 0, 8, 9 and 10. Hits on the user's own colliders are
         // rejected.
-        if(Physics.Raycast(player.originT.position, player.originT.forward, out hit, range, 1 + 256 + 1536))
+        if(Physics.Raycast(player.originT.position, player.originT.forward, out hit, range, MaskIndex.hitscanMask))
         {
             ShEntity hitTarget = hit.collider.GetComponentInParent<ShEntity>();
             return (hitTarget != player);

@@ -45,7 +45,7 @@ public abstract class ShItem : ShEntity
         {
             if (player.clPlayer.isMain && manager.mainCamera.cameraMode == CameraMode.FirstPerson)
             {
-                clItem.SetLayer(2);
+                clItem.SetLayer(LayerIndex.firstPersonLayer);
             }
             UnityEngine.Object.Destroy(svEntity);
             svEntity = null;

@@ -813,16 +813,11 @@ public class ShManager: MonoBehaviour
 
         // phone calls
         phoneCalls = new PhoneCall[5] {
-            // $250 Pizza
-            new PhoneCall(this, 0, 3),
-            // $50 Medic
-            new PhoneCall(this, 1, 4),
-            // $500 Mechanic
-            new PhoneCall(this, 2, 5),
-            // $1000 Ambulance
-            new PhoneCall(this, 3, 11),
-            // $2000 Swat
-            new PhoneCall(this, 4, 10)
+            new PhoneCall(this, 0, JobIndex.Police),
+            new PhoneCall(this, 1, JobIndex.Paramedic),
+            new PhoneCall(this, 2, JobIndex.Firefighter),
+            new PhoneCall(this, 3, JobIndex.TaxiDriver),
+            new PhoneCall(this, 4, JobIndex.DeliveryDriver)
         };
 
         // votes
@@ -917,7 +912,7 @@ public class ShManager: MonoBehaviour
 
         mainCamera.StartClient();
 
-        clManager.encoder = new Codecs.OpusEncoder(clManager.transmitFrequency, 1, 2048); // 20ms for network bitrate
+        clManager.encoder = new Codecs.OpusEncoder(clManager.transmitFrequency, 1, Opus.Application.Voip);
         clManager.decoder = new Codecs.OpusDecoder(clManager.transmitFrequency, 1);
 
         foreach (Transform childT in mapIconsT)

@@ -30,7 +30,7 @@ public class ShPlaceable : ShUsable
     private bool UpdateHitPoint()
     {
         // Aims up to 10 units ahead on layer 0 only.
-        return Physics.Raycast(player.originT.position, player.originT.forward, out hitPoint, 10, 1);
+        return Physics.Raycast(player.originT.position, player.originT.forward, out hitPoint, 10, MaskIndex.defaultMask);
     }
 
     /// <summary>
@@ -42,7 +42,7 @@ public class ShPlaceable : ShUsable
         UpdateHitPoint();
 
 		return !Physics.CheckBox(hitPoint.point + player.GetPositionT().TransformVector(-colliderCenter.x, colliderCenter.y, -colliderCenter.z), colliderExtents,
-			Quaternion.LookRotation(-player.GetPositionT().forward), 1) && hitPoint.normal.y > -0.1f;
+			Quaternion.LookRotation(-player.GetPositionT().forward), MaskIndex.defaultMask) && hitPoint.normal.y > -0.1f;
     }
 
     public override void InitializeOnPlayer(ShPlayer player)

@@ -36,7 +36,7 @@ public class ShRetainer : ShHitscan
         // Arresting a police player with no wanted level adds a crime to the user. Otherwise a
         // police user acting on the server sends the target to jail after a delay.
         if(targetPlayer.IsPolice() && targetPlayer.wantedLevel == 0)
-            player.svPlayer.SvAddCrime(1);
+            player.svPlayer.SvAddCrime(CrimeIndex.Obstruction);
 		else if (player.svPlayer.IsServerside() && player.IsPolice())
 			targetPlayer.svPlayer.DelayPlaceInJailCaller(player);
     }

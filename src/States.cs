@@ -592,7 +592,7 @@ public class AttackState : CloseDistanceState
         player.svPlayer.SvSetEquipable(player.svPlayer.GetBestWeapon());
 
         // Out of range leads to closing distance. In range, the player leaves any transport and,
-        // with a gun and a working stance, switches to stance 1 half the time.
+        // with a gun and a working stance, crouches half the time.
         if (!player.svPlayer.TargetInRange())
         {
             player.svPlayer.SetState(StateIndex.ChaseAttack);
@@ -603,7 +603,7 @@ public class AttackState : CloseDistanceState
 
             if (player.stance.functional && player.curEquipable is ShGun && Random.value < 0.5f)
             {
-                player.svPlayer.SvSetStance(1);
+                player.svPlayer.SvSetStance(StanceIndex.Crouch);
             }
         }
     }
@@ -673,8 +673,8 @@ public class AttackState : CloseDistanceState
     public override void ExitState()
     {
         base.ExitState();
-        // Undoes the stance 1 that EnterState may have set.
-        if (player.GetStance() == 1) player.svPlayer.SvSetStance(0);
+        // Undoes the crouch that EnterState may have set.
+        if (player.GetStance() == StanceIndex.Crouch) player.svPlayer.SvSetStance(StanceIndex.Stand);
     }
 }
 

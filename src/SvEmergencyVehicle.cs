@@ -24,7 +24,7 @@ public class SvEmergencyVehicle : SvVehicle
         while (emergencyVehicle.siren)
         {
             // Probes 50 units ahead from the front of the vehicle every 0.25 s.
-            if (Physics.Raycast(emergencyVehicle.GetPositionT().TransformPoint(vehicle.frontOffset), emergencyVehicle.GetPositionT().forward, out RaycastHit raycastHit, 50f, 1024))
+            if (Physics.Raycast(emergencyVehicle.GetPositionT().TransformPoint(vehicle.frontOffset), emergencyVehicle.GetPositionT().forward, out RaycastHit raycastHit, 50f, MaskIndex.physicalMask))
             {
                 ShTransport temp = raycastHit.collider.GetComponent<ShTransport>();
                 if (temp)

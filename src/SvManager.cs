@@ -893,7 +893,7 @@ public class SvManager : MonoBehaviour
 	{
 		masterConnection = NetworkTransport.Connect(masterHost, manager.masterAddress, manager.masterPort, 0, out manager.rError);
 
-		if ((NetworkError)manager.rError != NetworkError.Ok || masterConnection == 0)
+		if ((NetworkError)manager.rError != NetworkError.Ok || masterConnection == Connection.Error)
 		{
 			Debug.Log("Exception: Could not connect to master");
 			return;

@@ -63,9 +63,9 @@ public abstract class SvTransport : SvMovable
 		SendToLocalPlayers(Channel.Reliable, ClPacket.Explode, transport.ID);
 		ExplosionDamage(20, 1500, true, recentDriver);
 
-		// A 10 m downward ray from 1 m above the vehicle on layer mask 1 places a fire on the
+		// A 10 m downward ray from 1 m above the vehicle on the default layer places a fire on the
 		// ground.
-		if (Physics.Raycast(transport.GetPosition() + Vector3.up, Vector3.down, out RaycastHit raycastHit, 10, 1))
+		if (Physics.Raycast(transport.GetPosition() + Vector3.up, Vector3.down, out RaycastHit raycastHit, 10, MaskIndex.defaultMask))
 		{
 			svManager.AddNewEntity(transport.manager.firePrefab, transport.GetPlace(), raycastHit.point, Quaternion.identity, false);
 		}

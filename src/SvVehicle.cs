@@ -11,7 +11,7 @@ public class SvVehicle : SvTransport
     {
         Transform t = vehicle.GetPositionT();
         // Casts along the driver's look direction from the vehicle's front point.
-        if (Physics.Raycast(t.TransformPoint(vehicle.frontOffset), vehicle.ActiveController().GetRotationT().forward, out raycastHit, brakeDistance, 1538))
+        if (Physics.Raycast(t.TransformPoint(vehicle.frontOffset), vehicle.ActiveController().GetRotationT().forward, out raycastHit, brakeDistance, MaskIndex.entityJunctionMask))
         {
             if (raycastHit.collider.GetComponent<Intersection>())
             {

@@ -67,7 +67,7 @@ public class VehicleWaypointGroup : WaypointGroup
                         // The box is the mesh bounds moved to the spawn point and turned by its
                         // rotation. On any overlap this returns rather than skipping, so later
                         // spawns in the cell are not tried in this call.
-                        if (Physics.CheckBox(spawn.position + spawn.rotation * bounds.center, bounds.extents, spawn.rotation, 1024))
+                        if (Physics.CheckBox(spawn.position + spawn.rotation * bounds.center, bounds.extents, spawn.rotation, MaskIndex.physicalMask))
                         {
                             return;
                         }
