@@ -234,7 +234,7 @@ public static class Scene
         var nullWearables = new ShWearable[Enum.GetValues(typeof(WearableType)).Length];
         for (int i = 0; i < nullWearables.Length; i++)
         {
-            nullWearables[i] = (ShWearable)Kind<ShWearable>("No" + (WearableType)i, small, "itemName", "No " + (WearableType)i, "type", (WearableType)i);
+            nullWearables[i] = Kind<ShWearable>("No" + (WearableType)i, small, "itemName", "No " + (WearableType)i, "type", (WearableType)i);
         }
         var cap = (ShWearable)Item<ShWearable>("Cap", "value", 20, "weight", 0.1f, "type", WearableType.Head);
         var vest = (ShWearable)Item<ShWearable>("Vest", "value", 300, "weight", 3, "type", WearableType.Armor, "protection", 50); // percent

@@ -318,20 +318,17 @@ public class ClManager : MonoBehaviour
 
     void SerializedItems(NetworkReader reader)
     {
-        byte[] bytes = reader.ReadBytesAndSize();
-        myPlayer.DeserializeMyItems(bytes);
+        myPlayer.DeserializeMyItems(reader.ReadBytesAndSize());
     }
 
     void SerializedWearables(NetworkReader reader)
     {
-        byte[] bytes = reader.ReadBytesAndSize();
-        myPlayer.DeserializeWearables(bytes);
+        myPlayer.DeserializeWearables(reader.ReadBytesAndSize());
     }
 
     void SerializedOffenses(NetworkReader reader)
     {
-        byte[] bytes = reader.ReadBytesAndSize();
-        myPlayer.DeserializeOffenses(bytes);
+        myPlayer.DeserializeOffenses(reader.ReadBytesAndSize());
     }
 
     void Timescale(NetworkReader reader)
@@ -854,7 +851,7 @@ public class ClManager : MonoBehaviour
 
         // The payload length comes from the writer position, so only the bytes written above are
         // sent. A failed send drops the whole session through ReloadGame.
-        if (!NetworkTransport.Send(manager.host, 1, channel, manager.buffer, (int)manager.writer.Position, out manager.rError) || manager.rError != 0)
+        if (!NetworkTransport.Send(manager.host, 1, channel, manager.buffer, manager.writer.Position, out manager.rError) || manager.rError != 0)
         {
             Debug.Log("Exception: Sending Error: " + manager.rError);
             ReloadGame();

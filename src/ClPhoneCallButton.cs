@@ -17,7 +17,7 @@ public class ClPhoneCallButton : ClButton {
         this.phoneCallInfo = (PhoneCallInfo)buttonInfo;
         // The label is the job name at the call's jobIndex in the manager's jobInfo. An index
         // outside that array throws.
-        phoneCallLabel.text = phoneCallInfo.manager.jobInfo[(int)phoneCallInfo.phoneCall.jobIndex].jobName;
+        phoneCallLabel.text = phoneCallInfo.manager.jobInfo[phoneCallInfo.phoneCall.jobIndex].jobName;
     }
     
     protected void CallAction() {

@@ -48,7 +48,7 @@ public class ClPlayerButton : ClButton {
     
     protected void VoteKickAction() {
         // The vote payload is the vote kind as a byte, followed by the target player's ID.
-        buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.StartVote, new object[] { (byte)VoteIndex.Kick, playerInfo.player.ID });
+        buttonInfo.manager.clManager.SendToServer(Channel.Reliable, (byte)Packets.StartVote, new object[] { VoteIndex.Kick, playerInfo.player.ID });
     }
     
     /// <summary>

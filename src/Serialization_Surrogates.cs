@@ -32,8 +32,7 @@ internal sealed class Vector3SerializationSurrogate : ISerializationSurrogate
         v3.x = (float)info.GetValue("x", typeof(float));
         v3.y = (float)info.GetValue("y", typeof(float));
         v3.z = (float)info.GetValue("z", typeof(float));
-        obj = v3;
-        return obj;
+        return v3;
     }
 
 }
@@ -47,11 +46,11 @@ internal sealed class QuaternionSerializationSurrogate : ISerializationSurrogate
 
     public void GetObjectData(object obj, SerializationInfo info, StreamingContext context)
     {
-        Quaternion rat = (Quaternion)obj;
-        info.AddValue("x", rat.x);
-        info.AddValue("y", rat.y);
-        info.AddValue("z", rat.z);
-        info.AddValue("w", rat.w);
+        Quaternion q = (Quaternion)obj;
+        info.AddValue("x", q.x);
+        info.AddValue("y", q.y);
+        info.AddValue("z", q.z);
+        info.AddValue("w", q.w);
     }
 
     /// <summary>
@@ -59,13 +58,12 @@ internal sealed class QuaternionSerializationSurrogate : ISerializationSurrogate
     /// </summary>
     public object SetObjectData(object obj, SerializationInfo info, StreamingContext context, ISurrogateSelector selector)
     {
-        Quaternion rat = (Quaternion)obj;
-        rat.x = (float)info.GetValue("x", typeof(float));
-        rat.y = (float)info.GetValue("y", typeof(float));
-        rat.z = (float)info.GetValue("z", typeof(float));
-        rat.w = (float)info.GetValue("w", typeof(float));
-        obj = rat;
-        return obj;
+        Quaternion q = (Quaternion)obj;
+        q.x = (float)info.GetValue("x", typeof(float));
+        q.y = (float)info.GetValue("y", typeof(float));
+        q.z = (float)info.GetValue("z", typeof(float));
+        q.w = (float)info.GetValue("w", typeof(float));
+        return q;
     }
 
 }

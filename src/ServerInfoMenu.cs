@@ -9,7 +9,6 @@ public class ServerInfoMenu : Menu {
         base.Initialize (manager, args);
 
         // args[0] must be a string. It is shown unchanged.
-        var info = (string) args[0];
-        infoText.text = info;
+        infoText.text = (string) args[0];
     }
 }

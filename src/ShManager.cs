@@ -663,7 +663,7 @@ public class ShManager: MonoBehaviour
     public CrimeType GetCrime(byte index)
     {
         // The byte indexes crimeTypes directly; values above 14 throw.
-        return crimeTypes[(int)index];
+        return crimeTypes[index];
     }
 
     public KeyCode GetKeyCode(Key index)

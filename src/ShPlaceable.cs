@@ -136,7 +136,7 @@ public class ShPlaceable : ShUsable
     /// </summary>
     protected IEnumerator UpdateBlueprint()
     {
-        blueprint = (GameObject)Instantiate(placeableEntity);
+        blueprint = Instantiate(placeableEntity);
 
         Collider[] colliders = blueprint.GetComponents<Collider>();
         foreach (Collider c in colliders)

@@ -154,7 +154,7 @@ public abstract class CloseDistanceState : MovingState
     {
         base.EnterState();
         // Undone in ExitState.
-        player.svPlayer.SetAIMoveMode((int)MoveMode.Fast);
+        player.svPlayer.SetAIMoveMode(MoveMode.Fast);
     }
 
     // Close distance to target
@@ -203,7 +203,7 @@ public abstract class CloseDistanceState : MovingState
     public override void ExitState()
     {
         base.ExitState();
-        player.svPlayer.SetAIMoveMode((int)MoveMode.Normal);
+        player.svPlayer.SetAIMoveMode(MoveMode.Normal);
     }
 }
 
@@ -356,7 +356,7 @@ public class UnstuckState : TimedState
     {
         // WaypointState.ExitState clears onWaypoints unless preFrame is set. It is set back here
         // when returning to waypoint driving.
-        if (previousState == player.svPlayer.states[(int)StateIndex.Drive])
+        if (previousState == player.svPlayer.states[StateIndex.Drive])
         {
             player.svPlayer.onWaypoints = true;
         }
@@ -463,7 +463,7 @@ public class FleeState : WaypointState
         // Fleeing lasts 10 s on waypoints in fast move mode. ExitState sets the mode back to
         // normal.
         stopFleeTime = Time.time + 10.0f;
-        player.svPlayer.SetAIMoveMode((int) MoveMode.Fast);
+        player.svPlayer.SetAIMoveMode(MoveMode.Fast);
     }
 
     public override bool UpdateState()
@@ -487,7 +487,7 @@ public class FleeState : WaypointState
     public override void ExitState()
     {
         base.ExitState();
-        player.svPlayer.SetAIMoveMode((int) MoveMode.Normal);
+        player.svPlayer.SetAIMoveMode(MoveMode.Normal);
     }
 }
 
@@ -696,7 +696,7 @@ public abstract class ChaseState : NavmeshState
         // The path goes to where the target stood on entry. It is refreshed only when the target
         // has moved more than pathfindRange from there and is in sight.
         player.svPlayer.GetPath(initialPosition);
-        player.svPlayer.SetAIMoveMode((int) MoveMode.Fast);
+        player.svPlayer.SetAIMoveMode(MoveMode.Fast);
 
         if (player.curTransport)
         {
@@ -738,7 +738,7 @@ public abstract class ChaseState : NavmeshState
     public override void ExitState()
     {
         base.ExitState();
-        player.svPlayer.SetAIMoveMode((int)MoveMode.Normal);
+        player.svPlayer.SetAIMoveMode(MoveMode.Normal);
 
         if (player.IsDriving())
         {

@@ -37,8 +37,8 @@ public class SvEmergencyVehicle : SvVehicle
                         {
                             // The state is set only once, so a driver already yielding is not
                             // reset every tick.
-                            if (driver.svPlayer.currentState.index != (int)StateIndex.PullOver)
-                                driver.svPlayer.SetState((int)StateIndex.PullOver);
+                            if (driver.svPlayer.currentState.index != StateIndex.PullOver)
+                                driver.svPlayer.SetState(StateIndex.PullOver);
                         }
                     }
                 }

@@ -1308,7 +1308,7 @@ public class SvManager : MonoBehaviour
 
 		args = null;
 
-		if (!NetworkTransport.Send(masterHost, masterConnection, (int)Channel.Reliable, manager.buffer, (int)manager.writer.Position, out manager.rError) || (NetworkError)manager.rError != NetworkError.Ok)
+		if (!NetworkTransport.Send(masterHost, masterConnection, Channel.Reliable, manager.buffer, manager.writer.Position, out manager.rError) || (NetworkError)manager.rError != NetworkError.Ok)
 		{
 			Debug.Log("Exception: Master Sending Error: " + manager.rError);
 		}
@@ -1331,7 +1331,7 @@ public class SvManager : MonoBehaviour
 
 		args = null;
 
-		NetworkTransport.Send(manager.host, connection, channel, manager.buffer, (int)manager.writer.Position, out manager.rError);
+		NetworkTransport.Send(manager.host, connection, channel, manager.buffer, manager.writer.Position, out manager.rError);
 	}
 
 	public void Kick(int connection)
