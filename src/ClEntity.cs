@@ -6,7 +6,7 @@ public class ClEntity : ClActionable {
     protected ShEntity entity = default;//References
     [System.NonSerialized]
     public SpriteRenderer mapMarkerSprite = null;
-    protected Material[] originalMaterals;
+    protected Material[] originalMaterials;
     protected Material[] highlightedMaterials;
     [System.NonSerialized]
     public ClManager clManager;//Cached Reference
@@ -24,7 +24,7 @@ public class ClEntity : ClActionable {
     /// materials yields per-renderer copies, and only those copies get the outline shader.
     /// </summary>
     void InitializeMaterials() {
-        originalMaterals = entity.renderers[0].sharedMaterials;
+        originalMaterials = entity.renderers[0].sharedMaterials;
         highlightedMaterials = entity.renderers[0].materials;
         foreach (Material material in highlightedMaterials) {
             material.shader = clManager.outlineShader;
@@ -45,7 +45,7 @@ public class ClEntity : ClActionable {
     /// through materials on its own.
     /// </summary>
     void CleanUpMaterials() {
-        entity.renderers[0].sharedMaterials = originalMaterals;
+        entity.renderers[0].sharedMaterials = originalMaterials;
         foreach (Material material in highlightedMaterials) {
             Destroy(material);
         }
@@ -149,7 +149,7 @@ public class ClEntity : ClActionable {
             if (setting) {
                 entity.renderers[0].sharedMaterials = highlightedMaterials;
             } else {
-                entity.renderers[0].sharedMaterials = originalMaterals;
+                entity.renderers[0].sharedMaterials = originalMaterials;
             }
         }
     }

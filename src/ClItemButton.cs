@@ -20,31 +20,31 @@ public class ClItemButton : ClButton {
         //Set Position by Sort Index
         int position = 0;
         name = itemInfo.invItem.item.sortIndex.ToString();//Sort by Type
-        foreach (Transform item in buttonInfo.parent) {
+        foreach (Transform sibling in buttonInfo.parent) {
             // Every sibling under parent needs a numeric name, since int.Parse throws otherwise.
-            if (int.Parse(item.name) >= int.Parse(name)) {
+            if (int.Parse(sibling.name) >= int.Parse(name)) {
                 break;
             }
             position++;
         }
         buttonTransform.SetSiblingIndex(position);
         
-        var item2 = itemInfo.invItem.item;
+        var item = itemInfo.invItem.item;
         //Set Texture
-        if (item2.texture) {
-            image.texture = item2.texture;
+        if (item.texture) {
+            image.texture = item.texture;
         }
         //Set Item Label
         if (itemInfo.invItem.item.illegal) {
             nameLabel.color = Color.yellow;//Set label text color
         }
-        nameLabel.text = item2.itemName;//Set label text
+        nameLabel.text = item.itemName;//Set label text
         
         // A count of zero marks money, so the count and weight labels keep their prefab text.
         if (itemInfo.invItem.count > 0) {//Activate if not money
             countLabel.text = itemInfo.invItem.count.ToString();
             //Set Weight Label
-            weightLabel.text = item2.weight.ToString() + " kg";
+            weightLabel.text = item.weight.ToString() + " kg";
         }
         
         //Set Extra Label

@@ -508,8 +508,8 @@ public class ClManager : MonoBehaviour
 
     void Spawn(NetworkReader reader)
     {
-        ShEntity player = manager.FindByID(reader.ReadInt32());
-        player.Spawn(reader.ReadVector3(), reader.ReadQuaternion(), manager.places[reader.ReadByte()].transform);
+        ShEntity entity = manager.FindByID(reader.ReadInt32());
+        entity.Spawn(reader.ReadVector3(), reader.ReadQuaternion(), manager.places[reader.ReadByte()].transform);
     }
 
     void DestroyMenu(NetworkReader reader)
@@ -921,9 +921,9 @@ public class ClManager : MonoBehaviour
         if (!currentActionMenu)
         {
             GameObject instance = Instantiate(entityActionMenu, UIRect, false);
-            EntityActionMenu higherEntityActionMenu = instance.GetComponent<EntityActionMenu>();
-            higherEntityActionMenu.InitializeEntityActionMenu(manager, manager.clManager.myPlayer.clPlayer.highlightEntity);
-            currentActionMenu = higherEntityActionMenu;
+            EntityActionMenu actionMenu = instance.GetComponent<EntityActionMenu>();
+            actionMenu.InitializeEntityActionMenu(manager, manager.clManager.myPlayer.clPlayer.highlightEntity);
+            currentActionMenu = actionMenu;
         }
     }
 
@@ -964,7 +964,7 @@ public class ClManager : MonoBehaviour
                 GameObject instance = Instantiate(counterPrefab, UIRect, false);
                 counter = instance.GetComponent<Counter>();
             }
-            counter.UpdateTimer(count);
+            counter.UpdateCount(count);
         }
         else if (counter)
         {
@@ -1011,7 +1011,7 @@ public class ClManager : MonoBehaviour
         ShowMenu(viewInventoryMenu);
     }
 
-    public void ShowShoppingingInventory()
+    public void ShowShoppingInventory()
     {
         ShowMenu(shoppingInventoryMenu);
     }

@@ -654,7 +654,7 @@ public class ClPlayer : ClMovable
         {
             invItem.currentValue = invItem.item.GetValue(invItem.count, true);
         }
-        clManager.ShowShoppingingInventory();
+        clManager.ShowShoppingInventory();
     }
 
     public void ClView(int otherID, byte[] items)

@@ -9,7 +9,7 @@ public class Counter : MonoBehaviour
     [SerializeField]
     private Text counterText;
 
-    public void UpdateTimer(int count)
+    public void UpdateCount(int count)
     {
         counterText.text = count.ToString();
     }

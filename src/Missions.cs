@@ -41,7 +41,7 @@ public abstract class Mission
 }
 public class BattleRoyale : Mission
 {
-	private ShEntity deathZome;
+	private ShEntity deathZone;
 	private int lastCount;
 
 	public BattleRoyale(ShManager manager, byte index, string name) : base(manager, index, name)
@@ -53,7 +53,7 @@ public class BattleRoyale : Mission
 	private void SendCount(int count)
 	{
 		lastCount = count;
-		deathZome.svEntity.SendToAllOthers(Channel.Reliable, ClPacket.CounterUpdate, count);
+		deathZone.svEntity.SendToAllOthers(Channel.Reliable, ClPacket.CounterUpdate, count);
 	}
 	public override void EnterMission()
 	{
@@ -66,30 +66,30 @@ public class BattleRoyale : Mission
 		Bounds bounds = manager.bounds;
 		// Random x and z inside the map bounds; the height is always 0.
 		Vector3 spawnPosition = new Vector3(Random.Range(bounds.min.x, bounds.max.x), 0, Random.Range(bounds.min.z, bounds.max.z));
-		deathZome = manager.svManager.AddNewEntity(manager.deathZonePrefab, manager.svManager.missionPlayers, spawnPosition, Quaternion.identity);
+		deathZone = manager.svManager.AddNewEntity(manager.deathZonePrefab, manager.svManager.missionPlayers, spawnPosition, Quaternion.identity);
 		// Only mission players are subscribed to the zone, so the first count is their number.
-		SendCount(deathZome.svEntity.subscribedPlayers.Count);
+		SendCount(deathZone.svEntity.subscribedPlayers.Count);
 	}
 	public override void UpdateMission()
 	{
 		// Dead players are gathered first and removed after the loop, so the set isn't changed
 		// while it is being enumerated.
 		List<ShPlayer> removePlayers = new List<ShPlayer>();
-		foreach (ShPlayer player in deathZome.svEntity.subscribedPlayers)
+		foreach (ShPlayer player in deathZone.svEntity.subscribedPlayers)
 		{
 			if(player.IsDead()) removePlayers.Add(player);
 		}
 		foreach(ShPlayer player in removePlayers)
 		{
-			deathZome.svEntity.RemoveSubscribedPlayer(player);
+			deathZone.svEntity.RemoveSubscribedPlayer(player);
 		}
-		if(deathZome.svEntity.subscribedPlayers.Count != lastCount)
+		if(deathZone.svEntity.subscribedPlayers.Count != lastCount)
 		{
 			//Means mission is over
-			if(deathZome.svEntity.subscribedPlayers.Count <= 1)
+			if(deathZone.svEntity.subscribedPlayers.Count <= 1)
 			{
 				//Reward the winner
-				foreach(ShPlayer player in deathZome.svEntity.subscribedPlayers)
+				foreach(ShPlayer player in deathZone.svEntity.subscribedPlayers)
 				{
 					player.svEntity.SendToAll(Channel.Unsequenced, ClPacket.GameMessage, player.username + " has won Battle Royale!"); 
 					// One player left gets 3000; if nobody is left, nobody is paid and the round
@@ -102,7 +102,7 @@ public class BattleRoyale : Mission
 			}
 			else
 			{
-				SendCount(deathZome.svEntity.subscribedPlayers.Count);
+				SendCount(deathZone.svEntity.subscribedPlayers.Count);
 			}
 		}
 	}
@@ -113,6 +113,6 @@ public class BattleRoyale : Mission
 	{
 		base.ExitMission();
 		SendCount(0);
-		deathZome.Destroy();
+		deathZone.Destroy();
 	}
 }

@@ -629,24 +629,24 @@ public class ShManager: MonoBehaviour
     {
         // The result indexes colorsRYG and offsetsRYG, so both arrays need red, yellow and green
         // at indices 0, 1 and 2.
-        int yellowRed = GetIntersectionColor(Direction.Longitude);
+        int colorIndex = GetIntersectionColor(Direction.Longitude);
 
-        Color color = colorsRYG[yellowRed];
+        Color color = colorsRYG[colorIndex];
         // Only the first flare is checked, so all longitude flares are assumed to share one
         // colour; an empty list throws here.
         if (lonIntersections[0].color != color)
         {
             foreach (var flare in lonIntersections)
-                ChangeColor(flare, color, offsetsRYG[yellowRed]);
+                ChangeColor(flare, color, offsetsRYG[colorIndex]);
         }
 
-        yellowRed = GetIntersectionColor(Direction.Latitude);
+        colorIndex = GetIntersectionColor(Direction.Latitude);
 
-        color = colorsRYG[yellowRed];
+        color = colorsRYG[colorIndex];
         if (latIntersections[0].color != color)
         {
             foreach (var flare in latIntersections)
-                ChangeColor(flare, color, offsetsRYG[yellowRed]);
+                ChangeColor(flare, color, offsetsRYG[colorIndex]);
         }
     }
 
@@ -755,13 +755,13 @@ public class ShManager: MonoBehaviour
         foreach (var prefab in prefabArray)
         {
             string[] prefabSplit = prefab.Split('\\', '/');
-            string prefabAtIndex = prefabSplit[prefabSplit.Length - 1];
+            string prefabName = prefabSplit[prefabSplit.Length - 1];
             // Every entry must end in ".prefab", since the last seven characters are removed
             // without checking; a shorter name throws.
-            prefabAtIndex = prefabAtIndex.Substring(0, prefabAtIndex.Length - prefabCutSize);
+            prefabName = prefabName.Substring(0, prefabName.Length - prefabCutSize);
             // Prefabs are keyed by the hash of the bare file name, so two prefabs with the same
             // file name in different folders collide and the game quits.
-            var prefabIndex = Animator.StringToHash(prefabAtIndex);
+            var prefabIndex = Animator.StringToHash(prefabName);
 
             if (prefabCollection.ContainsKey(prefabIndex))
             {

@@ -632,15 +632,15 @@ public class AttackState : CloseDistanceState
             else
             {
                 // Aim at target
-                Vector3 targetPos = player.svPlayer.targetEntity.GetOrigin() - player.GetOrigin();
-                float distance = targetPos.magnitude;
+                Vector3 toTarget = player.svPlayer.targetEntity.GetOrigin() - player.GetOrigin();
+                float distance = toTarget.magnitude;
                 Vector3 offsetVec = new Vector3(Random.Range(-aimOffset, aimOffset),
                     Random.Range(-aimOffset, aimOffset),
                     Random.Range(-aimOffset, aimOffset));
 
                 // The error grows with distance: at 20 units each axis is off by up to 5.
                 offsetVec *= distance;
-                player.svPlayer.LookAt(targetPos + offsetVec);
+                player.svPlayer.LookAt(toTarget + offsetVec);
                 ShGun gun = usable as ShGun;
 
                 // An empty clip reloads when it can, and no shot is taken in that frame.
@@ -651,7 +651,7 @@ public class AttackState : CloseDistanceState
                         player.svPlayer.SvReload();
                     }
                 }
-                else if (usable.CanUse() && Vector3.Angle(player.GetRotationT().forward, targetPos) < (500.0f / distance))
+                else if (usable.CanUse() && Vector3.Angle(player.GetRotationT().forward, toTarget) < (500.0f / distance))
                 {
                     // Fire if aimed in the right direction and recoil has reduced to a certain level
                     if (!gun || gun.recoilFactor < 1.0f + (0.5f / distance))

@@ -131,7 +131,7 @@ public abstract class SvMovable : SvPhysical
             f -= movable.manager.collisionDamageMinimum;
 
             ShPlayer attacker;
-            float mass;
+            float massRatio;
             ShTransport transport = collision.collider.GetComponent<ShTransport>();
 
             if (transport)
@@ -139,15 +139,15 @@ public abstract class SvMovable : SvPhysical
                 attacker = transport.svTransport.recentDriver;
                 // The mass ratio is capped at 4, so a heavy vehicle ramming a light one deals at
                 // most four times the base damage.
-                mass = Mathf.Min(transport.positionRB.mass / movable.positionRB.mass, 4);
+                massRatio = Mathf.Min(transport.positionRB.mass / movable.positionRB.mass, 4);
             }
             else
             {
                 attacker = null;
-                mass = 1;
+                massRatio = 1;
             }
 
-            float dmgAmount = mass * movable.manager.collisionDamageScalar * f;
+            float dmgAmount = massRatio * movable.manager.collisionDamageScalar * f;
             Damage(DamageIndex.Collision, dmgAmount, attacker, null);
 
             ShPlayer activeController = movable.ActiveController();

@@ -70,10 +70,10 @@ public class SvVehicle : SvTransport
 
         #region Direction
         driver.svPlayer.LookAt(next - vehicle.GetPosition());
-        Vector3 believedPosition = vehicle.GetPositionT().forward;
-        Vector3 actualPosition = (next - vehicle.GetPosition());
-        float angle = Vector3.Angle(believedPosition, actualPosition);
-        Vector3 cross = Vector3.Cross(believedPosition, actualPosition);
+        Vector3 heading = vehicle.GetPositionT().forward;
+        Vector3 toNext = (next - vehicle.GetPosition());
+        float angle = Vector3.Angle(heading, toNext);
+        Vector3 cross = Vector3.Cross(heading, toNext);
         #endregion
 
         #region Speed
