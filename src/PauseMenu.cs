@@ -10,7 +10,7 @@ public class PauseMenu : Menu {
     }
 
     /// <summary>
-    /// Sends only the Kill tag, with no payload, over the reliable channel.
+    /// Sends only the Suicide packet, with no payload, over the reliable channel.
     /// </summary>
     public void Suicide () {
         manager.clManager.SendToServer (Channel.Reliable, (byte) Packets.Suicide);

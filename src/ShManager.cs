@@ -469,7 +469,7 @@ public class ShManager: MonoBehaviour
 
         byte error;
         // Adds the one-way delay of the time message so the client's clock lines up with the
-        // server; the channel used here is 1.
+        // server; connection 1 is the client's one connection, to the server.
         var latencySeconds = NetworkTransport.GetRemoteDelayTimeMS(host, 1, timestamp, out error) * 0.001f;
         time = t + latencySeconds;
     }

@@ -1,7 +1,8 @@
 using UnityEngine;
 
 /// <summary>
-/// Shared vehicle state seen by both server and client. Physics runs only where IsPhysical is true.
+/// Shared state of a player or transport that moves under input, seen by both server and
+/// client. Physics runs only where IsPhysical is true.
 /// </summary>
 public abstract class ShMovable : ShPhysical
 {
@@ -94,7 +95,7 @@ public abstract class ShMovable : ShPhysical
     }
 
     /// <summary>
-    /// A dead vehicle needs a full Spawn to come back. A living one is only moved.
+    /// A dead movable needs a full Spawn to come back. A living one is only moved.
     /// </summary>
     public override void Reset(Vector3 position, Quaternion rotation, Transform placeT)
     {
@@ -165,7 +166,7 @@ public abstract class ShMovable : ShPhysical
     }
 
     /// <summary>
-    /// The server always simulates. A client simulates only the vehicle its own main player
+    /// The server always simulates. A client simulates only what its own main player
     /// controls.
     /// </summary>
     public bool IsPhysical()

@@ -90,7 +90,7 @@ public abstract class SvMovable : SvPhysical
     }
 
     /// <summary>
-    /// Random-spawn vehicles are removed rather than returned. Dead ones get a Create message
+    /// Random-spawn vehicles are removed rather than returned. Dead ones get a Spawn message
     /// before the local Spawn at the original place. Living ones are only moved back.
     /// </summary>
     public virtual void Respawn()

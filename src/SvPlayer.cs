@@ -896,7 +896,7 @@ public class SvPlayer : SvMovable
     }
 
     /// <summary>
-    /// The nearest living T in pathfinding range and in sight that passes the test.
+    /// The nearest T in pathfinding range and in sight that passes the test.
     /// </summary>
     private T FindTarget<T>(System.Func<T, bool> test) where T : ShEntity
     {

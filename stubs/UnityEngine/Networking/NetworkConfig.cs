@@ -1,6 +1,6 @@
 // A stand-in for the Unity engine: the transport's settings and codes. The settings only hold their values;
-// the transport reads MaxHosts, the channel count, MaxSentMessageQueueSize, ConnectTimeout, MaxConnectionAttempt
-// and MaxDefaultConnections.
+// the transport reads MaxHosts, the channel count, MaxSentMessageQueueSize, ConnectTimeout, MaxConnectionAttempt,
+// MaxDefaultConnections, DisconnectTimeout and PingTimeout.
 using System;
 using System.Collections.Generic;
 
