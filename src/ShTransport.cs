@@ -176,7 +176,7 @@ public abstract class ShTransport : ShMovable
 	public override ShPlayer ActiveController()
 	{
 		// The driver seat decides control, so a vehicle with no driver has no controller.
-		return riders[0];
+		return riders[Seat.Driver];
 	}
 
 	protected override void Move()
